@@ -1,0 +1,12 @@
+using WELRORA.UtilsManaged.Utils;
+
+namespace AutomationModel
+{
+    public enum ENRotationQuadrant
+    {
+        I,
+        II,
+        III,
+        IV
+    }
+}

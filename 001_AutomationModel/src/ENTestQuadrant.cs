@@ -1,0 +1,17 @@
+using System.ComponentModel;
+using WELRORA.UtilsManaged.Utils;
+
+namespace AutomationModel
+{
+    /// <summary>
+    /// Users see the colour names, while code uses the letters A and B.
+    /// </summary>
+    [TypeConverter(typeof(CustomEnumTypeConverter<ENTestQuadrant>))]
+    public enum ENTestQuadrant
+    {
+        [Description("Red")]
+        A,
+        [Description("Blue")]
+        B
+    }
+}
