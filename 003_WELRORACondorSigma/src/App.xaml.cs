@@ -1,0 +1,15 @@
+using System.Windows;
+
+namespace WELRORA.CondorSigma
+{
+    /// <summary>
+    /// The start of the program: App.xaml opens the main window.
+    /// </summary>
+    public partial class App : Application
+    {
+        /// <summary>
+        /// True on the first start after the program was updated; the main window then composes its MEF module lists anew.
+        /// </summary>
+        public static bool JustBeenUpdated { get; set; }
+    }
+}
