@@ -67,6 +67,7 @@ namespace AutomationModel
         TimeOutWaitingForAllSamplesToBeExported = 50,
         TakePictureError = 51,
         CameraNotWorkingError = 52,
+        AutomationEditOrRunWindowOpen = 53,
         /// <summary>
         /// These codes sit in a separate range starting at 2004, apart from the low sequence.
         /// </summary>

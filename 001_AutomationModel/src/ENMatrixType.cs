@@ -6,6 +6,7 @@ namespace AutomationModel
     public enum ENMatrixType
     {
         Regular = 0, 
-        LeadFrame = 1
+        LeadFrame = 1,
+        Submatrix = 2
     }
 }

@@ -1,5 +1,3 @@
-using WELRORA.UtilsManaged.Utils;
-
 namespace AutomationModel
 {
     public enum ENRotationQuadrant

@@ -1,5 +1,5 @@
 using System.ComponentModel;
-using WELRORA.UtilsManaged.Utils;
+using WELRORA.UtilsManaged;
 
 namespace AutomationModel
 {

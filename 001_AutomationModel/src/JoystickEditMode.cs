@@ -8,6 +8,7 @@ namespace AutomationModel
         Unlimited,
         AutomationEditor,
         FiducialEditor,
-        WireRecognition
+        WireRecognition,
+        TesterMaintenance
     }
 }

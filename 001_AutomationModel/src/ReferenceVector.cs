@@ -63,9 +63,9 @@ namespace AutomationModel
                 return -Math.PI / 2;
 
             if (x < 0)
-                return Math.Atan(y / x);
+                return Math.PI + Math.Atan(y / x);
 
-            return Math.PI + Math.Atan(y / x);
+            return Math.Atan(y / x);
         }
 
         public double CalculateCorrectionAngle()
@@ -109,7 +109,7 @@ namespace AutomationModel
             calcmatrix = CalculateMatrix(ProgrammedVector, ReferencedVector);
         }
 
-        public Position CalculateOriginalToFiducialPosition(Position pos, bool correctpAxis)
+        public Position CalculateOriginalToFiducialPosition(Position pos, bool correctpAxis = true)
         {
             if (ProgrammedVector == null || ReferencedVector == null)
                 return pos;
@@ -133,7 +133,7 @@ namespace AutomationModel
             return newpos;
         }
 
-        public Position CalculateFiducialToOriginalPosition(Position pos, bool correctpAxis)
+        public Position CalculateFiducialToOriginalPosition(Position pos, bool correctpAxis = true)
         {
             if (ProgrammedVector == null || ReferencedVector == null)
                 return pos;

@@ -12,7 +12,6 @@ using AutomationModel.Entries;
 using WELRORA.BridgeInterfaces;
 using System.Drawing;
 using AutomationModel.ViewModels;
-using WELRORA.Halcon.VersionIndependent;
 using AutomationModel.Views;
 using WELRORA.SigmaInterfaces;
 using WELRORA.SharedClasses;
@@ -244,7 +243,7 @@ namespace AutomationModel
             doNotShowImageProcessingMonitor = false;
         }
 
-        public void ShowImageProcessingMonitor(ICameraApi cameraApi)
+        public void ShowImageProcessingMonitor(ICameraApi cameraApi = null)
         {
             if (doNotShowImageProcessingMonitor)
                 return;

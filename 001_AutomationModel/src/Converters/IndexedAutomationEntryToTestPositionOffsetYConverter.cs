@@ -1,6 +1,7 @@
 using AutomationModel.Entries;
 using System;
 using System.Windows.Data;
+using WELRORA.CondorSigma;
 
 namespace AutomationModel.Converters
 {

@@ -50,7 +50,7 @@ namespace AutomationModel.Entries
 
         public AutoHookEntry()
         {
-            CommandType = (int) CommandTypeEnum.AutoHookEntry;
+            CommandType = (int) ENAutomationCommandTypes.AutoHook;
         }
 
         public override void Execute(IndexedAutomationEntry indexedentry, bool useSafeZHeight = true,

@@ -610,7 +610,7 @@ namespace AutomationModel.Entries
                 //Safeguard to prevent moving toolpos, so not allowed in automationeditmode
                 if (!tester.IsAtToolPosition || tester.CurrentStagePosition == StagePosition.Undefined)
                 {
-                    tester.SetStagePositionRestoreOnError(StagePosition.Tool, () => { TesterServices.GotoSafeZHeight(tester, runsettings); });
+                    tester.SetStagePositionRestoreOnError(StagePosition.ToolPosition, () => { TesterServices.GotoSafeZHeight(tester, runsettings); });
                 }
             }
 
@@ -729,7 +729,7 @@ namespace AutomationModel.Entries
                     {
                         try
                         {
-                            var camera = tester.CameraFromStagePosition(StagePosition.Tool);
+                            var camera = tester.CameraFromStagePosition(StagePosition.ToolPosition);
                             if (camera != null)
                             {
                                 if (File.Exists(temppath)) File.Delete(temppath);

@@ -608,7 +608,7 @@ namespace AutomationModel.Entries
             return pos;
         }
 
-        public Position EasyAutomationPosition(bool isRelative)
+        public Position EasyAutomationPosition(bool isRelative = false)
         {
             // Without an indexed entry from SafeExecute or SetIndexedAutomationEntry, no position
             // can be calculated and null is returned.

@@ -22,7 +22,7 @@ namespace AutomationModel.Entries
         /// <summary>
         /// Defaults to the bottom camera when no position is set.
         /// </summary>
-        private StagePosition _CameraPosition = StagePosition.BottomCamera;
+        private StagePosition _CameraPosition = StagePosition.Camera;
         [System.Xml.Serialization.XmlIgnore] 
         public override bool SupportEditCamera => true;
 

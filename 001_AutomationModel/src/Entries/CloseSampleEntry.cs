@@ -21,7 +21,7 @@ namespace AutomationModel.Entries
 
         public CloseSampleEntry()
         {
-            CommandType = AutomationEntryCommandTypeEnum.CloseSample;
+            CommandType = (byte)ENAutomationCommandTypes.CloseSample;
         }
 
         public override void Execute(IndexedAutomationEntry indexedentry, bool useSafeZHeight = true, bool error = false)

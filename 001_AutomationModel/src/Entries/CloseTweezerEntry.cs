@@ -72,7 +72,7 @@ namespace AutomationModel.Entries
 
         public CloseTweezerEntry()
         {
-            CommandType = AutomationEntryCommandTypeEnum.CloseTweezer;
+            CommandType = (byte)ENAutomationCommandTypes.CloseTweezer;
         }
 
 

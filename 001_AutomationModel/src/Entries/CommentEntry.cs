@@ -4,7 +4,6 @@ using WELRORA.UtilsManaged;
 using System.Windows.Shapes;
 using Shape = System.Windows.Shapes.Shape;
 using WELRORA.SigmaInterfaces;
-using IVectorMatchingResult = WELRORA.HalconVersionIndependent.IVectorMatchingResult;
 using static AutomationModel.Services.AutomationServices;
 using WELRORA.CondorSigma;
 
@@ -39,7 +38,7 @@ namespace AutomationModel.Entries
 
         public CommentEntry()
         {
-            CommandType = AutomationEntryCommandTypeEnum.comment;
+            CommandType = (byte)ENAutomationCommandTypes.Comment;
         }
 
         public override void Execute(IndexedAutomationEntry indexedentry, bool useSafeZHeight = true, bool error = false)

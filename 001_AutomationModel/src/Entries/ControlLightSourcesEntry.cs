@@ -5,7 +5,6 @@ using System.Windows.Shapes;
 using System.Globalization;
 using Shape = System.Windows.Shapes.Shape;
 using WELRORA.SigmaInterfaces;
-using IVectorMatchingResult = WELRORA.HalconVersionIndependent.IVectorMatchingResult;
 using static AutomationModel.Services.AutomationServices;
 
 namespace AutomationModel.Entries
@@ -50,7 +49,7 @@ namespace AutomationModel.Entries
 
         public ControlLightSourcesEntry()
         {
-            CommandType = WELRORA.CondorSigma.AutomationEntryCommandTypeEnum.CtlrlLight;
+            CommandType = (byte)ENAutomationCommandTypes.ControlLightSources;
         }
 
         public override void Execute(IndexedAutomationEntry indexedentry, bool useSafeZHeight = true, bool error = false)

@@ -95,7 +95,7 @@ namespace AutomationModel.Entries
                                                                                                                                            
         public DetectSurfaceEntry()                                                                                                        
         {                                                                                                                                  
-            CommandType = AutomationEntryCommandTypeEnum.DetectSurface;                                                                    
+            CommandType = (byte)ENAutomationCommandTypes.DetectSurface;                                                                    
         }                                                                                                                                  
                                                                                                                                            
         /// <summary>

@@ -51,7 +51,7 @@ namespace AutomationModel.Entries
 
         public HeatedCleanerEntry()
         {
-            CommandType = AutomationEntryCommandTypeEnum.HeatedCleaner;
+            CommandType = (byte)ENAutomationCommandTypes.HeatedCleaner;
         }
 
 

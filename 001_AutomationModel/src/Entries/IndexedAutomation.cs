@@ -214,7 +214,7 @@ namespace AutomationModel.Entries
 
 				try
 				{
-					TesterServices.SetStagePosition(tester, rs, StagePosition.CameraStagePosition);
+					TesterServices.SetStagePosition(tester, rs, StagePosition.Camera);
 					// The message is stored and shown only at the end of finally, after the stage
 					// is back in camera position and the tester is idle.
 					allUnitFailedErrorMessage = ex.Message;
@@ -251,7 +251,7 @@ namespace AutomationModel.Entries
 
 				// Positions the tool only if the stage is not already at the camera position;
 				// after a RunAutomationException the catch block has already moved it there.
-				if (tester != null && tester.CurrentStagePosition != StagePosition.CameraStagePosition)
+				if (tester != null && tester.CurrentStagePosition != StagePosition.Camera)
 				{
 					automation.ToolPosition(true);
 				}

@@ -18,8 +18,6 @@ using AutomationModel.Helpers;
 using AutomationModel.Services;
 using AutomationModel.ViewModels;
 using System.Globalization;
-using WELRORA.CameraUtils;
-using WELRORA.BaseClasses;
 using Point = System.Windows.Point;
 
 namespace AutomationModel.Entries

@@ -1,4 +1,3 @@
-using AutomationModel.GraphicEditor;
 using AutomationModel.Helpers;
 using AutomationModel.ViewModels;
 using System;
@@ -9,7 +8,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
-using WELRORA.BaseClasses;
 using WELRORA.CondorSigma;
 using WELRORA.SigmaInterfaces;
 using WELRORA.SharedClasses;

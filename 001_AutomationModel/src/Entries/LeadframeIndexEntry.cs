@@ -1,5 +1,6 @@
 using System;
 using System.Xml.Serialization;
+using AutomationModel.Services;
 using WELRORA.CondorSigma;
 using WELRORA.UtilsManaged;
 
@@ -178,7 +179,6 @@ namespace AutomationModel.Entries
             }
 
             MatrixLocation location = listOfElementLocations[_location];
-            if (location != null)
             {
                 // Z goes to the safe height before the index move so the tool clears the strip.
                 TesterServices.GotoSafeZHeight(tester, stateOfAutomationRun, EasyAutomation);

@@ -61,7 +61,7 @@ namespace AutomationModel.Entries
 
         public LeadframeLoadMultipleEntry()
         {
-            CommandType = (int) CommandTypeEnum.LoadMultipleEntry;
+            CommandType = (int) ENAutomationCommandTypes.LoadMultipleLeadframe;
         }
 
         public WELRORA.CondorSigma.Position LeadframeStartPosition

@@ -1,6 +1,5 @@
 namespace AutomationModel.Entries
 {
-    using AutomationModel.BinningOptions.Classes;
     using Helpers;
     using Services;
     using System;
@@ -27,7 +26,7 @@ namespace AutomationModel.Entries
     {
         public MatrixElementEntry()
         {
-            this.CommandType = AutomationCommands.Command.MatrixElement;
+            this.CommandType = (byte)ENAutomationCommandTypes.MatrixElement;
         }
 
         private readonly Dictionary<string, List<MatrixLocation>> RemoteLocationsPerParentCell = new Dictionary<string, List<MatrixLocation>>();
@@ -294,7 +293,6 @@ namespace AutomationModel.Entries
             if (locs != null && locs.Count > this._location)
             {
                 MatrixLocation location = locs[this._location];
-                if (location != null)
                 {
                     // The tool is brought to safe Z height before the active cell changes.
                     TesterServices.GotoSafeZHeight(tester, runSettings, Matrix.EasyAutomation);

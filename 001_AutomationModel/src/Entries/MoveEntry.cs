@@ -28,7 +28,7 @@ namespace AutomationModel.Entries
         [XmlIgnore]
         public override string TypeName
         {
-            get { return WELRORA.CondorSigma.Automation.Resources.Move; }
+            get { return AutomationModel.Resources.Move; }
         }
 
         /// <summary>
@@ -175,7 +175,7 @@ namespace AutomationModel.Entries
         /// </summary>
         public MoveEntry()
         {
-            this.CommandType = XYZTESTERCommandType.Move;
+            this.CommandType = (byte)ENAutomationCommandTypes.Move;
         }
 
         /// <summary>

@@ -3,6 +3,7 @@ using System;
 namespace AutomationModel.Entries
 {
     using System.Xml.Serialization;
+    using AutomationModel.Helpers;
     using AutomationModel.Services;
     using WELRORA.CondorSigma;
     using WELRORA.SigmaInterfaces;
@@ -19,7 +20,7 @@ namespace AutomationModel.Entries
         [XmlIgnore]
         public override string TypeName
         {
-            get { return WELRORA.CondorSigma.Automation.Resources.Move_with_offset; }
+            get { return AutomationModel.Resources.Move_with_offset; }
         }
 
         /// <summary>
@@ -27,7 +28,7 @@ namespace AutomationModel.Entries
         /// </summary>
         public MoveWithOffsetEntry()
         {
-            this.CommandType = XYZTESTERCommandType.MoveWithOffset;
+            this.CommandType = (byte)ENAutomationCommandTypes.MoveWithOffset;
         }
 
         /// <summary>

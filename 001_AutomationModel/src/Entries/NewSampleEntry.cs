@@ -19,7 +19,7 @@ namespace AutomationModel.Entries
         [XmlIgnore]
         public override string TypeName
         {
-            get { return WELRORA.CondorSigma.Automation.Resources.New_sample; }
+            get { return AutomationModel.Resources.New_sample; }
         }
 
         /// <summary>
@@ -27,7 +27,7 @@ namespace AutomationModel.Entries
         /// </summary>
         public NewSampleEntry()
         {
-            this.CommandType = XYZTESTERCommandType.NewSample;
+            this.CommandType = (byte)ENAutomationCommandTypes.NewSample;
         }
 
         /// <summary>

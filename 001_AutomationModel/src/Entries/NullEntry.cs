@@ -18,7 +18,7 @@ namespace AutomationModel.Entries
         [XmlIgnore]
         public override string TypeName
         {
-            get { return WELRORA.CondorSigma.Automation.Resources.Null; }
+            get { return AutomationModel.Resources.Null; }
         }
 
         /// <summary>
@@ -38,7 +38,7 @@ namespace AutomationModel.Entries
         /// </summary>
         public NullEntry()
         {
-            this.CommandType = XYZTESTERCommandType.Null;
+            this.CommandType = (byte)ENAutomationCommandTypes.Null;
         }
 
         /// <summary>

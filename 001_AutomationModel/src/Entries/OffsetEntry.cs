@@ -23,7 +23,7 @@ namespace AutomationModel.Entries
         [XmlIgnore]
         public override string TypeName
         {
-            get { return WELRORA.CondorSigma.Automation.Resources.Set_offset; }
+            get { return AutomationModel.Resources.Set_offset; }
         }
 
         /// <summary>
@@ -72,7 +72,7 @@ namespace AutomationModel.Entries
         /// </summary>
         public OffsetEntry()
         {
-            this.CommandType = XYZTESTERCommandType.Offset;           
+            this.CommandType = (byte)ENAutomationCommandTypes.Offset;           
         }
 
         /// <summary>

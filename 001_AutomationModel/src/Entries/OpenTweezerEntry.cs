@@ -20,7 +20,7 @@ namespace AutomationModel.Entries
         [XmlIgnore]
         public override string TypeName
         {
-            get { return WELRORA.CondorSigma.Automation.Resources.Open_tweezer; }
+            get { return AutomationModel.Resources.Open_tweezer; }
         }
 
         /// <summary>
@@ -40,7 +40,7 @@ namespace AutomationModel.Entries
         /// </summary>
         public OpenTweezerEntry()
         {
-            this.CommandType = XYZTESTERCommandType.OpenTweezer;
+            this.CommandType = (byte)ENAutomationCommandTypes.OpenTweezer;
         }
 
         /// <summary>

@@ -24,7 +24,7 @@ namespace AutomationModel.Entries
         [XmlIgnore]
         public override string TypeName
         {
-            get { return WELRORA.CondorSigma.Automation.Resources.Output; }
+            get { return AutomationModel.Resources.Output; }
         }
 
         /// <summary>
@@ -91,7 +91,7 @@ namespace AutomationModel.Entries
         /// </summary>
         public OutputEntry()
         {
-            this.CommandType = XYZTESTERCommandType.Output;
+            this.CommandType = (byte)ENAutomationCommandTypes.Output;
         }
 
         /// <summary>

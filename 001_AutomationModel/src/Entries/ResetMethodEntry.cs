@@ -18,7 +18,7 @@ namespace AutomationModel.Entries
         [XmlIgnore]
         public override string TypeName
         {
-            get { return WELRORA.CondorSigma.Automation.Resources.Reset_method; }
+            get { return AutomationModel.Resources.Reset_method; }
         }
 
         /// <summary>
@@ -38,7 +38,7 @@ namespace AutomationModel.Entries
         /// </summary>
         public ResetMethodEntry()
         {
-            this.CommandType = XYZTESTERCommandType.ResetMethod;
+            this.CommandType = (byte)ENAutomationCommandTypes.ResetMethod;
         }
 
         /// <summary>

@@ -19,7 +19,7 @@ namespace AutomationModel.Entries
         [XmlIgnore]
         public override string TypeName
         {
-            get { return WELRORA.CondorSigma.Automation.Resources.Rotation_table; }
+            get { return AutomationModel.Resources.Rotation_table; }
         }
 
         /// <summary>
@@ -63,7 +63,7 @@ namespace AutomationModel.Entries
         /// </summary>
         public RotationTableEntry()
         {
-            this.CommandType = XYZTESTERCommandType.RotationTable;
+            this.CommandType = (byte)ENAutomationCommandTypes.RotationTable;
         }
 
         /// <summary>

@@ -10,8 +10,7 @@ namespace AutomationModel.Entries
     using WELRORA.CondorSigma;
     using WELRORA.SigmaInterfaces;
     using WELRORA.UtilsManaged;
-    using static WELRORA.CondorSigma.Automation.Resources;
-    using WELRORA.CondorSigma.Automation;
+    using static AutomationModel.Resources;
 
     /// <summary>
     /// An automation sensor entry
@@ -162,7 +161,7 @@ namespace AutomationModel.Entries
         /// </summary>
         public SensorEntry()
         {
-            this.CommandType = XYZTESTERCommandType.Sensor;
+            this.CommandType = (byte)ENAutomationCommandTypes.Sensor;
         }
 
         /// <summary>

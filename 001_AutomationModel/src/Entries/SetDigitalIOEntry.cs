@@ -138,7 +138,7 @@ namespace AutomationModel.Entries
 
         public SetDigitalIOEntry()
         {
-            CommandType = AutomationEntryCommandTypeEnum.SetDigitalIo;
+            CommandType = (byte)ENAutomationCommandTypes.SetDigitalOutput;
         }
 
         /// <summary>

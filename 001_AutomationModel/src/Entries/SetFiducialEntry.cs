@@ -19,7 +19,6 @@ using AutomationModel.Properties;
 using AutomationModel.Models;
 using System.Windows.Media.Imaging;
 using WELRORA.BridgeInterfaces;
-using WELRORA.CameraUtils;
 using System.Windows.Controls;
 using static AutomationModel.Helpers.CalculationHelpersForIndexedAutomation;
 
@@ -535,7 +534,7 @@ namespace AutomationModel.Entries
 		#region Construction
 		public SetFiducialEntry() : base()
 		{
-			CommandType = TesterAutomationActionTypeSimple.Fid;
+			CommandType = (byte)ENAutomationCommandTypes.FiducialReference;
 		}
 		#endregion
 
@@ -1048,7 +1047,7 @@ namespace AutomationModel.Entries
 		{
 			//In case of triggered executed, we have no clue
 			if (!ExecuteAtStart && indexedentry != null && indexedentry.Parent != null)
-				indexedentry.Parent.ClearFiducialOKForAllContainers(null);
+				FindFiducialHelpers.ClearFiducialOKForAllContainers(indexedentry.Parent, null);
 			this.SetIndexedAutomationEntry(indexedentry);
 
 			var runsettings = GetActiveRunSettings();
@@ -1208,7 +1207,7 @@ namespace AutomationModel.Entries
 			//In case of triggered executed, we have no clue
 			if (!ExecuteAtStart && indexedentry != null && indexedentry.Parent != null)
 			{
-				indexedentry.Parent.UpdateFiducialOKForAllContainers();
+				FindFiducialHelpers.UpdateFiducialOKForAllContainers(indexedentry.Parent);
 				CalculationHelpersForIndexedAutomation.CalculateIndexedEntryContainerAfterLoad(indexedentry.Parent);
 			}
 			this.ClearIndexedAutomationEntry();
@@ -1391,7 +1390,7 @@ namespace AutomationModel.Entries
 							CalculationHelpersForIndexedAutomation.CalculateStartAndEndPositionForContainerItem(indexedentry);
 							CalculationHelpersForIndexedAutomation.CalculateStartAndEndPositionForContainerItem(indexedentry.Parent);
 
-							indexedentry.Parent.UpdateFiducialOKForAllContainers();
+							FindFiducialHelpers.UpdateFiducialOKForAllContainers(indexedentry.Parent);
 						}
 						finally
 						{

@@ -20,7 +20,7 @@ namespace AutomationModel.Entries
 	public class SetLeadframeEntry : AutomationContainerWithNameAndDescription, IAmContainer, IAmContainerReference, IAutomationEntryWithPosition, IRemoteControlledLeadframeLoadEntry, IAutomationEntryWithCellSelection
 	{
 		public SetLeadframeEntry() {
-			CommandType = AutomationCommand.ScSetLeadframe;
+			CommandType = (byte)ENAutomationCommandTypes.SetLeadframe;
 		}
 
 		[System.Xml.Serialization.XmlIgnore]

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using System.Xml.Serialization;
-using WELRORA.BridgeInterfaces.Microscope;
 using WELRORA.CondorSigma;
 using WELRORA.SharedClasses;
 using WELRORA.UtilsManaged;
@@ -90,7 +89,7 @@ namespace AutomationModel.Entries
 
         public SetSampleDefinitionEntry()
         {
-            CommandType = (int)ENCommandType.SetSampleDefinition;
+            CommandType = (int)ENAutomationCommandTypes.SetSampleDefinition;
         }
 
         /// <summary>

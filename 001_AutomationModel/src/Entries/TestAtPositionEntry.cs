@@ -6,15 +6,12 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Xml.Serialization;
 using WELRORA.CondorSigma;
-using WELRORA.Sigma.General;
 using WELRORA.SigmaInterfaces;
 using WELRORA.UtilsManaged;
 using AutomationModel.Entries;
-using WELRORA.BaseClasses;
 using AutomationModel.Services;
 using AutomationModel.Helpers;
 using WELRORA.Wpf.MVVM;
-using WELRORA.BaseClasses.Shared;
 using AutomationModel.ViewModels;
 using System.ComponentModel;
 using AutomationModel.Views;
@@ -54,7 +51,7 @@ namespace AutomationModel.Entries
         {
             // The command type identifies this entry as a test command, whatever its position
             // mode.
-            CommandType = AutomationApplicationCommands.TEST;
+            CommandType = (byte)ENAutomationCommandTypes.TestAtPosition;
         }
         /// <summary>
         /// Creates a new TestAtPositionEntry with settings from the last executed TestAtPosition entry
@@ -711,7 +708,7 @@ namespace AutomationModel.Entries
         {
             // Z correction and alignment height apply only at the measurement stage; other stages
             // move to the plain calculated position.
-            if (tester.CurrentStagePosition == StagePosition.Measurement)
+            if (tester.CurrentStagePosition == StagePosition.ToolPosition)
             {
                 if (UseZHeightCorrection)
                 {

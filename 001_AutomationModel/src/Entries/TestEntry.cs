@@ -9,7 +9,6 @@ using WELRORA.SharedClasses;
 using WELRORA.SigmaInterfaces;
 using WELRORA.UtilsManaged;
 using WELRORA.UtilsManaged45;
-using WELRORA.Shared.Wpf.MVVM;
 using AutomationModel.Services;
 
 namespace AutomationModel.Entries
@@ -87,7 +86,7 @@ namespace AutomationModel.Entries
 
         public TestEntry()
         {
-            CommandType = (int)ENCommandType.Test;
+            CommandType = (int)ENAutomationCommandTypes.Test;
         }
 
         public override void Action(IndexedAutomationEntry indexedentry)

@@ -5,7 +5,7 @@ using System.Xml.Serialization;
 using WELRORA.CondorSigma;
 using System.Windows.Controls;
 using AutomationModel.Entries;
-using WELRORA.BaseClasses;
+using WELRORA.UtilsManaged;
 
 namespace AutomationModel.Entries
 {
@@ -21,7 +21,7 @@ namespace AutomationModel.Entries
         public UseFiducialEntry()
             : base()
         {
-            CommandType = AutomationApplicationCommands.USEFIDUCIAL;
+            CommandType = (byte)ENAutomationCommandTypes.UseFiducialReference;
         }
 
         /// <summary>

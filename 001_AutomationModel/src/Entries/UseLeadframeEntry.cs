@@ -11,7 +11,7 @@ namespace AutomationModel.Entries
 	public partial class UseLeadframeEntry : AutomationEntry
 	{
 		public UseLeadframeEntry() {
-			CommandType = AutomationCommand.ScUseLeadframe;
+			CommandType = (byte)ENAutomationCommandTypes.UseLeadframe;
 		}
 
 		[XmlIgnore]

@@ -2,11 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Xml.Serialization;
-using WELRORA.Sigma.General;
 using WELRORA.CondorSigma;
 using WELRORA.SigmaInterfaces;
-using WELRORA.BaseClasses;
-using AutomationModel.Validations;
 using System.ComponentModel;
 
 namespace AutomationModel.Entries

@@ -21,7 +21,7 @@ namespace AutomationModel.Entries
         public VacuumEntry()
             : base()
         {
-            CommandType = AutomationApplicationCommands.VACUUM;
+            CommandType = (byte)ENAutomationCommandTypes.Vacuum;
         }
         /// <summary>
         /// Specific type name for entry type, is shown in editor [Parent.Type] element for each entry and is used for specific item editors. This is initialized with the entrytype name of VacuumEntry

@@ -46,7 +46,7 @@ namespace AutomationModel.Entries
         public WaitEntry()
             : base()
         {
-            CommandType = AutomationCommandTypeEnum.Wait;
+            CommandType = (byte)ENAutomationCommandTypes.Wait;
         }
 
         [XmlIgnore]

@@ -10,7 +10,7 @@ namespace AutomationModel.Helpers
             return (poswithisrelative != null) ? new PositionWithIsRelative(poswithisrelative) : null;
         }
 
-        public static PositionWithIsRelative CalculateMovementPosition(PositionWithIsRelative curpos, PositionWithIsRelative movepos, FiducialPosition fiducialposition, Position calculatedoffset)
+        public static PositionWithIsRelative CalculateMovementPosition(PositionWithIsRelative curpos, PositionWithIsRelative movepos, FiducialPosition fiducialposition = null, Position calculatedoffset = null)
         {
             if ((curpos != null) && (movepos != null))
             {

@@ -13,7 +13,7 @@ namespace AutomationModel.Helpers
         /// Works out the step's position by walking back through the sequence from a blank relative
         /// start; null when the entry has no parent sequence or nothing can be computed.
         /// </summary>
-        public static Position CalculateMove(IndexedAutomationEntry indexedentry, bool ignorefiducials)
+        public static Position CalculateMove(IndexedAutomationEntry indexedentry, bool ignorefiducials = false)
         {
             if (indexedentry != null)
             {

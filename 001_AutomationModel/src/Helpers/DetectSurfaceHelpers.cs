@@ -1,5 +1,4 @@
 using AutomationModel.Entries;
-using AutomationModel.IndexBasedAutomationAdorner;
 using System;
 using System.Linq;
 using WELRORA.CondorSigma;

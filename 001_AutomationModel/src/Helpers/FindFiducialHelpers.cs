@@ -139,7 +139,7 @@ namespace AutomationModel.Helpers
         /// Starts the upward search at the entry's parent, so the entry itself is never checked;
         /// returns null for a null entry or a root entry.
         /// </summary>
-        internal static IndexedAutomationEntry FindIndexedEntryWithFiducialFromIndexedEntry(IndexedAutomationEntry indexedentry, bool rotationalfiducialsonly)
+        internal static IndexedAutomationEntry FindIndexedEntryWithFiducialFromIndexedEntry(IndexedAutomationEntry indexedentry, bool rotationalfiducialsonly = false)
         {
             if (indexedentry != null)
             {

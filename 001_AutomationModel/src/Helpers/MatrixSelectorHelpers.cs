@@ -81,7 +81,7 @@ namespace AutomationModel.Helpers
         /// <param name="matrix"></param>
         /// <param name="selectedSlot"></param>
         /// <returns></returns>
-        public static List<SlotModel> GetMatrixItems(MatrixCellModel matrix, SlotModel selectedSlot)
+        public static List<SlotModel> GetMatrixItems(MatrixCellModel matrix, SlotModel selectedSlot = null)
         {
             List<SlotModel> selectedCells = new List<SlotModel>();
 
@@ -118,7 +118,7 @@ namespace AutomationModel.Helpers
         /// Like GetMatrixItems, but slots on other rows are taken only when selected, and the
         /// selected-row shortcut applies only if selectedSlot itself is selected.
         /// </summary>
-        public static List<SlotModel> GetSlotMatrixItems(MatrixCellModel matrix, SlotModel selectedSlot)
+        public static List<SlotModel> GetSlotMatrixItems(MatrixCellModel matrix, SlotModel selectedSlot = null)
         {
             List<SlotModel> selectedCells = new List<SlotModel>();
 

@@ -8,7 +8,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using AutomationModel.Entries;
-using WELRORA.BaseClasses;
 using WELRORA.CondorSigma;
 using WELRORA.SharedClasses;
 using WELRORA.SigmaInterfaces;
@@ -203,7 +202,7 @@ namespace AutomationModel.Services
 
             // Spread is only changed back away from the tool position, and only when the current
             // state differs from the saved one.
-            if (tester.CurrentStagePosition != StagePosition.TOOL &&
+            if (tester.CurrentStagePosition != StagePosition.ToolPosition &&
                 tester.MeasurementUnit?.InBetween2Sensors != runsettings.Spread)
             {
                 if (runsettings.Spread)
@@ -251,7 +250,7 @@ namespace AutomationModel.Services
                     //going to tool position before starting
                     if (!tester.IsAtToolPosition)
                     {
-                        tester.ToStagePosition(StagePosition.TOOL, runsettings.SafeZHeight);
+                        tester.ToStagePosition(StagePosition.ToolPosition, runsettings.SafeZHeight);
                     }
                 }
 
@@ -436,7 +435,7 @@ namespace AutomationModel.Services
                     {
                         // With no camera position set, the tester's default picture position is
                         // used and kept in runsettings for later closes.
-                        if (runsettings.CameraPosition == StagePosition.UNDEFINED)
+                        if (runsettings.CameraPosition == StagePosition.Undefined)
                         {
                             runsettings.CameraPosition = runsettings.Tester.StagePositionForPicturesAfterMeasurement;
                             runsettings.LogAutomationMessage = "No camera settings defined. Picture run will be performed with default settings.";
@@ -669,7 +668,7 @@ namespace AutomationModel.Services
                             }
                             else
                             {
-                                TesterServices.SetStagePosition(tester, runsettings, StagePosition.TOOL);
+                                TesterServices.SetStagePosition(tester, runsettings, StagePosition.ToolPosition);
                             }
                         }
                     }

@@ -8,7 +8,6 @@ using System.Threading;
 using System.Windows;
 using System.Windows.Threading;
 using WELRORA.CondorSigma;
-using WELRORA.CondorSigma.Axes;
 using WELRORA.SigmaInterfaces;
 using WELRORA.UtilsManaged;
 
@@ -611,7 +610,7 @@ namespace AutomationModel.Services
             }
         }
 
-        internal static void GotoPosition(ITester tester, RunSettings runsettings, EasyAutomation easyAutomation, IToolToCameraProvider tooltocameraprovider, Position position, Velocity velocity, bool useSafeHeight, bool spread = false, bool home = false, bool moveP=true)
+        internal static void GotoPosition(ITester tester, RunSettings runsettings, EasyAutomation easyAutomation, IToolToCameraProvider tooltocameraprovider, Position position, Velocity velocity, bool useSafeHeight = true, bool spread = false, bool home = false, bool moveP=true)
         {
             try
             {

@@ -1,8 +1,6 @@
 using AutomationModel.Entries;
 using System.Windows;
-using WELRORA.Control.Services;
 using WELRORA.CondorSigma;
-using WELRORA.Sigma.Services;
 using WELRORA.SigmaInterfaces;
 using WELRORA.UtilsManaged;
 using WELRORA.UtilsManaged45;

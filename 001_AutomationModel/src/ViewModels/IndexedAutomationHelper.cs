@@ -4,7 +4,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using WELRORA.CondorSigma;
-using WELRORA.Translations;
 using WELRORA.Wpf.MVVM;
 using IndexedAutomationEntry = AutomationModel.Entries.IndexedAutomationEntry;
 

@@ -179,7 +179,7 @@ namespace AutomationModel.ViewModels
         }
 
         // Exposure parameters, focus area and stage position are applied only when something has
-        // been remembered, so a fresh entry keeps its own values; a StagePosition.None stored by
+        // been remembered, so a fresh entry keeps its own values; a StagePosition.Undefined stored by
         // Remember also leaves the entry's value untouched.
         if (null != _latestExposureParameters)
         {
@@ -189,7 +189,7 @@ namespace AutomationModel.ViewModels
         {
           testimageprocessingentry.FocusArea = _latestFocusArea;
         }
-        if (StagePosition.None != _latestStagePosition)
+        if (StagePosition.Undefined != _latestStagePosition)
         {
           testimageprocessingentry.StagePosition = _latestStagePosition;
         }

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Input;
-using WELRORA.ExtensionMethods;
 using WELRORA.Wpf.MVVM;
 
 namespace AutomationModel.ViewModels

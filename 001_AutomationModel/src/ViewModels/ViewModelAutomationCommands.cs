@@ -14,7 +14,7 @@ using System.Windows.Input;
 using WELRORA.CondorSigma;
 using WELRORA.Wpf.MVVM;
 using WELRORA.UtilsManaged;
-using WELRORA.BridgeInterfaces.Utils;
+using WELRORA.UtilsManaged45;
 using System.Collections;
 
 namespace AutomationModel.ViewModels

@@ -11,7 +11,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Xml.Serialization;
 
-using WELRORA.Halcon.VersionIndependent;
 using WELRORA.CameraUtils.Views;
 using WELRORA.CondorSigma;
 using WELRORA.SharedClasses;
@@ -703,7 +702,7 @@ namespace AutomationModel.ViewModels
             {
                 // The load/unload position always gets full axis control. Every other position
                 // follows RunSettings.EditMode.
-                if (e.StagePosition == StagePosition.LoadUnload )
+                if (e.StagePosition == StagePosition.Load )
                 {
                     // always enable full joystick control in load/unload position
                     SetFullJoystickControl();
@@ -1309,7 +1308,7 @@ namespace AutomationModel.ViewModels
 
                 // The singleton holds this dictionary until CloseShapeModelManagementCommand
                 // clears it.
-                WELRORA.Halcon.VersionIndependent.ShapeModelDictionarySingleton.Instance.SetDictionary(localshapemodeldictionary);
+                WELRORA.HalconVersionIndependent.ShapeModelDictionarySingleton.Instance.SetDictionary(localshapemodeldictionary);
 
                 var view = new ViewWindowShapeModelManagement() { DataContext = this, Owner = w };
                 view.ShowDialog();
@@ -1326,7 +1325,7 @@ namespace AutomationModel.ViewModels
             {
                 // The dictionary is cleared even when the parameter is not a Window. In that case
                 // no window is closed.
-                WELRORA.Halcon.VersionIndependent.ShapeModelDictionarySingleton.Instance.ClearDictionary();
+                WELRORA.HalconVersionIndependent.ShapeModelDictionarySingleton.Instance.ClearDictionary();
                 var w = x as Window;
                 if (w != null)
                 {
@@ -1953,7 +1952,7 @@ namespace AutomationModel.ViewModels
 
             AddItem(fiduciallink, true);
 
-            var indexedautomationitem = fiducial.GetFirstIndexedAutomationEntryFromEntry(IndexedAutomation);
+            var indexedautomationitem = IndexedAutomationHelpers.GetFirstIndexedAutomationEntryFromEntry(fiducial, IndexedAutomation);
             bool fiducialsettingsconfirmed = false;
 
             TaskServices.PerformInvokeDispatcherAction(() =>

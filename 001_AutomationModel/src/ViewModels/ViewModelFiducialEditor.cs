@@ -11,7 +11,6 @@ using System.Windows.Input;
 using System.Windows.Interop;
 using AutomationModel.Entries;
 using AutomationModel.Helpers;
-using AutomationModel.Resources;
 using AutomationModel.Services;
 using WELRORA.BridgeInterfaces;
 using WELRORA.CondorSigma;
@@ -46,7 +45,7 @@ namespace AutomationModel.ViewModels
     private string _cameracontrolserialnumber;
     private IFiducialRecognitionHostWindow _fiducialhost;
     private ICameraApi _selectedCamera;
-    private StagePosition _selectedStagePosition = StagePosition.Tool;
+    private StagePosition _selectedStagePosition = StagePosition.ToolPosition;
     private string _halconPicturePathName;
     private byte[] _imageProcessingData;
     #endregion
@@ -382,7 +381,7 @@ namespace AutomationModel.ViewModels
       {
         StagePosition previousValue = _selectedStagePosition;
         _selectedStagePosition = value;
-        if (_selectedStagePosition != StagePosition.Tool)
+        if (_selectedStagePosition != StagePosition.ToolPosition)
         {
           StagePosition previousFiducialCameraPosition = FiducialEntry.FiducialCameraPosition;
           FiducialEntry.FiducialCameraPosition = value;
@@ -596,9 +595,9 @@ namespace AutomationModel.ViewModels
       _runsettings = fiducialEntry.GetActiveRunSettings();
       // An unset camera stage defaults to the current stage, or to Load when there is no tester or
       // the machine sits at the tool.
-      if (_fiducialEntry.FiducialCameraPosition == StagePosition.None)
+      if (_fiducialEntry.FiducialCameraPosition == StagePosition.Undefined)
       {
-        if (_tester == null || _tester.CurrentStagePosition == StagePosition.Tool)
+        if (_tester == null || _tester.CurrentStagePosition == StagePosition.ToolPosition)
         {
           _fiducialEntry.FiducialCameraPosition = StagePosition.Load;
         }
@@ -875,7 +874,7 @@ namespace AutomationModel.ViewModels
       }
       else
       {
-        start = CalculateMoveHelpersForIndexedItems.CalculateMove(_indexedentry, canbezero: false);
+        start = CalculateMoveHelpersForIndexedItems.CalculateMove(_indexedentry, ignorefiducials: false);
       }
       Position offset = new Position();
       offset.x = start.x - current.x + xoffset;
@@ -887,7 +886,7 @@ namespace AutomationModel.ViewModels
       // The recalculated start has no rotation to undo.
       if (eww?.FiducialOk == true)
       {
-        translationtorawmachine = eww.RotationCorrection.CalculateFiducialToOriginalPosition(translationtorawmachine, canbezero: false);
+        translationtorawmachine = eww.RotationCorrection.CalculateFiducialToOriginalPosition(translationtorawmachine, correctpAxis: false);
       }
       // With no programmed tool-to-camera offset the translation is stored as is. Otherwise that
       // offset is added, so the stored value is relative to the tool.
@@ -1270,7 +1269,7 @@ namespace AutomationModel.ViewModels
         var startingStagePosition = _tester.CurrentStagePosition;
         _tester.PerformAutomationAction(new Action(() =>
         {
-          if (stagePosition == StagePosition.Tool)
+          if (stagePosition == StagePosition.ToolPosition)
           {
             var oldcamerasame = _tester.CurrentStagePosition == stagePosition;
             FiducialEntry.MoveToStagePosition(stagePosition, _indexedentry);

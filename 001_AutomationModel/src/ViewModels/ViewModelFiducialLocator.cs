@@ -8,7 +8,6 @@ using WELRORA.UtilsManaged45;
 using WELRORA.Wpf.MVVM;
 using WELRORA.SigmaInterfaces;
 using WELRORA.CondorSigma;
-using ConfigManagedStringExtension;
 using WELRORA.BridgeInterfaces;
 using WELRORA.UtilsManaged;
 

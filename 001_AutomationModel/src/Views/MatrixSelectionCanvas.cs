@@ -8,7 +8,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Shapes;
 using AutomationModel.Entries;
-using AutomationModel.Interfaces;
 using AutomationModel.ViewModels;
 using WELRORA.UtilsManaged;
 
@@ -30,7 +29,7 @@ namespace AutomationModel.Views
         private readonly string _name;
         private readonly string _description;
         private readonly ENMatrixType _matrixType;
-        private MatrixLocation _selectedLocation;
+        private MatrixLocation? _selectedLocation;
         private string _currentHoverLocation;
 
         #endregion Private Fields
@@ -174,7 +173,7 @@ namespace AutomationModel.Views
             // and the Polygon selectors are excluded.
             foreach (var selectableCell in Children.OfType<Rectangle>().Where(r => _selectableLocations.Any(l=>r.Tag is MatrixLocation &&  l.X == ((MatrixLocation)r.Tag).X && l.Y== ((MatrixLocation)r.Tag).Y && r.Tag is MatrixLocation)))
             {
-                selectableLocations.Add(GetCellAndMatrixPostfix(selectableCell.Tag as MatrixLocation));
+                selectableLocations.Add(GetCellAndMatrixPostfix((MatrixLocation)selectableCell.Tag));
             }
 
             return selectableLocations;
@@ -195,8 +194,8 @@ namespace AutomationModel.Views
             }
             // A child with any selection marks its own cell as selected in the parent. This is why
             // the recursion runs before this step.
-            if (_parentSelectionCanvas != null && _selectedLocations.Count > 0 && !_parentSelectionCanvas._selectedLocations.Contains(this.Tag as MatrixLocation))
-                _parentSelectionCanvas._selectedLocations.Add(this.Tag as MatrixLocation);
+            if (_parentSelectionCanvas != null && _selectedLocations.Count > 0 && !_parentSelectionCanvas._selectedLocations.Contains((MatrixLocation)this.Tag))
+                _parentSelectionCanvas._selectedLocations.Add((MatrixLocation)this.Tag);
             SetMatrixPosition();
             var matrixEntry = _containerEntry as MatrixEntry;
             if (matrixEntry != null)
@@ -283,7 +282,7 @@ namespace AutomationModel.Views
                 var autoEntryWithCell = _parentSelectionCanvas._containerEntry as IAutomationEntryWithCellSelection;
                 if (autoEntryWithCell != null)
                 {
-                    var matrixLocation = this.Tag as MatrixLocation;
+                    var matrixLocation = (MatrixLocation)this.Tag;
                     autoEntryWithCell.SetCurrentActiveCell(matrixLocation.X, matrixLocation.Y);
                     _parentSelectionCanvas.SetMatrixPosition();
                 }
@@ -409,7 +408,7 @@ namespace AutomationModel.Views
         {
             // A nested canvas whose cell the parent did not mark as selectable gets no selectable
             // cells.
-            if (_parentSelectionCanvas != null && !_parentSelectionCanvas._selectableLocations.Contains(this.Tag as MatrixLocation))
+            if (_parentSelectionCanvas != null && !_parentSelectionCanvas._selectableLocations.Contains((MatrixLocation)this.Tag))
                 return;
             if (IsDisabled(matrixEntry))
                 return;
@@ -465,7 +464,7 @@ namespace AutomationModel.Views
                 }
                 else if (newRow <= 0 && newCol <= 0)
                 {
-                    _selectableLocations.AddRange(Children.OfType<FrameworkElement>().Where(r => r.Tag is MatrixLocation).Select(r => r.Tag as MatrixLocation));
+                    _selectableLocations.AddRange(Children.OfType<FrameworkElement>().Where(r => r.Tag is MatrixLocation).Select(r => (MatrixLocation)r.Tag));
                 }
                 else if (newCol > 0 && newRow <= 0)
                 {
@@ -489,7 +488,7 @@ namespace AutomationModel.Views
         /// </summary>
         private string GetCellAndMatrixPostfix(MatrixLocation matrixLocation)
         {
-            var parentPostfix = _parentSelectionCanvas?.GetCellAndMatrixPostfix(this.Tag as MatrixLocation) ?? "";
+            var parentPostfix = _parentSelectionCanvas?.GetCellAndMatrixPostfix((MatrixLocation)this.Tag) ?? "";
             return $"{parentPostfix}{_name}|{matrixLocation.X}|{matrixLocation.Y}|";
         }
 
@@ -520,7 +519,7 @@ namespace AutomationModel.Views
         {
             foreach (var rect in Children.OfType<Rectangle>().Where(r => r.Tag is MatrixLocation))
             {
-                var location = rect.Tag as MatrixLocation;
+                var location = (MatrixLocation)rect.Tag;
 
                 UpdateCellColor(location, rect);
             }
@@ -545,7 +544,7 @@ namespace AutomationModel.Views
             }
             foreach (var rect in Children.OfType<Rectangle>().Where(r => r.Tag is MatrixLocation))
             {
-                var location = rect.Tag as MatrixLocation;
+                var location = (MatrixLocation)rect.Tag;
 
                 rect.Margin = new Thickness(WpfControlExtensions.ValidateThicknessComponent(Math.Floor(location.X * (cellWidth + 2d) + 5d)),
                     WpfControlExtensions.ValidateThicknessComponent(Math.Floor(location.Y * (cellHeight + 2d) + 5d)), 0, 0);
@@ -555,7 +554,7 @@ namespace AutomationModel.Views
             // Selectors are centred on their row or column in the left or top margin.
             foreach (var selector in Children.OfType<Polygon>())
             {
-                var location = selector.Tag as MatrixLocation;
+                var location = (MatrixLocation)selector.Tag;
                 if (location.X == -1)
                 {
                     selector.Margin = new Thickness(0, WpfControlExtensions.ValidateThicknessComponent(location.Y * (cellHeight + 2d) + (cellHeight / 2d)), 0, 0);
@@ -568,7 +567,7 @@ namespace AutomationModel.Views
 
             // Counts the child canvases in cell (0,0), which is the number of submatrices shown
             // side by side in each cell.
-            var colsInMatrix = Children.OfType<MatrixSelectionCanvas>().Select(c => c.Tag as MatrixLocation).Count(l => l.X == 0 && l.Y == 0);
+            var colsInMatrix = Children.OfType<MatrixSelectionCanvas>().Select(c => (MatrixLocation)c.Tag).Count(l => l.X == 0 && l.Y == 0);
             var horizontalInset = _columns * colsInMatrix * 4 + 4d;
             var matrixVerticalInset = _rows * 4 + 4d;
             // Each grid cell is split into colsInMatrix slots with 4-pixel gaps. The child with
@@ -579,11 +578,11 @@ namespace AutomationModel.Views
             {
                 for (var y = 0; y < _rows; y++)
                 {
-                    var children = Children.OfType<MatrixSelectionCanvas>().Where(c => (c.Tag as MatrixLocation).X == x && (c.Tag as MatrixLocation).Y == y).ToList();
+                    var children = Children.OfType<MatrixSelectionCanvas>().Where(c => ((MatrixLocation)c.Tag).X == x && ((MatrixLocation)c.Tag).Y == y).ToList();
                     for (var index = 0; index < children.Count; index++)
                     {
                         var child = children[index];
-                        var location = child.Tag as MatrixLocation;
+                        var location = (MatrixLocation)child.Tag;
                         child.Margin = new Thickness(
                             WpfControlExtensions.ValidateThicknessComponent(Math.Floor((location.X * colsInMatrix + index) * (matrixCellWidth + 4d) + 4)),
                             WpfControlExtensions.ValidateThicknessComponent(Math.Floor(location.Y * (matrixCellHeight + 4d) + 4)), 0, 0);
@@ -632,16 +631,16 @@ namespace AutomationModel.Views
                 return;
             }
             var selectableCells = GetAllCells().Where(c => RowInParent(c) == locationIdentifier || ColumnInParent(c) == locationIdentifier)
-                .Where(c => ((MatrixSelectionCanvas)c.Parent)._selectableLocations.Contains(c.Tag as MatrixLocation)).ToList();
+                .Where(c => ((MatrixSelectionCanvas)c.Parent)._selectableLocations.Contains((MatrixLocation)c.Tag)).ToList();
 
             // Acts as a toggle. If every matching selectable cell is already selected, they are
             // all cleared; otherwise they are all selected. Removing them first keeps the lists
             // free of duplicates.
-            var allSelected = selectableCells.All(c => ((MatrixSelectionCanvas)c.Parent)._selectedLocations.Contains(c.Tag as MatrixLocation));
+            var allSelected = selectableCells.All(c => ((MatrixSelectionCanvas)c.Parent)._selectedLocations.Contains((MatrixLocation)c.Tag));
             foreach (var selectableCell in selectableCells)
             {
                 var parent = (MatrixSelectionCanvas)selectableCell.Parent;
-                parent._selectedLocations.Remove(selectableCell.Tag as MatrixLocation);
+                parent._selectedLocations.Remove((MatrixLocation)selectableCell.Tag);
 
             }
             if (!allSelected)
@@ -649,7 +648,7 @@ namespace AutomationModel.Views
                 foreach (var selectableCell in selectableCells)
                 {
                     var parent = (MatrixSelectionCanvas)selectableCell.Parent;
-                    parent._selectedLocations.Add(selectableCell.Tag as MatrixLocation);
+                    parent._selectedLocations.Add((MatrixLocation)selectableCell.Tag);
                 }
             }
             foreach (var selectableCell in selectableCells)
@@ -696,7 +695,7 @@ namespace AutomationModel.Views
             var selector = sender as Polygon;
             if (selector != null)
             {
-                if ((selector.Tag as MatrixLocation).X == -1)
+                if (((MatrixLocation)selector.Tag).X == -1)
                 {
                     SelectLocations(RowInParent(selector));
                 }
@@ -735,8 +734,7 @@ namespace AutomationModel.Views
             var rect = sender as Rectangle;
             if (rect != null)
             {
-                var location = rect.Tag as MatrixLocation;
-                if (location != null && _selectableLocations.Contains(location))
+                if (rect.Tag is MatrixLocation location && _selectableLocations.Contains(location))
                 {
                     SelectLocations(new List<MatrixLocation>{location});
                     OnLocationSelected();
@@ -753,8 +751,7 @@ namespace AutomationModel.Views
             var rect = sender as Rectangle;
             if (rect != null)
             {
-                var location = rect.Tag as MatrixLocation;
-                if (location != null) 
+                if (rect.Tag is MatrixLocation location)
                     if (!_selectedLocations.Contains(location) && _selectableLocations.Contains(location))
                     {
                         UpdateCellColor(location, rect);
@@ -767,12 +764,11 @@ namespace AutomationModel.Views
             var rect = sender as Rectangle;
             if (rect != null)
             {
-                var location = rect.Tag as MatrixLocation;
-                if (location != null)
+                if (rect.Tag is MatrixLocation location)
                 {
                     CurrentHoverLocation = LocationInParent(location);
                     // Hover preview uses the selected colour on selectable, unselected cells only.
-                    if (!_selectedLocations.Contains(rect.Tag as MatrixLocation) && _selectableLocations.Contains(location))
+                    if (!_selectedLocations.Contains((MatrixLocation)rect.Tag) && _selectableLocations.Contains(location))
                     {
                         rect.Stroke = rect.Fill = Brushes.Green;
                     }
@@ -786,7 +782,7 @@ namespace AutomationModel.Views
         /// </summary>
         private bool ShowRowSelector()
         {
-            return (_matrixType == ENMatrixType.Submatrix || Children.OfType<MatrixSelectionCanvas>().Any()) && (_parentSelectionCanvas == null || (_parentSelectionCanvas.ShowRowSelector() && (this.Tag as MatrixLocation).X == 0));
+            return (_matrixType == ENMatrixType.Submatrix || Children.OfType<MatrixSelectionCanvas>().Any()) && (_parentSelectionCanvas == null || (_parentSelectionCanvas.ShowRowSelector() && ((MatrixLocation)this.Tag).X == 0));
         }
 
 
@@ -795,7 +791,7 @@ namespace AutomationModel.Views
         /// </summary>
         private bool ShowColumnSelector()
         {
-            return (_matrixType == ENMatrixType.Submatrix || Children.OfType<MatrixSelectionCanvas>().Any()) && (_parentSelectionCanvas == null || (_parentSelectionCanvas.ShowColumnSelector() && (this.Tag as MatrixLocation).Y == 0));
+            return (_matrixType == ENMatrixType.Submatrix || Children.OfType<MatrixSelectionCanvas>().Any()) && (_parentSelectionCanvas == null || (_parentSelectionCanvas.ShowColumnSelector() && ((MatrixLocation)this.Tag).Y == 0));
         }
 
         private string LocationInParent(MatrixLocation location)
@@ -816,8 +812,7 @@ namespace AutomationModel.Views
                     var parent= this.Parent as MatrixSelectionCanvas;
                     if (parent != null)
                     {
-                        var selfLocation = this.Tag as MatrixLocation;
-                        if (selfLocation != null)
+                        if (this.Tag is MatrixLocation selfLocation)
                             return parent.LocationInParent(selfLocation) + " " + description;
                     }
 

@@ -1,7 +1,7 @@
 using System.Windows;
 using System.Windows.Controls;
 using WELRORA.UtilsManaged;
-using WELRORA.WPF.MVVM;
+using WELRORA.Wpf.MVVM;
 
 namespace AutomationModel.Views
 {

@@ -1,0 +1,46 @@
+using System;
+using System.Globalization;
+using System.Windows.Data;
+
+namespace AutomationModel
+{
+    /// <summary>
+    /// Shows a matrix element row/column number (or a leadframe slot number): 0 all, -1 random,
+    /// -2 select during run, -3 random in parent, -4 set remotely; 1 and up are shown as the number.
+    /// ConvertBack turns such a text back into the number.
+    /// </summary>
+    public class MatrixElementNrToString : IValueConverter
+    {
+        private static readonly int[] SpecialNumbers = { 0, -1, -2, -3, -4 };
+
+        public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
+        {
+            if (!(value is int nr))
+            {
+                return value?.ToString() ?? string.Empty;
+            }
+            switch (nr)
+            {
+                case 0: return Resources.All;
+                case -1: return Resources.Random;
+                case -2: return Resources.Select_during_run;
+                case -3: return Resources.Random_in_parent;
+                case -4: return Resources.SetRemotely;
+                default: return nr.ToString(culture ?? CultureInfo.InvariantCulture);
+            }
+        }
+
+        public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
+        {
+            string text = value?.ToString();
+            foreach (int nr in SpecialNumbers)
+            {
+                if (Equals(Convert(nr, typeof(string), parameter, culture), text))
+                {
+                    return nr;
+                }
+            }
+            return int.TryParse(text, NumberStyles.Integer, culture ?? CultureInfo.InvariantCulture, out int number) ? number : Binding.DoNothing;
+        }
+    }
+}

@@ -1,0 +1,36 @@
+namespace AutomationModel.Views
+{
+    using System;
+    using System.Windows;
+    using AutomationModel.ViewModels;
+    using WELRORA.UtilsManaged;
+    using WELRORA.UtilsManaged45;
+
+    /// <summary>
+    /// Dialog in which the operator picks the sensor of the tester by serial number; only OK with a
+    /// selected serial number sets DialogResult to true.
+    /// </summary>
+    public partial class ViewWindowSensorSerialNrSelection : Window
+    {
+        public ViewWindowSensorSerialNrSelection()
+        {
+            this.InitializeComponent();
+        }
+
+        private void ButtonOk_Click(object sender, RoutedEventArgs e)
+        {
+            Utils45.LogFunctionCall(this);
+            try
+            {
+                if (!string.IsNullOrEmpty((this.DataContext as ViewModelSensorSerialNrSelection)?.SelectedSensorSerialNr))
+                {
+                    this.DialogResult = true;
+                }
+            }
+            catch (Exception exc)
+            {
+                Utils.HandleException(exc, false);
+            }
+        }
+    }
+}

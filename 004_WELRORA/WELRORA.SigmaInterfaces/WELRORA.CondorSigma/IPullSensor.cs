@@ -1,0 +1,9 @@
+namespace WELRORA.CondorSigma
+{
+    /// <summary>
+    /// A sensor for pull tests.
+    /// </summary>
+    public interface IPullSensor : ISensor
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace WELRORA.CondorSigma
+{
+    /// <summary>
+    /// A sensor for shear tests.
+    /// </summary>
+    public interface IShearSensor : ISensor
+    {
+    }
+}

@@ -1,0 +1,17 @@
+namespace WELRORA.SigmaInterfaces
+{
+    /// <summary>
+    /// The tool wear counter kept for one sensor: tests done with the current tool, tests allowed,
+    /// and the margin below the allowed number at which a warning is given.
+    /// </summary>
+    public interface ISensorSpecificInfo
+    {
+        bool EnableWarningAfterNrOfTests { get; }
+
+        int NrOfTests { get; set; }
+
+        int AllowedNrOfTests { get; }
+
+        int WarningMargin { get; }
+    }
+}

@@ -1,0 +1,11 @@
+namespace WELRORA.SigmaInterfaces
+{
+    /// <summary>
+    /// Why loading a substrate failed.
+    /// </summary>
+    public enum SubstrateLoadingErrors
+    {
+        AskedBarcodeForAStrip,
+        LeadframeMagazineSlotEmpty
+    }
+}

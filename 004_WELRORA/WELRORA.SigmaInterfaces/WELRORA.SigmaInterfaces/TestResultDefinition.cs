@@ -1,0 +1,10 @@
+namespace WELRORA.SigmaInterfaces
+{
+    /// <summary>
+    /// A result a method produces.
+    /// </summary>
+    public class TestResultDefinition
+    {
+        public TestResultType TestResultType { get; set; }
+    }
+}

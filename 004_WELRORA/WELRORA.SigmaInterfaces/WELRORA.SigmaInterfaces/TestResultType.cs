@@ -1,0 +1,11 @@
+namespace WELRORA.SigmaInterfaces
+{
+    /// <summary>
+    /// The kind of a test result value.
+    /// </summary>
+    public enum TestResultType
+    {
+        Raw,
+        CalibrationForcePeakValue
+    }
+}

@@ -1,0 +1,32 @@
+using System.Globalization;
+
+namespace WELRORA.UtilsManaged
+{
+    /// <summary>
+    /// The unit in which angles (stored in degrees) are shown to the user; used by <see cref="FormatterAngleToUserPreference"/>.
+    /// </summary>
+    public static class UnitAnglePreset
+    {
+        /// <summary>
+        /// The name of the unit shown, e.g. in "[°]".
+        /// </summary>
+        public static string Unit { get; set; } = "°";
+
+        /// <summary>
+        /// The shown value per stored value.
+        /// </summary>
+        public static double Factor { get; set; } = 1.0;
+
+        /// <summary>
+        /// The number of decimals shown.
+        /// </summary>
+        public static int Decimals { get; set; } = 1;
+
+        /// <summary>
+        /// The culture the values are formatted in.
+        /// </summary>
+        public static CultureInfo Culture { get; set; } = CultureInfo.CurrentCulture;
+
+        public static string UnitInBrackets => "[" + Unit + "]";
+    }
+}
