@@ -449,7 +449,8 @@ namespace AutomationModel.ViewModels
                     _liveImage = value;
 
                     // overlay is refreshed together with current camera and live image state
-                    GraphicalOverlay.LiveImage = _liveImage;
+                    if (GraphicalOverlay != null)
+                        GraphicalOverlay.LiveImage = _liveImage;
                     OnPropertyChanged("LiveImage");
                 }
             }
@@ -656,7 +657,7 @@ namespace AutomationModel.ViewModels
             this.CloseShapeModelManagementCommand = new DelegateCommand(CloseShapeModelManagement(), string.Format("{0}.{1}", this, "CloseShapeModelManagementCommand"));
             // The overlay is created last. _currentCameraApi is still null at this point, because
             // the CurrentCameraApi setter itself needs the overlay.
-            GraphicalOverlay = new ViewModelGraphicalOverlay(Tester, _currentCameraApi, IndexedAutomation);
+            GraphicalOverlay = new ViewModelGraphicalOverlay(Tester, _currentCameraApi, IndexedAutomation) { LiveImage = _liveImage };
         }
 
         // trigger automation save in a timely equidistant manner 

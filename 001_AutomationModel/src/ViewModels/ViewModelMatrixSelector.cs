@@ -166,6 +166,9 @@ namespace AutomationModel.ViewModels
             {
                 slots.FillMatrixSlots(nrLeadframesInMagazine, typeof(SlotModel), null);
             }
+            // Only the slots keep the name: SingletonForMatrixSelection tells a slot by it, and the
+            // magazine itself (selected along with its slots) must not count as one.
+            slots.MatrixName = null;
             Slots = slots;
 
             bool slotCountRequired = (useLeadframeEntry != null) && useLeadframeEntry.SelectDuringRun && (useLeadframeEntry.NumberOfSlots > 0);

@@ -1,10 +1,15 @@
+using System;
 using System.Windows;
+using System.Windows.Input;
 using AutomationModel.ViewModels;
+using WELRORA.UtilsManaged;
+using WELRORA.UtilsManaged45;
 
 namespace AutomationModel.Views
 {
     /// <summary>
-    /// Lets the operator pick the type of the automation entry to add.
+    /// Lets the operator pick the type of the automation entry to add; DialogResult is true only
+    /// when an entry was chosen.
     /// </summary>
     public partial class ViewWindowChooseAutomationCommand : Window
     {
@@ -12,6 +17,36 @@ namespace AutomationModel.Views
         {
             InitializeComponent();
             DataContext = viewmodel;
+        }
+
+        private void ButtonOk_Click(object sender, RoutedEventArgs e)
+        {
+            Utils45.OperatorLogSend(this, "ButtonOk_Click");
+            Confirm();
+        }
+
+        private void ListBox_MouseDoubleClick(object sender, MouseButtonEventArgs e)
+        {
+            Confirm();
+        }
+
+        /// <summary>
+        /// A cancelled pattern or fiducial choice keeps this dialog open.
+        /// </summary>
+        private void Confirm()
+        {
+            try
+            {
+                if ((DataContext as ViewModelWindowChooseAutomationEntryType).ConfirmSelection(this))
+                {
+                    DialogResult = true;
+                    Close();
+                }
+            }
+            catch (Exception exc)
+            {
+                Utils.HandleException(exc, false);
+            }
         }
     }
 }

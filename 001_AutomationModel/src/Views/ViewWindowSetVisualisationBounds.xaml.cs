@@ -1,10 +1,13 @@
+using System;
 using System.Windows;
 using AutomationModel.ViewModels;
+using WELRORA.UtilsManaged;
+using WELRORA.UtilsManaged45;
 
 namespace AutomationModel.Views
 {
     /// <summary>
-    /// Edits the bounds of the work area drawn in the automation editor.
+    /// Edits the bounds of the area drawn in the automation editor; only OK applies them.
     /// </summary>
     public partial class ViewWindowSetVisualisationBounds : Window
     {
@@ -12,6 +15,21 @@ namespace AutomationModel.Views
         {
             InitializeComponent();
             DataContext = viewmodel;
+        }
+
+        private void ButtonOk_Click(object sender, RoutedEventArgs e)
+        {
+            Utils45.OperatorLogSend(this, "ButtonOk_Click");
+            try
+            {
+                (DataContext as ViewModelSetVisualisationBounds).Apply();
+                DialogResult = true;
+                Close();
+            }
+            catch (Exception exc)
+            {
+                Utils.HandleException(exc, false);
+            }
         }
     }
 }

@@ -12,6 +12,11 @@ namespace WELRORA.CondorSigma
         string Name { get; }
 
         /// <summary>
+        /// The method type (the class that implements the method).
+        /// </summary>
+        Type MethodType { get; }
+
+        /// <summary>
         /// True when a sample must hold exactly SampleSize measurements.
         /// </summary>
         bool FixedSampleSize { get; }
@@ -48,5 +53,10 @@ namespace WELRORA.CondorSigma
         /// Puts the method's run-time parameters back to their stored values.
         /// </summary>
         void ResetParameters();
+
+        /// <summary>
+        /// A new method of this type with its example settings, to be stored as a new method.
+        /// </summary>
+        IMethod GetSampleMethod();
     }
 }

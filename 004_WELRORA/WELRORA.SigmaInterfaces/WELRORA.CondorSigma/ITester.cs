@@ -81,6 +81,16 @@ namespace WELRORA.CondorSigma
         void GotoPositionMaxSpeed(Position position);
 
         /// <summary>
+        /// The maximum speeds of the x, y and z axes.
+        /// </summary>
+        void GetMaxSpeeds(out double maxXspeed, out double maxYspeed, out double maxZspeed);
+
+        /// <summary>
+        /// The speed limited to what the axes allow.
+        /// </summary>
+        Velocity GetVerifiedSpeed(Velocity speed);
+
+        /// <summary>
         /// Goes up to the safe Z height, moves in XY and goes down to the position's Z.
         /// </summary>
         void GotoPositionWithFlyHeight(Position position, double safeZHeight, bool? ignoreWhenBusy);

@@ -126,6 +126,26 @@ namespace WELRORA.UtilsManaged
         }
 
         /// <summary>
+        /// True when both arrays are null, or hold the same elements in the same order.
+        /// </summary>
+        public static bool ArraysEqual<T>(T[] a, T[] b)
+        {
+            if (a == null || b == null)
+            {
+                return a == b;
+            }
+            return a.SequenceEqual(b);
+        }
+
+        /// <summary>
+        /// The items as one text, separated by commas (empty for none).
+        /// </summary>
+        public static string array2a<T>(IEnumerable<T> items)
+        {
+            return items == null ? string.Empty : string.Join(", ", items);
+        }
+
+        /// <summary>
         /// Puts the items in a random order (Fisher-Yates).
         /// </summary>
         public static void Shuffle<T>(IList<T> items)

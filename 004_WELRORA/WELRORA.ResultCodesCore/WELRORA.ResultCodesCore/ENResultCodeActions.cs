@@ -1,0 +1,13 @@
+namespace WELRORA.ResultCodesCore
+{
+    /// <summary>
+    /// What happens after a measurement has been graded with a result code; stored as a byte
+    /// in the result code.
+    /// </summary>
+    public enum ENResultCodeActions
+    {
+        None,
+        Warning,
+        Stop
+    }
+}

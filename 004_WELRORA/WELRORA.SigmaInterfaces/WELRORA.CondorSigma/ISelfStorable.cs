@@ -1,0 +1,6 @@
+namespace WELRORA.CondorSigma
+{
+    public interface ISelfStorable
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace WELRORA.SigmaInterfaces
+{
+    public interface IDieClickHandler1
+    {
+    }
+}

@@ -1,0 +1,492 @@
+// Stand-in for the devices the CondorSigma tester hands out (camera, measurement unit, sensors, P axis, workholder, cleaner, light curtain, rotating table, joystick buttons) and its simulated configuration.
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
+using System.Linq;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using System.Windows.Media;
+using System.Windows.Media.Imaging;
+using WELRORA.CondorSigma;
+using WELRORA.SigmaInterfaces;
+
+namespace WELRORA.CoreCondorSigma
+{
+    /// <summary>
+    /// The simulated machine's configuration: where the cameras sit relative to the tool, where the
+    /// sample surface is, how strong its bonds are, and the leadframe magazine. Meters, newton, degrees;
+    /// z grows downwards (towards the sample).
+    /// </summary>
+    public class SimulatedTesterConfiguration
+    {
+        public string SerialNumber { get; set; } = "SIM-CONDORSIGMA-0001";
+
+        /// <summary>
+        /// The calibrated offset from the tool to each other stage position (the tool itself has none).
+        /// </summary>
+        public Dictionary<StagePosition, BaseXYZVector> ToolToCameraOffsets { get; } = new Dictionary<StagePosition, BaseXYZVector>
+        {
+            [StagePosition.Camera] = new BaseXYZVector { x = 0.060, y = 0.005, z = -0.001 },
+            [StagePosition.Microscope] = new BaseXYZVector { x = -0.080, y = 0.010 },
+            [StagePosition.Load] = new BaseXYZVector { x = 0.150 }
+        };
+
+        public double SafeZHeight { get; set; }
+
+        public Position ParkPosition { get; set; } = new Position();
+
+        /// <summary>
+        /// The axis speeds in m/s (p in degrees/s).
+        /// </summary>
+        public Velocity MaxSpeeds { get; set; } = new Velocity { x = 0.1, y = 0.1, z = 0.02, p = 360 };
+
+        /// <summary>
+        /// The z at which the tool touches the simulated sample.
+        /// </summary>
+        public double SurfaceZ { get; set; } = 0.005;
+
+        /// <summary>
+        /// The force at which a simulated bond breaks; a test reaches it unless the sensor's range ends first.
+        /// </summary>
+        public double BondStrength { get; set; } = 0.3;
+
+        public bool HeadMovesWithXAxis { get; set; }
+
+        public bool OptimizeMuWhenMovingToCameraPosition { get; set; }
+
+        public StagePosition StagePositionForPicturesAfterMeasurement { get; set; } = StagePosition.Camera;
+
+        public int MagazineSlots { get; set; } = 10;
+
+        /// <summary>
+        /// Leadframe types by name, with the number of elements in a row.
+        /// </summary>
+        public Dictionary<string, int> LeadframeTypes { get; } = new Dictionary<string, int> { ["Simulated leadframe 12"] = 12, ["Simulated leadframe 8"] = 8 };
+
+        public double LeadframeElementPitch { get; set; } = 0.008;
+
+        public List<char> BincodePriorities { get; } = new List<char> { '1', '2' };
+
+        public char TestedBincode { get; set; } = 'T';
+
+        public char SkippedBincode { get; set; } = 'S';
+
+        /// <summary>
+        /// The joystick speeds (x, y, z, p) at the highest level; lower levels get a part of them.
+        /// </summary>
+        public double[] MaxJoystickSpeeds { get; set; } = { 0.02, 0.02, 0.005, 90 };
+
+        public int AbortIdleTimeoutMilliseconds { get; set; } = 5000;
+    }
+
+    /// <summary>
+    /// A camera that takes blank (black) pictures of a fixed size.
+    /// </summary>
+    public class SimulatedCamera : ICameraApi
+    {
+        private byte[] _exposure;
+
+        public SimulatedCamera(string serialNumber, int width = 1280, int height = 1024, double pixelSize = 2e-6)
+        {
+            SerialNumber = serialNumber;
+            Width = width;
+            Height = height;
+            PixelSize = pixelSize;
+        }
+
+        public string SerialNumber { get; }
+
+        public int Width { get; }
+
+        public int Height { get; }
+
+        public double PixelSize { get; }
+
+        public Rectangle? FocusArea { get; set; }
+
+        public int NrOfPicturesPerTravelDistance { get; set; } = 10;
+
+        public double TravelDistanceFindFocus { get; set; } = 0.002;
+
+        public byte[] GetExposureParameters()
+        {
+            return (byte[])_exposure?.Clone();
+        }
+
+        public void ApplyExposureParameters(byte[] exposureParameters)
+        {
+            _exposure = (byte[])exposureParameters?.Clone();
+        }
+
+        public void GetPixelSizes(out double pixelSizeX, out double pixelSizeY)
+        {
+            pixelSizeX = PixelSize;
+            pixelSizeY = PixelSize;
+        }
+
+        public Bitmap TakePicture()
+        {
+            return new Bitmap(Width, Height, System.Drawing.Imaging.PixelFormat.Format24bppRgb);
+        }
+
+        public void TakePicture(string filePath)
+        {
+            string extension = Path.GetExtension(filePath).ToLowerInvariant();
+            ImageFormat format = extension == ".bmp" ? ImageFormat.Bmp : extension == ".jpg" || extension == ".jpeg" ? ImageFormat.Jpeg : extension == ".tif" || extension == ".tiff" ? ImageFormat.Tiff : ImageFormat.Png;
+            using (var picture = TakePicture())
+            {
+                picture.Save(filePath, format);
+            }
+        }
+
+        /// <summary>
+        /// The blank picture; a click moves the stage by the clicked spot's distance from the picture centre.
+        /// </summary>
+        public UIElement GetUIElementCameraPreview(IMoveXY clickToMove = null, UIElement overlay = null)
+        {
+            var image = new System.Windows.Controls.Image { Source = BitmapSource.Create(Width, Height, 96, 96, PixelFormats.Gray8, null, new byte[Width * Height], Width), Stretch = Stretch.Uniform };
+            if (clickToMove != null)
+            {
+                image.MouseLeftButtonUp += (s, e) =>
+                {
+                    var spot = e.GetPosition(image);
+                    clickToMove.MoveXY((spot.X / image.ActualWidth - 0.5) * Width * PixelSize, (spot.Y / image.ActualHeight - 0.5) * Height * PixelSize);
+                };
+            }
+            var grid = new Grid();
+            grid.Children.Add(image);
+            if (overlay != null)
+            {
+                grid.Children.Add(overlay);
+            }
+            return grid;
+        }
+
+        public UIElement GetUIElement_Exposure_Lights_Resolution()
+        {
+            return null;
+        }
+    }
+
+    /// <summary>
+    /// The simulated measuring head: a fixed set of sensor positions, one of them active, spread
+    /// between two sensors on request when two are mounted.
+    /// </summary>
+    public class SimulatedMeasurementUnit : IMeasurementUnit
+    {
+        private readonly Action _homeP;
+
+        public SimulatedMeasurementUnit(ISensorAssembly[] sensorAssemblies, Action homeP)
+        {
+            SensorAssemblies = sensorAssemblies;
+            _homeP = homeP;
+        }
+
+        public ISensorAssembly[] SensorAssemblies { get; }
+
+        public int PositionIndexActiveSensor { get; set; }
+
+        public bool InBetween2Sensors { get; private set; }
+
+        public bool TouchdownProviderMeasuresClampDistance { get; set; }
+
+        public SimulatedSensorAssembly ActiveSensorAssembly
+        {
+            get { return PositionIndexActiveSensor >= 0 && PositionIndexActiveSensor < SensorAssemblies.Length ? SensorAssemblies[PositionIndexActiveSensor] as SimulatedSensorAssembly : null; }
+        }
+
+        public void OptimizeForCameraPosition(bool optimize)
+        {
+            InBetween2Sensors = optimize && SensorAssemblies.Count(a => a != null && a.IsValid()) >= 2;
+        }
+
+        public void Home(bool waitUntilDone)
+        {
+            _homeP();
+        }
+    }
+
+    /// <summary>
+    /// A sensor with its cartridge: force range and the sensor's own correction of the tool-to-camera offset.
+    /// </summary>
+    public class SimulatedSensorAssembly : ISensorAssembly
+    {
+        public SimulatedSensorAssembly(string name, SimulatedSensor sensor, double forceRange, BaseXYZVector toolToCameraCorrection)
+        {
+            Name = name;
+            Sensor = sensor;
+            ForceRange = forceRange;
+            ToolToCameraCorrection = toolToCameraCorrection ?? new BaseXYZVector();
+        }
+
+        public string Name { get; }
+
+        public ISensor Sensor { get; }
+
+        public double ForceRange { get; set; }
+
+        public BaseXYZVector ToolToCameraCorrection { get; set; }
+
+        public bool IsValid()
+        {
+            return Sensor != null && ForceRange > 0;
+        }
+
+        public double GetForceRange()
+        {
+            return ForceRange;
+        }
+
+        public string GetSensorSerialNumber()
+        {
+            return Sensor?.SerialNumber;
+        }
+
+        public Type GetSensorType()
+        {
+            return Sensor is IPullSensor ? typeof(IPullSensor) : Sensor is IShearSensor ? typeof(IShearSensor) : Sensor?.GetType();
+        }
+
+        /// <summary>
+        /// The force the sensor reads at the end of a test on a bond of the given strength: the
+        /// strength, or the end of the range when the sensor overloads first, plus its zero offset.
+        /// </summary>
+        public double ForceReached(double bondStrength)
+        {
+            return Math.Min(bondStrength, ForceRange) + ((SimulatedSensor)Sensor).ZeroOffset;
+        }
+    }
+
+    /// <summary>
+    /// A force sensor whose reading drifts by ZeroOffset until it is nulled.
+    /// </summary>
+    public abstract class SimulatedSensor : ISensor
+    {
+        protected SimulatedSensor(string serialNumber)
+        {
+            SerialNumber = serialNumber;
+        }
+
+        public string SerialNumber { get; }
+
+        public double ZeroOffset { get; set; } = 0.002;
+    }
+
+    /// <summary>
+    /// A simulated shear sensor.
+    /// </summary>
+    public class SimulatedShearSensor : SimulatedSensor, IShearSensor
+    {
+        public SimulatedShearSensor(string serialNumber) : base(serialNumber)
+        {
+        }
+    }
+
+    /// <summary>
+    /// A simulated pull sensor on its own P axis.
+    /// </summary>
+    public class SimulatedPullSensor : SimulatedSensor, IPullSensor, IHasPAxis
+    {
+        public SimulatedPullSensor(string serialNumber) : base(serialNumber)
+        {
+        }
+
+        public IPAxis Axis { get; } = new SimulatedPAxis();
+    }
+
+    /// <summary>
+    /// A P axis without concentricity correction until one is set.
+    /// </summary>
+    public class SimulatedPAxis : IPAxis
+    {
+        public BaseXYVector ConcentricityCorrectionVector { get; set; } = new BaseXYVector();
+    }
+
+    /// <summary>
+    /// A measurement made by the simulated tester.
+    /// </summary>
+    public class SimulatedMeasurement : IMeasurement
+    {
+        public User User { get; set; }
+
+        public int SampleNr { get; set; }
+
+        public int SequenceNr { get; set; }
+
+        public string Remark { get; set; }
+
+        public string AutomationDesignation { get; set; }
+
+        public long ResultcodeIndex { get; set; }
+
+        public ISensorAssembly SensorAssembly { get; set; }
+
+        public Position StartPosition { get; set; }
+
+        public List<ITestResult> TestResults { get; } = new List<ITestResult>();
+    }
+
+    /// <summary>
+    /// A stripmap whose units all start with the same bincode, untested.
+    /// </summary>
+    public class SimulatedStripmap : IStripmapData
+    {
+        public SimulatedStripmap(int sizeX, int sizeY, char bincode)
+        {
+            BincodeMatrix = new BincodeData[sizeX, sizeY];
+            for (int x = 0; x < sizeX; x++)
+            {
+                for (int y = 0; y < sizeY; y++)
+                {
+                    BincodeMatrix[x, y] = new BincodeData { Bincode = bincode };
+                }
+            }
+        }
+
+        public int StripmapSizeX
+        {
+            get { return BincodeMatrix.GetLength(0); }
+        }
+
+        public int StripmapSizeY
+        {
+            get { return BincodeMatrix.GetLength(1); }
+        }
+
+        public BincodeData[,] BincodeMatrix { get; }
+    }
+
+    /// <summary>
+    /// The leadframe workholder: grippers, mask and vacuum keep the state they are set to.
+    /// </summary>
+    public class SimulatedWorkholder : IWorkholderForLeadframes
+    {
+        public bool GrippersClamped { get; private set; }
+
+        public bool MaskClamped { get; private set; }
+
+        public bool VacuumOn { get; private set; }
+
+        public void ClampGrippers(bool clamp)
+        {
+            GrippersClamped = clamp;
+        }
+
+        public void ClampMask(bool clamp)
+        {
+            MaskClamped = clamp;
+        }
+
+        public void ClampLeadframeWithVacuum(bool clamp)
+        {
+            VacuumOn = clamp;
+        }
+    }
+
+    /// <summary>
+    /// The heated tool cleaner, the light curtain and the rotating table: each keeps the state it is set to.
+    /// </summary>
+    public class SimulatedPeripherals : IHeatedCleaner, ILightCurtain, IRotatingTable
+    {
+        public bool HeaterOn { get; private set; }
+
+        public bool AirOn { get; private set; }
+
+        public bool LightCurtainOn { get; private set; }
+
+        public double TablePositionInDegrees { get; private set; }
+
+        public void ApplyHeater(bool on)
+        {
+            HeaterOn = on;
+        }
+
+        public void ApplyAir(bool on)
+        {
+            AirOn = on;
+        }
+
+        public void TurnOn()
+        {
+            LightCurtainOn = true;
+        }
+
+        public void MoveTo(double positionInDegrees)
+        {
+            TablePositionInDegrees = positionInDegrees;
+        }
+    }
+
+    /// <summary>
+    /// The programmable joystick buttons: a press runs the command bound to the button while the buttons are enabled.
+    /// </summary>
+    public class SimulatedJoystickButtons : IJoystickButtonFunctionalityHandler
+    {
+        private readonly Dictionary<JoystickButtons, ICommand> _commands = new Dictionary<JoystickButtons, ICommand>();
+
+        public bool ButtonsEnabled { get; private set; } = true;
+
+        public void ClearProgrammableCommands()
+        {
+            lock (_commands)
+            {
+                _commands.Clear();
+            }
+        }
+
+        public void AddOrAdjustProgrammableCommand(JoystickButtons button, ICommand command)
+        {
+            lock (_commands)
+            {
+                _commands[button] = command;
+            }
+        }
+
+        public void EnableJoystickButtons(bool enable)
+        {
+            ButtonsEnabled = enable;
+        }
+
+        public void DisableJoystickButtons(bool disable)
+        {
+            ButtonsEnabled = !disable;
+        }
+
+        public void WrapAroundJoysticksButtonsDisabledForTestScreen(Action action)
+        {
+            ButtonsEnabled = false;
+            try
+            {
+                action();
+            }
+            finally
+            {
+                ButtonsEnabled = true;
+            }
+        }
+
+        /// <summary>
+        /// Runs the bound command; false when the buttons are disabled.
+        /// </summary>
+        public bool Press(JoystickButtons button)
+        {
+            ICommand command;
+            lock (_commands)
+            {
+                _commands.TryGetValue(button, out command);
+            }
+            if (!ButtonsEnabled)
+            {
+                return false;
+            }
+            if (command != null && command.CanExecute(null))
+            {
+                command.Execute(null);
+            }
+            return true;
+        }
+    }
+}

@@ -1,0 +1,595 @@
+// Stands in for the data layer's repository on SQL Server: the tables are lists in memory.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Xml.Serialization;
+using WELRORA.CondorSigma;
+
+namespace WELRORA.SPCDatabase
+{
+    /// <summary>
+    /// The one repository of the program. Rows added to a table are numbered by
+    /// SavePendingChanges, as the database numbers new rows when changes are saved.
+    /// </summary>
+    public class DataRepository : IDataRepository
+    {
+        private static readonly DataRepository _s_instance = new DataRepository();
+
+        public static DataRepository GetInstance()
+        {
+            return _s_instance;
+        }
+
+        #region tables
+        public List<MACR_Automations> MACR_Automations { get; } = new List<MACR_Automations>();
+        public List<MACR_SampleDefinitions> MACR_SampleDefinitions { get; } = new List<MACR_SampleDefinitions>();
+        public List<MACR_AutomationEntries> MACR_AutomationEntries { get; } = new List<MACR_AutomationEntries>();
+        public List<MACR_PatternEntries> MACR_PatternEntries { get; } = new List<MACR_PatternEntries>();
+        public List<MACR_FiducialEntries> MACR_FiducialEntries { get; } = new List<MACR_FiducialEntries>();
+        public List<MACR_Patterns> MACR_Patterns { get; } = new List<MACR_Patterns>();
+        public List<MACR_Fiducial> MACR_Fiducial { get; } = new List<MACR_Fiducial>();
+        public List<MACR_ExcludedTesters> MACR_ExcludedTesters { get; } = new List<MACR_ExcludedTesters>();
+        public List<METH_Methods> METH_Methods { get; } = new List<METH_Methods>();
+        public List<METH_ExcludedTesters> METH_ExcludedTesters { get; } = new List<METH_ExcludedTesters>();
+        public List<RCGR_ResultcodeGroups> RCGR_ResultcodeGroups { get; } = new List<RCGR_ResultcodeGroups>();
+        public List<RCOD_Resultcodes> RCOD_Resultcodes { get; } = new List<RCOD_Resultcodes>();
+        public List<SAMP_Samples> SAMP_Samples { get; } = new List<SAMP_Samples>();
+        public List<MEAS_Measurements> MEAS_Measurements { get; } = new List<MEAS_Measurements>();
+        public List<MRES_MeasurementResults> MRES_MeasurementResults { get; } = new List<MRES_MeasurementResults>();
+        public List<FORM_Forms> FORM_Forms { get; } = new List<FORM_Forms>();
+        public List<FIELD_Fields> FIELD_Fields { get; } = new List<FIELD_Fields>();
+        public List<UGRP_UserGroups> UGRP_UserGroups { get; } = new List<UGRP_UserGroups>();
+        public List<USER_Users> USER_Users { get; } = new List<USER_Users>();
+        public List<TSET_TesterSettings> TSET_TesterSettings { get; } = new List<TSET_TesterSettings>();
+        public List<SSET_SensorSetting> SSET_SensorSetting { get; } = new List<SSET_SensorSetting>();
+        public List<SHIS_SensorSettingHistory> SHIS_SensorSettingHistory { get; } = new List<SHIS_SensorSettingHistory>();
+
+        /// <summary>
+        /// The lengths of the text columns, as the database defines them ("table.column").
+        /// </summary>
+        private static readonly Dictionary<string, int> _s_maxLengths = new Dictionary<string, int>
+        {
+            { "FIELD_Fields.FIELD_InputMask", 50 },
+            { "FIELD_Fields.FIELD_FieldName", 50 },
+            { "FORM_Forms.FORM_FormName", 50 },
+            { "RCGR_ResultcodeGroups.RCGR_ResultcodeGroupDescription", 50 },
+            { "RCOD_Resultcodes.RCOD_ResultcodeDescription", 50 },
+            { "METH_Methods.METH_MethodName", 50 },
+            { "MACR_SampleDefinitions.MACR_DefinitionDescription", 50 },
+            { "USER_Users.USER_UserName", 50 },
+            { "UGRP_UserGroups.UGRP_UserGroupName", 50 },
+        };
+        #endregion
+
+        #region automations
+        public MACR_Automations TryGetAutomation(int automationNr)
+        {
+            return MACR_Automations.FirstOrDefault(a => a.MACR_AutomationNr == automationNr);
+        }
+
+        /// <summary>
+        /// A speed that is not stored comes back as null.
+        /// </summary>
+        public void GetAutomationSpeeds(MACR_Automations automation, out Velocity maxspeed, out Velocity lowspeed)
+        {
+            maxspeed = FromXml<Velocity>(automation.MACR_MaxSpeed);
+            lowspeed = FromXml<Velocity>(automation.MACR_LowSpeed);
+        }
+
+        /// <summary>
+        /// The names of the automation's matrices, in pattern order.
+        /// </summary>
+        public List<string> GetMatrixLocationStringForAutomation(int automationNr)
+        {
+            return MACR_Patterns.Where(p => p.MACR_AutomationNr == automationNr && p.MACR_PatternType == (int)AutomationPatternTypes.Matrix)
+                .OrderBy(p => p.MACR_PatternNr).Select(p => p.MACR_PatternName).ToList();
+        }
+
+        public List<MACR_SampleDefinitions> GetSampleDefinitionsForAutomation(int automationNr)
+        {
+            return MACR_SampleDefinitions.Where(d => d.MACR_AutomationNr == automationNr).OrderBy(d => d.MACR_DefinitionNr).ToList();
+        }
+
+        public List<MACR_AutomationEntries> AutomationProgramEntries(int automationNr)
+        {
+            return MACR_AutomationEntries.Where(e => e.MACR_AutomationNr == automationNr).OrderBy(e => e.MACR_EntryNr).ToList();
+        }
+
+        public List<MACR_PatternEntries> AutomationPatternEntries(int automationNr, int patternNr)
+        {
+            return MACR_PatternEntries.Where(e => e.MACR_AutomationNr == automationNr && e.MACR_PatternNr == patternNr).OrderBy(e => e.MACR_EntryNr).ToList();
+        }
+
+        public List<MACR_FiducialEntries> AutomationFiducialEntries(int automationNr, int fiducialNr)
+        {
+            return MACR_FiducialEntries.Where(e => e.MACR_AutomationNr == automationNr && e.MACR_FiducialNr == fiducialNr).OrderBy(e => e.MACR_EntryNr).ToList();
+        }
+
+        public MACR_Patterns TryGetAutomationPattern(int automationNr, int patternNr)
+        {
+            return MACR_Patterns.FirstOrDefault(p => p.MACR_AutomationNr == automationNr && p.MACR_PatternNr == patternNr);
+        }
+
+        public MACR_Fiducial TryGetAutomationFiducial(int automationNr, int fiducialNr)
+        {
+            return MACR_Fiducial.FirstOrDefault(f => f.MACR_AutomationNr == automationNr && f.MACR_FiducialNr == fiducialNr);
+        }
+
+        public bool IsAutomationTesterExcluded(int automationNr, int testerSettingNr)
+        {
+            return MACR_ExcludedTesters.Any(x => x.MACR_AutomationNr == automationNr && x.MACR_TesterSettingNr == testerSettingNr);
+        }
+
+        public BarcodeStringParser GetBarcodeStringParser(byte[] data)
+        {
+            using (var stream = new MemoryStream(data))
+            {
+                return (BarcodeStringParser)new XmlSerializer(typeof(BarcodeStringParser)).Deserialize(stream);
+            }
+        }
+
+        public byte[] SetBarcodeStringParser(BarcodeStringParser parser)
+        {
+            using (var stream = new MemoryStream())
+            {
+                new XmlSerializer(typeof(BarcodeStringParser)).Serialize(stream, parser);
+                return stream.ToArray();
+            }
+        }
+        #endregion
+
+        #region methods
+        /// <summary>
+        /// A deleted method is found only with includeDeleted.
+        /// </summary>
+        public METH_Methods TryGetMethodByNumber(int methodNr, bool includeDeleted = false)
+        {
+            return METH_Methods.FirstOrDefault(m => m.METH_MethodNr == methodNr && (includeDeleted || !m.METH_Deleted));
+        }
+
+        /// <summary>
+        /// The method object stored in the row; null when the row stores none.
+        /// </summary>
+        public IMethod GetMethodSetting(METH_Methods method)
+        {
+            if (method == null || string.IsNullOrEmpty(method.METH_MethodSetting))
+            {
+                return null;
+            }
+            Type type = Type.GetType(method.METH_MethodTypeClass, true);
+            using (var reader = new StringReader(method.METH_MethodSetting))
+            {
+                return (IMethod)new XmlSerializer(type).Deserialize(reader);
+            }
+        }
+
+        public bool IsMethodTesterExcluded(int methodNr, int testerSettingNr)
+        {
+            return METH_ExcludedTesters.Any(x => x.METH_MethodNr == methodNr && x.METH_TesterSettingNr == testerSettingNr);
+        }
+
+        /// <summary>
+        /// Writes the method object's settings and name into its row.
+        /// </summary>
+        internal void StoreMethodSetting(METH_Methods row, IMethod method)
+        {
+            row.METH_MethodName = method.Name;
+            row.METH_MethodTypeClass = method.GetType().AssemblyQualifiedName;
+            row.METH_MethodSetting = ToXml(method, method.GetType());
+        }
+
+        public ISPCMethods GetSPCMethodByNumber(int methodNr)
+        {
+            return TryGetMethodByNumber(methodNr);
+        }
+
+        /// <summary>
+        /// Stores a method object as a new method row, numbered at once.
+        /// </summary>
+        public ISPCMethods InsertMethod(IMethod method)
+        {
+            if (method == null)
+            {
+                return null;
+            }
+            var row = new METH_Methods
+            {
+                METH_MethodNr = NextNumber(METH_Methods.Select(m => m.METH_MethodNr)),
+            };
+            StoreMethodSetting(row, method);
+            METH_Methods.Add(row);
+            return row;
+        }
+
+        /// <summary>
+        /// A new method row (numbered at once) with the settings of the given method; automationMethod
+        /// marks the copy as one that belongs to an automation.
+        /// </summary>
+        public ISPCMethods CopyMethod(ISPCMethods spcmethod, bool automationMethod)
+        {
+            METH_Methods source = spcmethod == null ? null : TryGetMethodByNumber(spcmethod.MethodNr, true);
+            if (source == null)
+            {
+                return null;
+            }
+            var copy = new METH_Methods
+            {
+                METH_MethodNr = NextNumber(METH_Methods.Select(m => m.METH_MethodNr)),
+                METH_MethodName = source.METH_MethodName,
+                METH_MethodTypeClass = source.METH_MethodTypeClass,
+                METH_MethodSetting = source.METH_MethodSetting,
+                METH_SensorMaxForceRange = source.METH_SensorMaxForceRange,
+                METH_ResultcodeIndex = source.METH_ResultcodeIndex,
+                METH_AutomationMethods = automationMethod
+            };
+            METH_Methods.Add(copy);
+            return copy;
+        }
+
+        /// <summary>
+        /// The number of the first (lowest numbered) method, not deleted, whose settings accept the
+        /// sensor assembly; automation methods only with includeAutomationMethods. Null when none does.
+        /// </summary>
+        public int? GetFirstValidMethodforAssembly(ISensorAssembly sensorAssembly, bool includeAutomationMethods)
+        {
+            foreach (METH_Methods method in METH_Methods.Where(m => !m.METH_Deleted && (includeAutomationMethods || !m.METH_AutomationMethods)).OrderBy(m => m.METH_MethodNr))
+            {
+                IMethod setting = GetMethodSetting(method);
+                if (setting != null && setting.IsSensorAssemblySuitable(sensorAssembly))
+                {
+                    return method.METH_MethodNr;
+                }
+            }
+            return null;
+        }
+
+        /// <summary>
+        /// The method object as text: its class on the first line, its XML after it.
+        /// </summary>
+        public string MethodSettingtoString(IMethod method)
+        {
+            return method.GetType().AssemblyQualifiedName + Environment.NewLine + ToXml(method, method.GetType());
+        }
+
+        /// <summary>
+        /// The method object back from the text MethodSettingtoString made.
+        /// </summary>
+        public IMethod GetMethodSettingFromString(string methodSetting)
+        {
+            if (string.IsNullOrEmpty(methodSetting))
+            {
+                return null;
+            }
+            int lineEnd = methodSetting.IndexOf(Environment.NewLine, StringComparison.Ordinal);
+            Type type = Type.GetType(methodSetting.Substring(0, lineEnd), true);
+            using (var reader = new StringReader(methodSetting.Substring(lineEnd + Environment.NewLine.Length)))
+            {
+                return (IMethod)new XmlSerializer(type).Deserialize(reader);
+            }
+        }
+        #endregion
+
+        #region result codes
+        public List<RCGR_ResultcodeGroups> GetAllResultcodeGroups()
+        {
+            return RCGR_ResultcodeGroups.OrderBy(g => g.RCGR_ResultcodeGroupNr).ToList();
+        }
+
+        public List<RCOD_Resultcodes> GetAllResultcodes()
+        {
+            return RCOD_Resultcodes.OrderBy(c => c.RCOD_ResultcodeGroupNr).ThenBy(c => c.RCOD_ResultcodeNr).ToList();
+        }
+
+        /// <summary>
+        /// A new group, numbered at once.
+        /// </summary>
+        public RCGR_ResultcodeGroups InsertResultcodeGroup(string description)
+        {
+            var group = new RCGR_ResultcodeGroups
+            {
+                RCGR_ResultcodeGroupNr = NextNumber(RCGR_ResultcodeGroups.Select(g => g.RCGR_ResultcodeGroupNr)),
+                RCGR_ResultcodeGroupDescription = description
+            };
+            RCGR_ResultcodeGroups.Add(group);
+            return group;
+        }
+
+        /// <summary>
+        /// A new group with the description of the given one; its codes are copied by CopyResultcodesFromTo.
+        /// </summary>
+        public RCGR_ResultcodeGroups CopyResultcodeGroup(RCGR_ResultcodeGroups group)
+        {
+            return InsertResultcodeGroup(group.RCGR_ResultcodeGroupDescription);
+        }
+
+        /// <summary>
+        /// Deletes the group with all its result codes.
+        /// </summary>
+        public void DeleteResultcodeGroup(RCGR_ResultcodeGroups group)
+        {
+            RCOD_Resultcodes.RemoveAll(c => c.RCOD_ResultcodeGroupNr == group.RCGR_ResultcodeGroupNr);
+            RCGR_ResultcodeGroups.Remove(group);
+        }
+
+        /// <summary>
+        /// Copies every code of one group into another, keeping their numbers; each copy gets its own index.
+        /// </summary>
+        public void CopyResultcodesFromTo(int fromGroupNr, int toGroupNr)
+        {
+            foreach (RCOD_Resultcodes code in RCOD_Resultcodes.Where(c => c.RCOD_ResultcodeGroupNr == fromGroupNr).ToList())
+            {
+                RCOD_Resultcodes.Add(new RCOD_Resultcodes
+                {
+                    RCOD_ResultcodeIndex = NextIndex(),
+                    RCOD_ResultcodeGroupNr = toGroupNr,
+                    RCOD_ResultcodeNr = code.RCOD_ResultcodeNr,
+                    RCOD_ResultcodeDescription = code.RCOD_ResultcodeDescription,
+                    RCOD_ResultcodeAction = code.RCOD_ResultcodeAction,
+                    RCOD_ResultcodePercentage = code.RCOD_ResultcodePercentage,
+                    RCOD_Autograde = code.RCOD_Autograde,
+                    RCOD_AutogradeScript = code.RCOD_AutogradeScript == null ? null : (byte[])code.RCOD_AutogradeScript.Clone(),
+                    RCOD_StagePosition = code.RCOD_StagePosition,
+                    RCOD_CameraParameters = code.RCOD_CameraParameters == null ? null : (byte[])code.RCOD_CameraParameters.Clone()
+                });
+            }
+        }
+
+        /// <summary>
+        /// A new code in the group with the next free number; null when the group has no number left.
+        /// </summary>
+        public RCOD_Resultcodes InsertResultcode(int groupNr)
+        {
+            int number = NextNumber(RCOD_Resultcodes.Where(c => c.RCOD_ResultcodeGroupNr == groupNr).Select(c => (int)c.RCOD_ResultcodeNr));
+            if (number > byte.MaxValue)
+            {
+                return null;
+            }
+            var code = new RCOD_Resultcodes
+            {
+                RCOD_ResultcodeIndex = NextIndex(),
+                RCOD_ResultcodeGroupNr = groupNr,
+                RCOD_ResultcodeNr = (byte)number,
+                RCOD_ResultcodeDescription = string.Empty
+            };
+            RCOD_Resultcodes.Add(code);
+            return code;
+        }
+
+        public void DeleteResultcode(RCOD_Resultcodes code)
+        {
+            RCOD_Resultcodes.Remove(code);
+        }
+
+        /// <summary>
+        /// The position of the code with number keyNr among the group's codes in number order; -1
+        /// when the group has no such code.
+        /// </summary>
+        public int GetIndexforGroupNrandKeyNr(int groupNr, byte keyNr)
+        {
+            return RCOD_Resultcodes.Where(c => c.RCOD_ResultcodeGroupNr == groupNr).OrderBy(c => c.RCOD_ResultcodeNr)
+                .Select(c => c.RCOD_ResultcodeNr).ToList().IndexOf(keyNr);
+        }
+
+        public RCOD_Resultcodes GetResultcodeByIndex(long index)
+        {
+            return RCOD_Resultcodes.FirstOrDefault(c => c.RCOD_ResultcodeIndex == index);
+        }
+        #endregion
+
+        #region samples and measurements
+        public SAMP_Samples TryGetSampleFromNr(int sampleNr)
+        {
+            return SAMP_Samples.FirstOrDefault(s => s.SAMP_SampNr == sampleNr);
+        }
+
+        /// <summary>
+        /// Closes the sample; an open sample gets the current date and time as its end.
+        /// </summary>
+        public void CloseSample(SAMP_Samples sample)
+        {
+            if (!sample.SAMP_Closed)
+            {
+                DateTime now = DateTime.Now;
+                sample.SAMP_EndDate = int.Parse(now.ToString("yyyyMMdd", CultureInfo.InvariantCulture), CultureInfo.InvariantCulture);
+                sample.SAMP_EndTime = int.Parse(now.ToString("HHmmss", CultureInfo.InvariantCulture), CultureInfo.InvariantCulture);
+                sample.SAMP_Closed = true;
+            }
+        }
+
+        /// <summary>
+        /// The stored start and end dates and times of a sample; false (all null) when there is no such sample.
+        /// </summary>
+        public bool TryGetDatesandTimesfromSampleNr(int sampleNr, out int? startDate, out int? startTime, out int? endDate, out int? endTime)
+        {
+            SAMP_Samples sample = TryGetSampleFromNr(sampleNr);
+            startDate = sample?.SAMP_StartDate;
+            startTime = sample?.SAMP_StartTime;
+            endDate = sample?.SAMP_EndDate;
+            endTime = sample?.SAMP_EndTime;
+            return sample != null;
+        }
+
+        public List<MEAS_Measurements> GetMeasurementsForSampleNr(int sampleNr)
+        {
+            return MEAS_Measurements.Where(m => m.MEAS_SampleNr == sampleNr).OrderBy(m => m.MEAS_MeasurementNr).ToList();
+        }
+
+        public MRES_MeasurementResults GetMeasurementResult(int sampleNr, int measurementNr, byte testResultType)
+        {
+            return MRES_MeasurementResults.FirstOrDefault(r => r.MRES_SampleNr == sampleNr && r.MRES_MeasurementNr == measurementNr && r.MRES_TestResultType == testResultType);
+        }
+        #endregion
+
+        #region users
+        public List<UGRP_UserGroups> GetAllUserGroups()
+        {
+            return UGRP_UserGroups.OrderBy(g => g.UGRP_UserGroupNr).ToList();
+        }
+
+        /// <summary>
+        /// The user with this name, compared without regard to case; null when there is none.
+        /// </summary>
+        public USER_Users TryGetUserFromUserName(string userName)
+        {
+            return USER_Users.FirstOrDefault(u => string.Equals(u.USER_UserName, userName, StringComparison.OrdinalIgnoreCase));
+        }
+        #endregion
+
+        #region forms, fields and testers
+        /// <summary>
+        /// The names of all SPC fields, each once, in alphabetical order.
+        /// </summary>
+        public List<string> GetAllSPCFields()
+        {
+            return FIELD_Fields.Select(f => f.FIELD_FieldName).Where(n => !string.IsNullOrEmpty(n)).Distinct().OrderBy(n => n).ToList();
+        }
+
+        /// <summary>
+        /// The length of a text column of a table; 0 when the column has no fixed length.
+        /// </summary>
+        public int GetMaxLength(Type entityType, string columnName)
+        {
+            int length;
+            return _s_maxLengths.TryGetValue(entityType.Name + "." + columnName, out length) ? length : 0;
+        }
+
+        public TSET_TesterSettings TryGetTesterSettingFromSerialNr(string serialNr)
+        {
+            return TSET_TesterSettings.FirstOrDefault(t => t.TSET_SerialNr == serialNr);
+        }
+        #endregion
+
+        #region sensor settings
+        /// <summary>
+        /// The latest setting stored for the assembly (by its name); null when there is none.
+        /// </summary>
+        public SSET_SensorSetting GetSensorSetting(ISensorAssembly sensorAssembly)
+        {
+            return SSET_SensorSetting.Where(s => s.SSET_SensorAssemblyName == sensorAssembly.Name)
+                .OrderByDescending(s => s.SSET_SensorSettingNr).FirstOrDefault();
+        }
+
+        /// <summary>
+        /// A new setting, numbered at once, for the assembly and its sensor's serial number.
+        /// </summary>
+        public SSET_SensorSetting AddSensorSetting(ISensorAssembly sensorAssembly, object calibrationMeasurements)
+        {
+            var setting = new SSET_SensorSetting
+            {
+                SSET_SensorSettingNr = NextNumber(SSET_SensorSetting.Select(s => s.SSET_SensorSettingNr)),
+                SSET_SensorAssemblyName = sensorAssembly.Name,
+                SSET_SensorSerialNr = sensorAssembly.GetSensorSerialNumber() ?? string.Empty,
+                SSET_DateTime = DateTimeOffset.Now,
+                SSET_SensorAssembly = sensorAssembly,
+                SSET_CalibrationMeasurements = calibrationMeasurements
+            };
+            SSET_SensorSetting.Add(setting);
+            return setting;
+        }
+
+        /// <summary>
+        /// Stores the measurements (and the assembly) in the setting and writes the new state to the
+        /// calibration history of the sensor.
+        /// </summary>
+        public SSET_SensorSetting SetCalibrationMeasurementsFromSensorSetting(SSET_SensorSetting setting, ISensorAssembly sensorAssembly, object calibrationMeasurements)
+        {
+            setting.SSET_SensorAssembly = sensorAssembly;
+            setting.SSET_CalibrationMeasurements = calibrationMeasurements;
+            setting.SSET_DateTime = DateTimeOffset.Now;
+            SHIS_SensorSettingHistory.Add(new SHIS_SensorSettingHistory
+            {
+                SHIS_HistoryNr = NextNumber(SHIS_SensorSettingHistory.Select(h => h.SHIS_HistoryNr)),
+                SHIS_SensorSettingNr = setting.SSET_SensorSettingNr,
+                SHIS_SensorSerialNr = setting.SSET_SensorSerialNr,
+                SHIS_DateTime = setting.SSET_DateTime,
+                SHIS_MethodNr = setting.SSET_MethodNr,
+                SHIS_CalibrationChange = setting.SSET_CalibrationChange,
+                SHIS_CalibrationMeasurements = calibrationMeasurements
+            });
+            return setting;
+        }
+
+        public object GetCalibrationMeasurementsFromSensorSetting(SSET_SensorSetting setting)
+        {
+            return setting.SSET_CalibrationMeasurements;
+        }
+
+        public ISensorAssembly GetSensorAssemblyFromSensorSetting(SSET_SensorSetting setting)
+        {
+            return setting.SSET_SensorAssembly;
+        }
+
+        /// <summary>
+        /// The history of the assembly's sensor (by serial number), oldest first.
+        /// </summary>
+        public List<SHIS_SensorSettingHistory> GetCalibrationHistory(ISensorAssembly sensorAssembly)
+        {
+            string serialNr = sensorAssembly.GetSensorSerialNumber();
+            return SHIS_SensorSettingHistory.Where(h => h.SHIS_SensorSerialNr == serialNr).OrderBy(h => h.SHIS_HistoryNr).ToList();
+        }
+        #endregion
+
+        /// <summary>
+        /// Removes a row from the table that holds it.
+        /// </summary>
+        public void DeleteObject(object entity)
+        {
+            foreach (System.Collections.IList table in new System.Collections.IList[] { METH_Methods, MACR_Automations, MACR_SampleDefinitions, RCGR_ResultcodeGroups, RCOD_Resultcodes, SAMP_Samples, MEAS_Measurements, FORM_Forms, FIELD_Fields, UGRP_UserGroups, USER_Users, SSET_SensorSetting })
+            {
+                if (table.Contains(entity))
+                {
+                    table.Remove(entity);
+                    return;
+                }
+            }
+        }
+
+        /// <summary>
+        /// Numbers the new automations and methods (number 0) after the highest one in use.
+        /// </summary>
+        public void SavePendingChanges()
+        {
+            foreach (MACR_Automations automation in MACR_Automations.Where(a => a.MACR_AutomationNr == 0).ToList())
+            {
+                automation.MACR_AutomationNr = MACR_Automations.Max(a => a.MACR_AutomationNr) + 1;
+            }
+            foreach (METH_Methods method in METH_Methods.Where(m => m.METH_MethodNr == 0).ToList())
+            {
+                method.METH_MethodNr = METH_Methods.Max(m => m.METH_MethodNr) + 1;
+            }
+        }
+
+        private static int NextNumber(IEnumerable<int> numbers)
+        {
+            return numbers.DefaultIfEmpty(0).Max() + 1;
+        }
+
+        private long NextIndex()
+        {
+            return RCOD_Resultcodes.Select(c => c.RCOD_ResultcodeIndex).DefaultIfEmpty(0).Max() + 1;
+        }
+
+        private static string ToXml(object value, Type type)
+        {
+            using (var writer = new StringWriter(CultureInfo.InvariantCulture))
+            {
+                new XmlSerializer(type).Serialize(writer, value);
+                return writer.ToString();
+            }
+        }
+
+        private static T FromXml<T>(string xml) where T : class
+        {
+            if (string.IsNullOrEmpty(xml))
+            {
+                return null;
+            }
+            using (var reader = new StringReader(xml))
+            {
+                return (T)new XmlSerializer(typeof(T)).Deserialize(reader);
+            }
+        }
+    }
+}

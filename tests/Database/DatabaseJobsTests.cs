@@ -1,0 +1,111 @@
+using System;
+using System.Collections.Generic;
+using WELRORA.CondorSigma;
+using WELRORA.CondorSigma.Database;
+using WELRORA.SPCDatabase;
+using Xunit;
+
+namespace CondorSigma.Tests.Database
+{
+    /// <summary>
+    /// The program's database jobs on the in-memory repository. It is one instance, so tests that
+    /// use it share the "Database" collection and run one after the other.
+    /// </summary>
+    [Collection("Database")]
+    public class DatabaseJobsTests
+    {
+        private static readonly DataRepository Repository = DataRepository.GetInstance();
+
+        private static MACR_Automations InsertAutomation(string name)
+        {
+            var automation = new MACR_Automations { MACR_AutomationName = name };
+            Repository.MACR_Automations.Add(automation);
+            Repository.SavePendingChanges();
+            return automation;
+        }
+
+        private static AutomationModelServicesForDatabase Select(MACR_Automations automation)
+        {
+            var services = new AutomationModelServicesForDatabase();
+            services.SetAutomation(automation.MACR_AutomationName, automation.MACR_AutomationNr, null);
+            return services;
+        }
+
+        [Fact]
+        public void SaveAutomationStoresTheProgramOfTheSelectedAutomation()
+        {
+            var automation = InsertAutomation("save");
+            var services = Select(automation);
+            byte[] program = { 1, 2, 3 };
+
+            Assert.True(services.CheckIfStorerageIsRequired(program));
+            services.SaveAutomation(program);
+
+            Assert.Equal(program, Repository.TryGetAutomation(automation.MACR_AutomationNr).MACR_Automation);
+            Assert.False(services.CheckIfStorerageIsRequired(program));
+        }
+
+        [Fact]
+        public void SetAutomationRefusesAnAutomationWithoutNumber()
+        {
+            Assert.Throws<ArgumentException>(() => new AutomationModelServicesForDatabase().SetAutomation("none", null, null));
+        }
+
+        [Fact]
+        public void GetSampleDefinitionReadsTheDefinitionWithItsDeletedMethod()
+        {
+            var automation = InsertAutomation("samples");
+            var method = new METH_Methods { METH_SensorMaxForceRange = 50, METH_ResultcodeIndex = 7, METH_Deleted = true };
+            Repository.METH_Methods.Add(method);
+            Repository.SavePendingChanges();
+            Repository.MACR_SampleDefinitions.Add(new MACR_SampleDefinitions { MACR_AutomationNr = automation.MACR_AutomationNr, MACR_DefinitionNr = 2, MACR_DefinitionDescription = "wire", MACR_MethodNr = method.METH_MethodNr, MACR_FormNr = 4 });
+            var services = Select(automation);
+
+            services.GetSampleDefinition(0, out int definitionNr, out string name, out IMethod _, out int? formNr, out long? resultcode, out double? forceRange);
+
+            Assert.Equal(2, definitionNr);
+            Assert.Equal("wire", name);
+            Assert.Equal(4, formNr);
+            Assert.Equal(7, resultcode);
+            Assert.Equal(50, forceRange);
+        }
+
+        [Fact]
+        public void GetMatrixLocationStringForAutomationListsItsMatricesInOrder()
+        {
+            int nr = InsertAutomation("matrices").MACR_AutomationNr;
+            Repository.MACR_Patterns.Add(new MACR_Patterns { MACR_AutomationNr = nr, MACR_PatternNr = 2, MACR_PatternType = (int)AutomationPatternTypes.Matrix, MACR_PatternName = "M2" });
+            Repository.MACR_Patterns.Add(new MACR_Patterns { MACR_AutomationNr = nr, MACR_PatternNr = 3, MACR_PatternType = (int)AutomationPatternTypes.ClassifiedPosition, MACR_PatternName = "P3" });
+            Repository.MACR_Patterns.Add(new MACR_Patterns { MACR_AutomationNr = nr, MACR_PatternNr = 1, MACR_PatternType = (int)AutomationPatternTypes.Matrix, MACR_PatternName = "M1" });
+
+            var services = Select(Repository.TryGetAutomation(nr));
+
+            Assert.Equal(new[] { "M1", "M2" }, services.GetMatrixLocationStringForAutomation());
+        }
+
+        [Fact]
+        public void ConvertAutomationLeavesAnAlreadyConvertedAutomationAlone()
+        {
+            var automation = InsertAutomation("converted");
+            automation.MACR_Automation = new byte[] { 9 };
+            Repository.MACR_AutomationEntries.Add(new MACR_AutomationEntries { MACR_AutomationNr = automation.MACR_AutomationNr, MACR_CommandType = 21 });
+
+            ConvertAutomationFromDatabase.ConvertAutomation(automation, Repository, null);
+
+            Assert.Equal(new byte[] { 9 }, automation.MACR_Automation);
+        }
+
+        [Fact]
+        public void ByResultcodeGroupNrFindsTheRowsOfTheGroup()
+        {
+            var groups = new List<RCGR_ResultcodeGroups>
+            {
+                new RCGR_ResultcodeGroups { RCGR_ResultcodeGroupNr = 1 },
+                new RCGR_ResultcodeGroups { RCGR_ResultcodeGroupNr = 2 },
+                new RCGR_ResultcodeGroups { RCGR_ResultcodeGroupNr = 1 }
+            };
+
+            Assert.Equal(2, groups.FindAll(Predicates.ByResultcodeGroupNr(1)).Count);
+        }
+    }
+}
