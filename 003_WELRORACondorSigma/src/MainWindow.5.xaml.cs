@@ -88,6 +88,7 @@ using WELRORA.ResultCodes.TimingFunctionLauncher;
 using WELRORA.ResultCodesCore;
 using WELRORA.Server;
 using WELRORA.SharedClasses;
+using WELRORA.SPCDatabase;
 using WELRORA.SharedClasses.Axis;
 using WELRORA.SharedClasses.CalibrationCharts;
 using WELRORA.SharedClasses.Datafile;
@@ -196,8 +197,8 @@ namespace WELRORA.CondorSigma
                 Tester.InjectBuzzer(ref _buzzer);
                 Tester.InjectBarcodeScanner(ref barcodeScanner);
                 Tester.InjectMockLeadframeHandlingModule(ref mockLeadframeHandlingModule);
-                Tester.InjectCameras(ref _cameras);
-                Tester.InjectTweezers(ref _tweezerContainer, ref _tweezers);
+                Tester.InjectCameras(ref cameras);
+                Tester.InjectTweezers(ref tweezerContainer, ref tweezers);
 
                 try
                 {
@@ -208,10 +209,12 @@ namespace WELRORA.CondorSigma
                     Utils.HandleException(ex, false);
                 }
 
-                Tester.InjectAnalogIOConsumers(ref _analogOutputConsumers);
+                var analogOutputConsumers = AnalogOutputConsumers;
+                Tester.InjectAnalogIOConsumers(ref analogOutputConsumers);
 
+                var externalInputTrigger = ExternalInputTrigger;
                 if (ExternalInputTrigger != null)
-                    Tester.InjectExternalInputTrigger(ref _externalInputTrigger);
+                    Tester.InjectExternalInputTrigger(ref externalInputTrigger);
 
                 if (simpleInlineMachine != null)
                 {
@@ -257,15 +260,15 @@ namespace WELRORA.CondorSigma
                         // IMockLightCurtain is taken; if none does, no light curtain is
                         // initialised and null is injected. A single configured curtain is used
                         // whatever its type.
-                        _lightCurtain = _lightCurtains.Count > 1 ?
+                        var lightCurtain = _lightCurtains.Count > 1 ?
                             _lightCurtains.FirstOrDefault(lc => lc is IMockLightCurtain) :
                             _lightCurtains.FirstOrDefault();
 
                         // The detection-failed callback is registered before injection, so the
                         // tester only ever receives a curtain that already reports failures to
                         // this window.
-                        _lightCurtain?.Initialize(OnLightCurtainDetectionFailed);
-                        Tester.InjectLightCurtain(ref _lightCurtain);
+                        lightCurtain?.Initialize(OnLightCurtainDetectionFailed);
+                        Tester.InjectLightCurtain(ref lightCurtain);
 
                     }
                     catch (Exception ex)
@@ -827,7 +830,7 @@ namespace WELRORA.CondorSigma
 
                                 // The operator level follows the stored group rights, or the
                                 // default level when defaults were just written.
-                                currentUser.OperatorLevel = authorisations != null ? authorisations.Level : softwareAuthorisations.Level;
+                                currentUser.OperatorLevel = authorisations != null ? authorisations.OperatorLevel : softwareAuthorisations.Level;
 
                                 SetUIElementsWithAuthorisations(softwareAuthorisations.Authorisations);
 

@@ -14,6 +14,7 @@ using System.Windows.Shapes;
 using System.ComponentModel.Composition;
 using Xceed.Wpf.DataGrid;
 using WELRORA.SigmaInterfaces;
+using WELRORA.SharedClasses.Users;
 using WELRORA.CondorSigma.UserControls;
 using System.ComponentModel.Composition.Hosting;
 using System.ComponentModel.Composition.Primitives;
@@ -367,7 +368,7 @@ namespace WELRORA.CondorSigma
 
                 // Rights are checked again here, independent of button visibility. No logged-in
                 // user counts as lacking supervisor rights.
-                if(user == null || user.OperatorLevel < UserOperatorLevel.Supervisor)
+                if(user == null || user.OperatorLevel < WELRORA.CondorSigma.User.OperatorLevels.Expert)
                 {
                     WELRORA.UtilsManaged.Utils.MessageBoxImpl.MessageBoxFail(this, WELRORA.CondorSigma.Resources.Resolving_errors_requires_a_user_with_supervisor_privileges);
                     return;
@@ -1196,7 +1197,7 @@ namespace WELRORA.CondorSigma
                 if (userControlMoveToRelativePositions != null)
                 {
                     // The title is fixed, and the main window is passed in to the helper.
-                    WindowResizableWithClose windowResizableWithClose = WELRORA.UtilsManaged.Utils.GetSimpleWindowClose("Move to positions relative to reference point", userControlMoveToRelativePositions, this);
+                    Window windowResizableWithClose = WELRORA.UtilsManaged.Utils.GetSimpleWindowClose("Move to positions relative to reference point", userControlMoveToRelativePositions, this);
                     // Opens without blocking the main window.
                     windowResizableWithClose.Show();
                 }

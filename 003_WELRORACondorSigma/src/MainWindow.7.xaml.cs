@@ -21,6 +21,7 @@ using System.Resources;
 using System.Collections;
 using System.IO.Compression;
 using WELRORA.SharedClasses;
+using WELRORA.SharedClasses.Users;
 using System.Text;
 using AutomationModel;
 using System.ComponentModel.Design;

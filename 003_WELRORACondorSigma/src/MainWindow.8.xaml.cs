@@ -518,26 +518,5 @@ namespace WELRORA.CondorSigma
                 Utils.HandleException(ex);
             }
         }
-
-        void ReconnectDatabaseAndResetApplication()
-        {
-            Utils45.LogStartBackgroundTask(this, null, "ReconnectDatabaseAndResetApplication");
-            try
-            {
-                // Placeholders are reset before the title, overview and database buttons are
-                // refreshed, so screens are rebuilt against the reconnected database.
-                ResetPlaceholders();
-                SetTitle();
-                RefreshOverView();
-                SetDatabaseButtons();
-
-                //give focus on softwaresettings so program starts in software settings
-                placeHolderSoftwareSettings.BringIntoView();
-            }
-            catch (Exception ex)
-            {
-                Utils.HandleException(ex);
-            }
-        }
     }
 }

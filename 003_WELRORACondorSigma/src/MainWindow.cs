@@ -54,6 +54,7 @@ using WELRORA.SigmaInterfaces.Localization;
 using WELRORA.SigmaInterfaces.Logging;
 using WELRORA.SigmaInterfaces.Logging.Enums;
 using WELRORA.SigmaInterfaces.Users;
+using WELRORA.SharedClasses.Users;
 using WELRORA.SPC.Model.Attributes;
 using WELRORA.SPCDatabase;
 using WELRORA.StacklightState;
@@ -67,6 +68,7 @@ using WELRORA.Utils.Graphs;
 using WELRORA.Utils.Interfaces;
 using WELRORA.Utils.Types;
 using WELRORA.UtilsManaged;
+using WELRORA.UtilsManaged45;
 using WELRORA.UtilsManaged.Enums;
 using WELRORA.Visualization.Builders;
 using WELRORA.Visualization.Components;
@@ -579,6 +581,93 @@ namespace WELRORA.CondorSigma
             }
 
             _repository.Restore(sourceDirectory, MachineParameters.AutomaticBackupsDir);
+        }
+
+        /// <summary>
+        /// The inverse of <see cref="MkSystemBackup"/>: puts the configuration files and data
+        /// directories of the backup's PC directory back in their places and, when the backup holds
+        /// a database backup, restores the database. Files and directories missing from the backup
+        /// are left as they are.
+        /// </summary>
+        /// <param name="sourceDirectory">The directory MkSystemBackup wrote (holding PC).</param>
+        private void RestoreFromSystemBackup(string sourceDirectory)
+        {
+            string workingDirectory = Path.Combine(sourceDirectory, "PC");
+            if (!Directory.Exists(workingDirectory))
+            {
+                throw new DirectoryNotFoundException($"'{sourceDirectory}' holds no system backup (no 'PC' directory)");
+            }
+
+            // Every file goes back to where the backup took it from (exceptions are ignored).
+            foreach (string fileName in new[]
+                                            {
+                                                AppDomain.CurrentDomain.SetupInformation.ConfigurationFile,
+                                                ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.PerUserRoamingAndLocal).FilePath,
+                                                MachineParameters.ConfigFile, Path.Combine(Utils.BaseDir, "dbEditMethods.xml"),
+                                                Path.Combine(Utils.BaseDir, "dbEditUserGroups.xml"),
+                                                Path.Combine(Utils.BaseDir, "dbEditUsers.xml"),
+                                                Path.Combine(Utils.BaseDir, "dbSPCExportDefinitions.xml"),
+                                                Path.Combine(Utils.BaseDir, "ErrorOverrides.xml"),
+                                                Path.Combine(Utils.BaseDir, "GradingRunSettings.xml"),
+                                                Path.Combine(Utils.BaseDir, "TriggerByCallingExternalApplication.xml")
+                                            })
+            {
+                try
+                {
+                    string backupFile = Path.Combine(workingDirectory, Path.GetFileName(fileName));
+                    if (File.Exists(backupFile))
+                    {
+                        Directory.CreateDirectory(Path.GetDirectoryName(fileName));
+                        File.Copy(backupFile, fileName, true);
+                    }
+                }
+                catch (Exception exceptionCaught)
+                {
+                    Utils.HandleException(exceptionCaught, false);
+                }
+            }
+
+            // The directories were stored under their last path segment (exceptions are ignored).
+            foreach (string dir in new[]
+                                   {
+                                        MachineParameters.XYTableMapDataDir,
+                                        MachineParameters.ResultcodeImagesDir,
+                                        MachineParameters.ReportDir,
+                                        MachineParameters.CalResultsDir,
+                                        Path.Combine(Utils.BaseDir, "Cameras"),
+                                        Path.Combine(Utils.BaseDir, "CameraCalibrationReports"),
+                                        Path.Combine(Utils.BaseDir, "SecsGem"),
+                                        MachineParameters.AutoPrintDir
+                                    })
+            {
+                try
+                {
+                    string backupDir = Path.Combine(workingDirectory, Path.GetFileName(dir));
+                    if (Directory.Exists(backupDir))
+                    {
+                        foreach (string file in Directory.GetFiles(backupDir, "*", SearchOption.AllDirectories))
+                        {
+                            string target = Path.Combine(dir, file.Substring(backupDir.Length).TrimStart(Path.DirectorySeparatorChar));
+                            Directory.CreateDirectory(Path.GetDirectoryName(target));
+                            File.Copy(file, target, true);
+                        }
+                    }
+                }
+                catch (Exception exceptionCaught)
+                {
+                    Utils.HandleException(exceptionCaught, false);
+                }
+            }
+
+            // The database backup lies directly in Database; its subdirectories only hold the XML
+            // exports. A backup made without the database restores no database.
+            string dirWithDbFiles = Path.Combine(workingDirectory, "Database");
+            if (Directory.Exists(dirWithDbFiles) && Directory.GetFiles(dirWithDbFiles).Length > 0)
+            {
+                RestoreDatabase(dirWithDbFiles);
+            }
+
+            Utils.ReportProgress(string.Format("Restored system files from '{0}'", sourceDirectory));
         }
 
         /// <summary>

@@ -47,8 +47,10 @@ using WELRORA.SigmaInterfaces.Images;
 using WELRORA.CondorSigma.Screens.PrepareTests;
 using System.ComponentModel.Composition;
 using Xceed.Wpf.DataGrid.Settings;
+using WELRORA.SPCDatabase;
 using WELRORA.SPCDatabase.Support;
 using WELRORA.SharedClasses;
+using WELRORA.SharedClasses.Users;
 using Xceed.Wpf.DataGrid.Views;
 using System.Reflection.Emit;
 using WELRORA.SharedClasses.Screens;
@@ -402,7 +404,7 @@ namespace WELRORA.CondorSigma
         }
 
         private readonly ThreadStatsLogger threadStatsLogger;
-        private readonly IDialogService _dialogService;
+        private IDialogService _dialogService;
         private readonly CondorSigmaObjectFactory4MEFWithDeserializationSupport _objectFactory;
 
         private IDataRepository _repository;
@@ -569,8 +571,8 @@ namespace WELRORA.CondorSigma
         }
 
         private PluggableDeviceFactory.PluggableDeviceFactory pluggableDeviceFactory;
-        private readonly List<ITweezer> tweezers;
-        private readonly List<ICameraApi> cameras;
+        private List<ITweezer> tweezers;
+        private List<ICameraApi> cameras;
         public static SolidColorBrush WELRORA_Red_Color;
 
         private int _nrOfErrors;

@@ -4,11 +4,9 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Windows;
-using WelroRa.Framework.Core;
 using WELRORA.BridgeInterfaces;
 using WELRORA.SigmaInterfaces;
 using WELRORA.UtilsManaged;
-using WELRORA.UtilsManaged.Utils;
 using WELRORA.UtilsManaged45;
 
 namespace WELRORA.CondorSigma
@@ -257,7 +255,7 @@ namespace WELRORA.CondorSigma
 			string halconDir, byte[] currentProgram, out byte[] editedProgram, out StagePosition stagePosition, out byte[] cameraParameters)
 		{
 			cameraParameters = null;
-			stagePosition = StagePosition.invalid;
+			stagePosition = StagePosition.Undefined;
 			editedProgram = currentProgram;
 			string picturePath = null;
 

@@ -7,7 +7,7 @@ using System.Windows.Threading;
 using Syncfusion.Windows.Chart;
 using System.Windows.Shapes;
 using WELRORA.SigmaInterfaces;
-using WELRORA.UtilsManaged.Utils;
+using WELRORA.UtilsManaged;
 
 
 namespace WELRORA.CondorSigma

@@ -2,7 +2,6 @@ using System;
 using System.Windows.Data;
 using System.Windows.Media;
 using System.Globalization;
-using WELRORA.SharedClasses;
 
 namespace WELRORA.CondorSigma
 {

@@ -400,7 +400,7 @@ namespace WELRORA.CondorSigma
                                     Window.GetWindow(this),
                                     CondorSigma.Resources.AutomationScreen_RunAutomationAlreadyActiveMessage,
                                     CondorSigma.Resources.AutomationScreen_RunAutomationAlreadyActiveMessageTitle,
-                                    MessageBoxButton.OK);
+                                    MessageBoxButton.OK, MessageBoxImage.None, MessageBoxResult.OK);
 
                                 /* give the run window Focus */
                                 ServicesToRunAutomation.ShowRunWindow(Window.GetWindow(this));
@@ -923,7 +923,7 @@ namespace WELRORA.CondorSigma
                         await Task.Factory
                             .StartNew(() =>
                                 {
-                                    Utils45.LogStartBackgroundTask(parsedEventArgs: null);
+                                    Utils45.LogStartBackgroundTask();
                                     foreach (var singleSelectedItem in selectedItems)
                                     {
                                         try
@@ -1173,7 +1173,7 @@ namespace WELRORA.CondorSigma
                             Window.GetWindow(this),
                             CondorSigma.Resources.AutomationScreen_RunAutomationAlreadyActiveMessage,
                             CondorSigma.Resources.AutomationScreen_RunAutomationAlreadyActiveMessageTitle,
-                            MessageBoxButton.OK);
+                            MessageBoxButton.OK, MessageBoxImage.None, MessageBoxResult.OK);
 
                         /* give the run window Focus */
                         ServicesToRunAutomation.ShowRunWindow(Window.GetWindow(this));

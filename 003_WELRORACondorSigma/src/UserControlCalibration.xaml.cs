@@ -27,7 +27,7 @@ using CalibrationMeasurement = WELRORA.SharedClasses.Calibration.CalibrationMeas
 using static WELRORA.CondorSigma.CalibrationHelpers;
 using WELRORA.SPCModel;
 using WELRORA.XceedDatagridExtensions;
-using WELRORA.ReportGeneratorUtilsStimulsoft;
+using WELRORA.ReportGeneratorUtilsStimulSoft;
 using WELRORA.Statistics;
 
 namespace WELRORA.CondorSigma
@@ -1122,7 +1122,7 @@ namespace WELRORA.CondorSigma
                                 var coefficients = new double[nrofpoints];
                                 var calculatedvals = new double[averagedADC.Length];
                                 coefficients[0] = 0;
-                                coefficients[1] = setpoints[0] / averagedADC[0];
+                                coefficients[1] = setpoints[1] / averagedADC[1];
                                 for(int i = 0; i < coefficients.Length; i++)
                                 {
                                     System.Diagnostics.Trace.WriteLine("Coefficient Nr : " + i.ToString() + " value: " + coefficients[i].ToString());

@@ -259,7 +259,7 @@ namespace WELRORA.CondorSigma
                     // A null stage position is passed on as null rather than cast, so grading runs
                     // without a position.
                     StagePosition? pos = _rcod.RCOD_StagePosition != null ? (StagePosition)_rcod.RCOD_StagePosition : null as StagePosition?; 
-                    double gradingPercentage = AutoGradeControl.GetAutoGradingPercentage(_rcod.RCOD_AutogradeScript, pos, _rcod.RCOD_CameraParameters);                                        
+                    AutoGradeControl.GetAutoGradingPercentage(_rcod.RCOD_AutogradeScript, pos, _rcod.RCOD_CameraParameters);                                        
                 }
             }
             catch (Exception ex)

@@ -9,7 +9,6 @@ using WELRORA.UtilsManaged;
 using WELRORA.ResultCodesCore;
 using System.Collections.ObjectModel;
 using WELRORA.SigmaInterfaces;
-using Xceed.Wpf.DataGrid.Converters;
 using WELRORA.SharedClasses;
 using System.Xaml;
 using WELRORA.UtilsManaged45;

@@ -7,7 +7,6 @@ using System.Windows.Controls;
 using WELRORA.SPCDatabase;
 using WELRORA.UtilsManaged;
 using WELRORA.UtilsManaged45;
-using WELRORA.XsfTypes;
 using WELRORA.SharedClasses;
 
 namespace WELRORA.CondorSigma

@@ -6,6 +6,7 @@ using System.ComponentModel;
 using WELRORA.UtilsManaged;
 using WELRORA.UtilsManaged45;
 using System.Threading.Tasks;
+using WELRORA.SPCDatabase;
 
 namespace WELRORA.CondorSigma
 {

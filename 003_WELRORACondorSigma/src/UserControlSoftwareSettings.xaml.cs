@@ -12,8 +12,8 @@ using Microsoft.Win32;
 using WELRORA.SigmaInterfaces;
 using WELRORA.UtilsManaged;
 using WELRORA.UtilsManaged45;
-using WELRORA.SigmaDB;
 using System.Xml;
+using WELRORA.SPCDatabase;
 
 namespace WELRORA.CondorSigma
 {
@@ -112,7 +112,7 @@ namespace WELRORA.CondorSigma
             try
             {
                 // get a list with all the methods to determine concentricity correction parameters
-                AvailableAlgorithmsToDetermineConcentricityCorrectionParameters = GetAvailableMethodsForGettingConcentricityCorrection(true, true);
+                AvailableAlgorithmsToDetermineConcentricityCorrectionParameters = GetAvailableMethodsForGettingConcentricityCorrection(true, MachineParameters.WireDetect?.CheckIfAvailable() == true);
                 if (!string.IsNullOrEmpty(MachineParameters.SelectedAlgorithmToDetermineConcentricityCorrectionParameter))
                 {
                     // A stored name that matches no available method gives a null selection,

@@ -1,3 +1,4 @@
+using AutomationConverter;
 using AutomationModel;
 using AutomationModel.ViewModels;
 using System;
@@ -59,7 +60,7 @@ namespace WELRORA.CondorSigma
         public WindowAutomationEditor(ITester tester, MACR_Automations automation, IRemoteHost reportRecipeChanges, Window mainWindow, IUserRightsEvaluator userRightsEvaluator, bool startInEasyEditor = false)
             : this()
         {
-            Utils45.LogFunctionCall("'" + automation.MACR_AutomationName + "'", this.GetType());
+            Utils45.LogFunctionCall("'" + automation.MACR_AutomationName + "'", this.GetType(), ".ctor");
 
             _tester = tester;
             _userRightsEvaluator = userRightsEvaluator;
@@ -84,11 +85,11 @@ namespace WELRORA.CondorSigma
                 throw new CondorSigmaException("An automation edit window is already opened", ApplicationErrors.AUTOMATION_EDIT_WINDOW_ALREADY_OPEN);
             }
 
-            List<System.Windows.Controls.UserControl> controls = tester.GetCameraControlsForAutomationEditor();
+            List<System.Windows.UIElement> controls = tester.GetCameraControlsForAutomationEditor();
             if (controls != null && controls.Count > 0)
             {
                 Panel_CameraControls.Visibility = System.Windows.Visibility.Visible;
-                foreach (System.Windows.Controls.UserControl item in controls)
+                foreach (System.Windows.UIElement item in controls)
                 {
                     Panel_CameraControls.Children.Add(item);
                 }
@@ -147,7 +148,7 @@ namespace WELRORA.CondorSigma
                         }
                         else
                         {
-                            ((ITesterSupportForEditingMethods)tester).GetJoystickButtonFuctionalityHandler().DisableJoystickButtons(disabled: false);
+                            ((ITesterSupportForEditingMethods)tester).GetJoystickButtonFuctionalityHandler().DisableJoystickButtons(disable: false);
                         }
                         // Updated only after the steps above succeed. If they throw, the old index
                         // remains the reference for the next change.
@@ -168,7 +169,7 @@ namespace WELRORA.CondorSigma
                     // before it is disposed. The joystick is re-enabled and the edit-window flag
                     // is cleared even when the window closes from the Program tab.
                     this.NoTaskUnloadAutomationProgram(closing: true);
-                    ((ITesterSupportForEditingMethods)tester).GetJoystickButtonFuctionalityHandler().DisableJoystickButtons(disabled: false);
+                    ((ITesterSupportForEditingMethods)tester).GetJoystickButtonFuctionalityHandler().DisableJoystickButtons(disable: false);
                     helperClassToKeepTrackOfOpenAutomationWindows.AnAutomationEditWindowOpen = false;
                     Properties.Settings.Default.PlacementWindowAutomationEditor = Utils.SerializeWindowPlacement(this);
                     Properties.Settings.Default.Save();

@@ -92,13 +92,13 @@ namespace WELRORA.CondorSigma
 
 
 
-        private static List<EnOperatorLevel> GetAllowedLevels()
+        private static List<User.OperatorLevels> GetAllowedLevels()
         {
-            return new List<EnOperatorLevel>
+            return new List<User.OperatorLevels>
             {
-                EnOperatorLevel.Operator,
-                EnOperatorLevel.Expert,
-                EnOperatorLevel.Engineer 
+                User.OperatorLevels.Operator,
+                User.OperatorLevels.Expert,
+                User.OperatorLevels.Engineer 
             };
         }
 

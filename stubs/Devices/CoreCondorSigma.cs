@@ -39,6 +39,9 @@ namespace WELRORA.CoreCondorSigma
         private readonly SimulatedJoystickButtons _joystickButtons = new SimulatedJoystickButtons();
         private readonly SimulatedPeripherals _peripherals = new SimulatedPeripherals();
         private readonly SimulatedWorkholder _workholder = new SimulatedWorkholder();
+        private readonly List<SimulatedLinearAxis> _axesLinear = new List<SimulatedLinearAxis> { new SimulatedLinearAxis(LinearAxis.X), new SimulatedLinearAxis(LinearAxis.Y), new SimulatedLinearAxis(LinearAxis.Z) };
+        private readonly Dictionary<LinearAxis, double> _stagePower = new Dictionary<LinearAxis, double>();
+        private bool _headMounted = true;
         private CancellationTokenSource _abort = new CancellationTokenSource();
         private int _runningActions;
         private bool _machineBusy, _runningAutomation, _abortInProgress, _joysticksEnabled = true, _rightEdgeDetected, _filterBeforeCalibration;
@@ -72,11 +75,47 @@ namespace WELRORA.CoreCondorSigma
 
         public event EventHandler<StagePositionChangedEventArgs> StagePositionChanged;
 
+        public event EventHandler MeasurementFinished;
+
+        public event EventHandler MuChanged;
+
+        public event EventHandler<ActiveSensorAssemblyChangedEventArgs> ActiveSensorAssemblyChanged;
+
         public SimulatedTesterConfiguration Configuration { get; } = new SimulatedTesterConfiguration();
 
         public string SerialNumber
         {
             get { return Configuration.SerialNumber; }
+        }
+
+        /// <summary>
+        /// The simulation needs no connection, so it is always connected.
+        /// </summary>
+        public bool IsConnected
+        {
+            get { return true; }
+        }
+
+        /// <summary>
+        /// What StoreConfiguration last kept: the values the setup screens change, by name.
+        /// </summary>
+        public Dictionary<string, double> StoredConfiguration { get; } = new Dictionary<string, double>();
+
+        /// <summary>
+        /// Keeps the axis scaling factors, the safe Z height and the RMU rotation height, as the
+        /// real tester writes them to its configuration file.
+        /// </summary>
+        public void StoreConfiguration()
+        {
+            lock (_sync)
+            {
+                foreach (var axis in _axesLinear)
+                {
+                    StoredConfiguration["ScalingFactor" + axis.Axis] = axis.ScalingFactor;
+                }
+                StoredConfiguration[nameof(Configuration.SafeZHeight)] = Configuration.SafeZHeight;
+                StoredConfiguration[nameof(Configuration.RmuRotationZ)] = Configuration.RmuRotationZ;
+            }
         }
 
         #region State
@@ -174,6 +213,28 @@ namespace WELRORA.CoreCondorSigma
         }
 
         /// <summary>
+        /// Runs the action as a busy tester action; it does not start during an abort or once the token is cancelled.
+        /// </summary>
+        public void PerformAction(Action action, CancellationToken cancellationToken = default(CancellationToken))
+        {
+            cancellationToken.ThrowIfCancellationRequested();
+            if (AbortInProgress)
+            {
+                throw new OperationCanceledException("An abort is in progress.");
+            }
+            CheckIfAllMovesAreAllowed();
+            Interlocked.Increment(ref _runningActions);
+            try
+            {
+                WrapAroundBusy(action, true);
+            }
+            finally
+            {
+                Interlocked.Decrement(ref _runningActions);
+            }
+        }
+
+        /// <summary>
         /// Simulated moves complete at once, so no motion is left to stop.
         /// </summary>
         public void StopMotion()
@@ -258,6 +319,47 @@ namespace WELRORA.CoreCondorSigma
             XYTableMapEnabled = useTableMap;
         }
 
+        public IList<IAxisLinear> AxesLinear
+        {
+            get { return _axesLinear.Cast<IAxisLinear>().ToList(); }
+        }
+
+        public void SetLinearStageScalingFactorAxis(IAxisLinear axis, double scalingFactor)
+        {
+            var own = axis as SimulatedLinearAxis;
+            if (own == null || !_axesLinear.Contains(own))
+            {
+                throw new ArgumentException("The axis is not one of this tester's.", nameof(axis));
+            }
+            if (scalingFactor <= 0 || double.IsNaN(scalingFactor) || double.IsInfinity(scalingFactor))
+            {
+                throw new ArgumentOutOfRangeException(nameof(scalingFactor), scalingFactor, "A scaling factor must be a positive number.");
+            }
+            own.ScalingFactor = scalingFactor;
+        }
+
+        /// <summary>
+        /// The holding power each axis was last prepared for (the maximum force of the test; 0 at rest).
+        /// </summary>
+        public IDictionary<LinearAxis, double> StagePower
+        {
+            get { lock (_sync) { return new Dictionary<LinearAxis, double>(_stagePower); } }
+        }
+
+        public void PrepareStages(double maxForce, List<LinearAxis> axes, bool onlyWhenChanged)
+        {
+            lock (_sync)
+            {
+                foreach (var axis in axes ?? Enum.GetValues(typeof(LinearAxis)).Cast<LinearAxis>().ToList())
+                {
+                    if (!onlyWhenChanged || !_stagePower.TryGetValue(axis, out double power) || power != maxForce)
+                    {
+                        _stagePower[axis] = maxForce;
+                    }
+                }
+            }
+        }
+
         public void EnableAxis(LinearAxis axis, bool enable)
         {
             lock (_sync)
@@ -298,6 +400,15 @@ namespace WELRORA.CoreCondorSigma
             }
         }
 
+        /// <summary>
+        /// The simulated axes have no table map or corrections, so this is the position itself;
+        /// moveZSeparately makes no difference to reading it.
+        /// </summary>
+        public Position GetPositionRaw(bool isRelative = false, bool moveZSeparately = false)
+        {
+            return GetPosition(isRelative);
+        }
+
         public void ResetRelativePositions()
         {
             lock (_sync)
@@ -314,7 +425,49 @@ namespace WELRORA.CoreCondorSigma
 
         public void GotoPositionMaxSpeed(Position position)
         {
+            var withAxes = position as PositionWithEnabledAxes;
+            if (withAxes == null)
+            {
+                MoveTo(position, true);
+                return;
+            }
+            var target = GetPosition();
+            target.x = withAxes.MoveX ? withAxes.x : target.x;
+            target.y = withAxes.MoveY ? withAxes.y : target.y;
+            target.z = withAxes.MoveZ ? withAxes.z : target.z;
+            target.p = withAxes.p;
+            MoveTo(target, withAxes.MoveP);
+        }
+
+        public void GotoPosition(Position position, Velocity velocity)
+        {
             MoveTo(position, true);
+        }
+
+        /// <summary>
+        /// Up to the safe height, across to the point, and back down to the z it started at.
+        /// </summary>
+        public void MoveToPositionSafeZHeight(System.Windows.Point position)
+        {
+            var target = GetPosition();
+            target.x = position.X;
+            target.y = position.Y;
+            MoveWithFlyHeight(target, false, Configuration.SafeZHeight);
+        }
+
+        public void UpdateSafeZHeight()
+        {
+            Configuration.SafeZHeight = GetPosition().z;
+        }
+
+        public double AbsPositionRmuRotationZ
+        {
+            get { return Configuration.RmuRotationZ; }
+        }
+
+        public void UpdateRmuRotationHeightToCurrent()
+        {
+            Configuration.RmuRotationZ = GetPosition().z;
         }
 
         public void GetMaxSpeeds(out double maxXspeed, out double maxYspeed, out double maxZspeed)
@@ -427,6 +580,11 @@ namespace WELRORA.CoreCondorSigma
         {
             ToolClamped = clamp;
         }
+
+        public void DisableToolProtection()
+        {
+            ToolProtection = null;
+        }
         #endregion
 
         #region Stage positions
@@ -443,6 +601,11 @@ namespace WELRORA.CoreCondorSigma
         public StagePosition StagePositionForPicturesAfterMeasurement
         {
             get { return Configuration.StagePositionForPicturesAfterMeasurement; }
+        }
+
+        public StagePosition StagePositionForPicturesOfDie
+        {
+            get { return Configuration.StagePositionForPicturesOfDie; }
         }
 
         public bool OptimizeMuWhenMovingToCameraPosition
@@ -482,14 +645,14 @@ namespace WELRORA.CoreCondorSigma
 
         public void ToStagePosition(StagePosition stagePosition, double? safeZHeight = null)
         {
-            ToStagePosition(GetPosition(), stagePosition, safeZHeight ?? Configuration.SafeZHeight, null, OptimizeMuWhenMovingToCameraPosition);
+            ToStagePosition(GetPosition(), stagePosition, safeZHeight, null, OptimizeMuWhenMovingToCameraPosition);
         }
 
         /// <summary>
         /// The position is taken as seen from the current stage position (the tool position when the
         /// stage is there); the target is that spot seen from the new stage position.
         /// </summary>
-        public void ToStagePosition(Position position, StagePosition stagePosition, double safeZHeight, BaseXYZVector programmedToolToCameraOffset = null, bool optimizeMeasurementUnit = false)
+        public void ToStagePosition(Position position, StagePosition stagePosition, double? safeZHeight = null, BaseXYZVector programmedToolToCameraOffset = null, bool optimizeMeasurementUnit = false)
         {
             if (stagePosition == StagePosition.Undefined)
             {
@@ -501,7 +664,7 @@ namespace WELRORA.CoreCondorSigma
             {
                 _measurementUnit.OptimizeForCameraPosition(true);
             }
-            MoveWithFlyHeight(Position.AddOffset(toolPosition, offset), true, safeZHeight);
+            MoveWithFlyHeight(Position.AddOffset(toolPosition, offset), true, safeZHeight ?? Configuration.SafeZHeight);
             SetStagePosition(stagePosition);
         }
 
@@ -583,6 +746,23 @@ namespace WELRORA.CoreCondorSigma
             var stagePosition = _cameras.FirstOrDefault(c => c.Value == camera).Key;
             double focusZ = Configuration.SurfaceZ + OffsetFor(stagePosition, _measurementUnit.ActiveSensorAssembly).z;
             MoveTo(new Position(start) { z = Math.Abs(focusZ - start.z) <= travel / 2 ? focusZ : start.z }, false);
+        }
+
+        /// <summary>
+        /// Brings each tool position under the camera of the stage position (via the safe height)
+        /// and saves a picture; the offsets are the camera's pixel sizes.
+        /// </summary>
+        public void TakePictureAtToolPosition(StagePosition stagePosition, List<PositionAndFilename> positionsAndFilenames, out double xOffset, out double yOffset)
+        {
+            var camera = CameraFromStagePosition(stagePosition) ?? throw new NoCameraAssignedException($"No camera at stage position {stagePosition}.");
+            var offset = OffsetFor(stagePosition, _measurementUnit.ActiveSensorAssembly);
+            foreach (var item in positionsAndFilenames ?? new List<PositionAndFilename>())
+            {
+                MoveWithFlyHeight(Position.AddOffset(item.Position, offset), false, Configuration.SafeZHeight);
+                SetStagePosition(stagePosition);
+                camera.TakePicture(item.Filename);
+            }
+            camera.GetPixelSizes(out xOffset, out yOffset);
         }
 
         public void TakePictureGetOffsetOfFiducialInInMeters(CancellationToken cancellationToken, ICameraApi camera, out double offsetX, out double offsetY, bool autofocus)
@@ -720,22 +900,31 @@ namespace WELRORA.CoreCondorSigma
             _joystickSpeeds = speeds.ToList();
         }
 
-        public void WrapAroundJoyStick(Action action, bool join = false, bool disableJoysticks = true, bool enableJoysticksAfterwards = false)
+        /// <summary>
+        /// There is no operator in the simulation: the warning goes to the trace and nothing asks
+        /// to cancel. With abort the action does not start during an abort.
+        /// </summary>
+        public void WrapAroundJoyStick(Action action, bool warning = false, bool abort = false, bool cancel = false, bool join = true)
         {
+            if (abort && AbortInProgress)
+            {
+                throw new OperationCanceledException("An abort is in progress.");
+            }
+            if (warning)
+            {
+                System.Diagnostics.Trace.WriteLine($"{SerialNumber}: the stage moves, joysticks are disabled meanwhile.");
+            }
             Action run = () =>
             {
                 bool wasEnabled = JoysticksEnabled;
-                if (disableJoysticks)
-                {
-                    EnableJoysticks(false, false);
-                }
+                EnableJoysticks(false, false);
                 try
                 {
                     action();
                 }
                 finally
                 {
-                    EnableJoysticks(enableJoysticksAfterwards || (disableJoysticks ? wasEnabled : JoysticksEnabled), false);
+                    EnableJoysticks(wasEnabled, false);
                 }
             };
             if (join)
@@ -746,6 +935,23 @@ namespace WELRORA.CoreCondorSigma
             {
                 Task.Run(run).ContinueWith(t => System.Diagnostics.Trace.WriteLine(t.Exception), TaskContinuationOptions.OnlyOnFaulted);
             }
+        }
+
+        /// <summary>
+        /// To the taught tool position via the safe height; p stays where it is.
+        /// </summary>
+        public void MoveToSensorSpecificPosition(BaseXYZVector position, string description)
+        {
+            if (position == null)
+            {
+                throw new ArgumentNullException(nameof(position), $"No {description} position is taught.");
+            }
+            var target = GetPosition();
+            target.x = position.x;
+            target.y = position.y;
+            target.z = position.z;
+            MoveWithFlyHeight(target, false, Configuration.SafeZHeight);
+            SetStagePosition(StagePosition.ToolPosition);
         }
 
         public void WrapAroundEnabledJoyStick(Action action)
@@ -827,6 +1033,41 @@ namespace WELRORA.CoreCondorSigma
 
         public bool CalibrationMode { get; private set; }
 
+        public bool HeadMounted
+        {
+            get { return _headMounted; }
+        }
+
+        /// <summary>
+        /// Mounts or unmounts the simulated measurement unit, as an operator does by hand.
+        /// </summary>
+        public void SetHeadMounted(bool mounted)
+        {
+            if (_headMounted != mounted)
+            {
+                _headMounted = mounted;
+                OnPropertyChanged(nameof(HeadMounted));
+                MuChanged?.Invoke(this, EventArgs.Empty);
+            }
+        }
+
+        public int AccuracyInBits
+        {
+            get { return Configuration.AccuracyInBits; }
+        }
+
+        public UIElement GetUIElementNoMeasurementUnitMounted(double width, double height)
+        {
+            return new Border
+            {
+                Width = width,
+                Height = height,
+                BorderBrush = System.Windows.Media.Brushes.Gray,
+                BorderThickness = new Thickness(1),
+                Child = new TextBlock { Text = "No measurement unit mounted", HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center }
+            };
+        }
+
         public bool SensorFilterApplied { get; private set; } = true;
 
         /// <summary>
@@ -865,8 +1106,18 @@ namespace WELRORA.CoreCondorSigma
             {
                 LinearAxisMoveAbsolute(LinearAxis.Z, safeZHeight, 0);
             }
+            bool changed = _measurementUnit.PositionIndexActiveSensor != position;
             _measurementUnit.PositionIndexActiveSensor = position;
             OnPropertyChanged(nameof(CurrentlyActiveSensorAssembly));
+            if (changed)
+            {
+                ActiveSensorAssemblyChanged?.Invoke(this, new ActiveSensorAssemblyChangedEventArgs(CurrentlyActiveSensorAssembly));
+            }
+        }
+
+        public void SelectSensorByPosition(int position, bool moveToSafeHeight)
+        {
+            SelectSensorByPosition(position, moveToSafeHeight, Configuration.SafeZHeight);
         }
 
         public int? GetSelectSensorFromPositionListWindow(Window owner, List<int> positions)
@@ -930,6 +1181,31 @@ namespace WELRORA.CoreCondorSigma
         /// </summary>
         public IMeasurement ExecMethod(IMethod method, IEvaluator evaluator)
         {
+            var measurement = Test(method, evaluator);
+            MeasurementFinished?.Invoke(this, EventArgs.Empty);
+            return measurement;
+        }
+
+        /// <summary>
+        /// As the other overload without evaluation; findSurface first lowers the tool onto the
+        /// simulated surface; only a stored measurement counts as a finished test.
+        /// </summary>
+        public IMeasurement ExecMethod(IMethod method, bool prelift, bool findSurface, bool storeMeasurement)
+        {
+            if (findSurface)
+            {
+                FindSurface(new TouchdownParameters { MaxDistanceFindSurface = Math.Max(0, Configuration.SurfaceZ - GetPosition().z) }, _abort.Token);
+            }
+            var measurement = Test(method, null);
+            if (storeMeasurement && !prelift)
+            {
+                MeasurementFinished?.Invoke(this, EventArgs.Empty);
+            }
+            return measurement;
+        }
+
+        private IMeasurement Test(IMethod method, IEvaluator evaluator)
+        {
             CheckIfAllMovesAreAllowed();
             var sensorAssembly = _measurementUnit.ActiveSensorAssembly;
             if (method is IMethodRequiringBondTester && (sensorAssembly == null || !sensorAssembly.IsValid() || !method.IsSensorAssemblySuitable(sensorAssembly)))
@@ -948,6 +1224,13 @@ namespace WELRORA.CoreCondorSigma
             var measurement = method.GetEmptyMethodMeasurement(this, method, axes, DateTimeOffset.Now) ?? new SimulatedMeasurement();
             measurement.SensorAssembly = sensorAssembly;
             measurement.StartPosition = GetPosition(true, true);
+            if (measurement is SimulatedMeasurement simulated)
+            {
+                simulated.Method = method;
+                simulated.TestPosition = GetPosition();
+                simulated.SensorTemperature = Configuration.SensorTemperature;
+                simulated.SensorTemperatureADC = Configuration.SensorTemperatureADC;
+            }
             if (!measurement.TestResults.OfType<TestResultSingleDouble>().Any())
             {
                 var definitions = method.TestResultDefinitions?.Count > 0 ? method.TestResultDefinitions : new List<TestResultDefinition> { new TestResultDefinition() };
@@ -967,6 +1250,50 @@ namespace WELRORA.CoreCondorSigma
                 measurementAOI.Evaluate(evaluator);
             }
             return measurement;
+        }
+        #endregion
+
+        #region Setup screens
+        public UIElement GetUIElementTesterPicture()
+        {
+            return new Border
+            {
+                BorderBrush = System.Windows.Media.Brushes.Gray,
+                BorderThickness = new Thickness(1),
+                Padding = new Thickness(8),
+                Child = new TextBlock { Text = $"Simulated CondorSigma {SerialNumber}", HorizontalAlignment = HorizontalAlignment.Center }
+            };
+        }
+
+        /// <summary>
+        /// The scaling factor of each linear axis, editable.
+        /// </summary>
+        public UIElement GetUIElementTesterAxisSettings()
+        {
+            var panel = new StackPanel();
+            foreach (var axis in _axesLinear)
+            {
+                var box = new TextBox { MinWidth = 80, Margin = new Thickness(2), DataContext = axis };
+                box.SetBinding(TextBox.TextProperty, new System.Windows.Data.Binding(nameof(SimulatedLinearAxis.ScalingFactor)) { Mode = System.Windows.Data.BindingMode.TwoWay });
+                panel.Children.Add(new StackPanel { Orientation = Orientation.Horizontal, Children = { new TextBlock { Text = $"Scaling factor {axis.Axis}", Width = 140, VerticalAlignment = VerticalAlignment.Center }, box } });
+            }
+            return panel;
+        }
+
+        /// <summary>
+        /// The safe Z height, the RMU rotation height and the park position.
+        /// </summary>
+        public UIElement GetUIElementTesterSpecialPositions()
+        {
+            return new StackPanel
+            {
+                Children =
+                {
+                    new TextBlock { Text = $"Safe Z height: {Configuration.SafeZHeight} m" },
+                    new TextBlock { Text = $"RMU rotation Z: {Configuration.RmuRotationZ} m" },
+                    new TextBlock { Text = $"Park position: {Configuration.ParkPosition}" }
+                }
+            };
         }
         #endregion
 

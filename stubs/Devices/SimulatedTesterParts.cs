@@ -11,6 +11,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using WELRORA.CondorSigma;
+using WELRORA.SharedClasses.Calibration;
 using WELRORA.SigmaInterfaces;
 
 namespace WELRORA.CoreCondorSigma
@@ -80,6 +81,25 @@ namespace WELRORA.CoreCondorSigma
         public double[] MaxJoystickSpeeds { get; set; } = { 0.02, 0.02, 0.005, 90 };
 
         public int AbortIdleTimeoutMilliseconds { get; set; } = 5000;
+
+        /// <summary>
+        /// The z at which the measurement unit can rotate.
+        /// </summary>
+        public double RmuRotationZ { get; set; }
+
+        /// <summary>
+        /// The resolution of the force ADC.
+        /// </summary>
+        public int AccuracyInBits { get; set; } = 16;
+
+        public StagePosition StagePositionForPicturesOfDie { get; set; } = StagePosition.Camera;
+
+        /// <summary>
+        /// The sensor temperature in °C and as ADC counts.
+        /// </summary>
+        public double SensorTemperature { get; set; } = 23;
+
+        public double SensorTemperatureADC { get; set; } = 2300;
     }
 
     /// <summary>
@@ -207,6 +227,26 @@ namespace WELRORA.CoreCondorSigma
         {
             _homeP();
         }
+
+        /// <summary>
+        /// A box per sensor position with the sensor's name; the active one is highlighted.
+        /// </summary>
+        public UIElement GetUserControlMUPicture(double width, double height)
+        {
+            var grid = new System.Windows.Controls.Primitives.UniformGrid { Rows = 1, Width = width, Height = height };
+            for (int i = 0; i < SensorAssemblies.Length; i++)
+            {
+                grid.Children.Add(new Border
+                {
+                    Margin = new Thickness(2),
+                    BorderThickness = new Thickness(1),
+                    BorderBrush = System.Windows.Media.Brushes.Gray,
+                    Background = i == PositionIndexActiveSensor ? System.Windows.Media.Brushes.LightGreen : System.Windows.Media.Brushes.White,
+                    Child = new TextBlock { Text = $"{i + 1}: {SensorAssemblies[i]?.Name ?? "-"}", TextWrapping = TextWrapping.Wrap, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center }
+                });
+            }
+            return grid;
+        }
     }
 
     /// <summary>
@@ -220,6 +260,31 @@ namespace WELRORA.CoreCondorSigma
             Sensor = sensor;
             ForceRange = forceRange;
             ToolToCameraCorrection = toolToCameraCorrection ?? new BaseXYZVector();
+            if (sensor != null && sensor.MaxValue == 0)
+            {
+                sensor.MaxValue = forceRange;
+            }
+        }
+
+        public double MaxValue
+        {
+            get { return Sensor?.MaxValue ?? 0; }
+        }
+
+        /// <summary>
+        /// Name, serial number and force range; from display level 2 also the sensor's correction of the camera offset.
+        /// </summary>
+        public UIElement GetUIElementSensorAssemblyInfoOperator(IUserRightsEvaluator userRightsEvaluator, int displayLevel, bool readOnly)
+        {
+            var panel = new StackPanel { IsEnabled = !readOnly };
+            panel.Children.Add(new TextBlock { Text = Name });
+            panel.Children.Add(new TextBlock { Text = "Serial number: " + GetSensorSerialNumber() });
+            panel.Children.Add(new TextBlock { Text = $"Force range: {ForceRange} N" });
+            if (displayLevel >= 2)
+            {
+                panel.Children.Add(new TextBlock { Text = "Tool to camera correction: " + ToolToCameraCorrection });
+            }
+            return panel;
         }
 
         public string Name { get; }
@@ -273,6 +338,27 @@ namespace WELRORA.CoreCondorSigma
         public string SerialNumber { get; }
 
         public double ZeroOffset { get; set; } = 0.002;
+
+        public double MaxValue { get; set; }
+
+        /// <summary>
+        /// Starts as the identity (a count is a newton), as an uncalibrated sensor.
+        /// </summary>
+        public ICalibrationData CalibrationData { get; set; } = new BaseCalibrationData { Coefficients = new double[] { 0, 1 } };
+
+        public ITemperatureCalibrationData TemperatureCalibrationData { get; set; } = new TemperatureCalibrationData();
+
+        /// <summary>
+        /// Keeps the coefficients in polynomial calibration data (replacing other kinds) and
+        /// stamps the calibration time.
+        /// </summary>
+        public void SetCalibrationValues(double[] coefficients)
+        {
+            var data = CalibrationData as ICalibrationDataPolynominal ?? new BaseCalibrationData();
+            data.Coefficients = (double[])coefficients.Clone();
+            data.UpdateCalibrationTime();
+            CalibrationData = data;
+        }
     }
 
     /// <summary>
@@ -295,6 +381,17 @@ namespace WELRORA.CoreCondorSigma
         }
 
         public IPAxis Axis { get; } = new SimulatedPAxis();
+
+        /// <summary>
+        /// Up to the full range; cleaning at half of it, within a tenth of it, waiting 2 s.
+        /// </summary>
+        public void GetDefaultParametersCleanToolProcedure(out double maxForce, out double cleanForce, out double maxDifference, out double wait)
+        {
+            maxForce = MaxValue;
+            cleanForce = MaxValue / 2;
+            maxDifference = MaxValue / 10;
+            wait = 2;
+        }
     }
 
     /// <summary>
@@ -308,7 +405,7 @@ namespace WELRORA.CoreCondorSigma
     /// <summary>
     /// A measurement made by the simulated tester.
     /// </summary>
-    public class SimulatedMeasurement : IMeasurement
+    public class SimulatedMeasurement : IMeasurementRequiringBondTester
     {
         public User User { get; set; }
 
@@ -327,6 +424,47 @@ namespace WELRORA.CoreCondorSigma
         public Position StartPosition { get; set; }
 
         public List<ITestResult> TestResults { get; } = new List<ITestResult>();
+
+        public IMethod Method { get; set; }
+
+        /// <summary>
+        /// The tool position at which the test was made.
+        /// </summary>
+        public Position TestPosition { get; set; }
+
+        public double SensorTemperature { get; set; }
+
+        public double SensorTemperatureADC { get; set; }
+
+        /// <summary>
+        /// True once Calculate ran; the simulated results are final from the start.
+        /// </summary>
+        public bool Calculated { get; private set; }
+
+        public void Calculate()
+        {
+            Calculated = true;
+        }
+
+        public Position FindTestPosition()
+        {
+            return TestPosition;
+        }
+    }
+
+    /// <summary>
+    /// A linear stage axis with its scaling factor.
+    /// </summary>
+    public class SimulatedLinearAxis : IAxisLinear
+    {
+        public SimulatedLinearAxis(LinearAxis axis)
+        {
+            Axis = axis;
+        }
+
+        public LinearAxis Axis { get; }
+
+        public double ScalingFactor { get; set; } = 1;
     }
 
     /// <summary>
@@ -426,6 +564,7 @@ namespace WELRORA.CoreCondorSigma
     public class SimulatedJoystickButtons : IJoystickButtonFunctionalityHandler
     {
         private readonly Dictionary<JoystickButtons, ICommand> _commands = new Dictionary<JoystickButtons, ICommand>();
+        private Dictionary<JoystickButtons, ICommand> _remembered;
 
         public bool ButtonsEnabled { get; private set; } = true;
 
@@ -442,6 +581,34 @@ namespace WELRORA.CoreCondorSigma
             lock (_commands)
             {
                 _commands[button] = command;
+            }
+        }
+
+        public void RememberCurrentProgrammableJoystickFunctionality()
+        {
+            lock (_commands)
+            {
+                _remembered = new Dictionary<JoystickButtons, ICommand>(_commands);
+            }
+        }
+
+        /// <summary>
+        /// Binds the remembered commands again; nothing happens when none were remembered.
+        /// </summary>
+        public void RestoreCurrentProgrammableJoystickFunctionality()
+        {
+            lock (_commands)
+            {
+                if (_remembered == null)
+                {
+                    return;
+                }
+                _commands.Clear();
+                foreach (var pair in _remembered)
+                {
+                    _commands[pair.Key] = pair.Value;
+                }
+                _remembered = null;
             }
         }
 

@@ -4,16 +4,23 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Xml;
 using System.Xml.Serialization;
 using WELRORA.CondorSigma;
+using WELRORA.SharedClasses.Calibration;
+using WELRORA.SharedClasses.Users;
+using WELRORA.SigmaInterfaces;
+using WELRORA.UtilsManaged;
 
 namespace WELRORA.SPCDatabase
 {
     /// <summary>
-    /// The one repository of the program. Rows added to a table are numbered by
-    /// SavePendingChanges, as the database numbers new rows when changes are saved.
+    /// The one repository of the program. Automations and methods added to a table are numbered
+    /// by SavePendingChanges, as the database numbers new rows when changes are saved; the
+    /// Insert/Add/Copy members number the rows they make at once, as their callers use the
+    /// number right away.
     /// </summary>
-    public class DataRepository : IDataRepository
+    public partial class DataRepository : IDataRepository
     {
         private static readonly DataRepository _s_instance = new DataRepository();
 
@@ -33,6 +40,7 @@ namespace WELRORA.SPCDatabase
         public List<MACR_ExcludedTesters> MACR_ExcludedTesters { get; } = new List<MACR_ExcludedTesters>();
         public List<METH_Methods> METH_Methods { get; } = new List<METH_Methods>();
         public List<METH_ExcludedTesters> METH_ExcludedTesters { get; } = new List<METH_ExcludedTesters>();
+        public List<FORM_ExcludedTesters> FORM_ExcludedTesters { get; } = new List<FORM_ExcludedTesters>();
         public List<RCGR_ResultcodeGroups> RCGR_ResultcodeGroups { get; } = new List<RCGR_ResultcodeGroups>();
         public List<RCOD_Resultcodes> RCOD_Resultcodes { get; } = new List<RCOD_Resultcodes>();
         public List<SAMP_Samples> SAMP_Samples { get; } = new List<SAMP_Samples>();
@@ -180,6 +188,15 @@ namespace WELRORA.SPCDatabase
             row.METH_MethodSetting = ToXml(method, method.GetType());
         }
 
+        /// <summary>
+        /// The methods that are not deleted, by number; the methods made for automations only with
+        /// includeAutomationMethods.
+        /// </summary>
+        public List<METH_Methods> GetAllMethods(bool includeAutomationMethods)
+        {
+            return METH_Methods.Where(m => !m.METH_Deleted && (includeAutomationMethods || !m.METH_AutomationMethods)).OrderBy(m => m.METH_MethodNr).ToList();
+        }
+
         public ISPCMethods GetSPCMethodByNumber(int methodNr)
         {
             return TryGetMethodByNumber(methodNr);
@@ -234,7 +251,7 @@ namespace WELRORA.SPCDatabase
         /// </summary>
         public int? GetFirstValidMethodforAssembly(ISensorAssembly sensorAssembly, bool includeAutomationMethods)
         {
-            foreach (METH_Methods method in METH_Methods.Where(m => !m.METH_Deleted && (includeAutomationMethods || !m.METH_AutomationMethods)).OrderBy(m => m.METH_MethodNr))
+            foreach (METH_Methods method in GetAllMethods(includeAutomationMethods))
             {
                 IMethod setting = GetMethodSetting(method);
                 if (setting != null && setting.IsSensorAssemblySuitable(sensorAssembly))
@@ -416,6 +433,49 @@ namespace WELRORA.SPCDatabase
             return MEAS_Measurements.Where(m => m.MEAS_SampleNr == sampleNr).OrderBy(m => m.MEAS_MeasurementNr).ToList();
         }
 
+        /// <summary>
+        /// The name of the file, in the results folder, that holds the details of a measurement.
+        /// </summary>
+        public static string MeasurementFileName(int sampleNr, int measurementNr)
+        {
+            return string.Format(CultureInfo.InvariantCulture, "S{0}_M{1}.xml", sampleNr, measurementNr);
+        }
+
+        /// <summary>
+        /// The details of a measurement from its file in the results folder; a missing file throws
+        /// FileNotFoundException.
+        /// </summary>
+        public IMeasurement MeasurementReadDetails(string resultsDir, MEAS_Measurements measurement)
+        {
+            return MeasurementReadDetailsFromFilePath(Path.Combine(resultsDir, MeasurementFileName(measurement.MEAS_SampleNr, measurement.MEAS_MeasurementNr)), true);
+        }
+
+        /// <summary>
+        /// A measurement from a file written by XmlUtils.XmlWriteWithTypeInfoFile: the measurement
+        /// class is in the "type" attribute of the root element, which the class reads itself
+        /// (IXmlSerializable). A missing file throws FileNotFoundException with throwWhenMissing,
+        /// else gives null.
+        /// </summary>
+        public IMeasurement MeasurementReadDetailsFromFilePath(string filePath, bool throwWhenMissing)
+        {
+            if (!File.Exists(filePath))
+            {
+                if (throwWhenMissing)
+                {
+                    throw new FileNotFoundException("Measurement file not found", filePath);
+                }
+                return null;
+            }
+            using (XmlReader reader = XmlReader.Create(filePath))
+            {
+                reader.MoveToContent();
+                Type type = Type.GetType(reader.GetAttribute("type"), true);
+                var measurement = (IXmlSerializable)Activator.CreateInstance(type);
+                measurement.ReadXml(reader);
+                return (IMeasurement)measurement;
+            }
+        }
+
         public MRES_MeasurementResults GetMeasurementResult(int sampleNr, int measurementNr, byte testResultType)
         {
             return MRES_MeasurementResults.FirstOrDefault(r => r.MRES_SampleNr == sampleNr && r.MRES_MeasurementNr == measurementNr && r.MRES_TestResultType == testResultType);
@@ -426,6 +486,61 @@ namespace WELRORA.SPCDatabase
         public List<UGRP_UserGroups> GetAllUserGroups()
         {
             return UGRP_UserGroups.OrderBy(g => g.UGRP_UserGroupNr).ToList();
+        }
+
+        /// <summary>
+        /// The stored authorisations of the group; null when the group has none yet.
+        /// </summary>
+        public UserInterfaceAuthorisations GetUserGroupAuthorisations(UGRP_UserGroups group)
+        {
+            return FromXml<UserInterfaceAuthorisations>(group.UGRP_Authorisations);
+        }
+
+        /// <summary>
+        /// Stores the authorisations in the group.
+        /// </summary>
+        public UGRP_UserGroups SetUserGroupAuthorisations(UGRP_UserGroups group, UserInterfaceAuthorisations authorisations)
+        {
+            group.UGRP_Authorisations = authorisations == null ? null : ToXml(authorisations, typeof(UserInterfaceAuthorisations));
+            return group;
+        }
+
+        /// <summary>
+        /// The user's settings as the program uses them: name, cultures (the current ones when none
+        /// is stored), units and the operator level of the user's group. The password stays in the
+        /// row (encrypted); the maker's own user "welrora" is marked as such.
+        /// </summary>
+        /// <summary>
+        /// Copies the settings into the user's row (the password encrypted, null for none); a user
+        /// not yet stored is added with the next number.
+        /// </summary>
+        public void UserCopyFromSetting(USER_Users user, User setting)
+        {
+            user.USER_UserName = setting.Name;
+            user.USER_Password = setting.Password == null ? null : UtilsPasswordEncryption.EncryptString(setting.Password.ByteArrayToString());
+            user.USER_Culture = setting.Culture?.Name;
+            user.USER_UICulture = setting.UICulture?.Name;
+            user.USER_UnitSettings = setting.UserUnitSettings == null ? null : ToXml(setting.UserUnitSettings, typeof(UnitSettings));
+            if (!USER_Users.Contains(user))
+            {
+                user.USER_UserNr = NextNumber(USER_Users.Select(u => u.USER_UserNr));
+                USER_Users.Add(user);
+            }
+        }
+
+        public User GetUserSetting(USER_Users user)
+        {
+            UGRP_UserGroups group = UGRP_UserGroups.FirstOrDefault(g => g.UGRP_UserGroupNr == user.USER_UserGroupNr);
+            UserInterfaceAuthorisations authorisations = group == null ? null : GetUserGroupAuthorisations(group);
+            return new User
+            {
+                Name = user.USER_UserName,
+                IsWELRORAUser = string.Equals(user.USER_UserName, "welrora", StringComparison.OrdinalIgnoreCase),
+                Culture = string.IsNullOrEmpty(user.USER_Culture) ? CultureInfo.CurrentCulture : CultureInfo.GetCultureInfo(user.USER_Culture),
+                UICulture = string.IsNullOrEmpty(user.USER_UICulture) ? CultureInfo.CurrentUICulture : CultureInfo.GetCultureInfo(user.USER_UICulture),
+                UserUnitSettings = FromXml<UnitSettings>(user.USER_UnitSettings) ?? new UnitSettings(),
+                OperatorLevel = authorisations == null ? User.OperatorLevels.Operator : authorisations.OperatorLevel
+            };
         }
 
         /// <summary>
@@ -459,6 +574,11 @@ namespace WELRORA.SPCDatabase
         {
             return TSET_TesterSettings.FirstOrDefault(t => t.TSET_SerialNr == serialNr);
         }
+
+        public int? TryGetTesterSettingNrFromSerialNr(string serialNr)
+        {
+            return TryGetTesterSettingFromSerialNr(serialNr)?.TSET_TesterSettingNr;
+        }
         #endregion
 
         #region sensor settings
@@ -474,7 +594,7 @@ namespace WELRORA.SPCDatabase
         /// <summary>
         /// A new setting, numbered at once, for the assembly and its sensor's serial number.
         /// </summary>
-        public SSET_SensorSetting AddSensorSetting(ISensorAssembly sensorAssembly, object calibrationMeasurements)
+        public SSET_SensorSetting AddSensorSetting(ISensorAssembly sensorAssembly, CalibrationMeasurements calibrationMeasurements)
         {
             var setting = new SSET_SensorSetting
             {
@@ -493,7 +613,7 @@ namespace WELRORA.SPCDatabase
         /// Stores the measurements (and the assembly) in the setting and writes the new state to the
         /// calibration history of the sensor.
         /// </summary>
-        public SSET_SensorSetting SetCalibrationMeasurementsFromSensorSetting(SSET_SensorSetting setting, ISensorAssembly sensorAssembly, object calibrationMeasurements)
+        public SSET_SensorSetting SetCalibrationMeasurementsFromSensorSetting(SSET_SensorSetting setting, ISensorAssembly sensorAssembly, CalibrationMeasurements calibrationMeasurements)
         {
             setting.SSET_SensorAssembly = sensorAssembly;
             setting.SSET_CalibrationMeasurements = calibrationMeasurements;
@@ -506,12 +626,12 @@ namespace WELRORA.SPCDatabase
                 SHIS_DateTime = setting.SSET_DateTime,
                 SHIS_MethodNr = setting.SSET_MethodNr,
                 SHIS_CalibrationChange = setting.SSET_CalibrationChange,
-                SHIS_CalibrationMeasurements = calibrationMeasurements
+                SHIS_CalibrationMeasurements = calibrationMeasurements == null ? null : FromXml<CalibrationMeasurements>(ToXml(calibrationMeasurements, typeof(CalibrationMeasurements)))
             });
             return setting;
         }
 
-        public object GetCalibrationMeasurementsFromSensorSetting(SSET_SensorSetting setting)
+        public CalibrationMeasurements GetCalibrationMeasurementsFromSensorSetting(SSET_SensorSetting setting)
         {
             return setting.SSET_CalibrationMeasurements;
         }
@@ -571,8 +691,15 @@ namespace WELRORA.SPCDatabase
             return RCOD_Resultcodes.Select(c => c.RCOD_ResultcodeIndex).DefaultIfEmpty(0).Max() + 1;
         }
 
-        private static string ToXml(object value, Type type)
+        /// <summary>
+        /// The XML of the value; null for null.
+        /// </summary>
+        internal static string ToXml(object value, Type type)
         {
+            if (value == null)
+            {
+                return null;
+            }
             using (var writer = new StringWriter(CultureInfo.InvariantCulture))
             {
                 new XmlSerializer(type).Serialize(writer, value);
@@ -580,7 +707,7 @@ namespace WELRORA.SPCDatabase
             }
         }
 
-        private static T FromXml<T>(string xml) where T : class
+        internal static T FromXml<T>(string xml) where T : class
         {
             if (string.IsNullOrEmpty(xml))
             {

@@ -1,6 +1,11 @@
 // Stands in for the entity classes of the SQL Server database (SPCDatabaseEntities, EF6 database-first): plain rows.
 using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Xml.Serialization;
 using WELRORA.CondorSigma;
+using WELRORA.SharedClasses;
+using WELRORA.SharedClasses.Calibration;
 
 namespace WELRORA.SPCDatabase
 {
@@ -20,6 +25,16 @@ namespace WELRORA.SPCDatabase
         public string MACR_MaxSpeed { get; set; }
         public string MACR_RunAutomationParameters { get; set; }
         public byte[] MACR_Automation { get; set; }
+
+        /// <summary>
+        /// The automation's sample definitions, by number (read from the repository, as the
+        /// database's navigation property loads them).
+        /// </summary>
+        [XmlIgnore]
+        public ICollection<MACR_SampleDefinitions> MACR_SampleDefinitions
+        {
+            get { return DataRepository.GetInstance().GetSampleDefinitionsForAutomation(MACR_AutomationNr); }
+        }
     }
 
     public class MACR_SampleDefinitions
@@ -153,6 +168,15 @@ namespace WELRORA.SPCDatabase
     }
 
     /// <summary>
+    /// A tester setting on which the form is not offered.
+    /// </summary>
+    public class FORM_ExcludedTesters
+    {
+        public int FORM_FormNr { get; set; }
+        public int FORM_TesterSettingNr { get; set; }
+    }
+
+    /// <summary>
     /// A tester setting on which the method is not offered.
     /// </summary>
     public class METH_ExcludedTesters
@@ -176,7 +200,7 @@ namespace WELRORA.SPCDatabase
     /// RCOD_ResultcodeAction is an ENResultCodeActions value. For auto grading the code keeps the
     /// image process (RCOD_AutogradeScript), the stage position and the camera parameters.
     /// </summary>
-    public class RCOD_Resultcodes
+    public class RCOD_Resultcodes : ISPCResultcode
     {
         public long RCOD_ResultcodeIndex { get; set; }
         public int RCOD_ResultcodeGroupNr { get; set; }
@@ -200,6 +224,46 @@ namespace WELRORA.SPCDatabase
         public override string ToString()
         {
             return string.Format("{0}: {1}", RCOD_ResultcodeNr, RCOD_ResultcodeDescription);
+        }
+
+        int ISPCResultcode.GroupNr
+        {
+            get { return RCOD_ResultcodeGroupNr; }
+        }
+
+        long ISPCResultcode.Index
+        {
+            get { return RCOD_ResultcodeIndex; }
+        }
+
+        string ISPCResultcode.CodeName
+        {
+            get { return RCOD_ResultcodeDescription; }
+        }
+
+        bool ISPCResultcode.UsePercentage
+        {
+            get { return RCOD_ResultcodePercentage; }
+        }
+
+        bool ISPCResultcode.UseAutoGrade
+        {
+            get { return RCOD_Autograde; }
+        }
+
+        byte[] ISPCResultcode.AutoGradeScript
+        {
+            get { return RCOD_AutogradeScript; }
+        }
+
+        int? ISPCResultcode.StagePosition
+        {
+            get { return RCOD_StagePosition; }
+        }
+
+        byte[] ISPCResultcode.ExposureParameters
+        {
+            get { return RCOD_CameraParameters; }
         }
     }
 
@@ -276,7 +340,7 @@ namespace WELRORA.SPCDatabase
     /// </summary>
     public class UGRP_UserGroups
     {
-        public int UGRP_UserGroupNr { get; set; }
+        public byte UGRP_UserGroupNr { get; set; }
         public string UGRP_UserGroupName { get; set; }
         public string UGRP_Authorisations { get; set; }
 
@@ -288,33 +352,36 @@ namespace WELRORA.SPCDatabase
 
     /// <summary>
     /// A user. USER_Password is the encrypted password (null: none); the culture names and the unit
-    /// settings (XML) are the user's preferences.
+    /// settings (XML) are the user's preferences. A user without a group (USER_UserGroupNr null) has no rights of a group.
     /// </summary>
     public class USER_Users
     {
         public int USER_UserNr { get; set; }
         public string USER_UserName { get; set; }
         public string USER_Password { get; set; }
-        public int USER_UserGroupNr { get; set; }
+        public byte? USER_UserGroupNr { get; set; }
         public string USER_Culture { get; set; }
         public string USER_UICulture { get; set; }
         public string USER_UnitSettings { get; set; }
     }
 
     /// <summary>
-    /// A tester known to the database, found by its serial number.
+    /// A tester known to the database, found by its serial number, with the positions where a
+    /// sample is put on and taken off (null: none stored).
     /// </summary>
     public class TSET_TesterSettings
     {
         public int TSET_TesterSettingNr { get; set; }
         public string TSET_SerialNr { get; set; }
         public string TSET_TesterName { get; set; }
+        public Position TSET_InitialPosition { get; set; }
+        public Position TSET_UnloadPosition { get; set; }
     }
 
     /// <summary>
     /// The calibration setting of a sensor assembly: the sensor's serial number, the method used to
     /// calibrate and the calibration measurements. In memory the row keeps the assembly and the
-    /// measurements object as stored.
+    /// measurements object as stored; a backup keeps only the measurements, as XML.
     /// </summary>
     public class SSET_SensorSetting
     {
@@ -323,24 +390,61 @@ namespace WELRORA.SPCDatabase
         public string SSET_SensorSerialNr { get; set; }
         public int? SSET_MethodNr { get; set; }
         public bool SSET_CalibrationChange { get; set; }
+        [XmlIgnore]
         public DateTimeOffset SSET_DateTime { get; set; }
+
+        [XmlElement("SSET_DateTime")]
+        public string SSET_DateTimeText
+        {
+            get { return SSET_DateTime.ToString("o", CultureInfo.InvariantCulture); }
+            set { SSET_DateTime = DateTimeOffset.Parse(value, CultureInfo.InvariantCulture); }
+        }
+
+        [XmlIgnore]
         public ISensorAssembly SSET_SensorAssembly { get; set; }
-        public object SSET_CalibrationMeasurements { get; set; }
+
+        [XmlIgnore]
+        public CalibrationMeasurements SSET_CalibrationMeasurements { get; set; }
+
+        [XmlElement("SSET_CalibrationMeasurements")]
+        public string SSET_CalibrationMeasurementsXml
+        {
+            get { return DataRepository.ToXml(SSET_CalibrationMeasurements, typeof(CalibrationMeasurements)); }
+            set { SSET_CalibrationMeasurements = DataRepository.FromXml<CalibrationMeasurements>(value); }
+        }
     }
 
     /// <summary>
     /// One stored state of a sensor setting: written each time its calibration measurements are
-    /// stored. SHIS_CalibrationChange marks the entries whose calibration was stored in the sensor.
+    /// stored, with a copy of them. SHIS_CalibrationChange marks the entries whose calibration was stored in the sensor.
     /// </summary>
     public class SHIS_SensorSettingHistory
     {
         public int SHIS_HistoryNr { get; set; }
         public int SHIS_SensorSettingNr { get; set; }
         public string SHIS_SensorSerialNr { get; set; }
+        [XmlIgnore]
         public DateTimeOffset SHIS_DateTime { get; set; }
+
+        [XmlElement("SHIS_DateTime")]
+        public string SHIS_DateTimeText
+        {
+            get { return SHIS_DateTime.ToString("o", CultureInfo.InvariantCulture); }
+            set { SHIS_DateTime = DateTimeOffset.Parse(value, CultureInfo.InvariantCulture); }
+        }
+
         public bool SHIS_CalibrationChange { get; set; }
         public int? SHIS_MethodNr { get; set; }
-        public object SHIS_CalibrationMeasurements { get; set; }
+
+        [XmlIgnore]
+        public CalibrationMeasurements SHIS_CalibrationMeasurements { get; set; }
+
+        [XmlElement("SHIS_CalibrationMeasurements")]
+        public string SHIS_CalibrationMeasurementsXml
+        {
+            get { return DataRepository.ToXml(SHIS_CalibrationMeasurements, typeof(CalibrationMeasurements)); }
+            set { SHIS_CalibrationMeasurements = DataRepository.FromXml<CalibrationMeasurements>(value); }
+        }
     }
 
     /// <summary>

@@ -1,14 +1,61 @@
 // Stands in for the data layer's repository interface over the SQL Server database.
 using System;
+using System.Collections;
 using System.Collections.Generic;
+using System.Threading;
 using WELRORA.CondorSigma;
+using WELRORA.SharedClasses.Calibration;
+using WELRORA.SharedClasses.Users;
+using WELRORA.SigmaInterfaces;
 
 namespace WELRORA.SPCDatabase
 {
-    public interface IDataRepository
+    public interface IDataRepository : ICalibrationRepository
     {
         #region automations
         MACR_Automations TryGetAutomation(int automationNr);
+
+        List<MACR_Automations> GetAllAutomations();
+
+        List<MACR_Automations> GetAllAutomations(string testerSerialNr);
+
+        List<MACR_Automations> GetAllAutomationsWithBarcode(string barcode, string testerSerialNr);
+
+        List<MACR_Automations> GetAllAutomationsWithAutomationName(string automationName);
+
+        MACR_Automations GetAutomationFromName(string automationName);
+
+        MACR_Automations GetAutomationFromBarcode(string barcode, string testerSerialNr);
+
+        MACR_Automations InsertAutomation();
+
+        void DeleteAutomation(MACR_Automations automation);
+
+        void DeleteRecipeByName(string automationName);
+
+        void DeleteAllAutomations();
+
+        string ExportAutomation(string fileName, MACR_Automations automation, string notes, bool exportEmbeddedXmlInCData = false);
+
+        MACR_Automations ImportAutomation(string fileName, bool convertLeadframeLoadEntryToSetUseLeadframeEntries, string automationName, bool replaceExisting = false);
+
+        bool CheckIfAutomationNameExistsMoreThenOnce(MACR_Automations automation);
+
+        bool CheckIfAutomationEntriesExistForAutomation(int automationNr);
+
+        void SaveAutomationSpeeds(MACR_Automations automation, Velocity maxspeed, Velocity lowspeed);
+
+        List<TSET_TesterSettings> ExcludedTestersforAutomations(IList selectedAutomations);
+
+        void SaveExcludedTestersForAutomations(List<TSET_TesterSettings> excludedTesters, IList selectedAutomations);
+
+        string GetRelevantPieceOfBarcode(string barcode);
+
+        List<IMethod> GetAllMethodsOfAutomation(MACR_Automations automation);
+
+        MACR_SampleDefinitions InsertSampleDefinition(int automationNr);
+
+        void DeleteSampleDefinition(MACR_SampleDefinitions sampleDefinition);
 
         void GetAutomationSpeeds(MACR_Automations automation, out Velocity maxspeed, out Velocity lowspeed);
 
@@ -40,13 +87,17 @@ namespace WELRORA.SPCDatabase
 
         bool IsMethodTesterExcluded(int methodNr, int testerSettingNr);
 
+        List<METH_Methods> GetAllMethods(bool includeAutomationMethods);
+
         ISPCMethods GetSPCMethodByNumber(int methodNr);
 
         ISPCMethods InsertMethod(IMethod method);
 
         ISPCMethods CopyMethod(ISPCMethods spcmethod, bool automationMethod);
 
-        int? GetFirstValidMethodforAssembly(ISensorAssembly sensorAssembly, bool includeAutomationMethods);
+        METH_Methods CopyMethod(METH_Methods method, IMethod methodSetting);
+
+        List<IMethod> GetAllMethodSettings();
 
         string MethodSettingtoString(IMethod method);
 
@@ -84,35 +135,99 @@ namespace WELRORA.SPCDatabase
 
         List<MEAS_Measurements> GetMeasurementsForSampleNr(int sampleNr);
 
+        IMeasurement MeasurementReadDetails(string resultsDir, MEAS_Measurements measurement);
+
+        IMeasurement MeasurementReadDetailsFromFilePath(string filePath, bool throwWhenMissing);
+
         MRES_MeasurementResults GetMeasurementResult(int sampleNr, int measurementNr, byte testResultType);
         #endregion
 
         #region users
         List<UGRP_UserGroups> GetAllUserGroups();
 
+        UGRP_UserGroups TryGetUserGroupFromGroupNr(byte userGroupNr);
+
+        List<User> GetAllUserSettings();
+
+        void SyncUserUnits(User user);
+
+        UGRP_UserGroups SetUserGroupAuthorisations(UGRP_UserGroups group, SoftwareUserInterfaceAuthorisations softwareAuthorisations);
+
         USER_Users TryGetUserFromUserName(string userName);
+
+        UserInterfaceAuthorisations GetUserGroupAuthorisations(UGRP_UserGroups group);
+
+        UGRP_UserGroups SetUserGroupAuthorisations(UGRP_UserGroups group, UserInterfaceAuthorisations authorisations);
+
+        User GetUserSetting(USER_Users user);
+
+        void UserCopyFromSetting(USER_Users user, User setting);
         #endregion
 
         #region forms, fields and testers
         List<string> GetAllSPCFields();
 
+        List<FORM_Forms> GetAllForms(string testerSerialNr);
+
+        FORM_Forms GetNoneForm();
+
+        List<TSET_TesterSettings> GetAllTesterSettings();
+
+        void TesterSave(ITester tester);
+
         int GetMaxLength(Type entityType, string columnName);
 
         TSET_TesterSettings TryGetTesterSettingFromSerialNr(string serialNr);
+
+        int? TryGetTesterSettingNrFromSerialNr(string serialNr);
         #endregion
 
         #region sensor settings
         SSET_SensorSetting GetSensorSetting(ISensorAssembly sensorAssembly);
 
-        SSET_SensorSetting AddSensorSetting(ISensorAssembly sensorAssembly, object calibrationMeasurements);
+        SSET_SensorSetting AddSensorSetting(ISensorAssembly sensorAssembly, CalibrationMeasurements calibrationMeasurements);
 
-        SSET_SensorSetting SetCalibrationMeasurementsFromSensorSetting(SSET_SensorSetting setting, ISensorAssembly sensorAssembly, object calibrationMeasurements);
+        SSET_SensorSetting SetCalibrationMeasurementsFromSensorSetting(SSET_SensorSetting setting, ISensorAssembly sensorAssembly, CalibrationMeasurements calibrationMeasurements);
 
-        object GetCalibrationMeasurementsFromSensorSetting(SSET_SensorSetting setting);
+        CalibrationMeasurements GetCalibrationMeasurementsFromSensorSetting(SSET_SensorSetting setting);
 
         ISensorAssembly GetSensorAssemblyFromSensorSetting(SSET_SensorSetting setting);
 
         List<SHIS_SensorSettingHistory> GetCalibrationHistory(ISensorAssembly sensorAssembly);
+        #endregion
+
+        #region database
+        SPCDatabaseEntities DataContext { get; set; }
+
+        bool IsLocalDb { get; set; }
+
+        int DatabaseVersion { get; }
+
+        bool CheckIfAvailable();
+
+        bool CheckVersion();
+
+        int GetDatabaseVersionNumber();
+
+        string GetDatabaseManagerVersion();
+
+        string GetQueryCommandConnectionString();
+
+        bool CreateDatabase(string databaseDirectory, string dataSource, CancellationToken cancellationToken);
+
+        void UpdateDatabase(bool withoutConfirmation);
+
+        void PopulateDatabase(ITester tester, List<IMethod> methods, string resultcodeImagesDir);
+
+        bool HasBeenPopulated();
+
+        void DeleteDatabase();
+
+        void Backup(string destinationDirectory);
+
+        void Restore(string sourceDirectory, string automaticBackupsDirectory);
+
+        object GetOverView(object owner);
         #endregion
 
         void DeleteObject(object entity);

@@ -58,11 +58,6 @@ namespace AutomationModel.Entries
         }
 
         /// <summary>
-        /// Only the root writes the heights to XML.
-        /// </summary>
-        public bool ShouldSerializeEasyAutomation() => Parent == null;
-
-        /// <summary>
         /// The fiducial entries directly in this container, filled by LoadContainerLists.
         /// </summary>
         [XmlIgnore]

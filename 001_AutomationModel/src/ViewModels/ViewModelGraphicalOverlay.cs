@@ -32,9 +32,14 @@ namespace AutomationModel.ViewModels
         private readonly ObservableCollection<IndexedAutomationEntryContainer> _subscribedContainers = new ObservableCollection<IndexedAutomationEntryContainer>();
         private bool _refreshPending;
 
+        /// <summary>
+        /// Top left of the shown area, in microns; the drawing is shifted by its negative.
+        /// </summary>
+        private double _originX;
+        private double _originY;
+
         public ViewModelGraphicalOverlay(ITester tester, ICameraApi camera, IndexedAutomation indexedAutomation)
         {
-            Tester = tester;
             _camera = camera;
             _indexedAutomation = indexedAutomation;
             if (_indexedAutomation != null)
@@ -43,8 +48,6 @@ namespace AutomationModel.ViewModels
             }
             Refresh();
         }
-
-        public ITester Tester { get; private set; }
 
         /// <summary>
         /// Camera of the current stage position; null when there is none.
@@ -119,18 +122,12 @@ namespace AutomationModel.ViewModels
         public double ScaleBounds { get; private set; }
 
         /// <summary>
-        /// Top left of the shown area, in microns; the drawing is shifted by its negative.
+        /// Left of the drawing within the shown area, so that the area's left edge comes to the
+        /// left.
         /// </summary>
-        public double OriginX { get; private set; }
+        public double DrawingLeft => -_originX;
 
-        public double OriginY { get; private set; }
-
-        /// <summary>
-        /// Left of the drawing within the shown area, so that OriginX comes to its left edge.
-        /// </summary>
-        public double DrawingLeft => -OriginX;
-
-        public double DrawingTop => -OriginY;
+        public double DrawingTop => -_originY;
 
         public double AreaWidth { get; private set; }
 
@@ -168,22 +165,20 @@ namespace AutomationModel.ViewModels
             // Bounds that span no area are not set, so the whole default work area is shown.
             if (topleft != null && bottomright != null && bottomright.x > topleft.x && bottomright.y > topleft.y)
             {
-                OriginX = topleft.x * _micronsPerMeter;
-                OriginY = topleft.y * _micronsPerMeter;
+                _originX = topleft.x * _micronsPerMeter;
+                _originY = topleft.y * _micronsPerMeter;
                 AreaWidth = (bottomright.x - topleft.x) * _micronsPerMeter;
                 AreaHeight = (bottomright.y - topleft.y) * _micronsPerMeter;
             }
             else
             {
-                OriginX = 0;
-                OriginY = 0;
+                _originX = 0;
+                _originY = 0;
                 AreaWidth = _defaultWorkAreaWidth * _micronsPerMeter;
                 AreaHeight = _defaultWorkAreaHeight * _micronsPerMeter;
             }
-            ScaleBounds = OriginX + AreaWidth;
+            ScaleBounds = _originX + AreaWidth;
             PointSize = Math.Max(AreaWidth, AreaHeight) / 100;
-            OnPropertyChanged("OriginX");
-            OnPropertyChanged("OriginY");
             OnPropertyChanged("DrawingLeft");
             OnPropertyChanged("DrawingTop");
             OnPropertyChanged("AreaWidth");

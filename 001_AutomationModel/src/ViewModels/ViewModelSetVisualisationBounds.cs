@@ -1,8 +1,6 @@
-using System.Windows.Input;
 using AutomationModel.Entries;
 using WELRORA.CondorSigma;
 using WELRORA.UtilsManaged45;
-using WELRORA.Wpf.MVVM;
 
 namespace AutomationModel.ViewModels
 {
@@ -29,10 +27,6 @@ namespace AutomationModel.ViewModels
             Top = (topleft?.y ?? 0) * _millimetresPerMeter;
             Right = (bottomright?.x ?? 0) * _millimetresPerMeter;
             Bottom = (bottomright?.y ?? 0) * _millimetresPerMeter;
-
-            TakeTopLeftCommand = new RelayCommand(TakeTopLeft, "ViewModelSetVisualisationBounds.TakeTopLeft");
-            TakeBottomRightCommand = new RelayCommand(TakeBottomRight, "ViewModelSetVisualisationBounds.TakeBottomRight");
-            ResetCommand = new RelayCommand(Reset, "ViewModelSetVisualisationBounds.Reset");
         }
 
         public double Left
@@ -59,10 +53,6 @@ namespace AutomationModel.ViewModels
             set { _bottom = value; OnPropertyChanged("Bottom"); }
         }
 
-        public ICommand TakeTopLeftCommand { get; }
-        public ICommand TakeBottomRightCommand { get; }
-        public ICommand ResetCommand { get; }
-
         /// <summary>
         /// Writes the corners to the indexed automation, which redraws the overlay.
         /// </summary>
@@ -74,45 +64,6 @@ namespace AutomationModel.ViewModels
             }
             _indexedAutomation.VisualisationBoundsTopLeft = new Position { x = Left / _millimetresPerMeter, y = Top / _millimetresPerMeter };
             _indexedAutomation.VisualisationBoundsBottomRight = new Position { x = Right / _millimetresPerMeter, y = Bottom / _millimetresPerMeter };
-        }
-
-        /// <summary>
-        /// The top-left corner becomes the current stage position.
-        /// </summary>
-        private void TakeTopLeft()
-        {
-            var position = GetTesterPosition();
-            if (position != null)
-            {
-                Left = position.x * _millimetresPerMeter;
-                Top = position.y * _millimetresPerMeter;
-            }
-        }
-
-        private void TakeBottomRight()
-        {
-            var position = GetTesterPosition();
-            if (position != null)
-            {
-                Right = position.x * _millimetresPerMeter;
-                Bottom = position.y * _millimetresPerMeter;
-            }
-        }
-
-        /// <summary>
-        /// All corners at zero: the whole default work area is shown again.
-        /// </summary>
-        private void Reset()
-        {
-            Left = 0;
-            Top = 0;
-            Right = 0;
-            Bottom = 0;
-        }
-
-        private Position GetTesterPosition()
-        {
-            return _indexedAutomation?.Item?.GetTester()?.GetPosition();
         }
     }
 }

@@ -12,8 +12,8 @@ using WELRORA.Wpf.MVVM;
 namespace AutomationModel.ViewModels
 {
     /// <summary>
-    /// Runs an automation for the run window through AutomationServices, and offers stop, pause
-    /// and resume. Progress and messages are read from the indexed automation and the run settings.
+    /// Runs an automation for the run window through AutomationServices, and offers stop.
+    /// Progress and messages are read from the indexed automation and the run settings.
     /// </summary>
     public class ViewModelWindowRunAutomation : SimpleINotifyPropertyChangedImplementation
     {
@@ -31,7 +31,7 @@ namespace AutomationModel.ViewModels
         }
 
         /// <summary>
-        /// With startWhenShown false the run waits for the Start button or for PerformAutomation.
+        /// With startWhenShown false the run waits for PerformAutomation.
         /// A null startIndex runs the whole automation.
         /// </summary>
         public ViewModelWindowRunAutomation(Automation automation, string startIndex, bool startWhenShown)
@@ -53,10 +53,7 @@ namespace AutomationModel.ViewModels
             }
             IndexedAutomation = indexed;
 
-            StartCommand = new RelayCommand(() => PerformAutomation(), "ViewModelWindowRunAutomation.Start");
             StopCommand = new RelayCommand(() => Stop("Automation stopped by operator"), "ViewModelWindowRunAutomation.Stop");
-            PauseCommand = new RelayCommand(Pause, "ViewModelWindowRunAutomation.Pause");
-            ResumeCommand = new RelayCommand(Resume, "ViewModelWindowRunAutomation.Resume");
         }
 
         #region properties
@@ -81,16 +78,10 @@ namespace AutomationModel.ViewModels
             {
                 _isRunning = value;
                 OnPropertyChanged("IsRunning");
-                OnPropertyChanged("IsNotRunning");
             }
         }
 
-        public bool IsNotRunning => !IsRunning;
-
-        public ICommand StartCommand { get; }
         public ICommand StopCommand { get; }
-        public ICommand PauseCommand { get; }
-        public ICommand ResumeCommand { get; }
 
         #endregion properties
 
@@ -140,28 +131,6 @@ namespace AutomationModel.ViewModels
             _tokenSource?.Cancel();
             var description = Utils45.GetFunctionCallDescriptionWithoutTimeStamp(this, "Stop");
             return AutomationServices.StopAutomation(Automation, message, description);
-        }
-
-        /// <summary>
-        /// The running entry finishes; the next one waits for Resume.
-        /// </summary>
-        public void Pause()
-        {
-            Automation.ShouldPause = true;
-        }
-
-        /// <summary>
-        /// Refused while the machine cannot move, as in Model.ResumeCurrentAutomation.
-        /// </summary>
-        public void Resume()
-        {
-            if (!Automation.MachineReadyToMove())
-            {
-                Utils.MessageBoxImpl.MessageBoxShow(Resources.MachineStalled_text, Resources.MachineStalled_title, MessageBoxButton.OK);
-                return;
-            }
-            Automation.ShouldPause = false;
-            Automation.OperatorActionRequiredToResume = false;
         }
 
         /// <summary>

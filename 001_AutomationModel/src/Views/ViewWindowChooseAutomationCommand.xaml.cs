@@ -1,6 +1,5 @@
 using System;
 using System.Windows;
-using System.Windows.Input;
 using AutomationModel.ViewModels;
 using WELRORA.UtilsManaged;
 using WELRORA.UtilsManaged45;
@@ -22,19 +21,7 @@ namespace AutomationModel.Views
         private void ButtonOk_Click(object sender, RoutedEventArgs e)
         {
             Utils45.OperatorLogSend(this, "ButtonOk_Click");
-            Confirm();
-        }
-
-        private void ListBox_MouseDoubleClick(object sender, MouseButtonEventArgs e)
-        {
-            Confirm();
-        }
-
-        /// <summary>
-        /// A cancelled pattern or fiducial choice keeps this dialog open.
-        /// </summary>
-        private void Confirm()
-        {
+            // A cancelled pattern or fiducial choice keeps this dialog open.
             try
             {
                 if ((DataContext as ViewModelWindowChooseAutomationEntryType).ConfirmSelection(this))

@@ -2,13 +2,12 @@ namespace AutomationModel.Views
 {
     using System;
     using System.Windows;
-    using AutomationModel.ViewModels;
     using WELRORA.UtilsManaged;
     using WELRORA.UtilsManaged45;
 
     /// <summary>
-    /// Dialog in which the operator picks the sensor of the tester by serial number; only OK with a
-    /// selected serial number sets DialogResult to true.
+    /// Dialog in which the operator picks the sensor of the tester by serial number; its
+    /// DataContext is a ViewModelSensorSerialNrSelection. Only OK sets DialogResult to true.
     /// </summary>
     public partial class ViewWindowSensorSerialNrSelection : Window
     {
@@ -22,10 +21,7 @@ namespace AutomationModel.Views
             Utils45.LogFunctionCall(this);
             try
             {
-                if (!string.IsNullOrEmpty((this.DataContext as ViewModelSensorSerialNrSelection)?.SelectedSensorSerialNr))
-                {
-                    this.DialogResult = true;
-                }
+                this.DialogResult = true;
             }
             catch (Exception exc)
             {

@@ -39,7 +39,7 @@ namespace WELRORA.CondorSigma.ViewModels
         {
             get
             {
-                return _tester.CurrentStagePosition == StagePosition.POSITION_MICROSCOPE;
+                return _tester.CurrentStagePosition == StagePosition.Microscope;
             }
         }
 
@@ -145,7 +145,7 @@ namespace WELRORA.CondorSigma.ViewModels
 
                     _tester.PerformAction(() =>
                     {
-                        _tester.ToStagePosition(StagePosition.POSITION_MICROSCOPE);
+                        _tester.ToStagePosition(StagePosition.Microscope);
 
                     }, cancellationToken);
                 });

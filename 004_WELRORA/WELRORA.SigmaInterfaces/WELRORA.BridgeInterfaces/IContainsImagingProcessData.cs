@@ -22,6 +22,6 @@ namespace WELRORA.BridgeInterfaces
 
         double TeachedAngle { get; set; }
 
-        bool IgnoreRotation { get; set; }
+        bool IgnoreRotation { get; }
     }
 }

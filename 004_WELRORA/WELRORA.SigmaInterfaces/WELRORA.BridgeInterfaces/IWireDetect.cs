@@ -1,4 +1,6 @@
 using System.Collections.Generic;
+using System.Windows;
+using WELRORA.SigmaInterfaces;
 
 namespace WELRORA.BridgeInterfaces
 {
@@ -26,5 +28,31 @@ namespace WELRORA.BridgeInterfaces
         /// centre and the rotation in degrees; all three are NaN when nothing is found.
         /// </summary>
         void Analysis(string pictureFile, byte[] imageProcessingProgram, out double dX, out double dY, out double dRotation);
+
+        /// <summary>
+        /// The percentage (0 to 100) the last automatic grading found.
+        /// </summary>
+        double Percentage { get; }
+
+        /// <summary>
+        /// A window that grades the picture with the program and shows the result; after it is
+        /// closed <see cref="Percentage"/> holds the grading.
+        /// </summary>
+        Window GetAutoGradingWindow(byte[] imageProcessingProgram, string picturePath, string gradingText);
+
+        /// <summary>
+        /// The editor of an image processing program, for the data's program (null for a new one).
+        /// </summary>
+        UIElement GetImageProcessEditorControl(IContainsImagingProcessData data);
+
+        /// <summary>
+        /// Loads the picture and the data's program into the editor; the camera (may be null) gives live pictures.
+        /// </summary>
+        void SetImageProcessEditControl(UIElement editorControl, string picturePath, IContainsImagingProcessData data, ICameraApi camera);
+
+        /// <summary>
+        /// Writes the program edited in the editor back into the data.
+        /// </summary>
+        void SaveImageProcessProgramInControl(UIElement editorControl, IContainsImagingProcessData data);
     }
 }

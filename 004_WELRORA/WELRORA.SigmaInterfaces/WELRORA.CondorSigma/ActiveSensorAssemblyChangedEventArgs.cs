@@ -1,6 +1,17 @@
+using System;
+
 namespace WELRORA.CondorSigma
 {
-    public class ActiveSensorAssemblyChangedEventArgs
+    /// <summary>
+    /// Tells which sensor assembly became the active one (null: none).
+    /// </summary>
+    public class ActiveSensorAssemblyChangedEventArgs : EventArgs
     {
+        public ActiveSensorAssemblyChangedEventArgs(ISensorAssembly sensorAssembly)
+        {
+            SensorAssembly = sensorAssembly;
+        }
+
+        public ISensorAssembly SensorAssembly { get; }
     }
 }

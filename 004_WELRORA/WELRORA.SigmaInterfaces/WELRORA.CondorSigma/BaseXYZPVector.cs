@@ -1,4 +1,5 @@
 using System.Globalization;
+using System.Xml;
 using System.Xml.Serialization;
 
 namespace WELRORA.CondorSigma
@@ -30,6 +31,61 @@ namespace WELRORA.CondorSigma
         {
             get { return _p; }
             set { SetComponent(ref _p, value); }
+        }
+
+        /// <summary>
+        /// True while all four components are 0.
+        /// </summary>
+        public bool IsDefault()
+        {
+            return x == 0 && y == 0 && z == 0 && p == 0;
+        }
+
+        /// <summary>
+        /// Reads the components from the children of the element the reader is on and stops on
+        /// that element's end tag, which is left for the caller. A missing component keeps its value.
+        /// </summary>
+        public void ReadXml(XmlReader reader)
+        {
+            if (reader.IsEmptyElement)
+                return;
+
+            int depth = reader.Depth;
+            while (reader.Read())
+            {
+                if (reader.NodeType == XmlNodeType.EndElement && reader.Depth == depth)
+                    return;
+
+                if (reader.NodeType == XmlNodeType.Element && !reader.IsEmptyElement)
+                {
+                    switch (reader.Name)
+                    {
+                        case "x":
+                            x = double.Parse(reader.ReadString(), CultureInfo.InvariantCulture);
+                            break;
+                        case "y":
+                            y = double.Parse(reader.ReadString(), CultureInfo.InvariantCulture);
+                            break;
+                        case "z":
+                            z = double.Parse(reader.ReadString(), CultureInfo.InvariantCulture);
+                            break;
+                        case "p":
+                            p = double.Parse(reader.ReadString(), CultureInfo.InvariantCulture);
+                            break;
+                    }
+                }
+            }
+        }
+
+        /// <summary>
+        /// Writes the components as child elements; the caller writes the element itself.
+        /// </summary>
+        public void WriteXml(XmlWriter writer)
+        {
+            writer.WriteElementString("x", x.ToString("R", CultureInfo.InvariantCulture));
+            writer.WriteElementString("y", y.ToString("R", CultureInfo.InvariantCulture));
+            writer.WriteElementString("z", z.ToString("R", CultureInfo.InvariantCulture));
+            writer.WriteElementString("p", p.ToString("R", CultureInfo.InvariantCulture));
         }
 
         public override bool Equals(object obj)

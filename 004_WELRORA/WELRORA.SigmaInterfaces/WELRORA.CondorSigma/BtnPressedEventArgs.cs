@@ -1,6 +1,18 @@
+using System;
+using WELRORA.SigmaInterfaces;
+
 namespace WELRORA.CondorSigma
 {
-    public class BtnPressedEventArgs
+    /// <summary>
+    /// Tells which joystick button was pressed.
+    /// </summary>
+    public class BtnPressedEventArgs : EventArgs
     {
+        public BtnPressedEventArgs(JoystickButtons btn)
+        {
+            Btn = btn;
+        }
+
+        public JoystickButtons Btn { get; }
     }
 }

@@ -1,3 +1,5 @@
+using System.Windows;
+
 namespace WELRORA.CondorSigma
 {
     /// <summary>
@@ -29,5 +31,10 @@ namespace WELRORA.CondorSigma
         /// Homes the P axis.
         /// </summary>
         void Home(bool waitUntilDone);
+
+        /// <summary>
+        /// A picture of the unit with its sensors, in the given size.
+        /// </summary>
+        UIElement GetUserControlMUPicture(double width, double height);
     }
 }

@@ -1,3 +1,5 @@
+using WELRORA.SharedClasses.Calibration;
+
 namespace WELRORA.CondorSigma
 {
     /// <summary>
@@ -6,5 +8,25 @@ namespace WELRORA.CondorSigma
     public interface ISensor
     {
         string SerialNumber { get; }
+
+        /// <summary>
+        /// The highest force the sensor may measure, in newton.
+        /// </summary>
+        double MaxValue { get; }
+
+        /// <summary>
+        /// The calibration kept in the sensor (ADC counts to newton).
+        /// </summary>
+        ICalibrationData CalibrationData { get; set; }
+
+        /// <summary>
+        /// The temperature correction kept in the sensor; null when it has none.
+        /// </summary>
+        ITemperatureCalibrationData TemperatureCalibrationData { get; set; }
+
+        /// <summary>
+        /// Sets the polynomial calibration coefficients (ADC counts to newton), lowest order first.
+        /// </summary>
+        void SetCalibrationValues(double[] coefficients);
     }
 }

@@ -1,4 +1,6 @@
 using System;
+using System.Windows;
+using WELRORA.SigmaInterfaces;
 
 namespace WELRORA.CondorSigma
 {
@@ -17,6 +19,17 @@ namespace WELRORA.CondorSigma
         /// The force range in newton.
         /// </summary>
         double GetForceRange();
+
+        /// <summary>
+        /// The highest force the sensor may measure, in newton.
+        /// </summary>
+        double MaxValue { get; }
+
+        /// <summary>
+        /// The assembly's information for the operator; displayLevel sets how much detail is shown,
+        /// readOnly whether it can be edited (the user's rights permitting).
+        /// </summary>
+        UIElement GetUIElementSensorAssemblyInfoOperator(IUserRightsEvaluator userRightsEvaluator, int displayLevel, bool readOnly);
 
         string GetSensorSerialNumber();
 

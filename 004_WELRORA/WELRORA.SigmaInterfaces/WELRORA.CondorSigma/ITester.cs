@@ -13,9 +13,19 @@ namespace WELRORA.CondorSigma
     /// measurement unit and sensors, joysticks, leadframe handling, machine state and the
     /// peripherals it owns. Positions are in meters, speeds in meters per second.
     /// </summary>
-    public interface ITester : INotifyPropertyChanged, ICameraControlBasic, IGeneralControlApi, IMoveXY, IServicesForAutomation
+    public interface ITester : INotifyPropertyChanged, ICameraControlBasic, IGeneralControlApi, IMoveXY, IServicesForAutomation, ITesterSupportForEditingMethods, ISimpleMoveApi
     {
         string SerialNumber { get; }
+
+        /// <summary>
+        /// True once the tester answers on its connection.
+        /// </summary>
+        bool IsConnected { get; }
+
+        /// <summary>
+        /// Saves the tester's configuration (axis scaling, special positions, ...) so it survives a restart.
+        /// </summary>
+        void StoreConfiguration();
 
         #region State
         /// <summary>
@@ -34,6 +44,17 @@ namespace WELRORA.CondorSigma
         event EventHandler ResumeRequested;
 
         void Abort(bool waitForIdle);
+
+        /// <summary>
+        /// Runs the action as one tester action: the tester is busy meanwhile; it does not start once
+        /// the token is cancelled or while an abort is in progress.
+        /// </summary>
+        void PerformAction(Action action, CancellationToken cancellationToken = default(CancellationToken));
+
+        /// <summary>
+        /// Raised when a test has finished and its measurement is complete.
+        /// </summary>
+        event EventHandler MeasurementFinished;
 
         void StopMotion();
 
@@ -65,18 +86,61 @@ namespace WELRORA.CondorSigma
 
         void UseTableMap(bool useTableMap);
 
+        /// <summary>
+        /// The linear axes of the stage: index 0 is X, 1 is Y.
+        /// </summary>
+        IList<IAxisLinear> AxesLinear { get; }
+
+        /// <summary>
+        /// Sets the scaling factor (travel per commanded distance) of a linear stage axis; StoreConfiguration keeps it.
+        /// </summary>
+        void SetLinearStageScalingFactorAxis(IAxisLinear axis, double scalingFactor);
+
+        /// <summary>
+        /// Sets the holding power of the stages for a test with the given maximum force (0: reduced
+        /// power at rest) on the axes given (null: all), optionally only when the power changes.
+        /// </summary>
+        void PrepareStages(double maxForce, List<LinearAxis> axes, bool onlyWhenChanged);
+
         void EnableAxis(LinearAxis axis, bool enable);
 
         void CheckIfAllMovesAreAllowed();
 
-        /// <summary>
-        /// The current position; relative to the start position when isRelative is set.
-        /// </summary>
-        Position GetPosition(bool isRelative = false, bool includeStartPosition = false, bool bClampPosition = false);
-
         void ResetRelativePositions();
 
+        /// <summary>
+        /// The position as the axes report it, without table map or other corrections; relative as
+        /// in GetPosition. moveZSeparately tells that the caller will return to it with z moved on
+        /// its own; it does not change the reading.
+        /// </summary>
+        Position GetPositionRaw(bool isRelative = false, bool moveZSeparately = false);
+
         void GotoPosition(PositionWithEnabledAxes position, Velocity velocity, bool? ignoreWhenBusy);
+
+        /// <summary>
+        /// Moves all axes to the position at the given speed.
+        /// </summary>
+        void GotoPosition(Position position, Velocity velocity);
+
+        /// <summary>
+        /// Moves in XY to the point (meters) via the safe Z height and back down to the current Z.
+        /// </summary>
+        void MoveToPositionSafeZHeight(System.Windows.Point position);
+
+        /// <summary>
+        /// Takes the current Z height as the safe Z height.
+        /// </summary>
+        void UpdateSafeZHeight();
+
+        /// <summary>
+        /// The absolute Z height at which the measurement unit can rotate (RMU).
+        /// </summary>
+        double AbsPositionRmuRotationZ { get; }
+
+        /// <summary>
+        /// Takes the current Z height as the RMU rotation height.
+        /// </summary>
+        void UpdateRmuRotationHeightToCurrent();
 
         void GotoPositionMaxSpeed(Position position);
 
@@ -120,6 +184,11 @@ namespace WELRORA.CondorSigma
         void FindSurface(TouchdownParameters touchdownParameters, CancellationToken cancellationToken);
 
         void ClampTool(bool clamp);
+
+        /// <summary>
+        /// Switches the tool protection limits off, e.g. for a calibration lift.
+        /// </summary>
+        void DisableToolProtection();
         #endregion
 
         #region Stage positions
@@ -128,6 +197,8 @@ namespace WELRORA.CondorSigma
         StagePosition CurrentStagePosition { get; }
 
         StagePosition StagePositionForPicturesAfterMeasurement { get; }
+
+        StagePosition StagePositionForPicturesOfDie { get; }
 
         bool OptimizeMuWhenMovingToCameraPosition { get; }
 
@@ -150,7 +221,7 @@ namespace WELRORA.CondorSigma
         /// As the other overload, from the given (tool) position; a programmed tool to camera
         /// offset replaces the calibrated one when given.
         /// </summary>
-        void ToStagePosition(Position position, StagePosition stagePosition, double safeZHeight, BaseXYZVector programmedToolToCameraOffset = null, bool optimizeMeasurementUnit = false);
+        void ToStagePosition(Position position, StagePosition stagePosition, double? safeZHeight = null, BaseXYZVector programmedToolToCameraOffset = null, bool optimizeMeasurementUnit = false);
 
         BaseXYZPVector GetSensorSpecificOffsetFromToolToCameraAccurate(StagePosition stagePosition, Position position, bool positionIsAtToolPosition = true);
 
@@ -168,6 +239,13 @@ namespace WELRORA.CondorSigma
         bool AppliedCameraParameters(ICameraApi camera, byte[] exposureParameters, byte[] fiducialImage, byte[] fiducialParameters);
 
         void FindFocusUnconditionally(ICameraApi camera, CancellationToken cancellationToken);
+
+        /// <summary>
+        /// Takes a picture with the camera of the stage position at each tool position, saved to its
+        /// file name. xOffset and yOffset give the stage offset one picture pixel stands for in X
+        /// and Y (meters), to relate stage positions to the pictures.
+        /// </summary>
+        void TakePictureAtToolPosition(StagePosition stagePosition, List<PositionAndFilename> positionsAndFilenames, out double xOffset, out double yOffset);
 
         void TakePictureGetOffsetOfFiducialInInMeters(CancellationToken cancellationToken, ICameraApi camera, out double offsetX, out double offsetY, bool autofocus);
 
@@ -191,27 +269,20 @@ namespace WELRORA.CondorSigma
 
         bool JoystickControlAllowed(OperatorJoystickSpeedRequestLevel level);
 
-        void EnableJoysticks(bool enable, bool async);
+        void EnableJoysticks(bool enable, bool async = false);
 
-        void EnableJoystickAsyncEvenWhenRunningUserRemoteControl(OperatorJoystickSpeedRequestLevel level);
+        void EnableJoystickAsyncEvenWhenRunningUserRemoteControl(OperatorJoystickSpeedRequestLevel level = OperatorJoystickSpeedRequestLevel.Medium);
 
         /// <summary>
         /// Sets the joystick speeds for the level and returns the speeds that were set before.
         /// </summary>
-        IList<double> AssignProperJoystickSpeeds(OperatorJoystickSpeedRequestLevel level);
+        IList<double> AssignProperJoystickSpeeds(OperatorJoystickSpeedRequestLevel level = OperatorJoystickSpeedRequestLevel.Medium);
 
         void AssignProperJoystickSpeeds(IList<double> speeds);
-
-        /// <summary>
-        /// Runs the action with the joysticks disabled; join waits for the action to finish.
-        /// </summary>
-        void WrapAroundJoyStick(Action action, bool join = false, bool disableJoysticks = true, bool enableJoysticksAfterwards = false);
 
         void WrapAroundEnabledJoyStick(Action action);
 
         void WaitJoystickButtonPressed(JoystickButtons button, double timeout, CancellationToken cancellationToken);
-
-        IJoystickButtonFunctionalityHandler GetJoystickButtonFuctionalityHandler();
         #endregion
 
         #region Measurement unit and sensors
@@ -220,11 +291,38 @@ namespace WELRORA.CondorSigma
         ISensorAssembly CurrentlyActiveSensorAssembly { get; }
 
         /// <summary>
+        /// True while a measurement unit (head) is mounted.
+        /// </summary>
+        bool HeadMounted { get; }
+
+        /// <summary>
+        /// Raised when the measurement unit is mounted or unmounted.
+        /// </summary>
+        event EventHandler MuChanged;
+
+        event EventHandler<ActiveSensorAssemblyChangedEventArgs> ActiveSensorAssemblyChanged;
+
+        /// <summary>
+        /// The resolution of the force reading (ADC bits), which sets the calibration target.
+        /// </summary>
+        int AccuracyInBits { get; }
+
+        /// <summary>
+        /// The picture shown in place of the measurement unit while none is mounted.
+        /// </summary>
+        UIElement GetUIElementNoMeasurementUnitMounted(double width, double height);
+
+        /// <summary>
         /// The position of a sensor suitable for the method; -1 when none was chosen.
         /// </summary>
         int GetSensorPositionFromMethod(Window owner, IMethod method, double? forceRange, bool autoSelect, bool showSelection);
 
         void SelectSensorByPosition(int position, bool moveToSafeHeight, double safeZHeight);
+
+        /// <summary>
+        /// As the other overload, with the tester's own safe Z height.
+        /// </summary>
+        void SelectSensorByPosition(int position, bool moveToSafeHeight);
 
         /// <summary>
         /// Lets the operator choose one of the sensor positions; null when cancelled.
@@ -243,6 +341,20 @@ namespace WELRORA.CondorSigma
         void ApplySensorFilter(bool apply);
 
         IMeasurement ExecMethod(IMethod method, IEvaluator evaluator);
+
+        /// <summary>
+        /// Runs the method once without evaluation (e.g. a calibration lift). A prelift only
+        /// exercises the sensor; findSurface first touches down; storeMeasurement keeps the result as a test.
+        /// </summary>
+        IMeasurement ExecMethod(IMethod method, bool prelift, bool findSurface, bool storeMeasurement);
+        #endregion
+
+        #region Setup screens
+        UIElement GetUIElementTesterPicture();
+
+        UIElement GetUIElementTesterAxisSettings();
+
+        UIElement GetUIElementTesterSpecialPositions();
         #endregion
 
         #region Peripherals

@@ -1,4 +1,5 @@
 using System.Globalization;
+using System.IO;
 
 namespace WELRORA.SigmaInterfaces
 {
@@ -15,6 +16,44 @@ namespace WELRORA.SigmaInterfaces
         public static string SuggestTemporaryMeasurementPictureFilename(int sampleNr, int measurementNr, string extension)
         {
             return string.Format(CultureInfo.InvariantCulture, "{0}{1}{2}{3}.{4}", TempPrefix, sampleNr, TempMeasurementMarker, measurementNr, extension);
+        }
+
+        /// <summary>
+        /// A free path in the picture folder for a picture of the measurement:
+        /// "S{sample}_M{measurement}", then "_" and the additional information when given, then
+        /// "_2", "_3", ... when that name is taken. Every picture name of a measurement starts with
+        /// the name without additional information, followed by the extension or "_".
+        /// </summary>
+        public static string SuggestFileName(string pictureDir, int sampleNr, int measurementNr, string extension, string additionalInfo)
+        {
+            string baseName = string.Format(CultureInfo.InvariantCulture, "S{0}_M{1}", sampleNr, measurementNr);
+            if (!string.IsNullOrEmpty(additionalInfo))
+            {
+                baseName += "_" + additionalInfo;
+            }
+            string path = Path.Combine(pictureDir, baseName + "." + extension);
+            for (int i = 2; File.Exists(path); i++)
+            {
+                path = Path.Combine(pictureDir, string.Format(CultureInfo.InvariantCulture, "{0}_{1}.{2}", baseName, i, extension));
+            }
+            return path;
+        }
+
+        /// <summary>
+        /// The file name of the auto-grading (image processing) result picture of a measurement.
+        /// </summary>
+        public static string SuggestFileNameHalconMeasurementPicture(int sampleNr, int measurementNr)
+        {
+            return string.Format(CultureInfo.InvariantCulture, "S{0}_M{1}_autograding.png", sampleNr, measurementNr);
+        }
+
+        /// <summary>
+        /// The file name of a calibration lift's measurement, e.g. "Measurement_5000mN_Lift3.xml"
+        /// for lift 3 at a setpoint of 5 N.
+        /// </summary>
+        public static string SuggestFileNameMeasurement(int setpointMilliNewton, int liftNr)
+        {
+            return string.Format(CultureInfo.InvariantCulture, "Measurement_{0}mN_Lift{1}.xml", setpointMilliNewton, liftNr);
         }
 
         /// <summary>

@@ -1,6 +1,20 @@
+using WELRORA.UtilsManaged;
+
 namespace WELRORA.SigmaInterfaces
 {
-    public class CalculationOfDiePositionInBondtesterWaferMapException
+    /// <summary>
+    /// The position of a wafer map die on the stage cannot be calculated (well enough), e.g. no
+    /// reference point has been set.
+    /// </summary>
+    public class CalculationOfDiePositionInBondtesterWaferMapException : WELRORAApplicationException
     {
+        public CalculationOfDiePositionInBondtesterWaferMapException(string message, SigmaInterfaceApplicationErrors error) : base(message, error)
+        {
+        }
+
+        /// <summary>
+        /// True (the default) when repeated reports of this error may be collected into one.
+        /// </summary>
+        public bool Accumulate { get; set; } = true;
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.Windows.Input;
+using WELRORA.CondorSigma;
 
 namespace WELRORA.SigmaInterfaces
 {
@@ -9,6 +10,14 @@ namespace WELRORA.SigmaInterfaces
     public interface IJoystickButtonFunctionalityHandler
     {
         void ClearProgrammableCommands();
+
+        /// <summary>
+        /// Remembers the commands now bound to the buttons, so a screen can bind its own and
+        /// RestoreCurrentProgrammableJoystickFunctionality brings the remembered ones back.
+        /// </summary>
+        void RememberCurrentProgrammableJoystickFunctionality();
+
+        void RestoreCurrentProgrammableJoystickFunctionality();
 
         void AddOrAdjustProgrammableCommand(JoystickButtons button, ICommand command);
 

@@ -25,5 +25,15 @@ namespace WELRORA.SigmaInterfaces
         Position StartPosition { get; set; }
 
         List<ITestResult> TestResults { get; }
+
+        /// <summary>
+        /// Works out the test results from the recorded data.
+        /// </summary>
+        void Calculate();
+
+        /// <summary>
+        /// The tool position where the test was made (e.g. after touchdown); null when not known.
+        /// </summary>
+        Position FindTestPosition();
     }
 }

@@ -1,3 +1,5 @@
+using WELRORA.CondorSigma;
+
 namespace WELRORA.SigmaInterfaces
 {
     /// <summary>
@@ -13,5 +15,10 @@ namespace WELRORA.SigmaInterfaces
         int AllowedNrOfTests { get; }
 
         int WarningMargin { get; }
+
+        /// <summary>
+        /// Where the sensor's touchdown test is made.
+        /// </summary>
+        BaseXYZVector TouchdownTestPosition { get; }
     }
 }

@@ -5,6 +5,7 @@ namespace WELRORA.UtilsManaged
     /// </summary>
     public enum ErrorCategory
     {
-        AUTOMATION
+        AUTOMATION,
+        CONDOR_SIGMA
     }
 }

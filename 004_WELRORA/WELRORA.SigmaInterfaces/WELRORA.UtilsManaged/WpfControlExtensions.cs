@@ -29,6 +29,24 @@ namespace WELRORA.UtilsManaged
         }
 
         /// <summary>
+        /// Runs the action on the UI thread of the application without waiting for it: directly
+        /// when already on that thread (or when no WPF application runs), else queued.
+        /// </summary>
+        public static void QueueInvoke(Action action)
+        {
+            QueueOn(ApplicationDispatcher(), action);
+        }
+
+        /// <summary>
+        /// Runs the action on the thread of the control without waiting for it: directly when
+        /// already on that thread, else queued.
+        /// </summary>
+        public static void QueueInvoke(this DispatcherObject control, Action action)
+        {
+            QueueOn(control.Dispatcher, action);
+        }
+
+        /// <summary>
         /// A value WPF accepts as a component of a Thickness (a Margin): NaN and infinity, e.g. from a
         /// size divided by zero before the first layout, become 0.
         /// </summary>
@@ -47,6 +65,18 @@ namespace WELRORA.UtilsManaged
             {
                 // The Delegate overload: Mono's WindowsBase lacks Invoke(Action).
                 dispatcher.Invoke((Delegate)action);
+            }
+        }
+
+        private static void QueueOn(Dispatcher dispatcher, Action action)
+        {
+            if (dispatcher == null || dispatcher.CheckAccess())
+            {
+                action();
+            }
+            else
+            {
+                dispatcher.BeginInvoke((Delegate)action);
             }
         }
 

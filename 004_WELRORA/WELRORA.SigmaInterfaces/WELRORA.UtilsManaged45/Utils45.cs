@@ -42,7 +42,7 @@ namespace WELRORA.UtilsManaged45
             Log(type.Name + "." + functionName + ": " + message);
         }
 
-        public static void LogStartBackgroundTask(string functionName)
+        public static void LogStartBackgroundTask([CallerMemberName] string functionName = "")
         {
             LogStartBackgroundTask(null, null, functionName);
         }

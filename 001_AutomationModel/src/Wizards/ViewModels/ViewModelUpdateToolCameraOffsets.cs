@@ -50,11 +50,6 @@ namespace AutomationModel.Wizards.ViewModels
             get { return _message; }
             set { _message = value; OnPropertyChanged(nameof(Message)); }
         }
-
-        internal void RaiseCurrentOffsetChanged()
-        {
-            OnPropertyChanged(nameof(CurrentOffset));
-        }
     }
 
     /// <summary>
@@ -125,7 +120,6 @@ namespace AutomationModel.Wizards.ViewModels
             {
                 item.Entry.ProgrammedToolToCameraOffset = item.NewOffset;
                 item.Entry.SensorSerialNr = item.SensorSerialNr;
-                item.RaiseCurrentOffsetChanged();
                 nupdated++;
             }
             Utils.ReportProgress($"{nupdated} of {Items.Count} selected image processing entries have been given the new tool to camera offset");

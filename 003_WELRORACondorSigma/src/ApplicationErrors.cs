@@ -1,0 +1,25 @@
+using WELRORA.UtilsManaged;
+
+namespace WELRORA.CondorSigma
+{
+    /// <summary>
+    /// The program's own error codes, carried by <see cref="CondorSigmaException"/>; 0 is Unspecified.
+    /// </summary>
+    [ErrorCategory(ErrorCategory.CONDOR_SIGMA)]
+    public enum ApplicationErrors
+    {
+        Unspecified = 0,
+        GeneralProblem,
+        AccessDenied,
+        TesterNotConnected,
+        NoSampleSelected,
+        IDS_ERR_WARNING_16BIT_APPLICATION_USED,
+        CalibrationIdenticalAverageADC,
+        CalibrationDeclineInAverageADC,
+        CalibrationNoValidSensor,
+        CalibrationForceRangeNotSupported,
+        CalibrationTemperatureNotEnoughRuns,
+        CalibrationTemperatureIdenticalValues,
+        CalibrationTemperatureVerificationFailed
+    }
+}

@@ -1,6 +1,0 @@
-namespace WELRORA.CondorSigma
-{
-    public class CleanToolProcedureParameters
-    {
-    }
-}

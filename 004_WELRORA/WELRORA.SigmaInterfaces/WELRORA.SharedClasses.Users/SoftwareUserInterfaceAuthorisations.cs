@@ -1,0 +1,69 @@
+using System.Collections.Generic;
+using System.Linq;
+
+namespace WELRORA.SharedClasses.Users
+{
+    /// <summary>
+    /// The authorisations of the running software: every element of the user controls that has
+    /// rights, as they apply to the logged-in user.
+    /// </summary>
+    public class SoftwareUserInterfaceAuthorisations
+    {
+        public List<UIAuthorisation> Authorisations { get; set; } = new List<UIAuthorisation>();
+
+        /// <summary>
+        /// A copy of every element's authorisation, e.g. as the start of a new group's rights.
+        /// </summary>
+        public List<UIAuthorisation> CopyUserInterfaceAuthorisationsFromSoftware()
+        {
+            return Authorisations.Select(Copy).ToList();
+        }
+
+        /// <summary>
+        /// The group's rights for exactly the elements of the software: elements the group has
+        /// no right for get the software's, rights of elements that no longer exist are dropped.
+        /// </summary>
+        public List<UIAuthorisation> SyncGroupAuthorisationsWithSoftwareAuthorisations(UserInterfaceAuthorisations groupAuthorisations)
+        {
+            var group = groupAuthorisations?.Authorisations ?? new List<UIAuthorisation>();
+            return Authorisations.Select(software => group.FirstOrDefault(software.IsSameElement) ?? Copy(software)).ToList();
+        }
+
+        /// <summary>
+        /// Takes over the group's rights for the elements of the software.
+        /// </summary>
+        public void SyncSoftwareAuthorisationsWithGroupAuthorisations(UserInterfaceAuthorisations groupAuthorisations)
+        {
+            if (groupAuthorisations?.Authorisations == null)
+            {
+                return;
+            }
+            foreach (UIAuthorisation software in Authorisations)
+            {
+                UIAuthorisation group = groupAuthorisations.Authorisations.FirstOrDefault(software.IsSameElement);
+                if (group != null)
+                {
+                    software.UAVisibility = group.UAVisibility;
+                    software.UAEnabled = group.UAEnabled;
+                }
+            }
+        }
+
+        /// <summary>
+        /// The authorisations of the elements of the named user control or window.
+        /// </summary>
+        public List<UIAuthorisation> GetUserControlAuthorisations(string userControlName)
+        {
+            return Authorisations.Where(a => a.UCName == userControlName).ToList();
+        }
+
+        private static UIAuthorisation Copy(UIAuthorisation a)
+        {
+            return new UIAuthorisation(a.UCName, a.UAName, a.UCText, a.UAType, a.UAText, a.Element)
+            {
+                UAVisibility = a.UAVisibility,
+                UAEnabled = a.UAEnabled
+            };
+        }
+    }
+}
