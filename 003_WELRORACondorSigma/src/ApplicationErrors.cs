@@ -20,6 +20,21 @@ namespace WELRORA.CondorSigma
         CalibrationForceRangeNotSupported,
         CalibrationTemperatureNotEnoughRuns,
         CalibrationTemperatureIdenticalValues,
-        CalibrationTemperatureVerificationFailed
+        CalibrationTemperatureVerificationFailed,
+        TesterNotOnlineRemote,
+        NoValidRecipeSelected,
+        AutomationAborted,
+        BackupSystem,
+        RestoreSystem,
+        SessionEnding,
+        InternalError,
+        DllFileNotFound,
+        NoMeasurementUnit,
+        NoSensors,
+        PluggableDeviceFactoryInitializationError,
+        ResourcesFillError,
+        TweezerImageDirectoryInaccessible,
+        AUTOMATION_RUN_WINDOW_ARLEADY_OPEN_WHILE_STARTING_EDIT_WINDOW,
+        AUTOMATION_EDIT_WINDOW_ALREADY_OPEN
     }
 }

@@ -33,10 +33,5 @@ namespace WELRORA.CondorSigma
         /// The error code as a number, e.g. for the error list and log.
         /// </summary>
         public int ErrorNumber => Convert.ToInt32(ErrorCode);
-
-        /// <summary>
-        /// How severe the error is; an ordinary error unless a subclass or the thrower says otherwise.
-        /// </summary>
-        public ErrorSeverity ErrorSeverity { get; set; }
     }
 }

@@ -1,4 +1,4 @@
-using WELRORA.SigmaInterfaces;
+using System.ComponentModel.Composition.Hosting;
 
 namespace WELRORA.CondorSigma
 {
@@ -8,7 +8,7 @@ namespace WELRORA.CondorSigma
     public class Context
     {
         private static readonly Context _s_instance = new Context();
-        private IMachineParameters _machineParameters;
+        private MachineParameters _machineParameters;
 
         public static Context GetInstance()
         {
@@ -18,9 +18,14 @@ namespace WELRORA.CondorSigma
         /// <summary>
         /// Made at first use.
         /// </summary>
-        public IMachineParameters MachineParameters
+        public MachineParameters MachineParameters
         {
             get { return _machineParameters ?? (_machineParameters = new MachineParameters()); }
         }
+
+        /// <summary>
+        /// The MEF container the main window composed; null until it has been composed.
+        /// </summary>
+        public CompositionContainer CompositionContainer { get; set; }
     }
 }

@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+using System.Linq;
 using System.Xml;
 using System.Xml.Schema;
 using System.Xml.Serialization;
@@ -18,6 +20,16 @@ namespace WELRORA.CondorSigma
         /// The group the module is shown in, e.g. "Cameras".
         /// </summary>
         public string GroupName { get; set; }
+
+        /// <summary>
+        /// The relative paths of all the modules; none for no list.
+        /// </summary>
+        public static List<string> GetAllRelativePaths(IEnumerable<MEFAssemblyNameAndPath> assemblies)
+        {
+            return assemblies == null
+                ? new List<string>()
+                : assemblies.Where(a => !string.IsNullOrEmpty(a.RelativePath)).Select(a => a.RelativePath).ToList();
+        }
 
         public XmlSchema GetSchema()
         {

@@ -1,8 +1,6 @@
 using AutomationConverter;
 using AutomationModel.Entries;
-using ImageMeasurementTool;
 using Microsoft.Win32;
-using StacklightState;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -24,15 +22,11 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
 using System.Xml.Serialization;
-using WELRORA.BaseClasses;
 using WELRORA.BridgeInterfaces;
 using WELRORA.CommunicationsManaged;
-using WELRORA.IOControllers;
 using WELRORA.MeasurementResultStatistics;
 using WELRORA.Mock.Camera;
 using WELRORA.PluggableDeviceFactory;
-using WelroRa.Framework.Core;
-using WelroRa.Framework.Integration;
 using WELRORA.QueryModel.Service;
 using WELRORA.ResultCodesCore;
 using WELRORA.SemiE10SystemStateManager;
@@ -42,13 +36,10 @@ using WELRORA.SharedClasses.Users;
 using WELRORA.SigmaInterfaces;
 using WELRORA.SPCDatabase;
 using WELRORA.SPCModel;
-using WELRORA.StatisticsSpcAware;
-using WELRORA.SubstrateLabelEntities;
 using WELRORA.UtilsManaged;
 using WELRORA.UtilsManaged45;
 using WELRORA.Wpf.ControlLibrary;
 using WELRORA.Wpf.MVVM;
-using WELRORA.WpfControlInteraction;
 
 namespace WELRORA.CondorSigma
 {

@@ -15,20 +15,17 @@ using System.ComponentModel.Composition;
 using Xceed.Wpf.DataGrid;
 using WELRORA.SigmaInterfaces;
 using WELRORA.SharedClasses.Users;
-using WELRORA.CondorSigma.UserControls;
 using System.ComponentModel.Composition.Hosting;
 using System.ComponentModel.Composition.Primitives;
 using System.Threading;
 using System.IO;
 
 using System.Threading.Tasks;
-using WELRORA.BaseClasses;
 using WELRORA.UtilsManaged;
 using WELRORA.UtilsManaged45;
 using System.Xml.Serialization;
 using System.Reflection;
 using System.Collections;
-using MvvmFoundation.Wpf;
 using WELRORA.XceedDatagridExtensions;
 using System.Drawing;
 using Size = System.Windows.Size;
@@ -36,11 +33,7 @@ using WELRORA.SPCDatabase;
 using WELRORA.SPCDatabase.Extensions;
 using WELRORA.SPCDatabase.ViewModels;
 using System.Windows.Media.Animation;
-using Xceed.Wpf.DataGrid.Export;
 using Microsoft.Win32;
-using WELRORA.ConcentricityCorrectionWizard;
-using WELRORA.SensorAssemblies.EddyCurrent.DataStructures;
-using WELRORA.StatisticsSpcAware;
 using WELRORA.WafermapBitmapManipulation;
 using WPFBinding = System.Windows.Data.Binding;
 using WELRORA.SemiE10SystemStateManager;
@@ -1102,17 +1095,17 @@ namespace WELRORA.CondorSigma
 
                     // Without a tester the camera list stays empty. The editor then opens with no
                     // live camera views.
-                    IEnumerable<CameraStagePositionPair> cameraStagePositionList = _tester?.GetAllCamerasUsedForComputerVision();
+                    IEnumerable<StageCameraPair> cameraStagePositionList = _tester?.GetAllCamerasUsedForComputerVision();
 
                     var cameraControls = new ObservableCollection<UserControl>();
                     // A null list means no cameras.
                     if(cameraStagePositionList != null)
                     {
-                        foreach (CameraStagePositionPair cameraStagePosition in cameraStagePositionList)
+                        foreach (StageCameraPair cameraStagePosition in cameraStagePositionList)
                         {
                             // One camera control is added per stage position reported by the
                             // tester.
-                            cameraControls.Add(_tester.GetCameraControl(cameraStagePosition.stagePosition));
+                            cameraControls.Add(_tester.GetCameraControl(cameraStagePosition.StagePosition));
                         }
                     }
 

@@ -1,4 +1,3 @@
-using AutomationModel.Interfaces;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel.Composition;
@@ -16,7 +15,6 @@ using WELRORA.SPCDatabase;
 using WELRORA.UtilsManaged;
 using WELRORA.UtilsManaged45;
 using WELRORA.Wpf.MVVM;
-using WELRORA.BaseClasses;
 using System.Resources;
 using System.Collections;
 using System.IO.Compression;
@@ -25,13 +23,10 @@ using WELRORA.SharedClasses.Users;
 using System.Text;
 using AutomationModel;
 using System.ComponentModel.Design;
-using WELRORA.CondorSigma.Automations;
 using System.Runtime.Remoting.Contexts;
 using System.Runtime.InteropServices.ComTypes;
 using WELRORA.Wpf.ControlLibrary;
-using WELRORA.Identification;
 using System.Security.Principal;
-using WELRORA.CondorSigma.Bondtester;
 
 namespace WELRORA.CondorSigma
 {

@@ -63,20 +63,28 @@ namespace WELRORA.CondorSigma
 
                 if (reader.NodeType == XmlNodeType.Element && !reader.IsEmptyElement)
                 {
-                    switch (reader.Name)
+                    // A bad value keeps the current one; the next element is read as usual, as the
+                    // reader of the enclosing object expects.
+                    try
                     {
-                        case "Enabled":
-                            Enabled = bool.Parse(reader.ReadString());
-                            break;
-                        case "x":
-                            Vector.x = double.Parse(reader.ReadString(), CultureInfo.InvariantCulture);
-                            break;
-                        case "y":
-                            Vector.y = double.Parse(reader.ReadString(), CultureInfo.InvariantCulture);
-                            break;
-                        case "z":
-                            Vector.z = double.Parse(reader.ReadString(), CultureInfo.InvariantCulture);
-                            break;
+                        switch (reader.Name)
+                        {
+                            case "Enabled":
+                                Enabled = bool.Parse(reader.ReadString());
+                                break;
+                            case "x":
+                                Vector.x = double.Parse(reader.ReadString(), CultureInfo.InvariantCulture);
+                                break;
+                            case "y":
+                                Vector.y = double.Parse(reader.ReadString(), CultureInfo.InvariantCulture);
+                                break;
+                            case "z":
+                                Vector.z = double.Parse(reader.ReadString(), CultureInfo.InvariantCulture);
+                                break;
+                        }
+                    }
+                    catch (FormatException)
+                    {
                     }
                 }
             }

@@ -18,7 +18,6 @@ using WELRORA.CondorSigma.Views;
 using WELRORA.SharedClasses;
 using WELRORA.SharedClasses.Users;
 using WELRORA.SigmaInterfaces;
-using WELRORA.SigmaInterfaces.Core;
 using WELRORA.SPCDatabase;
 using WELRORA.UtilsManaged;
 using WELRORA.UtilsManaged45;

@@ -89,9 +89,8 @@ namespace WELRORA.CondorSigma
 
 		public static bool CheckLargeAddressAware()
 		{
-			// Only the file name of the executing assembly is passed, so it is resolved against
-			// the current directory rather than the full path.
-			var fn = Path.GetFileName(Assembly.GetExecutingAssembly().CodeBase);
+			// The full path of the executing assembly, so the check works from any current directory.
+			var fn = Assembly.GetExecutingAssembly().Location;
 			return EditBinUtils.IsLargeAddressAware(fn);
 		}
 	}

@@ -9,13 +9,11 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using WELRORA.CondorSigma.Database;
-using WELRORA.SgmAPI;
 using WELRORA.SharedClasses;
 using WELRORA.SigmaInterfaces;
 using WELRORA.SPCDatabase;
 using WELRORA.UtilsManaged;
 using WELRORA.UtilsManaged45;
-using WELRORA.Wpf.Commands;
 
 namespace WELRORA.CondorSigma
 {

@@ -23,7 +23,7 @@ namespace WELRORA.CoreCondorSigma
     /// at which the simulated bond breaks, or the end of the sensor's range. Z grows downwards; the
     /// lower limit stops downward Z moves.
     /// </summary>
-    public class CoreCondorSigma : ITester, IRemotelyControllableBondTester
+    public partial class CoreCondorSigma : ITester, IRemotelyControllableBondTester
     {
         private static readonly double[] JoystickSpeedFactors = { 0.1, 0.3, 0.6, 1.0, 0.05 };
 
@@ -294,11 +294,13 @@ namespace WELRORA.CoreCondorSigma
         public void SetSystemStateProductiveTime(SystemStateSubStateProductiveTime subState)
         {
             SystemSubState = subState;
+            _systemStateManager?.SetSystemState(subState);
         }
 
         public void SetSystemStateStandByTime(SystemStateSubStateStandbyTime subState)
         {
             SystemSubState = subState;
+            _systemStateManager?.SetSystemState(subState);
         }
         #endregion
 
@@ -521,6 +523,14 @@ namespace WELRORA.CoreCondorSigma
             var target = GetPosition();
             SetAxis(target, axis, position);
             MoveTo(target, true);
+        }
+
+        /// <summary>
+        /// Moves complete at once, so the speed does not matter.
+        /// </summary>
+        public void LinearAxisMoveAbsolute(LinearAxis axis, double position, bool maxSpeed)
+        {
+            LinearAxisMoveAbsolute(axis, position, 0.0);
         }
 
         public void LinearAxisMoveRelative(LinearAxis axis, double distance, double velocity)
@@ -1300,17 +1310,17 @@ namespace WELRORA.CoreCondorSigma
         #region Peripherals
         public ILightCurtain LightCurtain
         {
-            get { return _peripherals; }
+            get { return _injectedLightCurtain ?? _peripherals; }
         }
 
         public IRotatingTable RotatingTable
         {
-            get { return _peripherals; }
+            get { return _injectedRotatingTable ?? _peripherals; }
         }
 
         public IHeatedCleaner HeatedCleaner
         {
-            get { return _peripherals; }
+            get { return _injectedHeatedCleaner ?? _peripherals; }
         }
 
         public bool TweezerClosed { get; private set; }

@@ -5,11 +5,13 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
+using System.Xml;
 using WELRORA.CondorSigma;
 using WELRORA.SharedClasses.Calibration;
 using WELRORA.SigmaInterfaces;
@@ -188,6 +190,48 @@ namespace WELRORA.CoreCondorSigma
         public UIElement GetUIElement_Exposure_Lights_Resolution()
         {
             return null;
+        }
+
+        public string Name
+        {
+            get { return "Camera " + SerialNumber; }
+        }
+
+        public void Initialize(CancellationToken cancellationToken)
+        {
+        }
+
+        public void ReportConfiguration(XmlWriter writer)
+        {
+            writer.WriteStartElement("Camera");
+            writer.WriteAttributeString("SerialNumber", SerialNumber);
+            writer.WriteAttributeString("Width", Width.ToString());
+            writer.WriteAttributeString("Height", Height.ToString());
+            writer.WriteAttributeString("PixelSize", PixelSize.ToString("R", System.Globalization.CultureInfo.InvariantCulture));
+            writer.WriteEndElement();
+        }
+
+        public UIElement GetOverView(Window owner)
+        {
+            return new TextBlock { Text = $"{Name}: {Width}x{Height} pixels of {PixelSize} m" };
+        }
+
+        /// <summary>
+        /// A blank picture of a positive size is all there is to check.
+        /// </summary>
+        public void SanityCheck()
+        {
+            if (Width <= 0 || Height <= 0 || PixelSize <= 0)
+                throw new InvalidOperationException($"Camera {SerialNumber}: picture size {Width}x{Height} with pixel size {PixelSize} is not valid.");
+        }
+
+        /// <summary>
+        /// Writes the exposure parameters (the camera's only settings) to SerialNumber.exposure in the directory.
+        /// </summary>
+        public void Backup(string directory)
+        {
+            Directory.CreateDirectory(directory);
+            File.WriteAllBytes(Path.Combine(directory, SerialNumber + ".exposure"), _exposure ?? new byte[0]);
         }
     }
 
@@ -550,6 +594,21 @@ namespace WELRORA.CoreCondorSigma
         public void TurnOn()
         {
             LightCurtainOn = true;
+        }
+
+        /// <summary>
+        /// The simulated light curtain never fails to detect, so the callback is never called.
+        /// </summary>
+        public void Initialize(Action detectionFailed)
+        {
+        }
+
+        /// <summary>
+        /// Nothing interrupts the simulated light curtain.
+        /// </summary>
+        public bool IsSafe()
+        {
+            return true;
         }
 
         public void MoveTo(double positionInDegrees)

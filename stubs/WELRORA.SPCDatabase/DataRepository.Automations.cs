@@ -466,7 +466,8 @@ namespace WELRORA.SPCDatabase
         }
 
         /// <summary>
-        /// Stores the tester under its serial number; a tester not yet known gets the next number.
+        /// Stores the tester's name under its serial number; a tester not yet known gets the next
+        /// number.
         /// </summary>
         public void TesterSave(ITester tester)
         {
@@ -480,6 +481,7 @@ namespace WELRORA.SPCDatabase
                 };
                 TSET_TesterSettings.Add(setting);
             }
+            setting.TSET_TesterName = tester.Name;
         }
         #endregion
 
@@ -510,14 +512,13 @@ namespace WELRORA.SPCDatabase
         }
 
         /// <summary>
-        /// Stores the software's authorisations as the group's, keeping the group's operator level
-        /// (Operator when it has none stored yet).
+        /// Stores the software's authorisations and operator level as the group's.
         /// </summary>
         public UGRP_UserGroups SetUserGroupAuthorisations(UGRP_UserGroups group, SoftwareUserInterfaceAuthorisations softwareAuthorisations)
         {
             return SetUserGroupAuthorisations(group, new UserInterfaceAuthorisations
             {
-                OperatorLevel = GetUserGroupAuthorisations(group)?.OperatorLevel ?? User.OperatorLevels.Operator,
+                OperatorLevel = softwareAuthorisations.Level,
                 Authorisations = softwareAuthorisations.CopyUserInterfaceAuthorisationsFromSoftware()
             });
         }

@@ -232,5 +232,830 @@ namespace WELRORA.CondorSigma.Properties {
                 this["SelectedAlgorithmToDetermineConcentricityCorrectionParameter"] = value;
             }
         }
+        
+        /// <summary>
+        /// Measurements are exported to the SPC data exports.
+        /// </summary>
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("False")]
+        public bool ExportSPC {
+            get {
+                return ((bool)(this["ExportSPC"]));
+            }
+            set {
+                this["ExportSPC"] = value;
+            }
+        }
+        
+        /// <summary>
+        /// The time an automation waits for a test to finish, in seconds.
+        /// </summary>
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("60")]
+        public int AutomationTestTimeout {
+            get {
+                return ((int)(this["AutomationTestTimeout"]));
+            }
+            set {
+                this["AutomationTestTimeout"] = value;
+            }
+        }
+        
+        /// <summary>
+        /// Nobody may use the program before logging in.
+        /// </summary>
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("False")]
+        public bool ForceLogin {
+            get {
+                return ((bool)(this["ForceLogin"]));
+            }
+            set {
+                this["ForceLogin"] = value;
+            }
+        }
+        
+        /// <summary>
+        /// The status bar shows the force read by the tester as it changes.
+        /// </summary>
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("False")]
+        public bool showRealTimeForceGraph {
+            get {
+                return ((bool)(this["showRealTimeForceGraph"]));
+            }
+            set {
+                this["showRealTimeForceGraph"] = value;
+            }
+        }
+        
+        /// <summary>
+        /// The folder the last system backup was made in or restored from.
+        /// </summary>
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("")]
+        public string LastBackupDirectory {
+            get {
+                return ((string)(this["LastBackupDirectory"]));
+            }
+            set {
+                this["LastBackupDirectory"] = value;
+            }
+        }
+        
+        /// <summary>
+        /// The thread figures of the program are written to the log once a minute.
+        /// </summary>
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("False")]
+        public bool LogThreadStates {
+            get {
+                return ((bool)(this["LogThreadStates"]));
+            }
+            set {
+                this["LogThreadStates"] = value;
+            }
+        }
+        
+        /// <summary>
+        /// The program starts with the maker's service user logged in.
+        /// </summary>
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("False")]
+        public bool StartupAsWelroraUser {
+            get {
+                return ((bool)(this["StartupAsWelroraUser"]));
+            }
+            set {
+                this["StartupAsWelroraUser"] = value;
+            }
+        }
+        
+        /// <summary>
+        /// Methods are kept in method groups.
+        /// </summary>
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("False")]
+        public bool EnableMethodGroups {
+            get {
+                return ((bool)(this["EnableMethodGroups"]));
+            }
+            set {
+                this["EnableMethodGroups"] = value;
+            }
+        }
+        
+        /// <summary>
+        /// The number of records the lists show when they are limited.
+        /// </summary>
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("100")]
+        public int Nrofrecords {
+            get {
+                return ((int)(this["Nrofrecords"]));
+            }
+            set {
+                this["Nrofrecords"] = value;
+            }
+        }
+        
+        /// <summary>
+        /// The lists show no more than Nrofrecords records.
+        /// </summary>
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("True")]
+        public bool LimitNrofrecords {
+            get {
+                return ((bool)(this["LimitNrofrecords"]));
+            }
+            set {
+                this["LimitNrofrecords"] = value;
+            }
+        }
+        
+        /// <summary>
+        /// A picture is taken of every measurement.
+        /// </summary>
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("False")]
+        public bool TakePictureOfAllMeasurements {
+            get {
+                return ((bool)(this["TakePictureOfAllMeasurements"]));
+            }
+            set {
+                this["TakePictureOfAllMeasurements"] = value;
+            }
+        }
+        
+        /// <summary>
+        /// A picture is taken of every failed measurement.
+        /// </summary>
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("False")]
+        public bool TakePictureOfFailedMeasurements {
+            get {
+                return ((bool)(this["TakePictureOfFailedMeasurements"]));
+            }
+            set {
+                this["TakePictureOfFailedMeasurements"] = value;
+            }
+        }
+        
+        /// <summary>
+        /// A video is recorded of every test.
+        /// </summary>
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("False")]
+        public bool RecordVideoOfEachTest {
+            get {
+                return ((bool)(this["RecordVideoOfEachTest"]));
+            }
+            set {
+                this["RecordVideoOfEachTest"] = value;
+            }
+        }
+        
+        /// <summary>
+        /// Measurement files are stored compressed.
+        /// </summary>
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("False")]
+        public bool CompressMeasurementFiles {
+            get {
+                return ((bool)(this["CompressMeasurementFiles"]));
+            }
+            set {
+                this["CompressMeasurementFiles"] = value;
+            }
+        }
+        
+        /// <summary>
+        /// The name of the automation selected last.
+        /// </summary>
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("")]
+        public string LastAutomationSelected {
+            get {
+                return ((string)(this["LastAutomationSelected"]));
+            }
+            set {
+                this["LastAutomationSelected"] = value;
+            }
+        }
+        
+        /// <summary>
+        /// All methods are offered, not only those suitable for the sensor.
+        /// </summary>
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("False")]
+        public bool DisableFilterMethodsOnSensor {
+            get {
+                return ((bool)(this["DisableFilterMethodsOnSensor"]));
+            }
+            set {
+                this["DisableFilterMethodsOnSensor"] = value;
+            }
+        }
+        
+        /// <summary>
+        /// Choosing a form chooses its method.
+        /// </summary>
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("False")]
+        public bool FormSelectsMethod {
+            get {
+                return ((bool)(this["FormSelectsMethod"]));
+            }
+            set {
+                this["FormSelectsMethod"] = value;
+            }
+        }
+        
+        /// <summary>
+        /// The unit test functions are offered.
+        /// </summary>
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("False")]
+        public bool ActivateUnitTest {
+            get {
+                return ((bool)(this["ActivateUnitTest"]));
+            }
+            set {
+                this["ActivateUnitTest"] = value;
+            }
+        }
+        
+        /// <summary>
+        /// The force at which the external trigger reports a break.
+        /// </summary>
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("0")]
+        public double BreakValueExternalTrigger {
+            get {
+                return ((double)(this["BreakValueExternalTrigger"]));
+            }
+            set {
+                this["BreakValueExternalTrigger"] = value;
+            }
+        }
+        
+        /// <summary>
+        /// Tests may be started by the external trigger.
+        /// </summary>
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("False")]
+        public bool EnableExternalTrigger {
+            get {
+                return ((bool)(this["EnableExternalTrigger"]));
+            }
+            set {
+                this["EnableExternalTrigger"] = value;
+            }
+        }
+        
+        /// <summary>
+        /// An error message leaves the status bar after 15 seconds.
+        /// </summary>
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("True")]
+        public bool ResetErrorMessagesOnStatusBar {
+            get {
+                return ((bool)(this["ResetErrorMessagesOnStatusBar"]));
+            }
+            set {
+                this["ResetErrorMessagesOnStatusBar"] = value;
+            }
+        }
+        
+        /// <summary>
+        /// Only one instance of the program runs.
+        /// </summary>
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("False")]
+        public bool KillOtherInstances {
+            get {
+                return ((bool)(this["KillOtherInstances"]));
+            }
+            set {
+                this["KillOtherInstances"] = value;
+            }
+        }
+        
+        /// <summary>
+        /// The hysteresis graph offers a choice of axis.
+        /// </summary>
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("False")]
+        public bool ShowAxisChoiceForHysteresisGraph {
+            get {
+                return ((bool)(this["ShowAxisChoiceForHysteresisGraph"]));
+            }
+            set {
+                this["ShowAxisChoiceForHysteresisGraph"] = value;
+            }
+        }
+        
+        /// <summary>
+        /// Barcode scanner extensions are looked for.
+        /// </summary>
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("False")]
+        public bool LookForExtensionsInBarcodeScanners {
+            get {
+                return ((bool)(this["LookForExtensionsInBarcodeScanners"]));
+            }
+            set {
+                this["LookForExtensionsInBarcodeScanners"] = value;
+            }
+        }
+        
+        /// <summary>
+        /// Wafer loader extensions are looked for.
+        /// </summary>
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("False")]
+        public bool LookForExtensionsInWaferLoaders {
+            get {
+                return ((bool)(this["LookForExtensionsInWaferLoaders"]));
+            }
+            set {
+                this["LookForExtensionsInWaferLoaders"] = value;
+            }
+        }
+        
+        /// <summary>
+        /// The Rorze wafer loader extension is looked for.
+        /// </summary>
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("False")]
+        public bool WaferLoaderRorze {
+            get {
+                return ((bool)(this["WaferLoaderRorze"]));
+            }
+            set {
+                this["WaferLoaderRorze"] = value;
+            }
+        }
+        
+        /// <summary>
+        /// The WafTech wafer loader extension is looked for.
+        /// </summary>
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("False")]
+        public bool WaferLoaderWafTech {
+            get {
+                return ((bool)(this["WaferLoaderWafTech"]));
+            }
+            set {
+                this["WaferLoaderWafTech"] = value;
+            }
+        }
+        
+        /// <summary>
+        /// The SECS/GEM host extension is looked for.
+        /// </summary>
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("False")]
+        public bool ExtensionSecsGemHost {
+            get {
+                return ((bool)(this["ExtensionSecsGemHost"]));
+            }
+            set {
+                this["ExtensionSecsGemHost"] = value;
+            }
+        }
+        
+        /// <summary>
+        /// Leadframe loader extensions are looked for.
+        /// </summary>
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("False")]
+        public bool LookForExtensionsInLeadframeLoaders {
+            get {
+                return ((bool)(this["LookForExtensionsInLeadframeLoaders"]));
+            }
+            set {
+                this["LookForExtensionsInLeadframeLoaders"] = value;
+            }
+        }
+        
+        /// <summary>
+        /// The leadframe indexer extension is looked for.
+        /// </summary>
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("False")]
+        public bool LookForExtensionsInLeadframeIndexerWithEvnofen {
+            get {
+                return ((bool)(this["LookForExtensionsInLeadframeIndexerWithEvnofen"]));
+            }
+            set {
+                this["LookForExtensionsInLeadframeIndexerWithEvnofen"] = value;
+            }
+        }
+        
+        /// <summary>
+        /// Extensions that look up recipe names are looked for.
+        /// </summary>
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("False")]
+        public bool LookForExtensionsLookupRecipeName {
+            get {
+                return ((bool)(this["LookForExtensionsLookupRecipeName"]));
+            }
+            set {
+                this["LookForExtensionsLookupRecipeName"] = value;
+            }
+        }
+        
+        /// <summary>
+        /// The barcode to automation name extension is looked for.
+        /// </summary>
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("False")]
+        public bool LookForExtensionsInBarcodeToAutomationNameService {
+            get {
+                return ((bool)(this["LookForExtensionsInBarcodeToAutomationNameService"]));
+            }
+            set {
+                this["LookForExtensionsInBarcodeToAutomationNameService"] = value;
+            }
+        }
+        
+        /// <summary>
+        /// The PTI recipe name extension is looked for.
+        /// </summary>
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("False")]
+        public bool LookForExtensionsInGetRecipeNamePTI {
+            get {
+                return ((bool)(this["LookForExtensionsInGetRecipeNamePTI"]));
+            }
+            set {
+                this["LookForExtensionsInGetRecipeNamePTI"] = value;
+            }
+        }
+        
+        /// <summary>
+        /// Digital IO extensions are looked for.
+        /// </summary>
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("False")]
+        public bool LookForExtensionsInIOExtensions {
+            get {
+                return ((bool)(this["LookForExtensionsInIOExtensions"]));
+            }
+            set {
+                this["LookForExtensionsInIOExtensions"] = value;
+            }
+        }
+        
+        /// <summary>
+        /// vEye camera extensions are looked for.
+        /// </summary>
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("False")]
+        public bool LookForExtensionsInvEye {
+            get {
+                return ((bool)(this["LookForExtensionsInvEye"]));
+            }
+            set {
+                this["LookForExtensionsInvEye"] = value;
+            }
+        }
+        
+        /// <summary>
+        /// uEye camera extensions are looked for.
+        /// </summary>
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("False")]
+        public bool LookForExtensionsInuEye {
+            get {
+                return ((bool)(this["LookForExtensionsInuEye"]));
+            }
+            set {
+                this["LookForExtensionsInuEye"] = value;
+            }
+        }
+        
+        /// <summary>
+        /// SPC data export extensions are looked for.
+        /// </summary>
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("False")]
+        public bool LookForSPCExportExtensions {
+            get {
+                return ((bool)(this["LookForSPCExportExtensions"]));
+            }
+            set {
+                this["LookForSPCExportExtensions"] = value;
+            }
+        }
+        
+        /// <summary>
+        /// Pattern recognition uses HALCON (where it is licensed).
+        /// </summary>
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("False")]
+        public bool EnablePatternRecognitionWithHalcon {
+            get {
+                return ((bool)(this["EnablePatternRecognitionWithHalcon"]));
+            }
+            set {
+                this["EnablePatternRecognitionWithHalcon"] = value;
+            }
+        }
+        
+        /// <summary>
+        /// Customer specific extensions are looked for.
+        /// </summary>
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("False")]
+        public bool LookForExtensionsInCustomerSpecific {
+            get {
+                return ((bool)(this["LookForExtensionsInCustomerSpecific"]));
+            }
+            set {
+                this["LookForExtensionsInCustomerSpecific"] = value;
+            }
+        }
+        
+        /// <summary>
+        /// The extension that triggers an external application is looked for.
+        /// </summary>
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("False")]
+        public bool LookForExtensionsInDoTriggerExternalApplication {
+            get {
+                return ((bool)(this["LookForExtensionsInDoTriggerExternalApplication"]));
+            }
+            set {
+                this["LookForExtensionsInDoTriggerExternalApplication"] = value;
+            }
+        }
+        
+        /// <summary>
+        /// The Veddac camera trigger extension is looked for.
+        /// </summary>
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("False")]
+        public bool LookForExtensionsInTriggerVeddacCam {
+            get {
+                return ((bool)(this["LookForExtensionsInTriggerVeddacCam"]));
+            }
+            set {
+                this["LookForExtensionsInTriggerVeddacCam"] = value;
+            }
+        }
+        
+        /// <summary>
+        /// The lists show no more than NrSamples samples.
+        /// </summary>
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("False")]
+        public bool LimitNrSamples {
+            get {
+                return ((bool)(this["LimitNrSamples"]));
+            }
+            set {
+                this["LimitNrSamples"] = value;
+            }
+        }
+        
+        /// <summary>
+        /// The number of samples the lists show when they are limited.
+        /// </summary>
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("100")]
+        public int NrSamples {
+            get {
+                return ((int)(this["NrSamples"]));
+            }
+            set {
+                this["NrSamples"] = value;
+            }
+        }
+        
+        /// <summary>
+        /// Pictures are stored as PNG (else as JPEG).
+        /// </summary>
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("True")]
+        public bool IsPictureFormatPng {
+            get {
+                return ((bool)(this["IsPictureFormatPng"]));
+            }
+            set {
+                this["IsPictureFormatPng"] = value;
+            }
+        }
+        
+        /// <summary>
+        /// The quality of JPEG pictures, 0 to 100.
+        /// </summary>
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("90")]
+        public int JpegQuality {
+            get {
+                return ((int)(this["JpegQuality"]));
+            }
+            set {
+                this["JpegQuality"] = value;
+            }
+        }
+        
+        /// <summary>
+        /// A form keeps the entries made last.
+        /// </summary>
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("False")]
+        public bool AlwaysRetainLatestFormEntries {
+            get {
+                return ((bool)(this["AlwaysRetainLatestFormEntries"]));
+            }
+            set {
+                this["AlwaysRetainLatestFormEntries"] = value;
+            }
+        }
+        
+        /// <summary>
+        /// The graphs are updated while an automation runs.
+        /// </summary>
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("True")]
+        public bool WhileRunningAutomationUpdateGraphs {
+            get {
+                return ((bool)(this["WhileRunningAutomationUpdateGraphs"]));
+            }
+            set {
+                this["WhileRunningAutomationUpdateGraphs"] = value;
+            }
+        }
+        
+        /// <summary>
+        /// The fiducial recognition is shown while an automation runs.
+        /// </summary>
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("False")]
+        public bool WhileRunningAutomationMonitorFiducialRecognition {
+            get {
+                return ((bool)(this["WhileRunningAutomationMonitorFiducialRecognition"]));
+            }
+            set {
+                this["WhileRunningAutomationMonitorFiducialRecognition"] = value;
+            }
+        }
+        
+        /// <summary>
+        /// A repetition test goes on after a test was aborted.
+        /// </summary>
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("False")]
+        public bool ContinueRepetitionTestWhenAborted {
+            get {
+                return ((bool)(this["ContinueRepetitionTestWhenAborted"]));
+            }
+            set {
+                this["ContinueRepetitionTestWhenAborted"] = value;
+            }
+        }
+        
+        /// <summary>
+        /// The lists show only what the user group may see.
+        /// </summary>
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("False")]
+        public bool FilterOnUserGroup {
+            get {
+                return ((bool)(this["FilterOnUserGroup"]));
+            }
+            set {
+                this["FilterOnUserGroup"] = value;
+            }
+        }
+        
+        /// <summary>
+        /// The most records a query returns.
+        /// </summary>
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("1000")]
+        public int QueryMaxRecords {
+            get {
+                return ((int)(this["QueryMaxRecords"]));
+            }
+            set {
+                this["QueryMaxRecords"] = value;
+            }
+        }
+        
+        /// <summary>
+        /// The warning about the reduced pixel clock of the camera has been shown.
+        /// </summary>
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("False")]
+        public bool WarningPixelClockReductionHasBeenDisplayed {
+            get {
+                return ((bool)(this["WarningPixelClockReductionHasBeenDisplayed"]));
+            }
+            set {
+                this["WarningPixelClockReductionHasBeenDisplayed"] = value;
+            }
+        }
+        
+        /// <summary>
+        /// The placement of the automation editor window.
+        /// </summary>
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("")]
+        public string PlacementWindowAutomationEditor {
+            get {
+                return ((string)(this["PlacementWindowAutomationEditor"]));
+            }
+            set {
+                this["PlacementWindowAutomationEditor"] = value;
+            }
+        }
+        
+        /// <summary>
+        /// Only the automations and sample definitions of this tester are listed.
+        /// </summary>
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("False")]
+        public bool FilterOnTester {
+            get {
+                return ((bool)(this["FilterOnTester"]));
+            }
+            set {
+                this["FilterOnTester"] = value;
+            }
+        }
+        
+        /// <summary>
+        /// The parser that takes the automation part out of a barcode, Base64-encoded.
+        /// </summary>
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("")]
+        public string AutomationBarcodeParser {
+            get {
+                return ((string)(this["AutomationBarcodeParser"]));
+            }
+            set {
+                this["AutomationBarcodeParser"] = value;
+            }
+        }
     }
 }

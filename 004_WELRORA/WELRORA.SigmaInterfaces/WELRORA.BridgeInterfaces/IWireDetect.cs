@@ -1,5 +1,7 @@
+using System;
 using System.Collections.Generic;
 using System.Windows;
+using System.Windows.Controls;
 using WELRORA.SigmaInterfaces;
 
 namespace WELRORA.BridgeInterfaces
@@ -7,7 +9,7 @@ namespace WELRORA.BridgeInterfaces
     /// <summary>
     /// Finds a wire (or another object) in a picture with an image processing program.
     /// </summary>
-    public interface IWireDetect
+    public interface IWireDetect : IDisposable
     {
         /// <summary>
         /// True to look for a wire, false for another object.
@@ -54,5 +56,25 @@ namespace WELRORA.BridgeInterfaces
         /// Writes the program edited in the editor back into the data.
         /// </summary>
         void SaveImageProcessProgramInControl(UIElement editorControl, IContainsImagingProcessData data);
+
+        /// <summary>
+        /// The title of the window that shows the image-processing editor.
+        /// </summary>
+        string ImageEditorTitle { get; }
+
+        /// <summary>
+        /// The image-processing editor on the camera views of the machine; null when there is none.
+        /// </summary>
+        UIElement GetImageProcessEditorControl(IContainsImagingProcessData data, IEnumerable<UserControl> cameraControls, IGetStagePosition stagePositionSource);
+
+        /// <summary>
+        /// Shows the image file in the editor.
+        /// </summary>
+        void SetImage(UIElement editorControl, string imageFile);
+
+        /// <summary>
+        /// An overview of the image processing (version, licence) for the information screen.
+        /// </summary>
+        UIElement GetOverView(string halconDirectory, Window owner);
     }
 }

@@ -1,3 +1,4 @@
+using System;
 using System.Globalization;
 using System.Xml;
 using System.Xml.Serialization;
@@ -58,20 +59,28 @@ namespace WELRORA.CondorSigma
 
                 if (reader.NodeType == XmlNodeType.Element && !reader.IsEmptyElement)
                 {
-                    switch (reader.Name)
+                    // A bad value keeps the current one; the next element is read as usual, as the
+                    // reader of the enclosing object expects.
+                    try
                     {
-                        case "x":
-                            x = double.Parse(reader.ReadString(), CultureInfo.InvariantCulture);
-                            break;
-                        case "y":
-                            y = double.Parse(reader.ReadString(), CultureInfo.InvariantCulture);
-                            break;
-                        case "z":
-                            z = double.Parse(reader.ReadString(), CultureInfo.InvariantCulture);
-                            break;
-                        case "p":
-                            p = double.Parse(reader.ReadString(), CultureInfo.InvariantCulture);
-                            break;
+                        switch (reader.Name)
+                        {
+                            case "x":
+                                x = double.Parse(reader.ReadString(), CultureInfo.InvariantCulture);
+                                break;
+                            case "y":
+                                y = double.Parse(reader.ReadString(), CultureInfo.InvariantCulture);
+                                break;
+                            case "z":
+                                z = double.Parse(reader.ReadString(), CultureInfo.InvariantCulture);
+                                break;
+                            case "p":
+                                p = double.Parse(reader.ReadString(), CultureInfo.InvariantCulture);
+                                break;
+                        }
+                    }
+                    catch (FormatException)
+                    {
                     }
                 }
             }

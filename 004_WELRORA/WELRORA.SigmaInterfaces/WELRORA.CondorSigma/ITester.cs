@@ -1,9 +1,13 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.ComponentModel.Composition.Hosting;
 using System.Threading;
 using System.Windows;
+using System.Windows.Controls;
+using System.Xml;
 using WELRORA.BridgeInterfaces;
+using WELRORA.SharedClasses.Users;
 using WELRORA.SigmaInterfaces;
 
 namespace WELRORA.CondorSigma
@@ -13,7 +17,7 @@ namespace WELRORA.CondorSigma
     /// measurement unit and sensors, joysticks, leadframe handling, machine state and the
     /// peripherals it owns. Positions are in meters, speeds in meters per second.
     /// </summary>
-    public interface ITester : INotifyPropertyChanged, ICameraControlBasic, IGeneralControlApi, IMoveXY, IServicesForAutomation, ITesterSupportForEditingMethods, ISimpleMoveApi
+    public interface ITester : INotifyPropertyChanged, ICameraControlBasic, IGeneralControlApi, IMoveXY, IServicesForAutomation, ITesterSupportForEditingMethods, ISimpleMoveApi, IForceReaderExtended
     {
         string SerialNumber { get; }
 
@@ -167,6 +171,11 @@ namespace WELRORA.CondorSigma
         void GotoPositionWithFlyHeight(PositionWithEnabledAxes position, Position toolPosition, Velocity velocity, double safeZHeight, bool toCameraPosition, bool? ignoreWhenBusy);
 
         void LinearAxisMoveAbsolute(LinearAxis axis, double position, double velocity);
+
+        /// <summary>
+        /// Moves the axis to the position, at its maximum speed when maxSpeed is true.
+        /// </summary>
+        void LinearAxisMoveAbsolute(LinearAxis axis, double position, bool maxSpeed);
 
         void LinearAxisMoveRelative(LinearAxis axis, double distance, double velocity);
 
@@ -413,6 +422,162 @@ namespace WELRORA.CondorSigma
         IStripmapData GetStripmapForNrRowsAndNrCols(int nrRows, int nrCols);
 
         void ReportStripProcessingComplete(IStripmapData stripmapData);
+        #endregion
+
+        #region Program start and configuration
+        /// <summary>
+        /// The name of the tester, as shown in the title.
+        /// </summary>
+        string Name { get; }
+
+        /// <summary>
+        /// The lockdown of the evaluation period; null when the software is not locked down.
+        /// </summary>
+        ILockdown Lockdown { get; }
+
+        /// <summary>
+        /// True when message boxes are kept to a minimum (e.g. when the machine runs unattended).
+        /// </summary>
+        bool MinimizeMessageBoxes { get; }
+
+        /// <summary>
+        /// True when a remote host has put the tester on line.
+        /// </summary>
+        bool OnlineRemote { get; }
+
+        /// <summary>
+        /// The peripheral configurations the tester keeps, by peripheral name; null when it keeps none.
+        /// </summary>
+        IDictionary<string, byte[]> ConfigurationPeripherals { get; }
+
+        /// <summary>
+        /// Throws <see cref="ApplicationAlreadyRunningException"/> when another program already controls the tester.
+        /// </summary>
+        void TestAlreadyRunning();
+
+        void Inject(ref IObjectFactory objectFactory);
+
+        void Inject(ref IMachineParameters machineParameters);
+
+        void Inject(ref List<IPeripheral> peripherals);
+
+        void Inject(ref ISystemStateManager systemStateManager);
+
+        void Inject(IWaferTable waferTable, ICleanDebris cleanDebris, IHeatedCleaner heatedCleaner, IWaferTableCleaner waferTableCleaner);
+
+        void Inject(IWaferPusher waferPusher, IAirValve airValves);
+
+        /// <summary>
+        /// The program's MEF container, from which the tester can take further parts.
+        /// </summary>
+        void InjectCompositionContainer(ref CompositionContainer compositionContainer);
+
+        void InjectBuzzer(ref IBuzzer buzzer);
+
+        void InjectBarcodeScanner(ref IBarcodeScanner barcodeScanner);
+
+        void InjectMockLeadframeHandlingModule(ref IControlMockWorkholderLeadframes mockLeadframeHandlingModule);
+
+        void InjectCameras(ref List<ICameraApi> cameras);
+
+        void InjectTweezers(ref ITweezerContainer tweezerContainer, ref List<ITweezer> tweezers);
+
+        void InjectDigitalIOExtensions(ref List<IDigitalIOProvider> digitalIOExtensions);
+
+        void InjectAnalogIOConsumers(ref List<IAnalogOutputConsumer> analogOutputConsumers);
+
+        void InjectExternalInputTrigger(ref IExternalInputTrigger externalInputTrigger);
+
+        void InjectSimpleInlineMachine(ref ISimpleInlineMachine simpleInlineMachine);
+
+        void InjectStacklight(ref IStacklight stacklight);
+
+        void InjectWaferloader(ref IWaferLoader waferLoader);
+
+        void InjectLightCurtain(ref ILightCurtain lightCurtain);
+
+        void InjectLeadframeHandlingModule(ref IWorkholderForLeadframes leadframeHandlingModule);
+
+        void InjectLeadframeLoader(ref ILeadframeLoader leadframeLoader);
+
+        void InjectClampableChuck(ref IClampableChuck clampableChuck);
+
+        void InjectDoTriggers(ref List<IDoTrigger> doTriggers);
+
+        void InjectFocusAlgorithms(ref List<IFindzPosOptimalFocus> focusAlgorithms);
+
+        void InjectComponentsWithStatusBar(ref List<IHasUIElementForStatusbar> componentsWithStatusBar);
+
+        void InjectExternalMotionPlatform(ref IExternalMotionPlatform externalMotionPlatform);
+
+        void InjectSafetyControl(ref ISafetyControl safetyControl);
+
+        void InjectExternalTouchdownProvider(ref IExternalTouchdownProvider externalTouchdownProvider);
+
+        void InjectSlowSpeedModeProvider(ref ISlowSpeedModeProvider slowSpeedModeProvider);
+
+        void InjectExternalProgressIndicator(ref IExternalProgressIndicator externalProgressIndicator);
+
+        void InjectRotatingTable(ref IRotatingTable rotatingTable);
+
+        /// <summary>
+        /// The engine that runs automations (recipes) when a remote host asks for it.
+        /// </summary>
+        void SetAutomationExecutionEngine(IRecipeExecutionEngine recipeExecutionEngine);
+
+        /// <summary>
+        /// Called once everything is injected; configurationHasChanged tells that the PC configuration was rewritten.
+        /// </summary>
+        void InitializeAfterInjection(Window owner, bool configurationHasChanged, CancellationToken cancellationToken);
+
+        void InitializeAfterInitializationOfPeripherals(Window owner, CancellationToken cancellationToken);
+
+        /// <summary>
+        /// The names of the digital IO consumers that the IO connection rules of the configuration refer to.
+        /// </summary>
+        IEnumerable<string> GetNamesDigitalIOConsumersFromIOConnectionRules();
+
+        /// <summary>
+        /// The names of the configuration files of the leadframe loader, relative to its storage.
+        /// </summary>
+        List<string> GetConfigFilesLeadFrameLoader();
+
+        /// <summary>
+        /// Copies the complete configuration of the tester into the directory.
+        /// </summary>
+        void CompleteConfigurationBackup(string directory);
+
+        void ReportConfiguration(XmlWriter writer);
+
+        void SetSystemStateEngineeringTime(SystemStateSubStateEngineeringTime subState);
+        #endregion
+
+        #region Screens of the main window
+        UIElement GetOverView(Window owner);
+
+        UIElement GetUIElementState(SoftwareUserInterfaceAuthorisations softwareAuthorisations, Window owner, IMachineParameters machineParameters);
+
+        UIElement GetUIElementManualControl(Window owner);
+
+        UIElement GetUIElementOptionalFeatures();
+
+        UIElement GetUserControllMoveToRelativePositions(SoftwareUserInterfaceAuthorisations softwareAuthorisations);
+
+        IEnumerable<IUserControlWithAuthorisations> GetUserControlsWithAuthorisations();
+
+        UserControl GetCameraControl(StagePosition stagePosition);
+
+        StagePosition GetDefaultCameraStagePosition();
+        #endregion
+
+        #region Joysticks and parking
+        double AbsPositionParkZ { get; }
+
+        bool ParkingMakesSense();
+
+        void AddBaseJoystickCommandsForTester();
+
+        void SetMaxJoystickSpeed(OperatorJoystickSpeedRequestLevel level);
         #endregion
     }
 }

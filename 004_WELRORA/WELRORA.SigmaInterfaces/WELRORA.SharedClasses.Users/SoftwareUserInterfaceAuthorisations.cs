@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using WELRORA.CondorSigma;
 
 namespace WELRORA.SharedClasses.Users
 {
@@ -10,6 +11,46 @@ namespace WELRORA.SharedClasses.Users
     public class SoftwareUserInterfaceAuthorisations
     {
         public List<UIAuthorisation> Authorisations { get; set; } = new List<UIAuthorisation>();
+
+        /// <summary>
+        /// The operator level that goes with the authorisations now applied.
+        /// </summary>
+        public User.OperatorLevels Level { get; set; } = User.OperatorLevels.Operator;
+
+        public void ClearAuthorisations()
+        {
+            Authorisations.Clear();
+        }
+
+        public void AddUserControlAuthorisations(IEnumerable<UIAuthorisation> authorisations)
+        {
+            Authorisations.AddRange(authorisations.Where(a => a != null));
+        }
+
+        /// <summary>
+        /// Takes every right away (hidden and disabled), e.g. while nobody is logged in.
+        /// </summary>
+        public void HideSoftwareAuthorisations()
+        {
+            foreach (UIAuthorisation a in Authorisations)
+            {
+                a.UAVisibility = System.Windows.Visibility.Collapsed;
+                a.UAEnabled = false;
+            }
+        }
+
+        /// <summary>
+        /// Gives every right (visible and enabled) at the default operator level.
+        /// </summary>
+        public void ResetSoftwareAuthorisations()
+        {
+            foreach (UIAuthorisation a in Authorisations)
+            {
+                a.UAVisibility = System.Windows.Visibility.Visible;
+                a.UAEnabled = true;
+            }
+            Level = User.OperatorLevels.Operator;
+        }
 
         /// <summary>
         /// A copy of every element's authorisation, e.g. as the start of a new group's rights.

@@ -105,6 +105,17 @@ namespace WELRORA.SharedClasses.Users
             }
         }
 
+        /// <summary>
+        /// One authorisation per element of the control, named after the element; its text is the
+        /// element's caption (content text) or, without one, its name.
+        /// </summary>
+        public static List<UIAuthorisation> AddFrameworkElements(IEnumerable<FrameworkElement> elements, string ucName, string ucText)
+        {
+            return elements.Where(e => e != null)
+                .Select(e => new UIAuthorisation(ucName, e.Name, ucText, e.GetType().Name, ((e as System.Windows.Controls.ContentControl)?.Content as string) ?? e.Name, e))
+                .ToList();
+        }
+
         public override string ToString()
         {
             return string.Format("{0}.{1} ({2}): {3}, {4}", UCName, UAName, UAType, UAVisibility, UAEnabled ? "enabled" : "disabled");

@@ -36,6 +36,30 @@ namespace WELRORA.SharedClasses.Users
         public string LengthUnit { get; set; } = "µm";
 
         /// <summary>
+        /// Makes these units the ones forces and lengths are shown in (the presets the formatters
+        /// use); with setCulture also the culture the numbers are written in. The active sensor
+        /// assembly does not change the units.
+        /// </summary>
+        public void ActivateUnitSettings(WELRORA.CondorSigma.ISensorAssembly activeSensorAssembly, System.Globalization.CultureInfo culture, bool setCulture)
+        {
+            if (ForceUnits.TryGetValue(ForceUnit ?? string.Empty, out double forceFactor))
+            {
+                WELRORA.UtilsManaged.UnitForcePreset.Unit = ForceUnit;
+                WELRORA.UtilsManaged.UnitForcePreset.Factor = forceFactor;
+            }
+            if (LengthUnits.TryGetValue(LengthUnit ?? string.Empty, out double lengthFactor))
+            {
+                WELRORA.UtilsManaged.UnitLengthPreset.Unit = LengthUnit;
+                WELRORA.UtilsManaged.UnitLengthPreset.Factor = lengthFactor;
+            }
+            if (setCulture && culture != null)
+            {
+                WELRORA.UtilsManaged.UnitForcePreset.Culture = culture;
+                WELRORA.UtilsManaged.UnitLengthPreset.Culture = culture;
+            }
+        }
+
+        /// <summary>
         /// A panel showing the units; when editable the user chooses them in combo boxes.
         /// </summary>
         public UIElement GetUnitSettingsUI(bool editable)

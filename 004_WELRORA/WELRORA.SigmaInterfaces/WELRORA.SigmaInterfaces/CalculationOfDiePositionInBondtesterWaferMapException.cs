@@ -11,10 +11,5 @@ namespace WELRORA.SigmaInterfaces
         public CalculationOfDiePositionInBondtesterWaferMapException(string message, SigmaInterfaceApplicationErrors error) : base(message, error)
         {
         }
-
-        /// <summary>
-        /// True (the default) when repeated reports of this error may be collected into one.
-        /// </summary>
-        public bool Accumulate { get; set; } = true;
     }
 }

@@ -7,7 +7,7 @@ namespace WELRORA.SigmaInterfaces
     /// A camera: pictures, exposure and the focus search settings. Exposure parameters are an
     /// opaque byte block that only the camera itself interprets.
     /// </summary>
-    public interface ICameraApi
+    public interface ICameraApi : IPeripheral
     {
         string SerialNumber { get; }
 
@@ -42,5 +42,12 @@ namespace WELRORA.SigmaInterfaces
         /// The settings control for exposure, lights and resolution; null when the camera has none.
         /// </summary>
         UIElement GetUIElement_Exposure_Lights_Resolution();
+
+        void SanityCheck();
+
+        /// <summary>
+        /// Copies the configuration of the camera into the directory.
+        /// </summary>
+        void Backup(string directory);
     }
 }

@@ -1,3 +1,5 @@
+using System;
+
 namespace WELRORA.SigmaInterfaces
 {
     /// <summary>
@@ -6,5 +8,15 @@ namespace WELRORA.SigmaInterfaces
     public interface ILightCurtain
     {
         void TurnOn();
+
+        /// <summary>
+        /// Prepares the light curtain; it calls detectionFailed when it cannot detect any more.
+        /// </summary>
+        void Initialize(Action detectionFailed);
+
+        /// <summary>
+        /// True when nothing interrupts the light curtain.
+        /// </summary>
+        bool IsSafe();
     }
 }

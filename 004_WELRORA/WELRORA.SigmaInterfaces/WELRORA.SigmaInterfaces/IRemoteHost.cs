@@ -21,5 +21,24 @@ namespace WELRORA.SigmaInterfaces
         void ReportStripIdFail();
 
         void ReportException(Exception exception);
+
+        /// <summary>
+        /// Tells the host which recipe (automation) is selected.
+        /// </summary>
+        void ReportSelectedRecipe(string recipeName);
+
+        /// <summary>
+        /// Tells the host that no recipe is selected any more.
+        /// </summary>
+        void UnselectRecipe();
+
+        /// <summary>
+        /// Tells the host the parameters of a method of the selected recipe.
+        /// </summary>
+        void ReportMethodParameters(IMethodExport method);
+
+        void ReportRecipeUpdated(string recipeName);
+
+        void ReportRecipeDeleted(string recipeName);
     }
 }

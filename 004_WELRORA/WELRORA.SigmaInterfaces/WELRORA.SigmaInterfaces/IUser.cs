@@ -11,5 +11,15 @@ namespace WELRORA.SigmaInterfaces
         CultureInfo Culture { get; }
 
         User.OperatorLevels OperatorLevel { get; }
+
+        string Name { get; }
+
+        bool IsWELRORAUser { get; }
+
+        bool IsSupervisor { get; }
+
+        bool IsEngineer { get; }
+
+        bool IsDeveloper { get; }
     }
 }

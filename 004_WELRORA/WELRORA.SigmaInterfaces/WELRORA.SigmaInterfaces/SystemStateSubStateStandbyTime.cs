@@ -11,6 +11,7 @@ namespace WELRORA.SigmaInterfaces
         Large,
         TemporaryStandby,
         ConfirmStart_2H,
-        TimeOut_0min
+        TimeOut_0min,
+        Detailed
     }
 }

@@ -20,7 +20,7 @@ namespace WELRORA.UtilsManaged
     /// General helpers of the program: error handling, progress reports, message boxes, dialogs,
     /// temporary files and random numbers. Everything is written to System.Diagnostics.Trace.
     /// </summary>
-    public static class Utils
+    public static partial class Utils
     {
         /// <summary>
         /// Raised by <see cref="ReportProgress"/> (100 %, the message) and <see cref="ClearReportProgress"/>
@@ -521,7 +521,7 @@ namespace WELRORA.UtilsManaged
         /// <summary>
         /// Message boxes shown on the UI thread of the program; each one is written to the trace.
         /// </summary>
-        public static class MessageBoxImpl
+        public static partial class MessageBoxImpl
         {
             /// <summary>
             /// Shows the message box (owned by owner when given) and returns the answer. When log is

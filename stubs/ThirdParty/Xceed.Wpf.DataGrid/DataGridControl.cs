@@ -54,12 +54,32 @@ namespace Xceed.Wpf.DataGrid
         }
 
         /// <summary>
+        /// As in Xceed's grid, a selection change is reported with DataGridSelectionChangedEventArgs.
+        /// </summary>
+        public new event DataGridSelectionChangedEventHandler SelectionChanged;
+
+        protected override void OnSelectionChanged(SelectionChangedEventArgs e)
+        {
+            base.OnSelectionChanged(e);
+            SelectionChanged?.Invoke(this, new DataGridSelectionChangedEventArgs());
+        }
+
+        /// <summary>
         /// Each item's row is a <see cref="Row"/>.
         /// </summary>
         protected override DependencyObject GetContainerForItemOverride()
         {
             return new Row();
         }
+    }
+
+    public delegate void DataGridSelectionChangedEventHandler(object sender, DataGridSelectionChangedEventArgs e);
+
+    /// <summary>
+    /// The arguments of a selection change of the grid.
+    /// </summary>
+    public class DataGridSelectionChangedEventArgs : System.EventArgs
+    {
     }
 
     /// <summary>

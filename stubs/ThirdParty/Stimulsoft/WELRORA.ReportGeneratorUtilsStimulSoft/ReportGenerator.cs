@@ -1,6 +1,7 @@
 // Stand-in for the maker's Stimulsoft-based report generator: writes a plain one-page PDF itself.
 using System;
 using System.Collections.Generic;
+using System.ComponentModel.Composition;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.Globalization;
@@ -13,6 +14,7 @@ namespace WELRORA.ReportGeneratorUtilsStimulSoft
     /// <summary>
     /// Makes the program's PDF documents.
     /// </summary>
+    [Export(typeof(IReportGenerator))]
     public class ReportGenerator : IReportGenerator
     {
         private const double PageWidth = 595;   // A4 in points

@@ -1,0 +1,9 @@
+namespace WELRORA.SigmaInterfaces
+{
+    /// <summary>
+    /// A barcode scanner.
+    /// </summary>
+    public interface IBarcodeScanner
+    {
+    }
+}

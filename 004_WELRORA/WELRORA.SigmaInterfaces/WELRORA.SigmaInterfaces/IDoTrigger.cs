@@ -1,0 +1,9 @@
+namespace WELRORA.SigmaInterfaces
+{
+    /// <summary>
+    /// A device triggered by a digital output.
+    /// </summary>
+    public interface IDoTrigger
+    {
+    }
+}

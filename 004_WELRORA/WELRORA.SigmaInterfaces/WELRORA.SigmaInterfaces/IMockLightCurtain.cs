@@ -1,0 +1,9 @@
+namespace WELRORA.SigmaInterfaces
+{
+    /// <summary>
+    /// A simulated light curtain.
+    /// </summary>
+    public interface IMockLightCurtain : ILightCurtain
+    {
+    }
+}

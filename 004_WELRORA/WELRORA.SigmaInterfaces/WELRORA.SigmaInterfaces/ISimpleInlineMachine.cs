@@ -1,0 +1,9 @@
+namespace WELRORA.SigmaInterfaces
+{
+    /// <summary>
+    /// An inline machine that feeds substrates to the tester.
+    /// </summary>
+    public interface ISimpleInlineMachine
+    {
+    }
+}

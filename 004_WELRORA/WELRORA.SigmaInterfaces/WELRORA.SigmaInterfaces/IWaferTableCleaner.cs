@@ -1,0 +1,9 @@
+namespace WELRORA.SigmaInterfaces
+{
+    /// <summary>
+    /// A device that cleans the wafer table.
+    /// </summary>
+    public interface IWaferTableCleaner
+    {
+    }
+}

@@ -1,0 +1,12 @@
+namespace WELRORA.SigmaInterfaces
+{
+    /// <summary>
+    /// What one lamp of the stack light does.
+    /// </summary>
+    public enum StacklightLampMode
+    {
+        Off,
+        On,
+        Blinking
+    }
+}

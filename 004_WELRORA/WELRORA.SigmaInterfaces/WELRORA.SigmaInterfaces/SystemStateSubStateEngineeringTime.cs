@@ -1,0 +1,8 @@
+namespace WELRORA.SigmaInterfaces
+{
+    public enum SystemStateSubStateEngineeringTime
+    {
+        None,
+        Detailed
+    }
+}
