@@ -1,5 +1,3 @@
-using System;
-using System.Globalization;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
@@ -18,7 +16,7 @@ namespace WELRORA.SharedClasses
             var grid = new Grid();
             grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
             grid.ColumnDefinitions.Add(new ColumnDefinition { MinWidth = 80 });
-            var length = new LengthConverter();
+            var length = new LengthToUserUnitConverter();
             AddRow(grid, 0, "X " + UnitLengthPreset.UnitInBrackets, "x", length);
             AddRow(grid, 1, "Y " + UnitLengthPreset.UnitInBrackets, "y", length);
             AddRow(grid, 2, "Z " + UnitLengthPreset.UnitInBrackets, "z", length);
@@ -26,7 +24,10 @@ namespace WELRORA.SharedClasses
             Content = grid;
         }
 
-        private static void AddRow(Grid grid, int row, string label, string path, IValueConverter converter)
+        /// <summary>
+        /// Adds a labelled text box bound to path (through converter) as the given row.
+        /// </summary>
+        internal static void AddRow(Grid grid, int row, string label, string path, IValueConverter converter)
         {
             grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
             var text = new Label { Content = label };
@@ -37,22 +38,6 @@ namespace WELRORA.SharedClasses
             Grid.SetColumn(box, 1);
             grid.Children.Add(text);
             grid.Children.Add(box);
-        }
-
-        /// <summary>
-        /// Metres to the user's length unit and back.
-        /// </summary>
-        private class LengthConverter : IValueConverter
-        {
-            public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
-            {
-                return value is double metres ? (metres * UnitLengthPreset.Factor).ToString("F" + UnitLengthPreset.Decimals, culture) : string.Empty;
-            }
-
-            public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
-            {
-                return double.TryParse(value as string, NumberStyles.Float, culture, out double shown) ? shown / UnitLengthPreset.Factor : DependencyProperty.UnsetValue;
-            }
         }
     }
 }

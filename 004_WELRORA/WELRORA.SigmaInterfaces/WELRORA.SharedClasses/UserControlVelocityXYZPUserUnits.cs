@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Data;
 using WELRORA.UtilsManaged;
 
 namespace WELRORA.SharedClasses
@@ -17,24 +16,11 @@ namespace WELRORA.SharedClasses
             grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
             grid.ColumnDefinitions.Add(new ColumnDefinition { MinWidth = 80 });
             var length = new LengthToUserUnitConverter();
-            AddRow(grid, 0, "X [" + UnitLengthPreset.Unit + "/s]", "x", length);
-            AddRow(grid, 1, "Y [" + UnitLengthPreset.Unit + "/s]", "y", length);
-            AddRow(grid, 2, "Z [" + UnitLengthPreset.Unit + "/s]", "z", length);
-            AddRow(grid, 3, "P [" + UnitAnglePreset.Unit + "/s]", "p", null);
+            UserControlBaseXYZPVector.AddRow(grid, 0, "X [" + UnitLengthPreset.Unit + "/s]", "x", length);
+            UserControlBaseXYZPVector.AddRow(grid, 1, "Y [" + UnitLengthPreset.Unit + "/s]", "y", length);
+            UserControlBaseXYZPVector.AddRow(grid, 2, "Z [" + UnitLengthPreset.Unit + "/s]", "z", length);
+            UserControlBaseXYZPVector.AddRow(grid, 3, "P [" + UnitAnglePreset.Unit + "/s]", "p", null);
             Content = grid;
-        }
-
-        private static void AddRow(Grid grid, int row, string label, string path, IValueConverter converter)
-        {
-            grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-            var text = new Label { Content = label };
-            var box = new TextBox { Margin = new Thickness(2) };
-            box.SetBinding(TextBox.TextProperty, new Binding(path) { Mode = BindingMode.TwoWay, Converter = converter, UpdateSourceTrigger = UpdateSourceTrigger.LostFocus });
-            Grid.SetRow(text, row);
-            Grid.SetRow(box, row);
-            Grid.SetColumn(box, 1);
-            grid.Children.Add(text);
-            grid.Children.Add(box);
         }
     }
 }
