@@ -7,12 +7,9 @@ namespace AutomationModel
     /// <summary>
     /// Shows a matrix element row/column number (or a leadframe slot number): 0 all, -1 random,
     /// -2 select during run, -3 random in parent, -4 set remotely; 1 and up are shown as the number.
-    /// ConvertBack turns such a text back into the number.
     /// </summary>
     public class MatrixElementNrToString : IValueConverter
     {
-        private static readonly int[] SpecialNumbers = { 0, -1, -2, -3, -4 };
-
         public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
         {
             if (!(value is int nr))
@@ -32,15 +29,7 @@ namespace AutomationModel
 
         public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
         {
-            string text = value?.ToString();
-            foreach (int nr in SpecialNumbers)
-            {
-                if (Equals(Convert(nr, typeof(string), parameter, culture), text))
-                {
-                    return nr;
-                }
-            }
-            return int.TryParse(text, NumberStyles.Integer, culture ?? CultureInfo.InvariantCulture, out int number) ? number : Binding.DoNothing;
+            throw new NotSupportedException();
         }
     }
 }

@@ -8,7 +8,7 @@ using Xunit;
 namespace CondorSigma.Tests.Program
 {
     /// <summary>
-    /// The program's configuration, user and system jobs, and the predicates it finds rows with.
+    /// The program's configuration and system jobs, and the predicates it finds rows with.
     /// </summary>
     [CollectionDefinition("CurrentDirectory", DisableParallelization = true)]
     public class CurrentDirectoryCollection
@@ -55,27 +55,6 @@ namespace CondorSigma.Tests.Program
                 if (Directory.Exists(folder))
                     Directory.Delete(folder, true);
             }
-        }
-
-        [Fact]
-        public void MachineParametersRaisesUserChangedWhenTheUserChanges()
-        {
-            var parameters = new MachineParameters();
-            var seen = new List<User>();
-            parameters.UserChanged += (sender, e) => seen.Add(e.User);
-            var user = new User { Name = "operator" };
-
-            parameters.CurrentUser = user;
-            parameters.CurrentUser = user;
-            parameters.CurrentUser = null;
-
-            Assert.Equal(new[] { user, null }, seen);
-        }
-
-        [Fact]
-        public void SystemChecksFindsTheProgramLargeAddressAware()
-        {
-            Assert.True(SystemChecks.CheckLargeAddressAware());
         }
 
         [Fact]

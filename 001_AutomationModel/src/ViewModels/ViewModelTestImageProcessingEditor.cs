@@ -123,7 +123,7 @@ namespace AutomationModel.ViewModels
         {
             var runsettings = Entry.GetActiveRunSettings();
             ICameraApi camera = _tester?.CameraFromStagePosition(Entry.StagePosition);
-            IFiducialRecognitionApi api = _tester?.FiducialRecognitionApis?.FirstOrDefault(a => a.FiducialTypeName?.Contains("Halcon") == true);
+            IFiducialRecognitionApi api = _tester?.FiducialRecognitionApis?.FirstOrDefault(a => a.FiducialTypeName?.Contains("Halcon") == true && a.CheckIfAvailable());
             if (camera == null || api == null || runsettings == null)
             {
                 Utils.MessageBoxImpl.MessageBoxShow(owner, "No camera or image processing available at " + Entry.StagePosition, false);
