@@ -43,9 +43,7 @@ namespace WELRORA.CondorSigma
         /// </summary>
         public void Store()
         {
-            string stored = Convert.ToBase64String(repository.SetBarcodeStringParser(Parser));
-            machineParameters.AutomationBarcodeParser = stored;
-            DataRepository.GetInstance().AutomationBarcodeParser = stored;
+            machineParameters.AutomationBarcodeParser = Convert.ToBase64String(repository.SetBarcodeStringParser(Parser));
         }
     }
 }

@@ -12,7 +12,8 @@ using WELRORA.Wpf.MVVM;
 namespace AutomationModel.ViewModels
 {
     /// <summary>
-    /// Runs an automation for the run window through AutomationServices, and offers stop.
+    /// Runs an automation for the run window through AutomationServices, and offers start, pause,
+    /// resume and stop.
     /// Progress and messages are read from the indexed automation and the run settings.
     /// </summary>
     public class ViewModelWindowRunAutomation : SimpleINotifyPropertyChangedImplementation
@@ -53,6 +54,9 @@ namespace AutomationModel.ViewModels
             }
             IndexedAutomation = indexed;
 
+            StartCommand = new RelayCommand(() => PerformAutomation(), "ViewModelWindowRunAutomation.Start");
+            PauseCommand = new RelayCommand(() => Automation.ShouldPause = true, "ViewModelWindowRunAutomation.Pause");
+            ResumeCommand = new RelayCommand(Resume, "ViewModelWindowRunAutomation.Resume");
             StopCommand = new RelayCommand(() => Stop("Automation stopped by operator"), "ViewModelWindowRunAutomation.Stop");
         }
 
@@ -78,9 +82,15 @@ namespace AutomationModel.ViewModels
             {
                 _isRunning = value;
                 OnPropertyChanged("IsRunning");
+                OnPropertyChanged("CanStart");
             }
         }
 
+        public bool CanStart => !IsRunning;
+
+        public ICommand StartCommand { get; }
+        public ICommand PauseCommand { get; }
+        public ICommand ResumeCommand { get; }
         public ICommand StopCommand { get; }
 
         #endregion properties
@@ -121,6 +131,19 @@ namespace AutomationModel.ViewModels
                     IsRunning = false;
                 });
             return _runTask;
+        }
+
+        /// <summary>
+        /// Resumes a paused run as Model.ResumeCurrentAutomation does: refused while the machine
+        /// cannot move. Clearing ShouldPause also clears OperatorActionRequiredToResume.
+        /// </summary>
+        public void Resume()
+        {
+            if (!Automation.MachineReadyToMove())
+            {
+                throw new RunAutomationException(Resources.MachineStalled_text, AutomationApplicationErrors.ErrorWhileMoving);
+            }
+            Automation.ShouldPause = false;
         }
 
         /// <summary>
