@@ -238,7 +238,7 @@ namespace WELRORA.CondorSigma
                         {
                             SideBarText = CondorSigma.Resources.Resultcode_groups;
                             if (placeHolderResultcodeGroup.Content == null)
-                                placeHolderResultcodeGroup.Content = SPCModel.SPCModel.GetResultcodegroupsEditor();
+                                placeHolderResultcodeGroup.Content = new UserControlResultcodeGroup();
                         }
                         else
                         {

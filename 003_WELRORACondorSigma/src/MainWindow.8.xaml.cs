@@ -99,7 +99,7 @@ namespace WELRORA.CondorSigma
                     SideBarText = CondorSigma.Resources.Resultcode_groups;
                     if (placeHolderResultcodeGroup.Content is null)
                     {
-                        placeHolderResultcodeGroup.Content = SPCModel.SPCModel.GetResultcodegroupsEditor();
+                        placeHolderResultcodeGroup.Content = new UserControlResultcodeGroup();
                     }
                 }
                 else

@@ -9,6 +9,7 @@ using System.Text;
 using System.Xml;
 using System.Xml.Linq;
 using System.Xml.Serialization;
+using AutomationModel.Entries;
 using WELRORA.CondorSigma;
 using WELRORA.SharedClasses.Users;
 using WELRORA.SigmaInterfaces;
@@ -23,13 +24,6 @@ namespace WELRORA.SPCDatabase
         /// the program keeps it in its settings); null or empty: the whole barcode is relevant.
         /// </summary>
         public string AutomationBarcodeParser { get; set; }
-
-        /// <summary>
-        /// Prepares a stored automation program for import or export: clears what runs on this
-        /// machine left behind and, when asked, converts its leadframe-load entries. The automation
-        /// model sets it (it knows the program format); unset, programs are copied as they are.
-        /// </summary>
-        public Func<byte[], bool, byte[]> AutomationImportExportPreparation { get; set; }
 
         /// <summary>
         /// All automations, by number.
@@ -105,6 +99,7 @@ namespace WELRORA.SPCDatabase
                 MACR_AutomationName = string.Format(CultureInfo.InvariantCulture, "Automation {0}", number)
             };
             MACR_Automations.Add(automation);
+            Store();
             return automation;
         }
 
@@ -127,6 +122,7 @@ namespace WELRORA.SPCDatabase
             MACR_Fiducial.RemoveAll(f => f.MACR_AutomationNr == nr);
             MACR_ExcludedTesters.RemoveAll(x => x.MACR_AutomationNr == nr);
             MACR_Automations.Remove(automation);
+            Store();
         }
 
         /// <summary>
@@ -168,6 +164,7 @@ namespace WELRORA.SPCDatabase
         {
             automation.MACR_MaxSpeed = ToXml(maxspeed, typeof(Velocity));
             automation.MACR_LowSpeed = ToXml(lowspeed, typeof(Velocity));
+            Store();
         }
 
         /// <summary>
@@ -194,6 +191,7 @@ namespace WELRORA.SPCDatabase
                     MACR_TesterSettingNr = t.TSET_TesterSettingNr
                 }));
             }
+            Store();
         }
 
         /// <summary>
@@ -226,6 +224,7 @@ namespace WELRORA.SPCDatabase
                 MACR_FormNr = GetNoneForm()?.FORM_FormNr
             };
             MACR_SampleDefinitions.Add(definition);
+            Store();
             return definition;
         }
 
@@ -241,12 +240,15 @@ namespace WELRORA.SPCDatabase
             {
                 method.METH_Deleted = true;
             }
+            Store();
         }
 
         /// <summary>
         /// Writes the automation to an XML file: the notes, the automation's settings, its program
         /// (as XML, or as text in a CDATA section with exportEmbeddedXmlInCData), its sample
-        /// definitions with their methods and its legacy program lines. Returns the XML written.
+        /// definitions with their methods and its legacy program lines. The program is first prepared
+        /// by the automation model (its run storage cleared) with the SPC model's tester. Returns the
+        /// XML written.
         /// </summary>
         public string ExportAutomation(string fileName, MACR_Automations automation, string notes, bool exportEmbeddedXmlInCData = false)
         {
@@ -286,7 +288,9 @@ namespace WELRORA.SPCDatabase
         /// <summary>
         /// Reads an automation file written by ExportAutomation as a new automation (numbered at once)
         /// named automationName (the file's name when null); its methods become new automation
-        /// methods. With replaceExisting the automations of that name are deleted first.
+        /// methods. Its program is prepared by the automation model with the SPC model's tester (its
+        /// leadframe-load entries converted when asked). With replaceExisting the automations of that
+        /// name are deleted first.
         /// </summary>
         public MACR_Automations ImportAutomation(string fileName, bool convertLeadframeLoadEntryToSetUseLeadframeEntries, string automationName, bool replaceExisting = false)
         {
@@ -334,6 +338,7 @@ namespace WELRORA.SPCDatabase
             AddImportedRows(root, MACR_PatternEntries, e => e.MACR_AutomationNr = nr);
             AddImportedRows(root, MACR_Fiducial, f => f.MACR_AutomationNr = nr);
             AddImportedRows(root, MACR_FiducialEntries, e => e.MACR_AutomationNr = nr);
+            Store();
             return automation;
         }
 
@@ -344,7 +349,7 @@ namespace WELRORA.SPCDatabase
             {
                 return null;
             }
-            program = AutomationImportExportPreparation == null ? program : AutomationImportExportPreparation(program, false);
+            program = Automation.PrepareByteArrayForImportExport(program, SPCModel.SPCModel.Tester, false);
             string text;
             using (var reader = new StreamReader(new MemoryStream(program), Encoding.UTF8, true))
             {
@@ -380,15 +385,7 @@ namespace WELRORA.SPCDatabase
                 XElement embedded = element.Elements().FirstOrDefault();
                 program = Encoding.UTF8.GetBytes(embedded != null ? embedded.ToString() : element.Value);
             }
-            if (AutomationImportExportPreparation != null)
-            {
-                return AutomationImportExportPreparation(program, convertLeadframeLoadEntryToSetUseLeadframeEntries);
-            }
-            if (convertLeadframeLoadEntryToSetUseLeadframeEntries)
-            {
-                throw new InvalidOperationException("The leadframe entries cannot be converted: no automation model is set up for import");
-            }
-            return program;
+            return Automation.PrepareByteArrayForImportExport(program, SPCModel.SPCModel.Tester, convertLeadframeLoadEntryToSetUseLeadframeEntries);
         }
 
         private static void AddImportedRows<T>(XElement root, List<T> table, Action<T> setAutomationNr) where T : class
@@ -427,6 +424,7 @@ namespace WELRORA.SPCDatabase
                 StoreMethodSetting(copy, methodSetting);
             }
             METH_Methods.Add(copy);
+            Store();
             return copy;
         }
 
@@ -482,6 +480,7 @@ namespace WELRORA.SPCDatabase
                 TSET_TesterSettings.Add(setting);
             }
             setting.TSET_TesterName = tester.Name;
+            Store();
         }
         #endregion
 
@@ -509,6 +508,7 @@ namespace WELRORA.SPCDatabase
             {
                 row.USER_UnitSettings = ToXml(user.UserUnitSettings, typeof(UnitSettings));
             }
+            Store();
         }
 
         /// <summary>

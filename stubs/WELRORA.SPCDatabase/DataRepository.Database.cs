@@ -1,8 +1,9 @@
-// Stands in for the administration of the SQL Server database (create, update, populate, delete, backup, restore); the database is the tables in memory.
+// Stands in for the administration of the SQL Server database (create, update, populate, delete, backup, restore); the database is the tables in memory, kept in one XML file (the backup format) named after the connection's initial catalog.
 using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Data.Common;
+using System.Data.SqlClient;
 using System.Data.Entity.Core;
 using System.Data.Entity.Core.EntityClient;
 using System.Globalization;
@@ -31,17 +32,38 @@ namespace WELRORA.SPCDatabase
         /// </summary>
         public const string BackupFileName = "SPCDatabase.xml";
 
-        private bool _databaseExists = true;
+        private static string _s_databaseDirectory = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+        private readonly object _storeLock = new object();
+        private string _databaseFile;
         private int _storedVersion = CurrentDatabaseVersion;
         private SPCDatabaseEntities _dataContext;
 
         /// <summary>
-        /// The connection to the database; the one of the program's configuration until another is set.
+        /// The folder that holds the database files, as a database server keeps them: the current
+        /// user's local application data until another is set. Setting it opens the database there.
+        /// </summary>
+        public static string DatabaseDirectory
+        {
+            get { return _s_databaseDirectory; }
+            set
+            {
+                _s_databaseDirectory = value;
+                _s_instance.Open();
+            }
+        }
+
+        /// <summary>
+        /// The connection to the database; the one of the program's configuration until another is
+        /// set. Setting it opens the database of the new connection.
         /// </summary>
         public SPCDatabaseEntities DataContext
         {
             get { return _dataContext ?? (_dataContext = new SPCDatabaseEntities()); }
-            set { _dataContext = value; }
+            set
+            {
+                _dataContext = value;
+                Open();
+            }
         }
 
         public bool IsLocalDb { get; set; }
@@ -53,7 +75,7 @@ namespace WELRORA.SPCDatabase
 
         public bool CheckIfAvailable()
         {
-            return _databaseExists;
+            return File.Exists(_databaseFile);
         }
 
         /// <summary>
@@ -107,7 +129,7 @@ namespace WELRORA.SPCDatabase
         /// </summary>
         public bool CreateDatabase(string databaseDirectory, string dataSource, CancellationToken cancellationToken)
         {
-            if (_databaseExists)
+            if (CheckIfAvailable())
             {
                 throw new DatabaseCreationException("The database already exists");
             }
@@ -122,7 +144,7 @@ namespace WELRORA.SPCDatabase
             ClearTables();
             IsLocalDb = dataSource.IsLocalDb();
             _storedVersion = CurrentDatabaseVersion;
-            _databaseExists = true;
+            WriteTables(_databaseFile);
             return true;
         }
 
@@ -133,6 +155,7 @@ namespace WELRORA.SPCDatabase
         {
             RequireDatabase();
             _storedVersion = CurrentDatabaseVersion;
+            Store();
         }
 
         /// <summary>
@@ -191,6 +214,7 @@ namespace WELRORA.SPCDatabase
             {
                 Directory.CreateDirectory(resultcodeImagesDir);
             }
+            Store();
         }
 
         /// <summary>
@@ -200,7 +224,7 @@ namespace WELRORA.SPCDatabase
         {
             RequireDatabase();
             ClearTables();
-            _databaseExists = false;
+            File.Delete(_databaseFile);
         }
 
         /// <summary>
@@ -210,19 +234,7 @@ namespace WELRORA.SPCDatabase
         public void Backup(string destinationDirectory)
         {
             RequireDatabase();
-            Directory.CreateDirectory(destinationDirectory);
-            var backup = new DatabaseBackup { Version = _storedVersion };
-            foreach (KeyValuePair<IList, IList> pair in TablePairs(backup))
-            {
-                foreach (object row in pair.Key)
-                {
-                    pair.Value.Add(row);
-                }
-            }
-            using (var stream = File.Create(Path.Combine(destinationDirectory, BackupFileName)))
-            {
-                new XmlSerializer(typeof(DatabaseBackup)).Serialize(stream, backup);
-            }
+            WriteTables(Path.Combine(destinationDirectory, BackupFileName));
         }
 
         /// <summary>
@@ -237,10 +249,47 @@ namespace WELRORA.SPCDatabase
             {
                 backup = (DatabaseBackup)new XmlSerializer(typeof(DatabaseBackup)).Deserialize(stream);
             }
-            if (_databaseExists && !string.IsNullOrEmpty(automaticBackupsDirectory))
+            if (CheckIfAvailable() && !string.IsNullOrEmpty(automaticBackupsDirectory))
             {
                 Backup(Path.Combine(automaticBackupsDirectory, "BeforeRestore_" + DateTime.Now.ToString("yyyyMMdd_HHmmss", CultureInfo.InvariantCulture)));
             }
+            ReadTables(backup);
+            WriteTables(_databaseFile);
+        }
+
+        /// <summary>
+        /// Opens the database of the current connection in DatabaseDirectory: the tables of its file
+        /// (named after the connection's initial catalog), none when there is no such file.
+        /// </summary>
+        private void Open()
+        {
+            string connectionString = GetQueryCommandConnectionString();
+            string catalog = string.IsNullOrEmpty(connectionString) ? null : new SqlConnectionStringBuilder(connectionString).InitialCatalog;
+            _databaseFile = Path.Combine(DatabaseDirectory, (string.IsNullOrEmpty(catalog) ? Path.GetFileNameWithoutExtension(BackupFileName) : catalog) + ".xml");
+            if (!CheckIfAvailable())
+            {
+                ClearTables();
+                return;
+            }
+            using (var stream = File.OpenRead(_databaseFile))
+            {
+                ReadTables((DatabaseBackup)new XmlSerializer(typeof(DatabaseBackup)).Deserialize(stream));
+            }
+        }
+
+        /// <summary>
+        /// Writes the tables into the database file, when there is a database; called after each change.
+        /// </summary>
+        private void Store()
+        {
+            if (CheckIfAvailable())
+            {
+                WriteTables(_databaseFile);
+            }
+        }
+
+        private void ReadTables(DatabaseBackup backup)
+        {
             ClearTables();
             foreach (KeyValuePair<IList, IList> pair in TablePairs(backup))
             {
@@ -250,7 +299,29 @@ namespace WELRORA.SPCDatabase
                 }
             }
             _storedVersion = backup.Version;
-            _databaseExists = true;
+        }
+
+        /// <summary>
+        /// Writes all tables, with the database version, as one XML file.
+        /// </summary>
+        private void WriteTables(string filePath)
+        {
+            lock (_storeLock)
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(filePath));
+                var backup = new DatabaseBackup { Version = _storedVersion };
+                foreach (KeyValuePair<IList, IList> pair in TablePairs(backup))
+                {
+                    foreach (object row in pair.Key)
+                    {
+                        pair.Value.Add(row);
+                    }
+                }
+                using (var stream = File.Create(filePath))
+                {
+                    new XmlSerializer(typeof(DatabaseBackup)).Serialize(stream, backup);
+                }
+            }
         }
 
         /// <summary>
@@ -262,7 +333,7 @@ namespace WELRORA.SPCDatabase
         {
             var item = new TreeViewItem { Header = "Database" };
             item.Items.Add(new TreeViewItem { Header = "Server: " + GetDatabaseManagerVersion() });
-            if (!_databaseExists)
+            if (!CheckIfAvailable())
             {
                 item.Items.Add(new TreeViewItem { Header = "No database" });
                 return item;
@@ -277,7 +348,7 @@ namespace WELRORA.SPCDatabase
 
         private void RequireDatabase()
         {
-            if (!_databaseExists)
+            if (!CheckIfAvailable())
             {
                 throw new EntityException("The database does not exist");
             }

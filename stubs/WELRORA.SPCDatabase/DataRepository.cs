@@ -1,4 +1,4 @@
-// Stands in for the data layer's repository on SQL Server: the tables are lists in memory.
+// Stands in for the data layer's repository on SQL Server: the tables are lists in memory, kept in the database file (see DataRepository.Database.cs).
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -24,8 +24,15 @@ namespace WELRORA.SPCDatabase
     {
         private static readonly DataRepository _s_instance = new DataRepository();
 
+        /// <summary>
+        /// The repository; its database is read at the first call.
+        /// </summary>
         public static DataRepository GetInstance()
         {
+            if (_s_instance._databaseFile == null)
+            {
+                _s_instance.Open();
+            }
             return _s_instance;
         }
 
@@ -217,6 +224,7 @@ namespace WELRORA.SPCDatabase
             };
             StoreMethodSetting(row, method);
             METH_Methods.Add(row);
+            Store();
             return row;
         }
 
@@ -242,6 +250,7 @@ namespace WELRORA.SPCDatabase
                 METH_AutomationMethods = automationMethod
             };
             METH_Methods.Add(copy);
+            Store();
             return copy;
         }
 
@@ -310,6 +319,7 @@ namespace WELRORA.SPCDatabase
                 RCGR_ResultcodeGroupDescription = description
             };
             RCGR_ResultcodeGroups.Add(group);
+            Store();
             return group;
         }
 
@@ -328,6 +338,7 @@ namespace WELRORA.SPCDatabase
         {
             RCOD_Resultcodes.RemoveAll(c => c.RCOD_ResultcodeGroupNr == group.RCGR_ResultcodeGroupNr);
             RCGR_ResultcodeGroups.Remove(group);
+            Store();
         }
 
         /// <summary>
@@ -351,6 +362,7 @@ namespace WELRORA.SPCDatabase
                     RCOD_CameraParameters = code.RCOD_CameraParameters == null ? null : (byte[])code.RCOD_CameraParameters.Clone()
                 });
             }
+            Store();
         }
 
         /// <summary>
@@ -371,12 +383,14 @@ namespace WELRORA.SPCDatabase
                 RCOD_ResultcodeDescription = string.Empty
             };
             RCOD_Resultcodes.Add(code);
+            Store();
             return code;
         }
 
         public void DeleteResultcode(RCOD_Resultcodes code)
         {
             RCOD_Resultcodes.Remove(code);
+            Store();
         }
 
         /// <summary>
@@ -413,6 +427,7 @@ namespace WELRORA.SPCDatabase
                 sample.SAMP_EndTime = int.Parse(now.ToString("HHmmss", CultureInfo.InvariantCulture), CultureInfo.InvariantCulture);
                 sample.SAMP_Closed = true;
             }
+            Store();
         }
 
         /// <summary>
@@ -426,6 +441,64 @@ namespace WELRORA.SPCDatabase
             endDate = sample?.SAMP_EndDate;
             endTime = sample?.SAMP_EndTime;
             return sample != null;
+        }
+
+        /// <summary>
+        /// A new open sample, numbered at once, started now; its method is the stored method whose
+        /// settings are those of the given method (none when no such method is stored).
+        /// </summary>
+        public SAMP_Samples InsertSample(IMethod method)
+        {
+            string setting = method == null ? null : ToXml(method, method.GetType());
+            DateTime now = DateTime.Now;
+            var sample = new SAMP_Samples
+            {
+                SAMP_SampNr = NextNumber(SAMP_Samples.Select(s => s.SAMP_SampNr)),
+                SAMP_MethodNr = setting == null ? null : METH_Methods.FirstOrDefault(m => m.METH_MethodSetting == setting)?.METH_MethodNr,
+                SAMP_StartDate = int.Parse(now.ToString("yyyyMMdd", CultureInfo.InvariantCulture), CultureInfo.InvariantCulture),
+                SAMP_StartTime = int.Parse(now.ToString("HHmmss", CultureInfo.InvariantCulture), CultureInfo.InvariantCulture)
+            };
+            SAMP_Samples.Add(sample);
+            Store();
+            return sample;
+        }
+
+        /// <summary>
+        /// Adds a measurement to the sample: its row, numbered at once after the sample's last one; a
+        /// result row per single value, with the correlation factor and the limits it is checked
+        /// against (none without limits); and its details in the measurement file (MeasurementFileName)
+        /// in the results folder, written by XmlUtils.XmlWriteWithTypeInfoFile.
+        /// </summary>
+        public MEAS_Measurements AddMeasurement(string resultsDir, int sampleNr, IMeasurement measurement, double correlationFactor, SPCWarnings limits)
+        {
+            var row = new MEAS_Measurements
+            {
+                MEAS_SampleNr = sampleNr,
+                MEAS_MeasurementNr = NextNumber(MEAS_Measurements.Where(m => m.MEAS_SampleNr == sampleNr).Select(m => m.MEAS_MeasurementNr)),
+                MEAS_ResultcodeIndex = measurement.ResultcodeIndex == 0 ? (long?)null : measurement.ResultcodeIndex,
+                MEAS_Remark = measurement.Remark
+            };
+            Directory.CreateDirectory(resultsDir);
+            XmlUtils.XmlWriteWithTypeInfoFile(Path.Combine(resultsDir, MeasurementFileName(sampleNr, row.MEAS_MeasurementNr)), "Measurement", (IXmlSerializable)measurement);
+            foreach (TestResultSingleDouble result in measurement.TestResults.OfType<TestResultSingleDouble>())
+            {
+                double lower = 0, upper = 0;
+                bool hasLower = limits != null && limits.LowerLimits.TryGetValue(result.TestResultType, out lower);
+                bool hasUpper = limits != null && limits.UpperLimits.TryGetValue(result.TestResultType, out upper);
+                MRES_MeasurementResults.Add(new MRES_MeasurementResults
+                {
+                    MRES_SampleNr = sampleNr,
+                    MRES_MeasurementNr = row.MEAS_MeasurementNr,
+                    MRES_TestResultType = (byte)result.TestResultType,
+                    MRES_Result = result.Value,
+                    MRES_Correlation = correlationFactor,
+                    MRES_LFL = hasLower ? lower : (double?)null,
+                    MRES_UFL = hasUpper ? upper : (double?)null
+                });
+            }
+            MEAS_Measurements.Add(row);
+            Store();
+            return row;
         }
 
         public List<MEAS_Measurements> GetMeasurementsForSampleNr(int sampleNr)
@@ -502,6 +575,7 @@ namespace WELRORA.SPCDatabase
         public UGRP_UserGroups SetUserGroupAuthorisations(UGRP_UserGroups group, UserInterfaceAuthorisations authorisations)
         {
             group.UGRP_Authorisations = authorisations == null ? null : ToXml(authorisations, typeof(UserInterfaceAuthorisations));
+            Store();
             return group;
         }
 
@@ -526,6 +600,7 @@ namespace WELRORA.SPCDatabase
                 user.USER_UserNr = NextNumber(USER_Users.Select(u => u.USER_UserNr));
                 USER_Users.Add(user);
             }
+            Store();
         }
 
         public User GetUserSetting(USER_Users user)
@@ -606,6 +681,7 @@ namespace WELRORA.SPCDatabase
                 SSET_CalibrationMeasurements = calibrationMeasurements
             };
             SSET_SensorSetting.Add(setting);
+            Store();
             return setting;
         }
 
@@ -628,6 +704,7 @@ namespace WELRORA.SPCDatabase
                 SHIS_CalibrationChange = setting.SSET_CalibrationChange,
                 SHIS_CalibrationMeasurements = calibrationMeasurements == null ? null : FromXml<CalibrationMeasurements>(ToXml(calibrationMeasurements, typeof(CalibrationMeasurements)))
             });
+            Store();
             return setting;
         }
 
@@ -656,11 +733,12 @@ namespace WELRORA.SPCDatabase
         /// </summary>
         public void DeleteObject(object entity)
         {
-            foreach (System.Collections.IList table in new System.Collections.IList[] { METH_Methods, MACR_Automations, MACR_SampleDefinitions, RCGR_ResultcodeGroups, RCOD_Resultcodes, SAMP_Samples, MEAS_Measurements, FORM_Forms, FIELD_Fields, UGRP_UserGroups, USER_Users, SSET_SensorSetting })
+            foreach (System.Collections.IList table in new System.Collections.IList[] { METH_Methods, MACR_Automations, MACR_SampleDefinitions, RCGR_ResultcodeGroups, RCOD_Resultcodes, SAMP_Samples, MEAS_Measurements, MRES_MeasurementResults, FORM_Forms, FIELD_Fields, UGRP_UserGroups, USER_Users, SSET_SensorSetting })
             {
                 if (table.Contains(entity))
                 {
                     table.Remove(entity);
+                    Store();
                     return;
                 }
             }
@@ -679,6 +757,7 @@ namespace WELRORA.SPCDatabase
             {
                 method.METH_MethodNr = METH_Methods.Max(m => m.METH_MethodNr) + 1;
             }
+            Store();
         }
 
         private static int NextNumber(IEnumerable<int> numbers)

@@ -131,6 +131,10 @@ namespace WELRORA.SPCDatabase
 
         void CloseSample(SAMP_Samples sample);
 
+        SAMP_Samples InsertSample(IMethod method);
+
+        MEAS_Measurements AddMeasurement(string resultsDir, int sampleNr, IMeasurement measurement, double correlationFactor, SPCWarnings limits);
+
         bool TryGetDatesandTimesfromSampleNr(int sampleNr, out int? startDate, out int? startTime, out int? endDate, out int? endTime);
 
         List<MEAS_Measurements> GetMeasurementsForSampleNr(int sampleNr);

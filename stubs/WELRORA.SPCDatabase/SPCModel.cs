@@ -1,18 +1,22 @@
-// Stands in for the maker's SPC model library (WELRORA.SPCModel): its settings, its screens (plain lists of the database rows), the test screen an automation runs on and the method dialogs.
+// Stands in for the maker's SPC model library (WELRORA.SPCModel): its settings, its screens (plain lists of the database rows), the test screen an automation runs on (saving through the repository, opening the program's grading and SPC warning windows) and the method dialogs.
 using System;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Drawing;
 using System.Globalization;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Media.Imaging;
 using WELRORA.CondorSigma;
 using WELRORA.SharedClasses;
 using WELRORA.SharedClasses.Users;
 using WELRORA.SigmaInterfaces;
 using WELRORA.SPCDatabase;
+using WELRORA.UtilsManaged;
 
 namespace WELRORA.SPCModel
 {
@@ -57,21 +61,6 @@ namespace WELRORA.SPCModel
         public static void SetUserRightsEvaluator(IUserRightsEvaluator userRightsEvaluator)
         {
             UserRightsEvaluator = userRightsEvaluator;
-        }
-
-        /// <summary>
-        /// The result code groups, each with its codes.
-        /// </summary>
-        public static UIElement GetResultcodegroupsEditor()
-        {
-            var codes = new ListBox { MinHeight = 150 };
-            var groups = new ListBox { MinHeight = 150, DisplayMemberPath = nameof(RCGR_ResultcodeGroups.RCGR_ResultcodeGroupDescription), ItemsSource = Repository?.GetAllResultcodeGroups() };
-            groups.SelectionChanged += (s, e) =>
-            {
-                var group = groups.SelectedItem as RCGR_ResultcodeGroups;
-                codes.ItemsSource = group == null ? null : Repository.GetAllResultcodes().Where(c => c.RCOD_ResultcodeGroupNr == group.RCGR_ResultcodeGroupNr).ToList();
-            };
-            return TwoLists("Result code groups", groups, "Result codes", codes);
         }
 
         /// <summary>
@@ -135,20 +124,105 @@ namespace WELRORA.SPCModel
         }
 
         /// <summary>
-        /// The samples measured, each with its measurements.
+        /// The samples measured (read again each time the screen is shown), each with its
+        /// measurements; a double click on a measurement opens the grading window for it. It gives
+        /// the wafer map the measurements of the selected sample.
         /// </summary>
         public static UIElement GetTestScreen()
         {
             var measurements = new ListBox { MinHeight = 150, DisplayMemberPath = nameof(MEAS_Measurements.MEAS_MeasurementNr) };
-            var samples = new ListBox { MinHeight = 150, DisplayMemberPath = nameof(SAMP_Samples.SAMP_SampNr), ItemsSource = DataRepository.GetInstance().SAMP_Samples.OrderBy(x => x.SAMP_SampNr).ToList() };
+            var samples = new ListBox { MinHeight = 150, DisplayMemberPath = nameof(SAMP_Samples.SAMP_SampNr) };
             samples.SelectionChanged += (s, e) =>
             {
                 var sample = samples.SelectedItem as SAMP_Samples;
                 measurements.ItemsSource = sample == null ? null : Repository?.GetMeasurementsForSampleNr(sample.SAMP_SampNr);
             };
-            _testScreen = TwoLists("Samples", samples, "Measurements", measurements);
+            measurements.MouseDoubleClick += (s, e) =>
+            {
+                try
+                {
+                    if (measurements.SelectedItem is MEAS_Measurements measurement)
+                    {
+                        ShowGradingWindow(Window.GetWindow(measurements), measurement);
+                    }
+                }
+                catch (Exception ex)
+                {
+                    ex.HandleException();
+                }
+            };
+            _testScreen = new TestScreen(samples) { Content = TwoLists("Samples", samples, "Measurements", measurements) };
+            _testScreen.Loaded += (s, e) => samples.ItemsSource = DataRepository.GetInstance().SAMP_Samples.OrderBy(x => x.SAMP_SampNr).ToList();
             UIAuthorisation.SetUIElementsWithAuthorisations(_testScreen, _testScreenAuthorisations);
             return _testScreen;
+        }
+
+        /// <summary>
+        /// The test screen: it gives the start positions of the measurements of its selected sample.
+        /// </summary>
+        private class TestScreen : ContentControl, IMeasurementsCurrentSampleProvider
+        {
+            private readonly ListBox _samples;
+
+            public TestScreen(ListBox samples)
+            {
+                _samples = samples;
+            }
+
+            public IList<Position> GetStartMeasurementPositionsCurrentSample()
+            {
+                if (!(_samples.SelectedItem is SAMP_Samples sample))
+                {
+                    throw new InvalidOperationException("No sample selected");
+                }
+                return Repository.GetMeasurementsForSampleNr(sample.SAMP_SampNr).Select(m => ReadDetails(m).StartPosition).ToList();
+            }
+        }
+
+        /// <summary>
+        /// The details of a measurement from its file in the results folder.
+        /// </summary>
+        internal static IMeasurement ReadDetails(MEAS_Measurements measurement)
+        {
+            return Repository.MeasurementReadDetails(MachineParameters.ResultsDir, measurement);
+        }
+
+        /// <summary>
+        /// Opens the program's grading window for the measurement of the sample's method.
+        /// </summary>
+        internal static void ShowGradingWindow(Window owner, MEAS_Measurements measurement)
+        {
+            IMethod method = GetSampleMethod(measurement.MEAS_SampleNr);
+            GradingWindowServices.ShowGradingWindow(owner, GetResultcodeGroup(measurement.MEAS_SampleNr), new ObservableCollection<RCOD_Resultcodes>(Repository.GetAllResultcodes()), Tester, measurement, ReadDetails(measurement), method, GetResultType(method), false);
+        }
+
+        /// <summary>
+        /// The method stored for the sample; null when it has none.
+        /// </summary>
+        internal static IMethod GetSampleMethod(int sampleNr)
+        {
+            int? methodNr = Repository.TryGetSampleFromNr(sampleNr)?.SAMP_MethodNr;
+            return methodNr.HasValue ? Repository.GetMethodSetting(Repository.TryGetMethodByNumber(methodNr.Value, true)) : null;
+        }
+
+        /// <summary>
+        /// The group of the result code of the sample's method; the first group when it has none.
+        /// </summary>
+        internal static RCGR_ResultcodeGroups GetResultcodeGroup(int? sampleNr)
+        {
+            int? methodNr = sampleNr.HasValue ? Repository.TryGetSampleFromNr(sampleNr.Value)?.SAMP_MethodNr : null;
+            long? index = methodNr.HasValue ? Repository.TryGetMethodByNumber(methodNr.Value, true)?.METH_ResultcodeIndex : null;
+            RCOD_Resultcodes code = index.HasValue ? Repository.GetResultcodeByIndex(index.Value) : null;
+            List<RCGR_ResultcodeGroups> groups = Repository.GetAllResultcodeGroups();
+            return groups.FirstOrDefault(g => code != null && g.RCGR_ResultcodeGroupNr == code.RCOD_ResultcodeGroupNr) ?? groups.FirstOrDefault();
+        }
+
+        /// <summary>
+        /// The first result type of the method (Raw without a method or results).
+        /// </summary>
+        internal static TestResultType GetResultType(IMethod method)
+        {
+            return method?.TestResultDefinitions?.Select(d => d.TestResultType).FirstOrDefault() ?? TestResultType.Raw;
         }
 
         /// <summary>
@@ -310,28 +384,56 @@ namespace WELRORA.SPCModel
     }
 
     /// <summary>
-    /// Keeps the samples and measurements of a run; it draws no graphs or pictures.
+    /// The screen a run saves on: its samples and measurements go to the repository (numbered
+    /// there, each measurement with its file in the results folder); it takes the pictures of a
+    /// sample through the tester and opens the program's grading and SPC warning windows. It shows
+    /// the run's counts and the pictures of the last sample updated; it draws no graphs.
     /// </summary>
     public class TestScreenInAutomationMode : UserControl, IAutomationContainerControl
     {
-        private readonly Dictionary<int, List<IMeasurement>> _samples = new Dictionary<int, List<IMeasurement>>();
-        private readonly List<IMeasurement> _measurements = new List<IMeasurement>();
+        /// <summary>
+        /// The method of each sample opened here.
+        /// </summary>
+        private readonly Dictionary<int, IMethod> _methods = new Dictionary<int, IMethod>();
+        private readonly TextBlock _statistics = new TextBlock { Margin = new Thickness(4) };
+        private readonly WrapPanel _pictures = new WrapPanel();
         private int? _currentSampleNr;
+        private int _lastSavedSampleNr;
+        private int _runMeasurements;
+        private int _runFailed;
+
+        public TestScreenInAutomationMode()
+        {
+            var panel = new DockPanel();
+            DockPanel.SetDock(_statistics, Dock.Top);
+            panel.Children.Add(_statistics);
+            panel.Children.Add(new ScrollViewer { Content = _pictures });
+            Content = panel;
+            ResetRunStatistics();
+        }
 
         public UIElement GetBaseControl()
         {
             return this;
         }
 
+        /// <summary>
+        /// Opens a new sample in the repository; the form is not asked.
+        /// </summary>
         public int? NewCurrentSample(IMethod method, int? formNr, string formName, string sampleDefinitionInformation, IDictionary<string, string> formKeyValuePairs, Dictionary<int, int> prefilledFieldValues, IDictionary<string, string> cacheForFieldItems)
         {
-            _currentSampleNr = _samples.Count + 1;
-            _samples[_currentSampleNr.Value] = new List<IMeasurement>();
+            _currentSampleNr = SPCModel.Repository.InsertSample(method).SAMP_SampNr;
+            _methods[_currentSampleNr.Value] = method;
             return _currentSampleNr;
         }
 
         public void CloseCurrentSample(int sampleNr)
         {
+            SAMP_Samples sample = SPCModel.Repository.TryGetSampleFromNr(sampleNr);
+            if (sample != null)
+            {
+                SPCModel.Repository.CloseSample(sample);
+            }
             if (_currentSampleNr == sampleNr)
             {
                 _currentSampleNr = null;
@@ -339,17 +441,31 @@ namespace WELRORA.SPCModel
         }
 
         /// <summary>
-        /// Without an open sample nothing is saved.
+        /// Saves the measurement in its sample (measurement.SampleNr) with the limits of the
+        /// sample's method, and shows the SPC warning when its values fail. A sample not open
+        /// here saves nothing.
         /// </summary>
         public Tuple<long, ENMeasurementSavedStates> AutomationMeasurementSave(IMeasurement measurement, double correlationFactor, int run, int runNr, bool export, string filterPostfix)
         {
-            if (!_currentSampleNr.HasValue)
+            IMethod method;
+            SAMP_Samples sample = SPCModel.Repository.TryGetSampleFromNr(measurement.SampleNr);
+            if (sample == null || sample.SAMP_Closed || !_methods.TryGetValue(sample.SAMP_SampNr, out method))
             {
                 return Tuple.Create(0L, ENMeasurementSavedStates.NotSaved);
             }
-            _samples[_currentSampleNr.Value].Add(measurement);
-            _measurements.Add(measurement);
-            return Tuple.Create((long)_measurements.Count, ENMeasurementSavedStates.IsSavedOrOutOfRange);
+            SPCWarnings limits = method?.SPCWarnings;
+            MEAS_Measurements row = SPCModel.Repository.AddMeasurement(SPCModel.MachineParameters.ResultsDir, sample.SAMP_SampNr, measurement, correlationFactor, limits);
+            _lastSavedSampleNr = row.MEAS_SampleNr;
+            _runMeasurements++;
+            bool failed = limits != null && limits.CheckIfValuesAreFail(measurement.TestResults, correlationFactor);
+            _runFailed += failed ? 1 : 0;
+            ShowRunStatistics();
+            if (failed)
+            {
+                string warning = string.Format(CultureInfo.CurrentCulture, "Sample {0}, measurement {1}: a value is outside the limits of method '{2}'.", row.MEAS_SampleNr, row.MEAS_MeasurementNr, method.Name);
+                Dispatcher.Invoke(() => SPCModel.SPCWarningWindowServices.ShowSPCWarning(OwnerWindow(), warning));
+            }
+            return Tuple.Create((long)row.MEAS_MeasurementNr, ENMeasurementSavedStates.IsSavedOrOutOfRange);
         }
 
         public Tuple<long, ENMeasurementSavedStates> AutomationMeasurementSave(List<IMeasurement> measurements, double correlationFactor, int run, int runNr, bool export, string filterPostfix)
@@ -362,45 +478,128 @@ namespace WELRORA.SPCModel
             return saved;
         }
 
+        /// <summary>
+        /// Removes the measurement just saved, with its results.
+        /// </summary>
         public void DisableMeasurement(Tuple<long, ENMeasurementSavedStates> savedMeasurement)
         {
-            int index = (int)savedMeasurement.Item1 - 1;
-            if (index >= 0 && index < _measurements.Count)
+            if (savedMeasurement.Item2 == ENMeasurementSavedStates.NotSaved)
             {
-                foreach (List<IMeasurement> sample in _samples.Values)
+                return;
+            }
+            int sampleNr = _lastSavedSampleNr, measurementNr = (int)savedMeasurement.Item1;
+            foreach (TestResultType type in Enum.GetValues(typeof(TestResultType)))
+            {
+                MRES_MeasurementResults result = SPCModel.Repository.GetMeasurementResult(sampleNr, measurementNr, (byte)type);
+                if (result != null)
                 {
-                    sample.Remove(_measurements[index]);
+                    SPCModel.Repository.DeleteObject(result);
                 }
+            }
+            MEAS_Measurements measurement = SPCModel.Repository.GetMeasurementsForSampleNr(sampleNr).FirstOrDefault(m => m.MEAS_MeasurementNr == measurementNr);
+            if (measurement != null)
+            {
+                SPCModel.Repository.DeleteObject(measurement);
             }
         }
 
+        /// <summary>
+        /// A free path in the picture folder for a picture of the measurement.
+        /// </summary>
         public string GetMeasurementFileNameWithAdditionalInfo(int sampleNr, int measurementNr)
         {
-            return string.Format("{0}_{1}", sampleNr, measurementNr);
+            IMachineParameters parameters = SPCModel.MachineParameters;
+            return BaseMeasurement.SuggestFileName(parameters.PictureDir, sampleNr, measurementNr, parameters.GetPictureExtension(), parameters.AdditionalInfoForMeasurement);
         }
 
+        /// <summary>
+        /// Starts the counts of measurements and failed measurements of a run again.
+        /// </summary>
         public void ResetRunStatistics()
         {
+            _runMeasurements = 0;
+            _runFailed = 0;
+            ShowRunStatistics();
         }
 
+        private void ShowRunStatistics()
+        {
+            Dispatcher.Invoke(() => _statistics.Text = string.Format(CultureInfo.CurrentCulture, "Measurements this run: {0}, failed: {1}", _runMeasurements, _runFailed));
+        }
+
+        /// <summary>
+        /// Shows the pictures of the sample's measurements (from the picture folder).
+        /// </summary>
         public void UpdatePicturesOnScreen(int sampleNr)
         {
+            IMachineParameters parameters = SPCModel.MachineParameters;
+            string pattern = string.Format(CultureInfo.InvariantCulture, "S{0}_M*.{1}", sampleNr, parameters.GetPictureExtension());
+            string[] files = Directory.Exists(parameters.PictureDir) ? Directory.GetFiles(parameters.PictureDir, pattern) : new string[0];
+            Dispatcher.Invoke(() =>
+            {
+                _pictures.Children.Clear();
+                foreach (string file in files.OrderBy(f => f, StringComparer.OrdinalIgnoreCase))
+                {
+                    var bitmap = new BitmapImage();
+                    bitmap.BeginInit();
+                    bitmap.CacheOption = BitmapCacheOption.OnLoad;
+                    bitmap.UriSource = new Uri(file);
+                    bitmap.EndInit();
+                    _pictures.Children.Add(new System.Windows.Controls.Image { Source = bitmap, Width = 160, Margin = new Thickness(2), ToolTip = Path.GetFileName(file) });
+                }
+            });
         }
 
+        /// <summary>
+        /// Takes a picture at each position through the tester, saved under its file name.
+        /// </summary>
         public void PictureRun(List<Tuple<Position, string>> positionsWithFileNames, StagePosition cameraPosition, double safeZHeight)
         {
+            SPCModel.Tester.TakePictureAtToolPosition(cameraPosition, positionsWithFileNames.Select(p => new PositionAndFilename { Position = p.Item1, Filename = p.Item2 }).ToList(), out double _, out double _);
         }
 
+        /// <summary>
+        /// Takes a picture of every measurement of the sample that has a start position, there,
+        /// through the tester; the camera's focus area is set when one is given.
+        /// </summary>
         public void PictureRun(int sampleNr, StagePosition cameraPosition, Rectangle? focusArea, double safeZHeight)
         {
+            ICameraApi camera = SPCModel.Tester.CameraFromStagePosition(cameraPosition);
+            if (focusArea.HasValue && camera != null)
+            {
+                camera.FocusArea = focusArea;
+            }
+            PictureRun(SPCModel.Repository.GetMeasurementsForSampleNr(sampleNr)
+                .Select(m => Tuple.Create(SPCModel.ReadDetails(m).StartPosition, GetMeasurementFileNameWithAdditionalInfo(sampleNr, m.MEAS_MeasurementNr)))
+                .Where(p => p.Item1 != null).ToList(), cameraPosition, safeZHeight);
         }
 
+        /// <summary>
+        /// Opens the program's grading window for a grading run over the sample.
+        /// </summary>
         public void PerformGradingRun(int sampleNr, GradingRunSettings gradingRunSettings)
         {
+            IMethod method;
+            _methods.TryGetValue(sampleNr, out method);
+            Dispatcher.Invoke(() => SPCModel.GradingWindowServices.ShowGradingRunWindow(OwnerWindow(), SPCModel.GetResultcodeGroup(sampleNr), new ObservableCollection<RCOD_Resultcodes>(SPCModel.Repository.GetAllResultcodes()), SPCModel.Tester, sampleNr, gradingRunSettings, method, SPCModel.GetResultType(method)));
         }
 
+        /// <summary>
+        /// Opens the program's grading window for the current sample's method.
+        /// </summary>
         public void PerformGradingOverview()
         {
+            IMethod method = null;
+            if (_currentSampleNr.HasValue)
+            {
+                _methods.TryGetValue(_currentSampleNr.Value, out method);
+            }
+            Dispatcher.Invoke(() => SPCModel.GradingWindowServices.ShowGradingWindow(OwnerWindow(), SPCModel.GetResultcodeGroup(_currentSampleNr), new ObservableCollection<RCOD_Resultcodes>(SPCModel.Repository.GetAllResultcodes()), SPCModel.Tester, method, SPCModel.GetResultType(method)));
+        }
+
+        private Window OwnerWindow()
+        {
+            return Window.GetWindow(this) ?? Application.Current?.MainWindow;
         }
     }
 }

@@ -8,13 +8,21 @@ using Xunit;
 namespace CondorSigma.Tests.Database
 {
     /// <summary>
-    /// The program's database jobs on the in-memory repository. It is one instance, so tests that
-    /// use it share the "Database" collection and run one after the other.
+    /// The repository is one instance, so tests that use it share this collection and run one
+    /// after the other, apart from all other tests.
+    /// </summary>
+    [CollectionDefinition("Database", DisableParallelization = true)]
+    public class DatabaseCollection
+    {
+    }
+
+    /// <summary>
+    /// The program's database jobs on the repository, in a temporary folder.
     /// </summary>
     [Collection("Database")]
     public class DatabaseJobsTests
     {
-        private static readonly DataRepository Repository = DataRepository.GetInstance();
+        private static readonly DataRepository Repository = TemporaryDatabase.Open();
 
         private static MACR_Automations InsertAutomation(string name)
         {

@@ -60,6 +60,7 @@ namespace CondorSigma.Tests.Program
         [Fact]
         public void MachineParametersRaisesUserChangedWhenTheUserChanges()
         {
+            Database.TemporaryDatabase.Open();
             var parameters = new MachineParameters();
             var seen = new List<User>();
             parameters.UserChanged += (sender, e) => seen.Add(e.User);

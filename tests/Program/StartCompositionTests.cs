@@ -18,6 +18,7 @@ namespace CondorSigma.Tests.Program
         public void ComposeTheMEFCatalogFromThePCConfiguration()
         {
             // The shipped PCConfig.xml beside the program, read as the main window reads it.
+            Database.TemporaryDatabase.Open();
             PCConfig config = new MachineParameters().Config;
             // A module named in the configuration that is not on disk.
             config.MEFAssembliesFixed.Add(new MEFAssemblyNameAndPath { AssemblyName = "MissingModule", RelativePath = "MissingModule.dll" });

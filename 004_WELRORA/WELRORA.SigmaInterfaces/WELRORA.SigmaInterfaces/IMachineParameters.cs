@@ -3,8 +3,9 @@ using WELRORA.CondorSigma;
 namespace WELRORA.SigmaInterfaces
 {
     /// <summary>
-    /// The machine-wide settings a run takes over: the current user, the evaluator, how
-    /// measurement pictures and media files are named, and the tool counters per sensor.
+    /// The machine-wide settings a run takes over: the current user, the evaluator, the folders
+    /// of measurements and pictures, how measurement pictures and media files are named, and the
+    /// tool counters per sensor.
     /// </summary>
     public interface IMachineParameters
     {
@@ -13,6 +14,16 @@ namespace WELRORA.SigmaInterfaces
         IEvaluator Evaluator { get; }
 
         string AdditionalInfoForMeasurement { get; }
+
+        /// <summary>
+        /// The folder of the measurement files.
+        /// </summary>
+        string ResultsDir { get; }
+
+        /// <summary>
+        /// The folder of the measurement pictures.
+        /// </summary>
+        string PictureDir { get; }
 
         /// <summary>
         /// The extension (without dot) of measurement pictures, e.g. "png".
