@@ -124,8 +124,8 @@ namespace WELRORA.SPCDatabase
         }
 
         /// <summary>
-        /// Makes a new, empty database of this program's version at the data source (its files in
-        /// databaseDirectory); false when cancelled before it was made.
+        /// Makes a new, empty database of this program's version at the data source (databaseDirectory
+        /// must exist; the stand-in's file is in DatabaseDirectory); false when cancelled before it was made.
         /// </summary>
         public bool CreateDatabase(string databaseDirectory, string dataSource, CancellationToken cancellationToken)
         {
@@ -244,11 +244,7 @@ namespace WELRORA.SPCDatabase
         /// </summary>
         public void Restore(string sourceDirectory, string automaticBackupsDirectory)
         {
-            DatabaseBackup backup;
-            using (var stream = File.OpenRead(Path.Combine(sourceDirectory, BackupFileName)))
-            {
-                backup = (DatabaseBackup)new XmlSerializer(typeof(DatabaseBackup)).Deserialize(stream);
-            }
+            DatabaseBackup backup = ReadBackup(Path.Combine(sourceDirectory, BackupFileName));
             if (CheckIfAvailable() && !string.IsNullOrEmpty(automaticBackupsDirectory))
             {
                 Backup(Path.Combine(automaticBackupsDirectory, "BeforeRestore_" + DateTime.Now.ToString("yyyyMMdd_HHmmss", CultureInfo.InvariantCulture)));
@@ -271,10 +267,7 @@ namespace WELRORA.SPCDatabase
                 ClearTables();
                 return;
             }
-            using (var stream = File.OpenRead(_databaseFile))
-            {
-                ReadTables((DatabaseBackup)new XmlSerializer(typeof(DatabaseBackup)).Deserialize(stream));
-            }
+            ReadTables(ReadBackup(_databaseFile));
         }
 
         /// <summary>
@@ -285,6 +278,14 @@ namespace WELRORA.SPCDatabase
             if (CheckIfAvailable())
             {
                 WriteTables(_databaseFile);
+            }
+        }
+
+        private static DatabaseBackup ReadBackup(string filePath)
+        {
+            using (var stream = File.OpenRead(filePath))
+            {
+                return (DatabaseBackup)new XmlSerializer(typeof(DatabaseBackup)).Deserialize(stream);
             }
         }
 

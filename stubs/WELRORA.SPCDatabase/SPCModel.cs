@@ -524,7 +524,8 @@ namespace WELRORA.SPCModel
 
         private void ShowRunStatistics()
         {
-            Dispatcher.Invoke(() => _statistics.Text = string.Format(CultureInfo.CurrentCulture, "Measurements this run: {0}, failed: {1}", _runMeasurements, _runFailed));
+            string text = string.Format(CultureInfo.CurrentCulture, "Measurements this run: {0}, failed: {1}", _runMeasurements, _runFailed);
+            Dispatcher.BeginInvoke(new Action(() => _statistics.Text = text));
         }
 
         /// <summary>
@@ -535,7 +536,7 @@ namespace WELRORA.SPCModel
             IMachineParameters parameters = SPCModel.MachineParameters;
             string pattern = string.Format(CultureInfo.InvariantCulture, "S{0}_M*.{1}", sampleNr, parameters.GetPictureExtension());
             string[] files = Directory.Exists(parameters.PictureDir) ? Directory.GetFiles(parameters.PictureDir, pattern) : new string[0];
-            Dispatcher.Invoke(() =>
+            Dispatcher.BeginInvoke(new Action(() =>
             {
                 _pictures.Children.Clear();
                 foreach (string file in files.OrderBy(f => f, StringComparer.OrdinalIgnoreCase))
@@ -547,7 +548,7 @@ namespace WELRORA.SPCModel
                     bitmap.EndInit();
                     _pictures.Children.Add(new System.Windows.Controls.Image { Source = bitmap, Width = 160, Margin = new Thickness(2), ToolTip = Path.GetFileName(file) });
                 }
-            });
+            }));
         }
 
         /// <summary>
