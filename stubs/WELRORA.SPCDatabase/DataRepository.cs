@@ -18,7 +18,7 @@ namespace WELRORA.SPCDatabase
     /// The one repository of the program. Automations and methods added to a table are numbered
     /// by SavePendingChanges, as the database numbers new rows when changes are saved; the
     /// Insert/Add/Copy members number the rows they make at once, as their callers use the
-    /// number right away.
+    /// number right away. Each member that changes the tables writes them to the database file.
     /// </summary>
     public partial class DataRepository : IDataRepository
     {
@@ -745,7 +745,8 @@ namespace WELRORA.SPCDatabase
         }
 
         /// <summary>
-        /// Numbers the new automations and methods (number 0) after the highest one in use.
+        /// Numbers the new automations and methods (number 0) after the highest one in use and writes
+        /// the changes (also those made to rows) to the database file.
         /// </summary>
         public void SavePendingChanges()
         {
