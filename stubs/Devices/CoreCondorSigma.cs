@@ -20,7 +20,8 @@ namespace WELRORA.CoreCondorSigma
     /// GetPosition reports the stage as seen from the current stage position: moving to another stage
     /// position shifts it by the tool-to-camera offsets of the configuration (plus the active
     /// sensor's correction), so the same spot ends up under the new station. Tests reach the force
-    /// at which the simulated bond breaks, or the end of the sensor's range. Z grows downwards; the
+    /// at which the simulated bond breaks (a calibration lift: the force of the method's weight), or
+    /// the end of the sensor's range. Z grows downwards; the
     /// lower limit stops downward Z moves.
     /// </summary>
     public partial class CoreCondorSigma : ITester, IRemotelyControllableBondTester
@@ -1186,8 +1187,9 @@ namespace WELRORA.CoreCondorSigma
 
         /// <summary>
         /// A test at the current position with the active sensor: every single-value result of the
-        /// method's measurement gets the force the sensor reaches on the simulated bond. A bond
-        /// stronger than the sensor's range overloads it, which aborts the tester.
+        /// method's measurement gets the force the sensor reaches on the simulated bond, or for a
+        /// calibration lift on the weight the calibration method prepared. A load beyond the
+        /// sensor's range overloads it, which aborts the tester.
         /// </summary>
         public IMeasurement ExecMethod(IMethod method, IEvaluator evaluator)
         {
@@ -1246,8 +1248,15 @@ namespace WELRORA.CoreCondorSigma
                 var definitions = method.TestResultDefinitions?.Count > 0 ? method.TestResultDefinitions : new List<TestResultDefinition> { new TestResultDefinition() };
                 measurement.TestResults.AddRange(definitions.Select(d => new TestResultSingleDouble { TestResultType = d.TestResultType }));
             }
-            double force = sensorAssembly?.ForceReached(Configuration.BondStrength) ?? 0;
-            if (sensorAssembly != null && Configuration.BondStrength > sensorAssembly.ForceRange)
+            double load = Configuration.BondStrength;
+            if (method is IMethodCalibration calibration)
+            {
+                // A calibration lift hangs the weight the method prepared: its force, corrected by its compensation.
+                calibration.GetComparerAndWeighset(out double comparer, out _, out double compensation);
+                load = comparer * compensation;
+            }
+            double force = sensorAssembly?.ForceReached(load) ?? 0;
+            if (sensorAssembly != null && load > sensorAssembly.ForceRange)
             {
                 AbortInProgress = true;
             }

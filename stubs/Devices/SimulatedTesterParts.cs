@@ -12,6 +12,9 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Xml;
+using System.Xml.Linq;
+using System.Xml.Schema;
+using System.Xml.Serialization;
 using WELRORA.CondorSigma;
 using WELRORA.SharedClasses.Calibration;
 using WELRORA.SigmaInterfaces;
@@ -447,9 +450,11 @@ namespace WELRORA.CoreCondorSigma
     }
 
     /// <summary>
-    /// A measurement made by the simulated tester.
+    /// A measurement made by the simulated tester. It writes and reads itself as the measurement
+    /// file (XmlUtils.XmlWriteWithTypeInfoFile): its numbers, user, positions, method (with its
+    /// type) and single-value results; the sensor assembly, a device, is not written.
     /// </summary>
-    public class SimulatedMeasurement : IMeasurementRequiringBondTester
+    public class SimulatedMeasurement : IMeasurementRequiringBondTester, IXmlSerializable
     {
         public User User { get; set; }
 
@@ -493,6 +498,96 @@ namespace WELRORA.CoreCondorSigma
         public Position FindTestPosition()
         {
             return TestPosition;
+        }
+
+        public XmlSchema GetSchema()
+        {
+            return null;
+        }
+
+        /// <summary>
+        /// Reads what WriteXml wrote, from the element the reader is on.
+        /// </summary>
+        public void ReadXml(XmlReader reader)
+        {
+            reader.MoveToContent();
+            XElement element = XElement.Parse(reader.ReadOuterXml());
+            SampleNr = (int?)element.Element(nameof(SampleNr)) ?? 0;
+            SequenceNr = (int?)element.Element(nameof(SequenceNr)) ?? 0;
+            Remark = (string)element.Element(nameof(Remark));
+            AutomationDesignation = (string)element.Element(nameof(AutomationDesignation));
+            ResultcodeIndex = (long?)element.Element(nameof(ResultcodeIndex)) ?? 0;
+            SensorTemperature = (double?)element.Element(nameof(SensorTemperature)) ?? 0;
+            SensorTemperatureADC = (double?)element.Element(nameof(SensorTemperatureADC)) ?? 0;
+            StartPosition = ReadPosition(element.Element(nameof(StartPosition)));
+            TestPosition = ReadPosition(element.Element(nameof(TestPosition)));
+            XElement user = element.Element(nameof(User));
+            if (user != null)
+            {
+                User = new User();
+                User.ReadXml(user.CreateReader());
+            }
+            XElement method = element.Element(nameof(Method));
+            if (method != null)
+            {
+                Method = (IMethod)new XmlSerializer(Type.GetType((string)method.Attribute("type"), true)).Deserialize(method.Elements().First().CreateReader());
+            }
+            TestResults.Clear();
+            TestResults.AddRange(element.Elements("Result").Select(r => new TestResultSingleDouble
+            {
+                TestResultType = (TestResultType)Enum.Parse(typeof(TestResultType), (string)r.Attribute("Type")),
+                Value = (double)r.Attribute("Value")
+            }));
+        }
+
+        /// <summary>
+        /// Writes the measurement's content; the caller writes its element.
+        /// </summary>
+        public void WriteXml(XmlWriter writer)
+        {
+            var element = new XElement("Measurement",
+                new XElement(nameof(SampleNr), SampleNr),
+                new XElement(nameof(SequenceNr), SequenceNr),
+                Remark == null ? null : new XElement(nameof(Remark), Remark),
+                AutomationDesignation == null ? null : new XElement(nameof(AutomationDesignation), AutomationDesignation),
+                new XElement(nameof(ResultcodeIndex), ResultcodeIndex),
+                new XElement(nameof(SensorTemperature), SensorTemperature),
+                new XElement(nameof(SensorTemperatureADC), SensorTemperatureADC),
+                WritePosition(nameof(StartPosition), StartPosition),
+                WritePosition(nameof(TestPosition), TestPosition),
+                TestResults.OfType<TestResultSingleDouble>().Select(r => new XElement("Result", new XAttribute("Type", r.TestResultType), new XAttribute("Value", r.Value))));
+            if (User != null)
+            {
+                var user = new XElement(nameof(User));
+                using (XmlWriter userWriter = user.CreateWriter())
+                {
+                    User.WriteXml(userWriter);
+                }
+                element.Add(user);
+            }
+            if (Method != null)
+            {
+                var method = new XDocument();
+                using (XmlWriter methodWriter = method.CreateWriter())
+                {
+                    new XmlSerializer(Method.GetType()).Serialize(methodWriter, Method);
+                }
+                element.Add(new XElement(nameof(Method), new XAttribute("type", Method.GetType().AssemblyQualifiedName), method.Root));
+            }
+            foreach (XElement child in element.Elements())
+            {
+                child.WriteTo(writer);
+            }
+        }
+
+        private static XElement WritePosition(string name, Position position)
+        {
+            return position == null ? null : new XElement(name, new XElement("x", position.x), new XElement("y", position.y), new XElement("z", position.z), new XElement("p", position.p));
+        }
+
+        private static Position ReadPosition(XElement element)
+        {
+            return element == null ? null : new Position { x = (double)element.Element("x"), y = (double)element.Element("y"), z = (double)element.Element("z"), p = (double)element.Element("p") };
         }
     }
 

@@ -1,5 +1,3 @@
-using System.Windows;
-
 namespace WELRORA.CondorSigma
 {
     /// <summary>
@@ -30,8 +28,9 @@ namespace WELRORA.CondorSigma
         void GetComparerAndWeighset(out double comparer, out string weightset, out double compensation);
 
         /// <summary>
-        /// The window the method's dialogs are shown over.
+        /// The window the method's dialogs are shown over. It is taken as object, so a method type
+        /// loads where there is no WPF.
         /// </summary>
-        void SetParentWindow(Window owner);
+        void SetParentWindow(object owner);
     }
 }

@@ -1,0 +1,271 @@
+// Stand-in for the tester's test and calibration methods, plug-ins the program composes through MEF (IMethod): a bond test method and a weight calibration method, with the settings the method dialogs edit and the database stores (XmlSerializer).
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.Composition;
+using System.Globalization;
+using System.Windows;
+using System.Windows.Controls;
+using System.Xml.Serialization;
+using WELRORA.CondorSigma;
+using WELRORA.SigmaInterfaces;
+
+namespace WELRORA.CoreCondorSigma
+{
+    /// <summary>
+    /// What the simulated methods share: a name, a sample size, tests made with a bond tester
+    /// sensor, and a <see cref="SimulatedMeasurement"/> per test.
+    /// </summary>
+    public abstract class SimulatedMethod : IMethodRequiringBondTester
+    {
+        private readonly List<TestResultDefinition> _testResultDefinitions;
+
+        protected SimulatedMethod(TestResultType resultType)
+        {
+            _testResultDefinitions = new List<TestResultDefinition> { new TestResultDefinition { TestResultType = resultType } };
+        }
+
+        public string Name { get; set; }
+
+        [XmlIgnore]
+        public Type MethodType
+        {
+            get { return GetType(); }
+        }
+
+        public bool FixedSampleSize { get; set; }
+
+        public int SampleSize { get; set; } = 5;
+
+        [XmlIgnore]
+        public virtual SPCWarnings SPCWarnings
+        {
+            get { return new SPCWarnings(); }
+        }
+
+        /// <summary>
+        /// The one result the method gives; fixed by its type, so not stored.
+        /// </summary>
+        [XmlIgnore]
+        public List<TestResultDefinition> TestResultDefinitions
+        {
+            get { return _testResultDefinitions; }
+        }
+
+        /// <summary>
+        /// Any working sensor will do.
+        /// </summary>
+        public bool IsSensorAssemblySuitable(ISensorAssembly sensorAssembly)
+        {
+            return sensorAssembly != null && sensorAssembly.IsValid();
+        }
+
+        public IMeasurement GetEmptyMethodMeasurement(ITester tester, IMethod method, List<LinearAxis> axes, DateTimeOffset timestamp)
+        {
+            return new SimulatedMeasurement { Method = method };
+        }
+
+        /// <summary>
+        /// The spot that was tested.
+        /// </summary>
+        public Position GetPositionForMakingPicture(IMeasurement measurement, bool headMovesWithXAxis)
+        {
+            return measurement?.FindTestPosition();
+        }
+
+        /// <summary>
+        /// The simulated methods have no out-of-control action plan, so it never closes a sample.
+        /// </summary>
+        public bool OCAPConditionOkay()
+        {
+            return false;
+        }
+
+        /// <summary>
+        /// Nothing is counted per sample.
+        /// </summary>
+        public void NewSampleStarted()
+        {
+        }
+
+        /// <summary>
+        /// Only the calibration method has parameters that change while it runs.
+        /// </summary>
+        public virtual void ResetParameters()
+        {
+        }
+
+        public abstract IMethod GetSampleMethod();
+
+        public override string ToString()
+        {
+            return string.Format(CultureInfo.CurrentCulture, "{0} ({1}), sample size {2}{3}", Name, GetType().Name, SampleSize, FixedSampleSize ? " (fixed)" : string.Empty);
+        }
+    }
+
+    /// <summary>
+    /// A bond test: the tool pushes or pulls until the bond breaks; the result is the force reached.
+    /// A result below the lower or above the upper limit (when set) fails.
+    /// </summary>
+    [Export(typeof(IMethod))]
+    public class SimulatedBondTestMethod : SimulatedMethod
+    {
+        public SimulatedBondTestMethod() : base(TestResultType.Raw)
+        {
+        }
+
+        public double? LowerLimit { get; set; }
+
+        public double? UpperLimit { get; set; }
+
+        public override SPCWarnings SPCWarnings
+        {
+            get
+            {
+                var warnings = new SPCWarnings();
+                if (LowerLimit.HasValue)
+                {
+                    warnings.LowerLimits[TestResultType.Raw] = LowerLimit.Value;
+                }
+                if (UpperLimit.HasValue)
+                {
+                    warnings.UpperLimits[TestResultType.Raw] = UpperLimit.Value;
+                }
+                return warnings;
+            }
+        }
+
+        public override IMethod GetSampleMethod()
+        {
+            return new SimulatedBondTestMethod { Name = "Bond test", SampleSize = 5, LowerLimit = 0.1 };
+        }
+    }
+
+    /// <summary>
+    /// A calibration with weights: each lift hangs a weight of known force (Setpoint in N, of the
+    /// weight set, whose force is corrected with Compensation) on the sensor, whose peak reading is
+    /// the result. The operator confirms the weight before each series of lifts; a stored
+    /// calibration row prepares the weight it was made with.
+    /// </summary>
+    [Export(typeof(IMethod))]
+    public class SimulatedWeightCalibrationMethod : SimulatedMethod, IMethodCalibration
+    {
+        private object _owner;
+        private Tuple<string, double, double> _prepared;
+        private Tuple<string, double, double> _lift;
+
+        public SimulatedWeightCalibrationMethod() : base(TestResultType.CalibrationForcePeakValue)
+        {
+        }
+
+        /// <summary>
+        /// The force of the weight (N).
+        /// </summary>
+        public double Setpoint { get; set; } = 1;
+
+        public string WeightSet { get; set; } = "Weight set 1";
+
+        /// <summary>
+        /// The factor the weight's force is corrected with (e.g. its certificate, local gravity).
+        /// </summary>
+        public double Compensation { get; set; } = 1;
+
+        /// <summary>
+        /// Drops a prepared weight, so the next series starts from the method's settings.
+        /// </summary>
+        public void Init()
+        {
+            _prepared = null;
+        }
+
+        public override void ResetParameters()
+        {
+            _prepared = null;
+            _lift = null;
+        }
+
+        public void Prepare(string weightset, double setpoint, double compensation)
+        {
+            _prepared = Tuple.Create(weightset, setpoint, compensation);
+        }
+
+        /// <summary>
+        /// The prepared weight, else the method's settings, as the operator confirms or changes it
+        /// over the parent window (taken as it is without one); it is the weight of the coming lifts.
+        /// </summary>
+        public void GetSetPointValue(ITester tester, out double? setpointValue, out double factor, out string weightset)
+        {
+            var weight = _prepared ?? Tuple.Create(WeightSet, Setpoint, Compensation);
+            if (_owner != null)
+            {
+                weight = AskWeight(_owner, weight);
+            }
+            if (weight != null)
+            {
+                _lift = weight;
+            }
+            setpointValue = weight?.Item2;
+            factor = weight?.Item3 ?? 1;
+            weightset = weight?.Item1;
+        }
+
+        public void GetComparerAndWeighset(out double comparer, out string weightset, out double compensation)
+        {
+            var weight = _lift ?? _prepared ?? Tuple.Create(WeightSet, Setpoint, Compensation);
+            comparer = weight.Item2;
+            weightset = weight.Item1;
+            compensation = weight.Item3;
+        }
+
+        public void SetParentWindow(object owner)
+        {
+            _owner = owner;
+        }
+
+        public override IMethod GetSampleMethod()
+        {
+            return new SimulatedWeightCalibrationMethod { Name = "Weight calibration", SampleSize = 5 };
+        }
+
+        public override string ToString()
+        {
+            return base.ToString() + string.Format(CultureInfo.CurrentCulture, "; weight {0} N of {1}, compensation {2}", Setpoint, WeightSet, Compensation);
+        }
+
+        /// <summary>
+        /// The weight set, force (N) and compensation as the operator enters them over the window
+        /// (on its thread); null when cancelled.
+        /// </summary>
+        private static Tuple<string, double, double> AskWeight(object parent, Tuple<string, double, double> weight)
+        {
+            var owner = (Window)parent;
+            if (!owner.Dispatcher.CheckAccess())
+            {
+                return owner.Dispatcher.Invoke(() => AskWeight(owner, weight));
+            }
+            var boxes = new[] { new TextBox { Text = weight.Item1 }, new TextBox { Text = weight.Item2.ToString(CultureInfo.CurrentCulture) }, new TextBox { Text = weight.Item3.ToString(CultureInfo.CurrentCulture) } };
+            var labels = new[] { "Weight set", "Weight (N)", "Compensation" };
+            var panel = new StackPanel { Margin = new Thickness(8) };
+            for (int i = 0; i < boxes.Length; i++)
+            {
+                panel.Children.Add(new Label { Content = labels[i] });
+                panel.Children.Add(boxes[i]);
+            }
+            var window = new Window { Title = "Calibration weight", Owner = owner, SizeToContent = SizeToContent.WidthAndHeight, MinWidth = 250, WindowStartupLocation = WindowStartupLocation.CenterOwner, Content = panel };
+            var ok = new Button { Content = "OK", IsDefault = true, MinWidth = 75, Margin = new Thickness(0, 8, 0, 0) };
+            ok.Click += (s, e) =>
+            {
+                if (double.TryParse(boxes[1].Text, NumberStyles.Float, CultureInfo.CurrentCulture, out double force) && force > 0
+                    && double.TryParse(boxes[2].Text, NumberStyles.Float, CultureInfo.CurrentCulture, out double compensation) && compensation > 0)
+                {
+                    window.DialogResult = true;
+                }
+            };
+            panel.Children.Add(ok);
+            if (window.ShowDialog() != true)
+            {
+                return null;
+            }
+            return Tuple.Create(boxes[0].Text, double.Parse(boxes[1].Text, CultureInfo.CurrentCulture), double.Parse(boxes[2].Text, CultureInfo.CurrentCulture));
+        }
+    }
+}
