@@ -36,10 +36,11 @@ namespace WELRORA.CondorSigma
         }
 
         /// <summary>
-        /// Checks the coefficients against the runs: corrected with the gain Factor0 + Factor1 *
-        /// temperature ADC, the mean force counts of all runs must agree within
-        /// <see cref="MaxRelativeSpreadTemperatureCorrectedForce"/>, and the gain must stay positive.
-        /// Throws a <see cref="CalibrationException"/> otherwise.
+        /// Checks the coefficients against the runs: corrected by the temperature calibration they
+        /// make (<see cref="TemperatureCalibrationData.ApplyCalibration"/>), the mean force counts of
+        /// all runs must stay positive (a negative gain makes them negative) and agree within
+        /// <see cref="MaxRelativeSpreadTemperatureCorrectedForce"/>. Throws a
+        /// <see cref="CalibrationException"/> otherwise.
         /// </summary>
         public static void VerifyTemperatureCalibration(double[] averagedTemperatureADCs, double[] averagedForceADCs, double factor0, double factor1)
         {
@@ -48,16 +49,16 @@ namespace WELRORA.CondorSigma
                 throw new ArgumentException("One temperature per force value is needed");
             }
 
+            var calibration = new TemperatureCalibrationData { Factor0 = factor0, Factor1 = factor1 };
             var corrected = new double[averagedForceADCs.Length];
             for (int i = 0; i < corrected.Length; i++)
             {
-                double gain = factor0 + factor1 * averagedTemperatureADCs[i];
-                if (!(gain > 0))
+                corrected[i] = calibration.ApplyCalibration(averagedForceADCs[i], averagedTemperatureADCs[i]);
+                if (!(corrected[i] > 0))
                 {
-                    throw new CalibrationException(string.Format("The temperature calibration gives a gain of {0} at temperature {1} [AD Counts]", gain, averagedTemperatureADCs[i]),
+                    throw new CalibrationException(string.Format("The temperature calibration gives a corrected force of {0} at temperature {1} [AD Counts]", corrected[i], averagedTemperatureADCs[i]),
                         ApplicationErrors.CalibrationTemperatureVerificationFailed);
                 }
-                corrected[i] = averagedForceADCs[i] / gain;
             }
 
             if (corrected.Length == 0)

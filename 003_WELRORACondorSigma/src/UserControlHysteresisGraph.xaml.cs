@@ -17,7 +17,7 @@ namespace WELRORA.MeasurementResultStatistics
     /// </summary>
     public partial class UserControlHysteresisGraph : UserControl
     {
-        private readonly List<double> _values = new List<double>();
+        private readonly List<double> _values;
         private readonly List<Tuple<double?, double?>> _limits;
         private readonly bool _showLabels;
 
@@ -31,21 +31,15 @@ namespace WELRORA.MeasurementResultStatistics
                 var machineParameters = (MachineParameters)Context.GetInstance().MachineParameters;
                 measurement = repository.MeasurementReadDetails(machineParameters.ResultsDir, meas);
             }
-            if (measurement?.TestResults != null)
+            var results = MeasurementGraphPlot.Results(measurement, testResultType);
+            _values = results.Select(r => r.Value).ToList();
+            if (showErrorBars && meas != null)
             {
-                var results = measurement.TestResults
-                    .Where(r => testResultType == TestResultType.Raw || r.TestResultType == testResultType)
-                    .OfType<TestResultSingleDouble>()
-                    .ToList();
-                _values = results.Select(r => r.Value).ToList();
-                if (showErrorBars && meas != null)
+                _limits = results.Select(r =>
                 {
-                    _limits = results.Select(r =>
-                    {
-                        var mres = repository.GetMeasurementResult(meas.MEAS_SampleNr, meas.MEAS_MeasurementNr, (byte)r.TestResultType);
-                        return Tuple.Create(mres?.MRES_LFL, mres?.MRES_UFL);
-                    }).ToList();
-                }
+                    var mres = repository.GetMeasurementResult(meas.MEAS_SampleNr, meas.MEAS_MeasurementNr, (byte)r.TestResultType);
+                    return Tuple.Create(mres?.MRES_LFL, mres?.MRES_UFL);
+                }).ToList();
             }
             textTitle.Text = (output == MeasurementGraphOutput.RawGraph && fileName != null)
                 ? Path.GetFileName(fileName)

@@ -6,13 +6,15 @@ namespace WELRORA.CondorSigma
 {
     /// <summary>
     /// The measurement unit setup: a tab with the settings of each sensor assembly of the
-    /// tester's measurement unit; the active sensor's tab is selected.
+    /// tester's measurement unit; the active sensor's tab is selected. The sensor-specific settings
+    /// edited here are saved when the setup is left.
     /// </summary>
     public partial class UserControlMUSetup : UserControl
     {
         public UserControlMUSetup()
         {
             InitializeComponent();
+            Unloaded += (sender, e) => Context.GetInstance().MachineParameters.SaveSensorSpecificInfo();
         }
 
         public UserControlMUSetup(ITester tester, IUserRightsEvaluator userRightsEvaluator)

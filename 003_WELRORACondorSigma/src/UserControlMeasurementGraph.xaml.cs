@@ -12,24 +12,37 @@ namespace WELRORA.MeasurementResultStatistics
 {
     /// <summary>
     /// The graph of one measurement: its numeric results in the order measured, all of them for
-    /// <see cref="TestResultType.Raw"/>, else those of the type asked for.
+    /// <see cref="TestResultType.Raw"/>, else those of the type asked for. With error bars, each
+    /// result shows the limits its method sets for it.
     /// </summary>
     public partial class UserControlMeasurementGraph : UserControl
     {
         private readonly List<double> _values;
+        private readonly List<Tuple<double?, double?>> _limits;
         private readonly bool _showLabels;
 
         public UserControlMeasurementGraph(IMeasurement measurement, string fileName, TestResultType testResultType, MeasurementGraphOutput output, bool showErrorBars, bool showLabels)
         {
             InitializeComponent();
-            _values = MeasurementGraphPlot.Values(measurement, testResultType);
+            var results = MeasurementGraphPlot.Results(measurement, testResultType);
+            _values = results.Select(r => r.Value).ToList();
+            SPCWarnings warnings = (measurement as IMeasurementRequiringBondTester)?.Method?.SPCWarnings;
+            if (showErrorBars && warnings != null)
+            {
+                _limits = results.Select(r => Tuple.Create(Limit(warnings.LowerLimits, r.TestResultType), Limit(warnings.UpperLimits, r.TestResultType))).ToList();
+            }
             _showLabels = showLabels;
             textTitle.Text = (output == MeasurementGraphOutput.RawGraph && fileName != null) ? System.IO.Path.GetFileName(fileName) : testResultType.ToString();
         }
 
         private void CanvasGraph_SizeChanged(object sender, SizeChangedEventArgs e)
         {
-            MeasurementGraphPlot.Draw(canvasGraph, _values, null, _showLabels);
+            MeasurementGraphPlot.Draw(canvasGraph, _values, _limits, _showLabels);
+        }
+
+        private static double? Limit(Dictionary<TestResultType, double> limits, TestResultType testResultType)
+        {
+            return limits.TryGetValue(testResultType, out double limit) ? limit : (double?)null;
         }
     }
 
@@ -40,16 +53,19 @@ namespace WELRORA.MeasurementResultStatistics
     {
         private const double Margin = 10;
 
-        public static List<double> Values(IMeasurement measurement, TestResultType testResultType)
+        /// <summary>
+        /// The numeric results of the measurement that are drawn: all for <see cref="TestResultType.Raw"/>,
+        /// else those of the type.
+        /// </summary>
+        public static List<TestResultSingleDouble> Results(IMeasurement measurement, TestResultType testResultType)
         {
             if (measurement?.TestResults == null)
             {
-                return new List<double>();
+                return new List<TestResultSingleDouble>();
             }
             return measurement.TestResults
                 .Where(r => testResultType == TestResultType.Raw || r.TestResultType == testResultType)
                 .OfType<TestResultSingleDouble>()
-                .Select(r => r.Value)
                 .ToList();
         }
 

@@ -19,8 +19,9 @@ namespace WELRORA.CoreCondorSigma
     {
         private readonly List<TestResultDefinition> _testResultDefinitions;
 
-        protected SimulatedMethod(TestResultType resultType)
+        protected SimulatedMethod(string name, TestResultType resultType)
         {
+            Name = name;
             _testResultDefinitions = new List<TestResultDefinition> { new TestResultDefinition { TestResultType = resultType } };
         }
 
@@ -109,7 +110,7 @@ namespace WELRORA.CoreCondorSigma
     [Export(typeof(IMethod))]
     public class SimulatedBondTestMethod : SimulatedMethod
     {
-        public SimulatedBondTestMethod() : base(TestResultType.Raw)
+        public SimulatedBondTestMethod() : base("Bond test", TestResultType.Raw)
         {
         }
 
@@ -136,7 +137,7 @@ namespace WELRORA.CoreCondorSigma
 
         public override IMethod GetSampleMethod()
         {
-            return new SimulatedBondTestMethod { Name = "Bond test", SampleSize = 5, LowerLimit = 0.1 };
+            return new SimulatedBondTestMethod { LowerLimit = 0.1 };
         }
     }
 
@@ -153,7 +154,7 @@ namespace WELRORA.CoreCondorSigma
         private Tuple<string, double, double> _prepared;
         private Tuple<string, double, double> _lift;
 
-        public SimulatedWeightCalibrationMethod() : base(TestResultType.CalibrationForcePeakValue)
+        public SimulatedWeightCalibrationMethod() : base("Weight calibration", TestResultType.CalibrationForcePeakValue)
         {
         }
 
@@ -223,7 +224,7 @@ namespace WELRORA.CoreCondorSigma
 
         public override IMethod GetSampleMethod()
         {
-            return new SimulatedWeightCalibrationMethod { Name = "Weight calibration", SampleSize = 5 };
+            return new SimulatedWeightCalibrationMethod();
         }
 
         public override string ToString()

@@ -299,7 +299,7 @@ namespace WELRORA.CoreCondorSigma
     /// <summary>
     /// A sensor with its cartridge: force range and the sensor's own correction of the tool-to-camera offset.
     /// </summary>
-    public class SimulatedSensorAssembly : ISensorAssembly
+    public class SimulatedSensorAssembly : ISensorAssembly, ISelfStorable
     {
         public SimulatedSensorAssembly(string name, SimulatedSensor sensor, double forceRange, BaseXYZVector toolToCameraCorrection)
         {
@@ -360,6 +360,19 @@ namespace WELRORA.CoreCondorSigma
         public Type GetSensorType()
         {
             return Sensor is IPullSensor ? typeof(IPullSensor) : Sensor is IShearSensor ? typeof(IShearSensor) : Sensor?.GetType();
+        }
+
+        /// <summary>
+        /// What Store last wrote to the sensor's EEPROM: its calibration and temperature calibration.
+        /// </summary>
+        public byte[] StoredCalibrationData { get; private set; }
+
+        public byte[] StoredTemperatureCalibrationData { get; private set; }
+
+        public void Store()
+        {
+            StoredCalibrationData = Sensor.CalibrationData?.GetByteArrayFromCalibrationData();
+            StoredTemperatureCalibrationData = Sensor.TemperatureCalibrationData?.GetByteArrayFromCalibrationData();
         }
 
         /// <summary>
