@@ -110,7 +110,7 @@ namespace CondorSigma.Tests.Program
         }
 
         [Fact]
-        public void CalibrationLiftWrittenAsMeasurementFileIsReadBackForItsGraph()
+        public void CalibrationGraphReadsTheLiftWrittenAsMeasurementFile()
         {
             var method = new SimulatedWeightCalibrationMethod { Name = "weights", Setpoint = 2, WeightSet = "set B" };
             var measurement = (SimulatedMeasurement)method.GetEmptyMethodMeasurement(null, method, null, DateTimeOffset.Now);
@@ -122,6 +122,7 @@ namespace CondorSigma.Tests.Program
 
             XmlUtils.XmlWriteWithTypeInfoFile(file, "Measurement", measurement);
             var read = Assert.IsType<SimulatedMeasurement>(Repository.MeasurementReadDetailsFromFilePath(file, true));
+            File.Delete(file);
 
             var result = Assert.IsType<TestResultSingleDouble>(Assert.Single(read.TestResults));
             Assert.Equal(new object[] { TestResultType.CalibrationForcePeakValue, 2002.5, "calibrator", 2300.0 }, new object[] { result.TestResultType, result.Value, read.User.Name, read.SensorTemperatureADC });
