@@ -9,6 +9,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
+using DialogServiceProvider;
 using WELRORA.BridgeInterfaces;
 using WELRORA.CondorSigma;
 using WELRORA.SigmaInterfaces;
@@ -1138,12 +1139,7 @@ namespace WELRORA.CoreCondorSigma
             {
                 list.Items.Add(new ListBoxItem { Content = $"{position + 1}: {_measurementUnit.SensorAssemblies[position]?.Name}", Tag = position });
             }
-            var window = new Window { Title = "Select sensor", Owner = owner, SizeToContent = SizeToContent.WidthAndHeight, WindowStartupLocation = owner == null ? WindowStartupLocation.CenterScreen : WindowStartupLocation.CenterOwner };
-            var ok = new Button { Content = "OK", IsDefault = true, MinWidth = 75, Margin = new Thickness(4) };
-            ok.Click += (s, e) => window.DialogResult = list.SelectedItem != null;
-            var cancel = new Button { Content = "Cancel", IsCancel = true, MinWidth = 75, Margin = new Thickness(4) };
-            window.Content = new StackPanel { Children = { list, new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, Children = { ok, cancel } } } };
-            return window.ShowDialog() == true ? (int?)((ListBoxItem)list.SelectedItem).Tag : null;
+            return new DialogServiceProviderImpl(owner).GetSimpleWindowOkCancel("Select sensor", null, list) == true && list.SelectedItem != null ? (int?)((ListBoxItem)list.SelectedItem).Tag : null;
         }
 
         public void NullSensor()

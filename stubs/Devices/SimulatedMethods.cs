@@ -6,6 +6,7 @@ using System.Globalization;
 using System.Windows;
 using System.Windows.Controls;
 using System.Xml.Serialization;
+using DialogServiceProvider;
 using WELRORA.CondorSigma;
 using WELRORA.SigmaInterfaces;
 
@@ -234,7 +235,7 @@ namespace WELRORA.CoreCondorSigma
 
         /// <summary>
         /// The weight set, force (N) and compensation as the operator enters them over the window
-        /// (on its thread); null when cancelled.
+        /// (on its thread); null when cancelled or not a positive number.
         /// </summary>
         private static Tuple<string, double, double> AskWeight(object parent, Tuple<string, double, double> weight)
         {
@@ -251,22 +252,13 @@ namespace WELRORA.CoreCondorSigma
                 panel.Children.Add(new Label { Content = labels[i] });
                 panel.Children.Add(boxes[i]);
             }
-            var window = new Window { Title = "Calibration weight", Owner = owner, SizeToContent = SizeToContent.WidthAndHeight, MinWidth = 250, WindowStartupLocation = WindowStartupLocation.CenterOwner, Content = panel };
-            var ok = new Button { Content = "OK", IsDefault = true, MinWidth = 75, Margin = new Thickness(0, 8, 0, 0) };
-            ok.Click += (s, e) =>
-            {
-                if (double.TryParse(boxes[1].Text, NumberStyles.Float, CultureInfo.CurrentCulture, out double force) && force > 0
-                    && double.TryParse(boxes[2].Text, NumberStyles.Float, CultureInfo.CurrentCulture, out double compensation) && compensation > 0)
-                {
-                    window.DialogResult = true;
-                }
-            };
-            panel.Children.Add(ok);
-            if (window.ShowDialog() != true)
+            if (new DialogServiceProviderImpl(owner).GetSimpleWindowOkCancel("Calibration weight", null, panel) != true
+                || !double.TryParse(boxes[1].Text, NumberStyles.Float, CultureInfo.CurrentCulture, out double force) || force <= 0
+                || !double.TryParse(boxes[2].Text, NumberStyles.Float, CultureInfo.CurrentCulture, out double compensation) || compensation <= 0)
             {
                 return null;
             }
-            return Tuple.Create(boxes[0].Text, double.Parse(boxes[1].Text, CultureInfo.CurrentCulture), double.Parse(boxes[2].Text, CultureInfo.CurrentCulture));
+            return Tuple.Create(boxes[0].Text, force, compensation);
         }
     }
 }

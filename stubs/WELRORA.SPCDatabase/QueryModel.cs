@@ -66,19 +66,16 @@ namespace WELRORA.QueryModel.Service
             DataRepository repository = DataRepository.GetInstance();
             var results = new DataGrid { IsReadOnly = true, AutoGenerateColumns = true };
             var buttonRefresh = new Button { Name = "buttonRefreshQuery", Content = "Refresh", HorizontalAlignment = HorizontalAlignment.Left, MinWidth = 75, Margin = new Thickness(0, 0, 0, 4) };
-            buttonRefresh.Click += (s, e) => results.ItemsSource = repository.MRES_MeasurementResults
-                .OrderBy(r => r.MRES_SampleNr).ThenBy(r => r.MRES_MeasurementNr).ThenBy(r => r.MRES_TestResultType).ToList();
+            buttonRefresh.Click += (s, e) => Query(repository, results);
+            Query(repository, results);
+            _overview = SPCModel.SPCModel.ScreenWithAuthorisedButton(buttonRefresh, Dock.Top, results, _authorisations);
+            return _overview;
+        }
+
+        private static void Query(DataRepository repository, DataGrid results)
+        {
             results.ItemsSource = repository.MRES_MeasurementResults
                 .OrderBy(r => r.MRES_SampleNr).ThenBy(r => r.MRES_MeasurementNr).ThenBy(r => r.MRES_TestResultType).ToList();
-            var panel = new DockPanel { Margin = new Thickness(8) };
-            DockPanel.SetDock(buttonRefresh, Dock.Top);
-            panel.Children.Add(buttonRefresh);
-            panel.Children.Add(results);
-            NameScope.SetNameScope(panel, new NameScope());
-            panel.RegisterName(buttonRefresh.Name, buttonRefresh);
-            _overview = panel;
-            UIAuthorisation.SetUIElementsWithAuthorisations(_overview, _authorisations);
-            return panel;
         }
 
         /// <summary>

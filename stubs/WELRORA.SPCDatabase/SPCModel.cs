@@ -11,6 +11,7 @@ using System.Reflection;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Imaging;
+using DialogServiceProvider;
 using WELRORA.CondorSigma;
 using WELRORA.SharedClasses;
 using WELRORA.SharedClasses.Users;
@@ -98,14 +99,23 @@ namespace WELRORA.SPCModel
             buttonEdit.Click += (s, e) => edit();
             methods.MouseDoubleClick += (s, e) => { if (buttonEdit.IsEnabled) edit(); };
             load();
+            _methodsScreen = ScreenWithAuthorisedButton(buttonEdit, Dock.Bottom, methods, _methodsScreenAuthorisations);
+            return _methodsScreen;
+        }
+
+        /// <summary>
+        /// A screen of its content and one button, named in the screen's name scope so that the
+        /// authorisations find it, and the authorisations applied.
+        /// </summary>
+        internal static DockPanel ScreenWithAuthorisedButton(Button button, Dock dock, UIElement content, List<UIAuthorisation> authorisations)
+        {
             var panel = new DockPanel { Margin = new Thickness(8) };
-            DockPanel.SetDock(buttonEdit, Dock.Bottom);
-            panel.Children.Add(buttonEdit);
-            panel.Children.Add(methods);
+            DockPanel.SetDock(button, dock);
+            panel.Children.Add(button);
+            panel.Children.Add(content);
             NameScope.SetNameScope(panel, new NameScope());
-            panel.RegisterName(buttonEdit.Name, buttonEdit);
-            _methodsScreen = panel;
-            UIAuthorisation.SetUIElementsWithAuthorisations(panel, _methodsScreenAuthorisations);
+            panel.RegisterName(button.Name, button);
+            UIAuthorisation.SetUIElementsWithAuthorisations(panel, authorisations);
             return panel;
         }
 
@@ -363,23 +373,8 @@ namespace WELRORA.SPCModel
 
         private static bool? ShowDialog(string title, UIElement content)
         {
-            var window = new Window { Title = title, SizeToContent = SizeToContent.WidthAndHeight, WindowStartupLocation = WindowStartupLocation.CenterOwner };
-            if (Application.Current?.MainWindow != null && Application.Current.MainWindow.IsLoaded)
-            {
-                window.Owner = Application.Current.MainWindow;
-            }
-            var ok = new Button { Content = "OK", IsDefault = true, MinWidth = 75, Margin = new Thickness(4) };
-            ok.Click += (s, e) => window.DialogResult = true;
-            var cancel = new Button { Content = "Cancel", IsCancel = true, MinWidth = 75, Margin = new Thickness(4) };
-            var buttons = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right };
-            buttons.Children.Add(ok);
-            buttons.Children.Add(cancel);
-            var panel = new DockPanel { Margin = new Thickness(8) };
-            DockPanel.SetDock(buttons, Dock.Bottom);
-            panel.Children.Add(buttons);
-            panel.Children.Add(content);
-            window.Content = panel;
-            return window.ShowDialog();
+            Window owner = Application.Current?.MainWindow;
+            return new DialogServiceProviderImpl(owner != null && owner.IsLoaded ? owner : null).GetSimpleWindowOkCancel(title, null, content);
         }
     }
 
