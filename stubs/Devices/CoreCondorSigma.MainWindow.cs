@@ -214,7 +214,7 @@ namespace WELRORA.CoreCondorSigma
         }
 
         /// <summary>
-        /// An injected light curtain replaces the simulated one.
+        /// The tester's light curtain is the one the program injects (none when null).
         /// </summary>
         public void InjectLightCurtain(ref ILightCurtain lightCurtain)
         {

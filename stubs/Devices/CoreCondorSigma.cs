@@ -42,7 +42,7 @@ namespace WELRORA.CoreCondorSigma
         private readonly SimulatedWorkholder _workholder = new SimulatedWorkholder();
         private readonly List<SimulatedLinearAxis> _axesLinear = new List<SimulatedLinearAxis> { new SimulatedLinearAxis(LinearAxis.X), new SimulatedLinearAxis(LinearAxis.Y), new SimulatedLinearAxis(LinearAxis.Z) };
         private readonly Dictionary<LinearAxis, double> _stagePower = new Dictionary<LinearAxis, double>();
-        private bool _headMounted = true;
+        private readonly bool _headMounted = true;
         private CancellationTokenSource _abort = new CancellationTokenSource();
         private int _runningActions;
         private bool _machineBusy, _runningAutomation, _abortInProgress, _joysticksEnabled = true, _rightEdgeDetected, _filterBeforeCalibration;
@@ -163,9 +163,9 @@ namespace WELRORA.CoreCondorSigma
         }
 
         /// <summary>
-        /// A simulated stall: while set, no move, test or automation action is allowed.
+        /// A stall would allow no move, test or automation action; nothing stalls the simulated machine.
         /// </summary>
-        public bool MachineStalled { get; set; }
+        public bool MachineStalled { get; }
 
         public int CurrentProgressIndex
         {
@@ -339,14 +339,6 @@ namespace WELRORA.CoreCondorSigma
                 throw new ArgumentOutOfRangeException(nameof(scalingFactor), scalingFactor, "A scaling factor must be a positive number.");
             }
             own.ScalingFactor = scalingFactor;
-        }
-
-        /// <summary>
-        /// The holding power each axis was last prepared for (the maximum force of the test; 0 at rest).
-        /// </summary>
-        public IDictionary<LinearAxis, double> StagePower
-        {
-            get { lock (_sync) { return new Dictionary<LinearAxis, double>(_stagePower); } }
         }
 
         public void PrepareStages(double maxForce, List<LinearAxis> axes, bool onlyWhenChanged)
@@ -860,11 +852,6 @@ namespace WELRORA.CoreCondorSigma
             get { return _joysticksEnabled; }
         }
 
-        public IList<double> JoystickSpeeds
-        {
-            get { return _joystickSpeeds.ToList(); }
-        }
-
         /// <summary>
         /// A new panel each time: a button per joystick button, and the pause and resume buttons.
         /// </summary>
@@ -1047,19 +1034,6 @@ namespace WELRORA.CoreCondorSigma
         public bool HeadMounted
         {
             get { return _headMounted; }
-        }
-
-        /// <summary>
-        /// Mounts or unmounts the simulated measurement unit, as an operator does by hand.
-        /// </summary>
-        public void SetHeadMounted(bool mounted)
-        {
-            if (_headMounted != mounted)
-            {
-                _headMounted = mounted;
-                OnPropertyChanged(nameof(HeadMounted));
-                MuChanged?.Invoke(this, EventArgs.Empty);
-            }
         }
 
         public int AccuracyInBits
@@ -1319,7 +1293,7 @@ namespace WELRORA.CoreCondorSigma
         #region Peripherals
         public ILightCurtain LightCurtain
         {
-            get { return _injectedLightCurtain ?? _peripherals; }
+            get { return _injectedLightCurtain; }
         }
 
         public IRotatingTable RotatingTable

@@ -56,12 +56,9 @@ namespace WELRORA.CoreCondorSigma
             get { return "Tweezer " + SerialNumber; }
         }
 
-        public bool Initialized { get; private set; }
-
         public void Initialize(CancellationToken cancellationToken)
         {
             cancellationToken.ThrowIfCancellationRequested();
-            Initialized = true;
         }
 
         public void ReportConfiguration(XmlWriter writer)

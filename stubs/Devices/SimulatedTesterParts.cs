@@ -677,15 +677,13 @@ namespace WELRORA.CoreCondorSigma
     }
 
     /// <summary>
-    /// The heated tool cleaner, the light curtain and the rotating table: each keeps the state it is set to.
+    /// The heated tool cleaner and the rotating table: each keeps the state it is set to.
     /// </summary>
-    public class SimulatedPeripherals : IHeatedCleaner, ILightCurtain, IRotatingTable
+    public class SimulatedPeripherals : IHeatedCleaner, IRotatingTable
     {
         public bool HeaterOn { get; private set; }
 
         public bool AirOn { get; private set; }
-
-        public bool LightCurtainOn { get; private set; }
 
         public double TablePositionInDegrees { get; private set; }
 
@@ -697,26 +695,6 @@ namespace WELRORA.CoreCondorSigma
         public void ApplyAir(bool on)
         {
             AirOn = on;
-        }
-
-        public void TurnOn()
-        {
-            LightCurtainOn = true;
-        }
-
-        /// <summary>
-        /// The simulated light curtain never fails to detect, so the callback is never called.
-        /// </summary>
-        public void Initialize(Action detectionFailed)
-        {
-        }
-
-        /// <summary>
-        /// Nothing interrupts the simulated light curtain.
-        /// </summary>
-        public bool IsSafe()
-        {
-            return true;
         }
 
         public void MoveTo(double positionInDegrees)

@@ -34,26 +34,18 @@ namespace WELRORA.QueryModel.Service
         private FrameworkElement _overview;
 
         /// <summary>
-        /// The program passes its one machine parameters object in each role.
+        /// The program passes its one machine parameters object in each role and the connection
+        /// string; the screen reads the repository, so it keeps none of them.
         /// </summary>
         public SpcQueryModelService(IMachineParameters machineParameters, IMachineParameters folderParameters, IMachineParameters userParameters, string connectionString)
         {
-            MachineParameters = machineParameters;
-            ConnectionString = connectionString;
         }
-
-        public IMachineParameters MachineParameters { get; }
-
-        public string ConnectionString { get; }
-
-        public bool IsWelroraUser { get; private set; }
 
         /// <summary>
         /// Keeps the query screen's authorisations and applies them to it.
         /// </summary>
         public void SetQueryScreenAuthorisations(List<UIAuthorisation> authorisations, bool isWelroraUser)
         {
-            IsWelroraUser = isWelroraUser;
             _authorisations = (authorisations ?? new List<UIAuthorisation>()).Where(a => a?.UCName == QueryScreenName).ToList();
             UIAuthorisation.SetUIElementsWithAuthorisations(_overview, _authorisations);
         }
