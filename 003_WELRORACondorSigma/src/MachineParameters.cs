@@ -499,13 +499,11 @@ namespace WELRORA.CondorSigma
         #endregion
 
         /// <summary>
-        /// The file type of measurement pictures, without the dot.
+        /// The file type of measurement pictures, without the dot, as the software settings choose it.
         /// </summary>
-        public string PictureExtension { get; set; } = "png";
-
         public string GetPictureExtension()
         {
-            return PictureExtension;
+            return Settings.Default.IsPictureFormatPng ? "png" : "jpg";
         }
 
         /// <summary>

@@ -32,9 +32,9 @@ namespace WELRORA.CondorSigma
         }
 
         /// <summary>
-        /// The pictures of a measurement, oldest first. The name <see cref="BaseMeasurement.SuggestFileName"/>
-        /// gives without additional information is the start of every picture name of the
-        /// measurement; a digit after it would make it another measurement's name.
+        /// The pictures of a measurement, oldest first. <see cref="BaseMeasurement.MeasurementName"/>
+        /// is the start of every picture name of the measurement; a digit after it would make it
+        /// another measurement's name.
         /// </summary>
         public static List<FileInfo> FindPictures(string pictureDir, int sampleNr, int measurementNr, string extension)
         {
@@ -42,8 +42,7 @@ namespace WELRORA.CondorSigma
             {
                 return new List<FileInfo>();
             }
-            // Asked for a folder that does not exist, so the name is not numbered to make it free.
-            string baseName = Path.GetFileNameWithoutExtension(BaseMeasurement.SuggestFileName(Path.Combine(pictureDir, Guid.NewGuid().ToString("N")), sampleNr, measurementNr, extension, null));
+            string baseName = BaseMeasurement.MeasurementName(sampleNr, measurementNr);
             return new DirectoryInfo(pictureDir).GetFiles(baseName + "*." + extension)
                 .Where(f => f.Name.Length == baseName.Length + 1 + extension.Length || !Char.IsDigit(f.Name[baseName.Length]))
                 .OrderBy(f => f.CreationTime)

@@ -99,24 +99,14 @@ namespace WELRORA.CoreCondorSigma
         }
 
         /// <summary>
-        /// What StoreConfiguration last kept: the values the setup screens change, by name.
-        /// </summary>
-        public Dictionary<string, double> StoredConfiguration { get; } = new Dictionary<string, double>();
-
-        /// <summary>
-        /// Keeps the axis scaling factors, the safe Z height and the RMU rotation height, as the
-        /// real tester writes them to its configuration file.
+        /// Logs the axis scaling factors, the safe Z height and the RMU rotation height, which the
+        /// real tester writes to its configuration file; the simulation keeps them in memory.
         /// </summary>
         public void StoreConfiguration()
         {
             lock (_sync)
             {
-                foreach (var axis in _axesLinear)
-                {
-                    StoredConfiguration["ScalingFactor" + axis.Axis] = axis.ScalingFactor;
-                }
-                StoredConfiguration[nameof(Configuration.SafeZHeight)] = Configuration.SafeZHeight;
-                StoredConfiguration[nameof(Configuration.RmuRotationZ)] = Configuration.RmuRotationZ;
+                System.Diagnostics.Trace.WriteLine($"{SerialNumber}: configuration stored: scaling factors {string.Join(", ", _axesLinear.Select(a => a.Axis + " " + a.ScalingFactor))}, safe Z height {Configuration.SafeZHeight}, RMU rotation Z {Configuration.RmuRotationZ}.");
             }
         }
 
@@ -1302,37 +1292,24 @@ namespace WELRORA.CoreCondorSigma
             get { return _injectedHeatedCleaner ?? _peripherals; }
         }
 
-        public bool TweezerClosed { get; private set; }
-
-        public double TweezerClosingForce { get; private set; }
-
-        public Dictionary<int, bool> AirValves { get; } = new Dictionary<int, bool>();
-
         /// <summary>
         /// Digital inputs and outputs by "provider:index"; an input not listed does not exist.
         /// </summary>
         public Dictionary<string, bool> DigitalInputs { get; } = new Dictionary<string, bool>();
 
-        public Dictionary<string, bool> DigitalOutputs { get; } = new Dictionary<string, bool>();
-
-        public Dictionary<int, double> GeneralPurposeOutputs { get; } = new Dictionary<int, double>();
-
-        public double LightsIntensity { get; private set; }
-
         public void OpenTweezer()
         {
-            TweezerClosed = false;
+            System.Diagnostics.Trace.WriteLine($"{SerialNumber}: tweezer opened.");
         }
 
         public void CloseTweezer(double closingForce)
         {
-            TweezerClosed = true;
-            TweezerClosingForce = closingForce;
+            System.Diagnostics.Trace.WriteLine($"{SerialNumber}: tweezer closed with {closingForce} N.");
         }
 
         public void ApplyAirvalve(int valve, bool open)
         {
-            AirValves[valve] = open;
+            System.Diagnostics.Trace.WriteLine($"{SerialNumber}: air valve {valve} {(open ? "opened" : "closed")}.");
         }
 
         public bool? CheckInput(string providerName, int index, bool expectedValue)
@@ -1342,17 +1319,17 @@ namespace WELRORA.CoreCondorSigma
 
         public void SetOutput(string providerName, int index, bool value)
         {
-            DigitalOutputs[providerName + ":" + index] = value;
+            System.Diagnostics.Trace.WriteLine($"{SerialNumber}: output {providerName}:{index} set to {value}.");
         }
 
         public void SetGeneralPurposeOutput(int channel, double value)
         {
-            GeneralPurposeOutputs[channel] = value;
+            System.Diagnostics.Trace.WriteLine($"{SerialNumber}: general purpose output {channel} set to {value}.");
         }
 
         public void SetLightsIntensity(double intensity)
         {
-            LightsIntensity = intensity;
+            System.Diagnostics.Trace.WriteLine($"{SerialNumber}: lights at {intensity}.");
         }
         #endregion
 
@@ -1361,8 +1338,6 @@ namespace WELRORA.CoreCondorSigma
         {
             get { return _workholder; }
         }
-
-        public IStripmapData LastReportedStripmap { get; private set; }
 
         /// <summary>
         /// Slot numbers count from 1. The strip id, when read, is made of the tester, leadframe type and slot.
@@ -1544,7 +1519,7 @@ namespace WELRORA.CoreCondorSigma
 
         public void ReportStripProcessingComplete(IStripmapData stripmapData)
         {
-            LastReportedStripmap = stripmapData;
+            System.Diagnostics.Trace.WriteLine($"{SerialNumber}: strip processing complete: {stripmapData}.");
         }
         #endregion
 

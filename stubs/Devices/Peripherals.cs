@@ -2,6 +2,7 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel.Composition;
+using System.Diagnostics;
 using System.IO;
 using System.Threading;
 using System.Windows;
@@ -82,30 +83,26 @@ namespace WELRORA.CoreCondorSigma
     }
 
     /// <summary>
-    /// A stack light that keeps the state it is set to.
+    /// A stack light that logs the state it is set to.
     /// </summary>
     [Export(typeof(IStacklight))]
     public class SimulatedStacklight : IStacklight
     {
-        public IStacklightState State { get; private set; }
-
         public void SetState(IStacklightState state)
         {
-            State = state;
+            Trace.WriteLine($"Stack light: {state}.");
         }
     }
 
     /// <summary>
-    /// A buzzer that keeps until when it sounds.
+    /// A buzzer that logs how long it sounds.
     /// </summary>
     [Export(typeof(IBuzzer))]
     public class SimulatedBuzzer : IBuzzer
     {
-        public DateTime SoundsUntil { get; private set; }
-
         public void Buzz(double durationInSeconds)
         {
-            SoundsUntil = DateTime.Now.AddSeconds(Math.Max(0, durationInSeconds));
+            Trace.WriteLine($"Buzzer: sounds for {Math.Max(0, durationInSeconds)} s.");
         }
     }
 
@@ -115,11 +112,9 @@ namespace WELRORA.CoreCondorSigma
     [Export(typeof(ILightCurtain))]
     public class SimulatedLightCurtain : IMockLightCurtain
     {
-        public bool On { get; private set; }
-
         public void TurnOn()
         {
-            On = true;
+            Trace.WriteLine("Light curtain: on.");
         }
 
         /// <summary>

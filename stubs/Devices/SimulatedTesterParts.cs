@@ -1,6 +1,7 @@
-// Stand-in for the devices the CondorSigma tester hands out (camera, measurement unit, sensors, P axis, workholder, cleaner, light curtain, rotating table, joystick buttons) and its simulated configuration.
+// Stand-in for the devices the CondorSigma tester hands out (camera, measurement unit, sensors, P axis, workholder, cleaner, rotating table, joystick buttons) and its simulated configuration.
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
@@ -650,56 +651,44 @@ namespace WELRORA.CoreCondorSigma
     }
 
     /// <summary>
-    /// The leadframe workholder: grippers, mask and vacuum keep the state they are set to.
+    /// The leadframe workholder: grippers, mask and vacuum log what they are set to.
     /// </summary>
     public class SimulatedWorkholder : IWorkholderForLeadframes
     {
-        public bool GrippersClamped { get; private set; }
-
-        public bool MaskClamped { get; private set; }
-
-        public bool VacuumOn { get; private set; }
-
         public void ClampGrippers(bool clamp)
         {
-            GrippersClamped = clamp;
+            Trace.WriteLine($"Workholder: grippers {(clamp ? "clamped" : "released")}.");
         }
 
         public void ClampMask(bool clamp)
         {
-            MaskClamped = clamp;
+            Trace.WriteLine($"Workholder: mask {(clamp ? "clamped" : "released")}.");
         }
 
         public void ClampLeadframeWithVacuum(bool clamp)
         {
-            VacuumOn = clamp;
+            Trace.WriteLine($"Workholder: vacuum {(clamp ? "on" : "off")}.");
         }
     }
 
     /// <summary>
-    /// The heated tool cleaner and the rotating table: each keeps the state it is set to.
+    /// The heated tool cleaner and the rotating table: each logs what it is set to.
     /// </summary>
     public class SimulatedPeripherals : IHeatedCleaner, IRotatingTable
     {
-        public bool HeaterOn { get; private set; }
-
-        public bool AirOn { get; private set; }
-
-        public double TablePositionInDegrees { get; private set; }
-
         public void ApplyHeater(bool on)
         {
-            HeaterOn = on;
+            Trace.WriteLine($"Heated cleaner: heater {(on ? "on" : "off")}.");
         }
 
         public void ApplyAir(bool on)
         {
-            AirOn = on;
+            Trace.WriteLine($"Heated cleaner: air {(on ? "on" : "off")}.");
         }
 
         public void MoveTo(double positionInDegrees)
         {
-            TablePositionInDegrees = positionInDegrees;
+            Trace.WriteLine($"Rotating table: moved to {positionInDegrees} degrees.");
         }
     }
 

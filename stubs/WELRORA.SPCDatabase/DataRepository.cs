@@ -509,9 +509,9 @@ namespace WELRORA.SPCDatabase
         /// <summary>
         /// The name of the file, in the results folder, that holds the details of a measurement.
         /// </summary>
-        public static string MeasurementFileName(int sampleNr, int measurementNr)
+        private static string MeasurementFileName(int sampleNr, int measurementNr)
         {
-            return string.Format(CultureInfo.InvariantCulture, "S{0}_M{1}.xml", sampleNr, measurementNr);
+            return BaseMeasurement.MeasurementName(sampleNr, measurementNr) + ".xml";
         }
 
         /// <summary>
@@ -580,11 +580,6 @@ namespace WELRORA.SPCDatabase
         }
 
         /// <summary>
-        /// The user's settings as the program uses them: name, cultures (the current ones when none
-        /// is stored), units and the operator level of the user's group. The password stays in the
-        /// row (encrypted); the maker's own user "welrora" is marked as such.
-        /// </summary>
-        /// <summary>
         /// Copies the settings into the user's row (the password encrypted, null for none); a user
         /// not yet stored is added with the next number.
         /// </summary>
@@ -603,6 +598,11 @@ namespace WELRORA.SPCDatabase
             Store();
         }
 
+        /// <summary>
+        /// The user's settings as the program uses them: name, cultures (the current ones when none
+        /// is stored), units and the operator level of the user's group. The password stays in the
+        /// row (encrypted); the maker's own user "welrora" is marked as such.
+        /// </summary>
         public User GetUserSetting(USER_Users user)
         {
             UGRP_UserGroups group = UGRP_UserGroups.FirstOrDefault(g => g.UGRP_UserGroupNr == user.USER_UserGroupNr);

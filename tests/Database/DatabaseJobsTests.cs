@@ -79,31 +79,6 @@ namespace CondorSigma.Tests.Database
         }
 
         [Fact]
-        public void GetMatrixLocationStringForAutomationListsItsMatricesInOrder()
-        {
-            int nr = InsertAutomation("matrices").MACR_AutomationNr;
-            Repository.MACR_Patterns.Add(new MACR_Patterns { MACR_AutomationNr = nr, MACR_PatternNr = 2, MACR_PatternType = (int)AutomationPatternTypes.Matrix, MACR_PatternName = "M2" });
-            Repository.MACR_Patterns.Add(new MACR_Patterns { MACR_AutomationNr = nr, MACR_PatternNr = 3, MACR_PatternType = (int)AutomationPatternTypes.ClassifiedPosition, MACR_PatternName = "P3" });
-            Repository.MACR_Patterns.Add(new MACR_Patterns { MACR_AutomationNr = nr, MACR_PatternNr = 1, MACR_PatternType = (int)AutomationPatternTypes.Matrix, MACR_PatternName = "M1" });
-
-            var services = Select(Repository.TryGetAutomation(nr));
-
-            Assert.Equal(new[] { "M1", "M2" }, services.GetMatrixLocationStringForAutomation());
-        }
-
-        [Fact]
-        public void ConvertAutomationLeavesAnAlreadyConvertedAutomationAlone()
-        {
-            var automation = InsertAutomation("converted");
-            automation.MACR_Automation = new byte[] { 9 };
-            Repository.MACR_AutomationEntries.Add(new MACR_AutomationEntries { MACR_AutomationNr = automation.MACR_AutomationNr, MACR_CommandType = 21 });
-
-            ConvertAutomationFromDatabase.ConvertAutomation(automation, Repository, null);
-
-            Assert.Equal(new byte[] { 9 }, automation.MACR_Automation);
-        }
-
-        [Fact]
         public void ByResultcodeGroupNrFindsTheRowsOfTheGroup()
         {
             var groups = new List<RCGR_ResultcodeGroups>

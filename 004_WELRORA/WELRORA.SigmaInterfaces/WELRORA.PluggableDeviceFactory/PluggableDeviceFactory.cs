@@ -1,30 +1,22 @@
 using System;
-using System.Collections.Generic;
 
 namespace WELRORA.PluggableDeviceFactory
 {
     /// <summary>
-    /// Keeps the pluggable USB devices of the program, so they are set up again when plugged in
-    /// and released together when the program ends.
+    /// The program's pluggable USB devices. No USB plug notification reaches the program here, so
+    /// a registered device is never set up again and nothing is held to release.
     /// </summary>
     public class PluggableDeviceFactory : IDisposable
     {
-        private readonly List<IPluggableDevice> _usbDevices = new List<IPluggableDevice>();
-
         /// <summary>
-        /// Registers a USB device; null or an already registered device is ignored.
+        /// Registers a USB device for plug notifications, which do not come here.
         /// </summary>
         public void RegisterUsbDevice(IPluggableDevice device)
         {
-            if (device != null && !_usbDevices.Contains(device))
-            {
-                _usbDevices.Add(device);
-            }
         }
 
         public void Dispose()
         {
-            _usbDevices.Clear();
         }
     }
 }

@@ -19,6 +19,14 @@ namespace WELRORA.SigmaInterfaces
         }
 
         /// <summary>
+        /// "S{sample}_M{measurement}", the name every file of a measurement starts with.
+        /// </summary>
+        public static string MeasurementName(int sampleNr, int measurementNr)
+        {
+            return string.Format(CultureInfo.InvariantCulture, "S{0}_M{1}", sampleNr, measurementNr);
+        }
+
+        /// <summary>
         /// A free path in the picture folder for a picture of the measurement:
         /// "S{sample}_M{measurement}", then "_" and the additional information when given, then
         /// "_2", "_3", ... when that name is taken. Every picture name of a measurement starts with
@@ -26,7 +34,7 @@ namespace WELRORA.SigmaInterfaces
         /// </summary>
         public static string SuggestFileName(string pictureDir, int sampleNr, int measurementNr, string extension, string additionalInfo)
         {
-            string baseName = string.Format(CultureInfo.InvariantCulture, "S{0}_M{1}", sampleNr, measurementNr);
+            string baseName = MeasurementName(sampleNr, measurementNr);
             if (!string.IsNullOrEmpty(additionalInfo))
             {
                 baseName += "_" + additionalInfo;
