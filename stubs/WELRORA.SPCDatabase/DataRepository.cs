@@ -789,13 +789,21 @@ namespace WELRORA.SPCDatabase
 
         internal static T FromXml<T>(string xml) where T : class
         {
+            return (T)FromXml(xml, typeof(T));
+        }
+
+        /// <summary>
+        /// The value of the type from its XML; null for none.
+        /// </summary>
+        internal static object FromXml(string xml, Type type)
+        {
             if (string.IsNullOrEmpty(xml))
             {
                 return null;
             }
             using (var reader = new StringReader(xml))
             {
-                return (T)new XmlSerializer(typeof(T)).Deserialize(reader);
+                return new XmlSerializer(type).Deserialize(reader);
             }
         }
     }

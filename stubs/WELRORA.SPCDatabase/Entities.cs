@@ -412,6 +412,30 @@ namespace WELRORA.SPCDatabase
             get { return DataRepository.ToXml(SSET_CalibrationMeasurements, typeof(CalibrationMeasurements)); }
             set { SSET_CalibrationMeasurements = DataRepository.FromXml<CalibrationMeasurements>(value); }
         }
+
+        /// <summary>
+        /// The class (assembly-qualified) and the XML of the measurements' calibration method, which
+        /// their own XML leaves out; read after them, as a method row stores its method.
+        /// </summary>
+        public string SSET_CalibrationMethodTypeClass
+        {
+            get { return SSET_CalibrationMeasurements?.calibrationmethod?.GetType().AssemblyQualifiedName; }
+            set { _calibrationMethodTypeClass = value; }
+        }
+
+        public string SSET_CalibrationMethod
+        {
+            get { return DataRepository.ToXml(SSET_CalibrationMeasurements?.calibrationmethod, SSET_CalibrationMeasurements?.calibrationmethod?.GetType()); }
+            set
+            {
+                if (SSET_CalibrationMeasurements != null && _calibrationMethodTypeClass != null)
+                {
+                    SSET_CalibrationMeasurements.calibrationmethod = (IMethod)DataRepository.FromXml(value, Type.GetType(_calibrationMethodTypeClass, true));
+                }
+            }
+        }
+
+        private string _calibrationMethodTypeClass;
     }
 
     /// <summary>

@@ -3,12 +3,10 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
-using System.Xml;
-using System.Xml.Linq;
-using System.Xml.Schema;
-using System.Xml.Serialization;
 using WELRORA.CondorSigma;
 using WELRORA.CondorSigma.Database;
+using WELRORA.CoreCondorSigma;
+using WELRORA.SharedClasses.Calibration;
 using WELRORA.SigmaInterfaces;
 using WELRORA.SPCDatabase;
 using Xunit;
@@ -24,49 +22,6 @@ namespace CondorSigma.Tests.Database
         {
             DataRepository.DatabaseDirectory = Path.Combine(Path.GetTempPath(), "SPCDatabaseTest" + Guid.NewGuid().ToString("N"));
             return DataRepository.GetInstance();
-        }
-    }
-
-    /// <summary>
-    /// A measurement that writes its number and force as XML, as the tester's measurements do.
-    /// </summary>
-    public class SerializableMeasurement : IMeasurement, IXmlSerializable
-    {
-        public User User { get; set; }
-        public int SampleNr { get; set; }
-        public int SequenceNr { get; set; }
-        public string Remark { get; set; }
-        public string AutomationDesignation { get; set; }
-        public long ResultcodeIndex { get; set; }
-        public ISensorAssembly SensorAssembly { get; set; }
-        public Position StartPosition { get; set; }
-        public List<ITestResult> TestResults { get; } = new List<ITestResult>();
-
-        public void Calculate()
-        {
-        }
-
-        public Position FindTestPosition()
-        {
-            return StartPosition;
-        }
-
-        public XmlSchema GetSchema()
-        {
-            return null;
-        }
-
-        public void ReadXml(XmlReader reader)
-        {
-            XElement element = XElement.Load(reader);
-            SequenceNr = (int)element.Element("SequenceNr");
-            TestResults.Add(new TestResultSingleDouble { Value = (double)element.Element("Force") });
-        }
-
-        public void WriteXml(XmlWriter writer)
-        {
-            writer.WriteElementString("SequenceNr", XmlConvert.ToString(SequenceNr));
-            writer.WriteElementString("Force", XmlConvert.ToString(((TestResultSingleDouble)TestResults[0]).Value));
         }
     }
 
@@ -88,10 +43,10 @@ namespace CondorSigma.Tests.Database
             Directory.Delete(DataRepository.DatabaseDirectory, true);
         }
 
-        private static SerializableMeasurement Measurement(int sequenceNr, double force)
+        private static SimulatedMeasurement Measurement(int sequenceNr, double force)
         {
-            var measurement = new SerializableMeasurement { SequenceNr = sequenceNr };
-            measurement.TestResults.Add(new TestResultSingleDouble { Value = force });
+            var measurement = new SimulatedMeasurement { SequenceNr = sequenceNr };
+            measurement.TestResults.Add(new TestResultSingleDouble { TestResultType = TestResultType.Raw, Value = force });
             return measurement;
         }
 
@@ -136,6 +91,21 @@ namespace CondorSigma.Tests.Database
             Assert.Equal(8, details.SequenceNr);
             Assert.Equal(4, ((TestResultSingleDouble)details.TestResults[0]).Value);
             Assert.Equal(1, _repository.GetMeasurementResult(second, 2, (byte)TestResultType.Raw).MRES_LFL);
+        }
+
+        [Fact]
+        public void ASensorsCalibrationSettingKeepsItsCalibrationMethodAfterReopening()
+        {
+            var calibration = new CalibrationMeasurements(new User { Name = "calibrator" }, _repository);
+            calibration.InitCalibrationMeasurements(null, CalibrationTypes.Weight, new IMethod[] { new SimulatedWeightCalibrationMethod() });
+            ((SimulatedWeightCalibrationMethod)calibration.calibrationmethod).Setpoint = 5;
+            _repository.SSET_SensorSetting.Add(new SSET_SensorSetting { SSET_SensorSettingNr = 1, SSET_SensorAssemblyName = "Shear 50 N", SSET_CalibrationMeasurements = calibration });
+            _repository.SavePendingChanges();
+
+            DataRepository.DatabaseDirectory = DataRepository.DatabaseDirectory;
+
+            CalibrationMeasurements read = _repository.GetCalibrationMeasurementsFromSensorSetting(_repository.SSET_SensorSetting.Single());
+            Assert.Equal(5, Assert.IsType<SimulatedWeightCalibrationMethod>(read.calibrationmethod).Setpoint);
         }
 
         [Fact]

@@ -22,7 +22,7 @@ namespace CondorSigma.Tests.Program
     [Collection("Database")]
     public class MethodJobsTests
     {
-        private static readonly DataRepository Repository = DataRepository.GetInstance();
+        private static readonly DataRepository Repository = Database.TemporaryDatabase.Open();
 
         /// <summary>
         /// The method types as MEF composes the program's MethodTypesList (ImportMany IMethod). Mono
