@@ -11,5 +11,14 @@ namespace WELRORA.CondorSigma
         /// True on the first start after the program was updated; the main window then composes its MEF module lists anew.
         /// </summary>
         public static bool JustBeenUpdated { get; set; }
+
+        /// <summary>
+        /// Opens the log file (in Logs\, as the menu item "Start new log file" does) before the main window starts.
+        /// </summary>
+        protected override void OnStartup(StartupEventArgs e)
+        {
+            WELRORA.UtilsManaged.Utils.StartNewLogfile();
+            base.OnStartup(e);
+        }
     }
 }

@@ -85,10 +85,14 @@ namespace WELRORA.CondorSigma
 
                 var analogOutputConsumers = AnalogOutputConsumers;
                 Tester.InjectAnalogIOConsumers(ref analogOutputConsumers);
+                AnalogOutputConsumers = analogOutputConsumers;
 
                 var externalInputTrigger = ExternalInputTrigger;
                 if (ExternalInputTrigger != null)
+                {
                     Tester.InjectExternalInputTrigger(ref externalInputTrigger);
+                    ExternalInputTrigger = externalInputTrigger;
+                }
 
                 if (simpleInlineMachine != null)
                 {

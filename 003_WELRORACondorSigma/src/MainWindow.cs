@@ -547,15 +547,8 @@ namespace WELRORA.CondorSigma
             foreach (string fileName in new[]
                                             {
                                                 AppDomain.CurrentDomain.SetupInformation.ConfigurationFile,
-                                                ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.PerUserRoamingAndLocal).FilePath,
-                                                MachineParameters.ConfigFile, Path.Combine(Utils.BaseDir, "dbEditMethods.xml"),
-                                                Path.Combine(Utils.BaseDir, "dbEditUserGroups.xml"),
-                                                Path.Combine(Utils.BaseDir, "dbEditUsers.xml"),
-                                                Path.Combine(Utils.BaseDir, "dbSPCExportDefinitions.xml"),
-                                                Path.Combine(Utils.BaseDir, "ErrorOverrides.xml"),
-                                                Path.Combine(Utils.BaseDir, "GradingRunSettings.xml"),
-                                                Path.Combine(Utils.BaseDir, "TriggerByCallingExternalApplication.xml")
-                                            })
+                                                ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.PerUserRoamingAndLocal).FilePath
+                                            }.Concat(SystemBackupFiles))
             {
                 try
                 {
@@ -573,17 +566,7 @@ namespace WELRORA.CondorSigma
             }
 
             // The directories were stored under their last path segment (exceptions are ignored).
-            foreach (string dir in new[]
-                                   {
-                                        MachineParameters.XYTableMapDataDir,
-                                        MachineParameters.ResultcodeImagesDir,
-                                        MachineParameters.ReportDir,
-                                        MachineParameters.CalResultsDir,
-                                        Path.Combine(Utils.BaseDir, "Cameras"),
-                                        Path.Combine(Utils.BaseDir, "CameraCalibrationReports"),
-                                        Path.Combine(Utils.BaseDir, "SecsGem"),
-                                        MachineParameters.AutoPrintDir
-                                    })
+            foreach (string dir in SystemBackupDirectories)
             {
                 try
                 {
@@ -613,7 +596,40 @@ namespace WELRORA.CondorSigma
             }
 
             Utils.ReportProgress(string.Format("Restored system files from '{0}'", sourceDirectory));
+            // The program restarts, as after a database change, so the cached configuration and
+            // settings are not written back over the restored files and the database is reconnected.
+            this.Invoke(() => RestartApplication());
         }
+
+        /// <summary>
+        /// The configuration files a system backup holds besides the program's configuration files
+        /// (MkSystemBackup copies them into the backup, RestoreFromSystemBackup puts them back).
+        /// </summary>
+        private string[] SystemBackupFiles => new[]
+            {
+                MachineParameters.ConfigFile, Path.Combine(Utils.BaseDir, "dbEditMethods.xml"),
+                Path.Combine(Utils.BaseDir, "dbEditUserGroups.xml"),
+                Path.Combine(Utils.BaseDir, "dbEditUsers.xml"),
+                Path.Combine(Utils.BaseDir, "dbSPCExportDefinitions.xml"),
+                Path.Combine(Utils.BaseDir, "ErrorOverrides.xml"),
+                Path.Combine(Utils.BaseDir, "GradingRunSettings.xml"),
+                Path.Combine(Utils.BaseDir, "TriggerByCallingExternalApplication.xml")
+            };
+
+        /// <summary>
+        /// The data directories a system backup holds, each under its last path segment.
+        /// </summary>
+        private string[] SystemBackupDirectories => new[]
+            {
+                MachineParameters.XYTableMapDataDir,
+                MachineParameters.ResultcodeImagesDir,
+                MachineParameters.ReportDir,
+                MachineParameters.CalResultsDir,
+                Path.Combine(Utils.BaseDir, "Cameras"),
+                Path.Combine(Utils.BaseDir, "CameraCalibrationReports"),
+                Path.Combine(Utils.BaseDir, "SecsGem"),
+                MachineParameters.AutoPrintDir
+            };
 
         /// <summary>
         /// Backup of the database.
@@ -649,16 +665,7 @@ namespace WELRORA.CondorSigma
             Utils.CopyToDirectory(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile, workingDirectory);
             Utils.CopyToDirectory(ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.PerUserRoamingAndLocal).FilePath, workingDirectory);
             // Backup Condor stuff, copy simple files: (exceptions are ignored)
-            foreach (string fileName in new[]
-                                            {
-                                                MachineParameters.ConfigFile, Path.Combine(Utils.BaseDir, "dbEditMethods.xml"),
-                                                Path.Combine(Utils.BaseDir, "dbEditUserGroups.xml"),
-                                                Path.Combine(Utils.BaseDir, "dbEditUsers.xml"),
-                                                Path.Combine(Utils.BaseDir, "dbSPCExportDefinitions.xml"),
-                                                Path.Combine(Utils.BaseDir, "ErrorOverrides.xml"),
-                                                Path.Combine(Utils.BaseDir, "GradingRunSettings.xml"),
-                                                Path.Combine(Utils.BaseDir, "TriggerByCallingExternalApplication.xml")
-                                            })
+            foreach (string fileName in SystemBackupFiles)
             {
                 try
                 {
@@ -675,18 +682,7 @@ namespace WELRORA.CondorSigma
             }
 
             //Now copy directories. Exceptions are ignored
-            foreach (string dir in new[]
-                                   {
-
-                                        MachineParameters.XYTableMapDataDir,
-                                        MachineParameters.ResultcodeImagesDir,
-                                        MachineParameters.ReportDir,
-                                        MachineParameters.CalResultsDir,
-                                        Path.Combine(Utils.BaseDir, "Cameras"),
-                                        Path.Combine(Utils.BaseDir, "CameraCalibrationReports"),
-                                        Path.Combine(Utils.BaseDir, "SecsGem"),
-                                        MachineParameters.AutoPrintDir
-                                    })
+            foreach (string dir in SystemBackupDirectories)
             {
                 try
                 {

@@ -14,7 +14,6 @@ using System.Windows.Controls;
 using System.Xml.Linq;
 using System.Xml.Serialization;
 using WELRORA.CondorSigma;
-using WELRORA.SharedClasses.Users;
 using WELRORA.SigmaInterfaces;
 using WELRORA.SPCDatabase.Extensions;
 
@@ -169,8 +168,10 @@ namespace WELRORA.SPCDatabase
 
         /// <summary>
         /// Fills the database with the starting data: the "no form" row, a user group per operator
-        /// level, a result code group with a pass and a fail code, the given example methods and the
-        /// tester. The result code images folder is made when missing.
+        /// level (without authorisations: a member's first login gives the group the program's
+        /// default rights), the maker's user "welrora" (no password, no group), a result code group
+        /// with a pass and a fail code, the given example methods and the tester. The result code
+        /// images folder is made when missing.
         /// </summary>
         public void PopulateDatabase(ITester tester, List<IMethod> methods, string resultcodeImagesDir)
         {
@@ -192,9 +193,12 @@ namespace WELRORA.SPCDatabase
                         UGRP_UserGroupNr = (byte)NextNumber(UGRP_UserGroups.Select(g => (int)g.UGRP_UserGroupNr)),
                         UGRP_UserGroupName = name
                     };
-                    SetUserGroupAuthorisations(group, new UserInterfaceAuthorisations { OperatorLevel = level });
                     UGRP_UserGroups.Add(group);
                 }
+            }
+            if (TryGetUserFromUserName("welrora") == null)
+            {
+                UserCopyFromSetting(new USER_Users(), new User { Name = "welrora" });
             }
             if (!RCGR_ResultcodeGroups.Any())
             {
