@@ -17,7 +17,14 @@ namespace WELRORA.CondorSigma
         /// </summary>
         protected override void OnStartup(StartupEventArgs e)
         {
-            WELRORA.UtilsManaged.Utils.StartNewLogfile();
+            try
+            {
+                WELRORA.UtilsManaged.Utils.StartNewLogfile();
+            }
+            catch (System.Exception ex)
+            {
+                WELRORA.UtilsManaged.Utils.HandleException(ex, false);
+            }
             base.OnStartup(e);
         }
     }
