@@ -24,8 +24,7 @@ namespace CondorSigma.Tests.Program
         [Fact]
         public void PopulatedDatabaseLetsTheMakersUserLogInAndGivesGroupsTheDefaultRights()
         {
-            DataRepository.DatabaseDirectory = Path.Combine(Path.GetTempPath(), "SPCDatabaseTest" + Guid.NewGuid().ToString("N"));
-            DataRepository repository = DataRepository.GetInstance();
+            DataRepository repository = Database.TemporaryDatabase.Open();
             Assert.True(repository.CreateDatabase(Path.GetTempPath(), "(localdb)\\test", CancellationToken.None));
             repository.PopulateDatabase(null, null, null);
 
