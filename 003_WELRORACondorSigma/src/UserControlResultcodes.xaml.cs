@@ -87,9 +87,12 @@ namespace WELRORA.CondorSigma
 				          	}
 				          };
 
+			// Codes edited in place (name, percentage, autograde, action) are saved when the list is left.
 			Unloaded += delegate
 				            {
 				            	_dvs_resultcodes.Filter -= Dvs_resultcodes_Filter;
+				            	if (_edit_mode)
+				            		repository.SavePendingChanges();
 				            };
 		}
 

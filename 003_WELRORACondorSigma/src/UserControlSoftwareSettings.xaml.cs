@@ -135,10 +135,11 @@ namespace WELRORA.CondorSigma
         #region Methods
         private void ImplementGrouping()
         {
-            // Only views whose ItemsSource is already set get grouping. The first list view has no
-            // source in the markup, so it is skipped unless one is assigned elsewhere.
+            // Only views whose ItemsSource is set get grouping; a list of modules that have not been
+            // located yet (null) is skipped. The source is read again, as locating replaces the lists.
             foreach (ListView lv in new ListView[] { lvMEFAssembliesOptional, lvMEFAssembliesOptionalDeveloperMachine })
             {
+                lv.GetBindingExpression(ItemsControl.ItemsSourceProperty)?.UpdateTarget();
                 if (null != lv.ItemsSource)
                 {
                     var view = (CollectionView)CollectionViewSource.GetDefaultView(lv.ItemsSource);

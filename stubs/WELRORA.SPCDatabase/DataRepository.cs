@@ -601,20 +601,23 @@ namespace WELRORA.SPCDatabase
         /// <summary>
         /// The user's settings as the program uses them: name, cultures (the current ones when none
         /// is stored), units and the operator level of the user's group. The password stays in the
-        /// row (encrypted); the maker's own user "welrora" is marked as such.
+        /// row (encrypted); the maker's own user "welrora" is marked as such and has the highest
+        /// level, as it belongs to no group.
         /// </summary>
         public User GetUserSetting(USER_Users user)
         {
             UGRP_UserGroups group = UGRP_UserGroups.FirstOrDefault(g => g.UGRP_UserGroupNr == user.USER_UserGroupNr);
             UserInterfaceAuthorisations authorisations = group == null ? null : GetUserGroupAuthorisations(group);
+            bool isWelroraUser = string.Equals(user.USER_UserName, "welrora", StringComparison.OrdinalIgnoreCase);
             return new User
             {
                 Name = user.USER_UserName,
-                IsWELRORAUser = string.Equals(user.USER_UserName, "welrora", StringComparison.OrdinalIgnoreCase),
+                IsWELRORAUser = isWelroraUser,
                 Culture = string.IsNullOrEmpty(user.USER_Culture) ? CultureInfo.CurrentCulture : CultureInfo.GetCultureInfo(user.USER_Culture),
                 UICulture = string.IsNullOrEmpty(user.USER_UICulture) ? CultureInfo.CurrentUICulture : CultureInfo.GetCultureInfo(user.USER_UICulture),
                 UserUnitSettings = FromXml<UnitSettings>(user.USER_UnitSettings) ?? new UnitSettings(),
-                OperatorLevel = authorisations == null ? User.OperatorLevels.Operator : authorisations.OperatorLevel
+                OperatorLevel = isWelroraUser ? User.OperatorLevels.Engineer
+                    : authorisations == null ? User.OperatorLevels.Operator : authorisations.OperatorLevel
             };
         }
 

@@ -22,7 +22,7 @@ namespace CondorSigma.Tests.Program
     public class StartJobsTests
     {
         [Fact]
-        public void PopulatedDatabaseLetsTheMakersUserLogInAndGivesGroupsTheDefaultRights()
+        public void PopulatedDatabaseLetsTheMakersUserLogInAsEngineerAndGivesGroupsTheDefaultRights()
         {
             DataRepository repository = Database.TemporaryDatabase.Open();
             Assert.True(repository.CreateDatabase(Path.GetTempPath(), "(localdb)\\test", CancellationToken.None));
@@ -42,6 +42,7 @@ namespace CondorSigma.Tests.Program
             }
             Assert.Equal("welrora", machineParameters.CurrentUser?.Name);
             Assert.True(machineParameters.CurrentUser.IsWELRORAUser);
+            Assert.True(machineParameters.CurrentUser.IsDeveloper);
             // It logs in without a password (File › Login compares with the decrypted one).
             Assert.Equal(string.Empty, UtilsPasswordEncryption.ToInsecureString(UtilsPasswordEncryption.DecryptString(repository.TryGetUserFromUserName("welrora").USER_Password)));
 

@@ -46,6 +46,9 @@ namespace AutomationModel.Views
         {
             Utils45.LogCategoryNameAndMessage(logCategoryName, $"{nameof(WindowAutomationErrorDialog)}.ctor(currentIndex: {currentIndex}, {exc.GetType().Name}: '{exc.Message}', skip: {skip})");
             User = user;
+            // Copied into a list once so bindings see a fixed snapshot of the components;
+            // set before the DataContext, which the bindings read at once.
+            this.ComponentsWithStatusBar = new List<IHasUIElementForStatusbar>(tester.GetComponentsWithStatusBarForModalWindows());
             this.DataContext = this;
             this.Skip = skip;
             
@@ -204,8 +207,6 @@ namespace AutomationModel.Views
                 }
 
             };
-            // Copied into a list once so bindings see a fixed snapshot of the components.
-            this.ComponentsWithStatusBar = new List<IHasUIElementForStatusbar>(tester.GetComponentsWithStatusBarForModalWindows());
             
         }
 
