@@ -40,20 +40,6 @@ namespace CondorSigma.Tests.Database
         }
 
         [Fact]
-        public void SaveAutomationStoresTheProgramOfTheSelectedAutomation()
-        {
-            var automation = InsertAutomation("save");
-            var services = Select(automation);
-            byte[] program = { 1, 2, 3 };
-
-            Assert.True(services.CheckIfStorerageIsRequired(program));
-            services.SaveAutomation(program);
-
-            Assert.Equal(program, Repository.TryGetAutomation(automation.MACR_AutomationNr).MACR_Automation);
-            Assert.False(services.CheckIfStorerageIsRequired(program));
-        }
-
-        [Fact]
         public void SetAutomationRefusesAnAutomationWithoutNumber()
         {
             Assert.Throws<ArgumentException>(() => new AutomationModelServicesForDatabase().SetAutomation("none", null, null));

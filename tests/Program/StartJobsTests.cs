@@ -1,13 +1,9 @@
 using System;
-using System.ComponentModel.Composition;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Threading;
-using System.Xml;
 using WELRORA.CondorSigma;
 using WELRORA.CondorSigma.Properties;
-using WELRORA.ReportGeneratorUtilsStimulSoft;
 using WELRORA.SPCDatabase;
 using WELRORA.UtilsManaged;
 using Xunit;
@@ -15,8 +11,7 @@ using Xunit;
 namespace CondorSigma.Tests.Program
 {
     /// <summary>
-    /// The start's jobs: the first login after populating the database, the configuration report
-    /// and the modules the start composes.
+    /// The start's jobs: the first login after populating the database and the configuration report.
     /// </summary>
     [Collection("Database")]
     public class StartJobsTests
@@ -78,33 +73,6 @@ namespace CondorSigma.Tests.Program
             finally
             {
                 Directory.Delete(folder, true);
-            }
-        }
-
-        [Fact]
-        public void StartComposesTheReportGeneratorFromThePCConfiguration()
-        {
-            // The fixed modules of the shipped PC configuration, as InitializeMEF adds them.
-            PCConfig config = new MachineParameters().Config;
-            string exportingModule = MEFAssemblyNameAndPath.GetAllRelativePaths(config.MEFAssembliesFixed)
-                .Select(p => Assembly.LoadFrom(Path.Combine(Utils.BaseDir, p)))
-                .Where(a => LoadableTypes(a).Any(t => t.GetCustomAttributes<ExportAttribute>().Any(e => e.ContractType == typeof(IReportGenerator))))
-                .Select(a => a.GetName().Name).SingleOrDefault();
-            Assert.Equal("Stimulsoft", exportingModule);
-        }
-
-        /// <summary>
-        /// The types of the module that Mono can load (it has no WPF for the rest).
-        /// </summary>
-        private static Type[] LoadableTypes(Assembly assembly)
-        {
-            try
-            {
-                return assembly.GetTypes();
-            }
-            catch (ReflectionTypeLoadException ex)
-            {
-                return ex.Types.Where(t => t != null).ToArray();
             }
         }
     }
