@@ -346,7 +346,8 @@ namespace WELRORA.SPCModel
         }
 
         /// <summary>
-        /// Edits the settings of a stored method; when confirmed the method row gets the new settings and name.
+        /// Edits the settings of a stored method; when confirmed the method row gets the new settings and name,
+        /// written to the database at once.
         /// </summary>
         public static bool? ShowMethodSettingsControlForMethod(ISPCMethods spcmethod)
         {
@@ -361,6 +362,7 @@ namespace WELRORA.SPCModel
             if (result == true)
             {
                 repository.StoreMethodSetting(row, method);
+                repository.SavePendingChanges();
             }
             return result;
         }
