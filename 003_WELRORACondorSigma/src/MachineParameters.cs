@@ -435,9 +435,12 @@ namespace WELRORA.CondorSigma
             set { SetSetting(nameof(GRRReportName), value); }
         }
 
+        /// <summary>
+        /// The calibration report template (.mrt); the shipped template until one is chosen.
+        /// </summary>
         public string CalibrationReportName
         {
-            get { return Settings.Default.CalibrationReportName; }
+            get { return FolderOrDefault(Settings.Default.CalibrationReportName, @"Resources\Reports\CalibrationReport.mrt"); }
             set { SetSetting(nameof(CalibrationReportName), value); }
         }
 
@@ -549,7 +552,7 @@ namespace WELRORA.CondorSigma
         }
 
         /// <summary>
-        /// The chosen folder, or the named folder under the program's data folder when none is chosen.
+        /// The chosen folder (or file), or the named one under the program's data folder when none is chosen.
         /// </summary>
         private static string FolderOrDefault(string folder, string defaultName)
         {
