@@ -1,4 +1,4 @@
-// Stand-in for the tester's test and calibration methods, plug-ins the program composes through MEF (IMethod): a bond test method and a weight calibration method, with the settings the method dialogs edit and the database stores (XmlSerializer).
+// Stand-in for the tester's test and calibration methods, plug-ins the program composes through MEF (IMethod): a bond test method, a weight calibration method and a force-gauge calibration method, with the settings the method dialogs edit and the database stores (XmlSerializer).
 using System;
 using System.Collections.Generic;
 using System.ComponentModel.Composition;
@@ -61,7 +61,7 @@ namespace WELRORA.CoreCondorSigma
             return sensorAssembly != null && sensorAssembly.IsValid();
         }
 
-        public IMeasurement GetEmptyMethodMeasurement(ITester tester, IMethod method, List<LinearAxis> axes, DateTimeOffset timestamp)
+        public virtual IMeasurement GetEmptyMethodMeasurement(ITester tester, IMethod method, List<LinearAxis> axes, DateTimeOffset timestamp)
         {
             return new SimulatedMeasurement { Method = method };
         }
@@ -153,7 +153,7 @@ namespace WELRORA.CoreCondorSigma
     {
         private object _owner;
         private Tuple<string, double, double> _prepared;
-        private Tuple<string, double, double> _lift;
+        protected Tuple<string, double, double> _lift;
 
         public SimulatedWeightCalibrationMethod() : base("Weight calibration", TestResultType.CalibrationForcePeakValue)
         {
@@ -199,7 +199,7 @@ namespace WELRORA.CoreCondorSigma
             var weight = _prepared ?? Tuple.Create(WeightSet, Setpoint, Compensation);
             if (_owner != null)
             {
-                weight = AskWeight(_owner, weight);
+                weight = AskWeight(_owner, weight, SetpointLabel);
             }
             if (weight != null)
             {
@@ -213,7 +213,7 @@ namespace WELRORA.CoreCondorSigma
         public void GetComparerAndWeighset(out double comparer, out string weightset, out double compensation)
         {
             var weight = _lift ?? _prepared ?? Tuple.Create(WeightSet, Setpoint, Compensation);
-            comparer = weight.Item2;
+            comparer = Force(weight.Item2);
             weightset = weight.Item1;
             compensation = weight.Item3;
         }
@@ -230,22 +230,38 @@ namespace WELRORA.CoreCondorSigma
 
         public override string ToString()
         {
-            return base.ToString() + string.Format(CultureInfo.CurrentCulture, "; weight {0} N of {1}, compensation {2}", Setpoint, WeightSet, Compensation);
+            return base.ToString() + string.Format(CultureInfo.CurrentCulture, "; {3}: {0} of {1}, compensation {2}", Setpoint, WeightSet, Compensation, SetpointLabel);
         }
 
         /// <summary>
-        /// The weight set, force (N) and compensation as the operator enters them over the window
+        /// What the setpoint is, as the operator is asked for it.
+        /// </summary>
+        protected virtual string SetpointLabel
+        {
+            get { return "Weight (N)"; }
+        }
+
+        /// <summary>
+        /// The force (N) a lift at the setpoint hangs on the sensor: the weight's.
+        /// </summary>
+        protected virtual double Force(double setpoint)
+        {
+            return setpoint;
+        }
+
+        /// <summary>
+        /// The weight set, setpoint and compensation as the operator enters them over the window
         /// (on its thread); null when cancelled or not a positive number.
         /// </summary>
-        private static Tuple<string, double, double> AskWeight(object parent, Tuple<string, double, double> weight)
+        private static Tuple<string, double, double> AskWeight(object parent, Tuple<string, double, double> weight, string setpointLabel)
         {
             var owner = (Window)parent;
             if (!owner.Dispatcher.CheckAccess())
             {
-                return owner.Dispatcher.Invoke(() => AskWeight(owner, weight));
+                return owner.Dispatcher.Invoke(() => AskWeight(owner, weight, setpointLabel));
             }
             var boxes = new[] { new TextBox { Text = weight.Item1 }, new TextBox { Text = weight.Item2.ToString(CultureInfo.CurrentCulture) }, new TextBox { Text = weight.Item3.ToString(CultureInfo.CurrentCulture) } };
-            var labels = new[] { "Weight set", "Weight (N)", "Compensation" };
+            var labels = new[] { "Weight set", setpointLabel, "Compensation" };
             var panel = new StackPanel { Margin = new Thickness(8) };
             for (int i = 0; i < boxes.Length; i++)
             {
@@ -259,6 +275,56 @@ namespace WELRORA.CoreCondorSigma
                 return null;
             }
             return Tuple.Create(boxes[0].Text, force, compensation);
+        }
+    }
+
+    /// <summary>
+    /// A calibration against a force gauge, made as the weight calibration (the weight set names the
+    /// gauge): each lift pushes to a percentage (Setpoint) of the range of the sensor assembly it is
+    /// made on; the force the gauge shows there, corrected with Compensation, is the comparer.
+    /// </summary>
+    [Export(typeof(IMethod))]
+    public class SimulatedForceGaugeCalibrationMethod : SimulatedWeightCalibrationMethod, IMethodForceGaugeCalibration
+    {
+        private double _range;
+
+        public SimulatedForceGaugeCalibrationMethod()
+        {
+            Name = "Force gauge calibration";
+            Setpoint = 100;
+            WeightSet = "Force gauge 1";
+        }
+
+        /// <summary>
+        /// The coming lifts push to the percentage of the sensor assembly's range.
+        /// </summary>
+        public void SetSetPointValue(double setpointPercentage)
+        {
+            _lift = Tuple.Create(_lift?.Item1 ?? WeightSet, setpointPercentage, _lift?.Item3 ?? Compensation);
+        }
+
+        /// <summary>
+        /// A lift is made on the tester's active sensor assembly, whose range the setpoint is a percentage of.
+        /// </summary>
+        public override IMeasurement GetEmptyMethodMeasurement(ITester tester, IMethod method, List<LinearAxis> axes, DateTimeOffset timestamp)
+        {
+            _range = tester?.CurrentlyActiveSensorAssembly?.GetForceRange() ?? 0;
+            return base.GetEmptyMethodMeasurement(tester, method, axes, timestamp);
+        }
+
+        public override IMethod GetSampleMethod()
+        {
+            return new SimulatedForceGaugeCalibrationMethod();
+        }
+
+        protected override string SetpointLabel
+        {
+            get { return "Force (% of the sensor's range)"; }
+        }
+
+        protected override double Force(double setpoint)
+        {
+            return setpoint / 100 * _range;
         }
     }
 }
