@@ -1148,7 +1148,8 @@ namespace WELRORA.CoreCondorSigma
         /// <summary>
         /// A test at the current position with the active sensor: every single-value result of the
         /// method's measurement gets the force the sensor reaches on the simulated bond, or for a
-        /// calibration lift on the weight the calibration method prepared. A load beyond the
+        /// calibration lift on the weight the calibration method prepared, as read at the sensor
+        /// temperature of the configuration (its drift). A load beyond the
         /// sensor's range overloads it, which aborts the tester.
         /// </summary>
         public IMeasurement ExecMethod(IMethod method, IEvaluator evaluator)
@@ -1215,7 +1216,7 @@ namespace WELRORA.CoreCondorSigma
                 calibration.GetComparerAndWeighset(out double comparer, out _, out double compensation);
                 load = comparer * compensation;
             }
-            double force = sensorAssembly?.ForceReached(load) ?? 0;
+            double force = (sensorAssembly?.ForceReached(load) ?? 0) * (1 + Configuration.ForceTemperatureCoefficient * (Configuration.SensorTemperature - 23));
             if (sensorAssembly != null && load > sensorAssembly.ForceRange)
             {
                 AbortInProgress = true;
@@ -1245,16 +1246,18 @@ namespace WELRORA.CoreCondorSigma
         }
 
         /// <summary>
-        /// The scaling factor of each linear axis, editable.
+        /// The scaling factor of each linear axis and the sensor temperature (°C and ADC counts), editable.
         /// </summary>
         public UIElement GetUIElementTesterAxisSettings()
         {
             var panel = new StackPanel();
-            foreach (var axis in _axesLinear)
+            var settings = _axesLinear.Select(a => Tuple.Create($"Scaling factor {a.Axis}", (object)a, nameof(SimulatedLinearAxis.ScalingFactor)))
+                .Concat(new[] { Tuple.Create("Sensor temperature °C", (object)Configuration, nameof(SimulatedTesterConfiguration.SensorTemperature)), Tuple.Create("Sensor temperature ADC", (object)Configuration, nameof(SimulatedTesterConfiguration.SensorTemperatureADC)) });
+            foreach (var setting in settings)
             {
-                var box = new TextBox { MinWidth = 80, Margin = new Thickness(2), DataContext = axis };
-                box.SetBinding(TextBox.TextProperty, new System.Windows.Data.Binding(nameof(SimulatedLinearAxis.ScalingFactor)) { Mode = System.Windows.Data.BindingMode.TwoWay });
-                panel.Children.Add(new StackPanel { Orientation = Orientation.Horizontal, Children = { new TextBlock { Text = $"Scaling factor {axis.Axis}", Width = 140, VerticalAlignment = VerticalAlignment.Center }, box } });
+                var box = new TextBox { MinWidth = 80, Margin = new Thickness(2), DataContext = setting.Item2 };
+                box.SetBinding(TextBox.TextProperty, new System.Windows.Data.Binding(setting.Item3) { Mode = System.Windows.Data.BindingMode.TwoWay });
+                panel.Children.Add(new StackPanel { Orientation = Orientation.Horizontal, Children = { new TextBlock { Text = setting.Item1, Width = 140, VerticalAlignment = VerticalAlignment.Center }, box } });
             }
             return panel;
         }

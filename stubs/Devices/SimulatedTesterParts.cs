@@ -106,6 +106,12 @@ namespace WELRORA.CoreCondorSigma
         public double SensorTemperature { get; set; } = 23;
 
         public double SensorTemperatureADC { get; set; } = 2300;
+
+        /// <summary>
+        /// The drift of the force reading with the sensor temperature: its relative change per °C
+        /// above 23 °C, at which the sensor reads true.
+        /// </summary>
+        public double ForceTemperatureCoefficient { get; set; } = 0.0002;
     }
 
     /// <summary>
