@@ -87,29 +87,20 @@ namespace WELRORA.CondorSigma
         }
 
         /// <summary>
-        /// Exports the report data (XML, or text for a .txt file) to a file the user picks, or with
-        /// <paramref name="toReportDir"/> as XML into the report folder, named after the current time.
+        /// Exports the report data (XML, or text for a .txt file) to a file the user picks, offered
+        /// in the report folder and named after the current time. The calibration screen passes
+        /// false for <paramref name="toReportDir"/>.
         /// </summary>
         /// <returns>The file written; null when none was.</returns>
         public string ExportReportData(bool toReportDir)
         {
-            string fileName = "CalibrationReport_" + DateTime.Now.ToString("yyyyMMdd_HHmmss", CultureInfo.InvariantCulture) + ".xml";
-            if (toReportDir)
+            var dialog = new SaveFileDialog { FileName = "CalibrationReport_" + DateTime.Now.ToString("yyyyMMdd_HHmmss", CultureInfo.InvariantCulture) + ".xml", Filter = "XML (*.xml)|*.xml|Text (*.txt)|*.txt", InitialDirectory = Directory.Exists(_reportDir) ? _reportDir : null };
+            if (dialog.ShowDialog(_owner) != true)
             {
-                Directory.CreateDirectory(_reportDir);
-                fileName = Path.Combine(_reportDir, fileName);
+                return null;
             }
-            else
-            {
-                var dialog = new SaveFileDialog { FileName = fileName, Filter = "XML (*.xml)|*.xml|Text (*.txt)|*.txt", InitialDirectory = Directory.Exists(_reportDir) ? _reportDir : null };
-                if (dialog.ShowDialog(_owner) != true)
-                {
-                    return null;
-                }
-                fileName = dialog.FileName;
-            }
-            Report.Export(fileName);
-            return fileName;
+            Report.Export(dialog.FileName);
+            return dialog.FileName;
         }
     }
 }

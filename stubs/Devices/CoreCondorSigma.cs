@@ -42,7 +42,6 @@ namespace WELRORA.CoreCondorSigma
         private readonly SimulatedPeripherals _peripherals = new SimulatedPeripherals();
         private readonly SimulatedWorkholder _workholder = new SimulatedWorkholder();
         private readonly List<SimulatedLinearAxis> _axesLinear = new List<SimulatedLinearAxis> { new SimulatedLinearAxis(LinearAxis.X), new SimulatedLinearAxis(LinearAxis.Y), new SimulatedLinearAxis(LinearAxis.Z) };
-        private readonly Dictionary<LinearAxis, double> _stagePower = new Dictionary<LinearAxis, double>();
         private readonly bool _headMounted = true;
         private CancellationTokenSource _abort = new CancellationTokenSource();
         private int _runningActions;
@@ -275,7 +274,6 @@ namespace WELRORA.CoreCondorSigma
         public bool VerifySafeToStartTest(out string reasonForNotOkay)
         {
             reasonForNotOkay = AbortInProgress ? "An abort is in progress."
-                : MachineStalled ? "The machine is stalled."
                 : !IsAtToolPosition ? $"The stage is at {CurrentStagePosition}, not at the tool position."
                 : _measurementUnit.InBetween2Sensors ? "The measurement unit is spread between two sensors."
                 : CurrentlyActiveSensorAssembly?.IsValid() != true ? "No valid sensor is active."
@@ -334,16 +332,7 @@ namespace WELRORA.CoreCondorSigma
 
         public void PrepareStages(double maxForce, List<LinearAxis> axes, bool onlyWhenChanged)
         {
-            lock (_sync)
-            {
-                foreach (var axis in axes ?? Enum.GetValues(typeof(LinearAxis)).Cast<LinearAxis>().ToList())
-                {
-                    if (!onlyWhenChanged || !_stagePower.TryGetValue(axis, out double power) || power != maxForce)
-                    {
-                        _stagePower[axis] = maxForce;
-                    }
-                }
-            }
+            System.Diagnostics.Trace.WriteLine($"{SerialNumber}: stages {string.Join(", ", axes ?? Enum.GetValues(typeof(LinearAxis)).Cast<LinearAxis>().ToList())} prepared for {maxForce} N.");
         }
 
         public void EnableAxis(LinearAxis axis, bool enable)
@@ -361,12 +350,11 @@ namespace WELRORA.CoreCondorSigma
             }
         }
 
+        /// <summary>
+        /// Nothing stalls the simulated machine, so every move is allowed.
+        /// </summary>
         public void CheckIfAllMovesAreAllowed()
         {
-            if (MachineStalled)
-            {
-                throw new InvalidOperationException("The machine is stalled.");
-            }
         }
 
         /// <summary>
@@ -863,7 +851,7 @@ namespace WELRORA.CoreCondorSigma
 
         public bool JoystickControlAllowed(OperatorJoystickSpeedRequestLevel level)
         {
-            return !MachineStalled;
+            return true;
         }
 
         public void EnableJoysticks(bool enable, bool async)
@@ -1295,11 +1283,6 @@ namespace WELRORA.CoreCondorSigma
             get { return _injectedHeatedCleaner ?? _peripherals; }
         }
 
-        /// <summary>
-        /// Digital inputs and outputs by "provider:index"; an input not listed does not exist.
-        /// </summary>
-        public Dictionary<string, bool> DigitalInputs { get; } = new Dictionary<string, bool>();
-
         public void OpenTweezer()
         {
             System.Diagnostics.Trace.WriteLine($"{SerialNumber}: tweezer opened.");
@@ -1315,9 +1298,12 @@ namespace WELRORA.CoreCondorSigma
             System.Diagnostics.Trace.WriteLine($"{SerialNumber}: air valve {valve} {(open ? "opened" : "closed")}.");
         }
 
+        /// <summary>
+        /// The simulated tester has no digital inputs: an input asked for does not exist (null).
+        /// </summary>
         public bool? CheckInput(string providerName, int index, bool expectedValue)
         {
-            return DigitalInputs.TryGetValue(providerName + ":" + index, out bool value) ? value == expectedValue : (bool?)null;
+            return null;
         }
 
         public void SetOutput(string providerName, int index, bool value)

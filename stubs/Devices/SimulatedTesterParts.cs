@@ -370,16 +370,11 @@ namespace WELRORA.CoreCondorSigma
         }
 
         /// <summary>
-        /// What Store last wrote to the sensor's EEPROM: its calibration and temperature calibration.
+        /// Writes the sensor's calibration and temperature calibration to its EEPROM; here, to the log.
         /// </summary>
-        public byte[] StoredCalibrationData { get; private set; }
-
-        public byte[] StoredTemperatureCalibrationData { get; private set; }
-
         public void Store()
         {
-            StoredCalibrationData = Sensor.CalibrationData?.GetByteArrayFromCalibrationData();
-            StoredTemperatureCalibrationData = Sensor.TemperatureCalibrationData?.GetByteArrayFromCalibrationData();
+            Trace.WriteLine($"Sensor {Sensor?.SerialNumber}: calibration {(Sensor?.CalibrationData == null ? "none" : "stored")}, temperature calibration {(Sensor?.TemperatureCalibrationData == null ? "none" : "stored")}.");
         }
 
         /// <summary>

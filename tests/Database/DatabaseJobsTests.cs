@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using WELRORA.CondorSigma;
 using WELRORA.CondorSigma.Database;
+using WELRORA.CoreCondorSigma;
 using WELRORA.SPCDatabase;
 using Xunit;
 
@@ -46,22 +47,26 @@ namespace CondorSigma.Tests.Database
         }
 
         [Fact]
-        public void GetSampleDefinitionReadsTheDefinitionWithItsDeletedMethod()
+        public void GetSampleDefinitionReadsTheDefinitionWithItsDeletedMethodAndItsSettings()
         {
             var automation = InsertAutomation("samples");
-            var method = new METH_Methods { METH_SensorMaxForceRange = 50, METH_ResultcodeIndex = 7, METH_Deleted = true };
-            Repository.METH_Methods.Add(method);
-            Repository.SavePendingChanges();
+            var setting = new SimulatedBondTestMethod { Name = "shear 0.2", SampleSize = 8, FixedSampleSize = true, UpperLimit = 0.2 };
+            var method = (METH_Methods)Repository.InsertMethod(setting);
+            method.METH_SensorMaxForceRange = 50;
+            method.METH_ResultcodeIndex = 7;
+            method.METH_Deleted = true;
             Repository.MACR_SampleDefinitions.Add(new MACR_SampleDefinitions { MACR_AutomationNr = automation.MACR_AutomationNr, MACR_DefinitionNr = 2, MACR_DefinitionDescription = "wire", MACR_MethodNr = method.METH_MethodNr, MACR_FormNr = 4 });
             var services = Select(automation);
 
-            services.GetSampleDefinition(0, out int definitionNr, out string name, out IMethod _, out int? formNr, out long? resultcode, out double? forceRange);
+            services.GetSampleDefinition(0, out int definitionNr, out string name, out IMethod stored, out int? formNr, out long? resultcode, out double? forceRange);
 
             Assert.Equal(2, definitionNr);
             Assert.Equal("wire", name);
             Assert.Equal(4, formNr);
             Assert.Equal(7, resultcode);
             Assert.Equal(50, forceRange);
+            var read = Assert.IsType<SimulatedBondTestMethod>(stored);
+            Assert.Equal(new object[] { "shear 0.2", 8, true, 0.2 }, new object[] { read.Name, read.SampleSize, read.FixedSampleSize, read.UpperLimit });
         }
 
         [Fact]
