@@ -416,11 +416,31 @@ namespace WELRORA.CoreCondorSigma
         }
 
         /// <summary>
-        /// The simulated tester has no moves relative to a reference point.
+        /// Takes the stage's XY position as the reference point, then moves (over the safe height) to
+        /// the reference point plus the offsets entered in mm.
         /// </summary>
         public UIElement GetUserControllMoveToRelativePositions(SoftwareUserInterfaceAuthorisations softwareAuthorisations)
         {
-            return null;
+            Position reference = GetPosition();
+            var offsetX = new TextBox { Text = "0", MinWidth = 80, Margin = new Thickness(2) };
+            var offsetY = new TextBox { Text = "0", MinWidth = 80, Margin = new Thickness(2) };
+            var shown = new TextBlock { Margin = new Thickness(2) };
+            Action show = () => shown.Text = $"Reference point: x {reference.x * 1000:F3} mm, y {reference.y * 1000:F3} mm";
+            show();
+            var panel = new StackPanel { Children = { shown, new StackPanel { Orientation = Orientation.Horizontal, Children = { new TextBlock { Text = "Offset x, y [mm]" }, offsetX, offsetY } } } };
+            AddButton(panel, "Take current position as reference", () => { reference = GetPosition(); show(); });
+            AddButton(panel, "Move to offset", () =>
+            {
+                try
+                {
+                    MoveToPositionSafeZHeight(new Point(reference.x + double.Parse(offsetX.Text) / 1000, reference.y + double.Parse(offsetY.Text) / 1000));
+                }
+                catch (Exception ex)
+                {
+                    WELRORA.UtilsManaged.Utils.HandleException(ex, false);
+                }
+            });
+            return panel;
         }
 
         public IEnumerable<IUserControlWithAuthorisations> GetUserControlsWithAuthorisations()
