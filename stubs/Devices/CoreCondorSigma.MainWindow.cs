@@ -408,11 +408,17 @@ namespace WELRORA.CoreCondorSigma
         }
 
         /// <summary>
-        /// The simulated tester has no optional features.
+        /// The console of the simulated remote host, which commands the injected recipe engine;
+        /// none without both.
         /// </summary>
         public UIElement GetUIElementOptionalFeatures()
         {
-            return null;
+            lock (_injected)
+            {
+                _injected.TryGetValue("waferLoader", out object host);
+                _injected.TryGetValue("recipeExecutionEngine", out object engine);
+                return engine is IRecipeExecutionEngine recipeExecutionEngine ? (host as SimulatedRemoteHost)?.GetConsole(this, recipeExecutionEngine) : null;
+            }
         }
 
         /// <summary>

@@ -1495,7 +1495,7 @@ namespace WELRORA.CoreCondorSigma
 
         public IStripmapData GetStripmapFromRemote(string stripId)
         {
-            throw new InvalidOperationException($"No remote host is connected to the simulated tester, so there is no stripmap for strip '{stripId}'.");
+            throw new InvalidOperationException($"The simulated remote host keeps no stripmaps, so there is no stripmap for strip '{stripId}'.");
         }
 
         /// <summary>
