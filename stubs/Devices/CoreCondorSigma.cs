@@ -1638,7 +1638,7 @@ namespace WELRORA.CoreCondorSigma
             return Math.Min(Math.Max(speed, 0), max);
         }
 
-        private static void AddButton(Panel panel, string text, Action click)
+        internal static void AddButton(Panel panel, string text, Action click)
         {
             var button = new Button { Content = text, Margin = new Thickness(2), MinWidth = 60 };
             button.Click += (s, e) => click();

@@ -106,12 +106,7 @@ namespace WELRORA.CoreCondorSigma
                     answer.Text = ex.Message;
                 }
             };
-            Action<string, Func<string>> add = (text, command) =>
-            {
-                var button = new Button { Content = text, Margin = new Thickness(2), MinWidth = 60 };
-                button.Click += (s, e) => call(command);
-                buttons.Children.Add(button);
-            };
+            Action<string, Func<string>> add = (text, command) => CoreCondorSigma.AddButton(buttons, text, () => call(command));
             Func<IDictionary<string, string>> keyValues = () => lines.Text
                 .Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries)
                 .Select(line => line.Split(new[] { '=' }, 2))
