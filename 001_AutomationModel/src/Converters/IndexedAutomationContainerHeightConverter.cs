@@ -32,9 +32,9 @@ namespace AutomationModel.Converters
                         {
                             BaseXYVector size = new BaseXYVector();
                             size.x = isright ? vect2.x : scale_bounds - vect2.x;
-                            size.y = vect.y;
+                            size.y = vect2.y;
 
-                            return size.y = start.y;
+                            return size.y - start.y;
                         }
                         // Without an end vector, the bound fallback height is used unchanged.
                         return height;
