@@ -41,7 +41,7 @@ namespace AutomationModel.Converters
                         BaseXYVector end = new BaseXYVector()
                         {
                             x = isright ? vect2.x : scale_bounds - vect2.x,
-                            y = vect1.y
+                            y = vect2.y
                         };
 
                         // Taking the smaller coordinate puts the margin at the top-left corner
@@ -49,7 +49,7 @@ namespace AutomationModel.Converters
                         // bound of 500, start 100 and end 300, the mirrored values are 400 and
                         // 200, so the margin is 200.
                         double offsetx = start.x < end.x ? start.x : end.x;
-                        // The end y is copied from the start y, so this always equals start.y.
+                        // The smaller y puts the margin at the top edge whichever point is higher.
                         double offsety = start.y < end.y ? start.y : end.y;
 
                         return new Thickness(offsetx, offsety, 0, 0);
