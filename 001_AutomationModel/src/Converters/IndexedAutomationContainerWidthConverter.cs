@@ -33,7 +33,9 @@ namespace AutomationModel.Converters
                             size.x = isright ? vect2.x : scale_bounds - vect2.x;
                             size.y = vect.y;
 
-                            return size.x = start.x;
+                            // Mirrored left-side containers have their start right of their end, so the
+                            // span is taken either way round.
+                            return Math.Abs(size.x - start.x);
                         }
                         // With no end vector, the bound fallback width is returned as is.
                         return width;
