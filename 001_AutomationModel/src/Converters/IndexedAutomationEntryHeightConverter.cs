@@ -31,7 +31,7 @@ namespace AutomationModel.Converters
                         {
                             BaseXYVector size = new BaseXYVector();
                             size.x = isright ? vect2.x : scale_bounds - vect.x;
-                            size.y = vect.y;
+                            size.y = vect2.y;
 
                             return size.y - start.y;
                         }
