@@ -31,7 +31,7 @@ namespace AutomationModel.Converters
                         if (values[1] is BaseXYVector vect2)
                         {
                             BaseXYVector size = new BaseXYVector();
-                            size.x = isright ? vect2.x : scale_bounds - vect.x;
+                            size.x = isright ? vect2.x : scale_bounds - vect2.x;
                             size.y = vect.y;
 
                             return size.x - start.x;
