@@ -410,14 +410,14 @@ namespace AutomationModel.Entries
             {
                 try
                 {
-                    // A failed serialize is reported and swallowed; the bytes written so far are
-                    // still returned and written to the temp file, so callers may get a partial
-                    // XML document.
+                    // A failed serialize is reported and then rethrown, so no partial XML
+                    // document is returned or written to the temp file.
                     serializer.Serialize(memorystream, this);
                 }
                 catch (Exception ex)
                 {
                     ex.HandleException();
+                    throw;
                 }
                 byte[] result = memorystream.ToArray();
                 Trace.WriteLine($"Creating array {result.Length} [bytes] at: {DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")}");
@@ -627,10 +627,9 @@ namespace AutomationModel.Entries
         {
             int i = 1;
             // Counts up from 1 and returns the first "prefix N" not in the known-name store; with
-            // "Pattern 1" and "Pattern 2" taken this returns "Pattern 3". Once i passes 1000 the
-            // condition stays true whatever the store holds, so the loop ends only if i becomes
-            // negative.
-            while (_knownNameStore.Contains(prefix + " " + i.ToString()) || i > 1000)
+            // "Pattern 1" and "Pattern 2" taken this returns "Pattern 3". The store is finite, so
+            // a free number is always found.
+            while (_knownNameStore.Contains(prefix + " " + i.ToString()))
             {
                 i++;
             }
