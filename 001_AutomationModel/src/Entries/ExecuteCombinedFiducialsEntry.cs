@@ -9,7 +9,7 @@ namespace AutomationModel.Entries
     public class ExecuteCombinedFiducialsEntry : AutomationEntry
     {
         [System.Xml.Serialization.XmlIgnore()]
-        public bool SupportEditAction => true;
+        public override bool SupportEditAction => true;
 
         private bool _includeSubContainers = true;
         public bool IncludeSubContainers
