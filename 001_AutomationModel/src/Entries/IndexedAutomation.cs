@@ -175,15 +175,24 @@ namespace AutomationModel.Entries
 							if (rs.CurrentUser == null || rs.CurrentUser.OperatorLevel < User.OperatorLevels.Operator)
 							{
 								Utils.MessageBoxImpl.MessageBoxShow(toolCountersErrorData.Item1 + Environment.NewLine + Environment.NewLine + Resources.ToolCounterError_AutomationCanceled, Resources.ToolCounterError_Title, MessageBoxButton.OK);
-								// These early returns come before the try block, so the finally
-								// cleanup does not run: EditMode stays Unlimited, the tester stays
-								// Productive and the pause/resume handlers stay subscribed.
+								// These early returns come before the try block, so EditMode, the
+								// tester state and the pause/resume handlers are restored here.
+								rs.EditMode = oldEditMode;
+								tester.SetSystemStateProductiveTime(SystemStateSubStateProductiveTime.Idle);
+								tester.PauseRequested -= HandlePauseRequest;
+								tester.ResumeRequested -= HandleResumeRequest;
 								return;
 							}
 							
 							var result = Utils.MessageBoxImpl.MessageBoxShow(toolCountersErrorData.Item1 + Environment.NewLine + Environment.NewLine + Resources.ToolCounterError_YesToContinueNoToCancel, Resources.ToolCounterError_Title, MessageBoxButton.YesNo);
 							if (result == MessageBoxResult.No)
+							{
+								rs.EditMode = oldEditMode;
+								tester.SetSystemStateProductiveTime(SystemStateSubStateProductiveTime.Idle);
+								tester.PauseRequested -= HandlePauseRequest;
+								tester.ResumeRequested -= HandleResumeRequest;
 								return;
+							}
 						}						
 						else if (!String.IsNullOrEmpty(toolCountersErrorData.Item2))
 						{							
@@ -415,7 +424,9 @@ namespace AutomationModel.Entries
 			// original list is returned unchanged, so callers can detect the end by comparing.
 			int lasti = nextindex[nextindex.Count - 1];
 			nextindex[nextindex.Count - 1] = lasti + 1;
-			if (IndexedAutomation.FromIndexToIndexedEntryItem(indexcontainer, nextindex) != null)
+			List<int> parentindex = GetParentIndex(indexcontainer, nextindex);
+			IndexedAutomationEntryContainer parent = parentindex == null ? indexcontainer : FromIndexToIndexedEntryItem(indexcontainer, parentindex) as IndexedAutomationEntryContainer;
+			if (parent != null && lasti + 1 < parent.ContainerItems.Count && IndexedAutomation.FromIndexToIndexedEntryItem(indexcontainer, nextindex) != null)
 				return nextindex;
 			return index;
 		}
@@ -425,7 +436,7 @@ namespace AutomationModel.Entries
 		/// </summary> 
 		/// <example>
 		/// Input {2,1,1} will return {2,1,0} as previous index
-		/// Input {2,1,0} will return {2,1} as previous index, extended with the last child index when that entry is a container with items
+		/// Input {2,1,0} will return {2,1} as previous index
 		/// </example>
 		/// 
 		/// <returns>A List of int</returns>
@@ -435,8 +446,8 @@ namespace AutomationModel.Entries
 
 			List<int> previndex = new List<int>(index);
 			int lasti = previndex[previndex.Count - 1];
-			// Stepping back from a first child (element 0) moves to the parent path. The path is
-			// then extended to the parent's last child when that entry is a non-empty container.
+			// Stepping back from a first child (element 0) moves to the parent path. Stepping to a
+			// previous sibling extends the path to its last child when it is a non-empty container.
 			if (lasti > 0)
 				previndex[previndex.Count - 1] = lasti - 1;
 			else previndex.RemoveAt(previndex.Count - 1);
@@ -447,7 +458,7 @@ namespace AutomationModel.Entries
 			if (entry != null)
 			{
 				IndexedAutomationEntryContainer entrycontainer = entry as IndexedAutomationEntryContainer;
-				if (entrycontainer != null && entrycontainer.ContainerItems.Count > 0)
+				if (lasti > 0 && entrycontainer != null && entrycontainer.ContainerItems.Count > 0)
 					previndex.Add((entry as IndexedAutomationEntryContainer).ContainerItems.Count - 1);
 				return previndex;
 			}
