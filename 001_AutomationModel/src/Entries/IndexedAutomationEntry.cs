@@ -722,17 +722,17 @@ namespace AutomationModel.Entries
             if (Item is SensorEntry)
             {
                 return GetAutomationEntries()
-                    .Where(e => string.Compare(e.Index, GetAutomationStartIndex()) <= 0)
+                    .Where(e => string.Compare(PaddedIndex(e.Index), start) <= 0)
                     .Where(e => e.Item is SensorEntry)
-                    .All(e => string.Compare(e.Index, this.Index) <= 0);
+                    .All(e => string.Compare(PaddedIndex(e.Index), current) <= 0);
             }
 
             if (Item is DetectSurfaceEntry)
             {
                 return GetAutomationEntries()
-                    .Where(e => string.Compare(e.Index, GetAutomationStartIndex()) <= 0)
+                    .Where(e => string.Compare(PaddedIndex(e.Index), start) <= 0)
                     .Where(e => e.Item is DetectSurfaceEntry)
-                    .All(e => string.Compare(e.Index, this.Index) <= 0);
+                    .All(e => string.Compare(PaddedIndex(e.Index), current) <= 0);
             }
 
             // Runs only when some executing SetFiducialEntry has ExecuteAtStart set.
