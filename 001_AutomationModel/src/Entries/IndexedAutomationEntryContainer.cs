@@ -205,7 +205,7 @@ namespace AutomationModel.Entries
                             // exists when the insert reaches the tree.
                             inditemcontainer.RebuildIndexedAutomation();
                             ContainerItems.Insert(indexPosition, inditemcontainer);
-                            if (indexPosition < maxindexitemscount)
+                            if (indexPosition <= maxindexitemscount)
                             {
                                 Renumber(indexPosition);
                             }
@@ -217,7 +217,7 @@ namespace AutomationModel.Entries
                             int indexPosition = parententries.IndexOf(entry);
                             IndexedAutomationEntry inditem = new IndexedAutomationEntry(indexPosition, currentLevel, entry) { Parent = this };
                             ContainerItems.Insert(indexPosition, inditem);
-                            if (indexPosition < maxindexitemscount)
+                            if (indexPosition <= maxindexitemscount)
                             {
                                 Renumber(indexPosition);
                             }
@@ -1114,13 +1114,31 @@ namespace AutomationModel.Entries
             if (this.Item is Automation || this.Item is MatrixEntry || this.Item is PatternEntry)
                 return true;
 
-            if (GetAutomationStartIndex().StartsWith(this.Index))
+            if (GetAutomationStartIndex() == this.Index || GetAutomationStartIndex().StartsWith(this.Index + ","))
                 return true;
 
-            if (string.Compare(this.Index, GetAutomationStartIndex()) >= 0)
+            if (CompareTreeIndex(this.Index, GetAutomationStartIndex()) >= 0)
                 return true;
 
             return false;
+        }
+
+        private static int CompareTreeIndex(string a, string b)
+        {
+            var pa = a.Split(',');
+            var pb = b.Split(',');
+            for (int i = 0; i < Math.Min(pa.Length, pb.Length); i++)
+            {
+                int na, nb;
+                int result = int.TryParse(pa[i], out na) && int.TryParse(pb[i], out nb)
+                    ? na.CompareTo(nb)
+                    : string.CompareOrdinal(pa[i], pb[i]);
+                if (result != 0)
+                {
+                    return result;
+                }
+            }
+            return pa.Length.CompareTo(pb.Length);
         }
 
         /// <summary>
