@@ -96,8 +96,13 @@ namespace AutomationModel.Entries
         public override void Action(IndexedAutomationEntry indexedentry)
         {
             // A manual action opens the slot selection dialogs, then runs the first selected slot
-            // only; if nothing was selected, indexing the first slot throws.
+            // only; if nothing was selected, nothing runs.
             PrepareLocations(true);
+            if (_selectedSlots.Count == 0)
+            {
+                return;
+            }
+
             SetCurrentRepeatNr(1);
             Execute(indexedentry, true, false);
         }
@@ -337,11 +342,11 @@ namespace AutomationModel.Entries
                         }
                     }
                 }
-                catch (Exception e)
+                catch (Exception e) when (!(e is RunAutomationException))
                 {
-                    // A cancel or any dialog failure is handled here and not rethrown, so the run
-                    // continues with whatever slots were collected before the failure, possibly
-                    // none, which gives zero repeats.
+                    // A cancel is passed on to the caller to stop the run. Any other dialog failure
+                    // is handled here and not rethrown, so the run continues with whatever slots
+                    // were collected before the failure, possibly none, which gives zero repeats.
                     Utils.HandleException(e, false);
                 }
             });
