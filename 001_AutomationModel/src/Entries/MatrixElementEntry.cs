@@ -588,7 +588,7 @@ namespace AutomationModel.Entries
             // Once a random, operator or nested selection exists for the current parent cell, it
             // is reused instead of being picked again. This keeps the cells fixed across repeated
             // calls from GetNrOfRepeats and SetCurrentRepeatNr.
-            if ((this.Row < 0 || this.Column < 0) && this.Locations != null)
+            if ((this.Row < 0 || this.Column < 0) && this.Locations != null && LocationsPerParentCell.ContainsKey(GetParent().GetCurrentCellAndMatrixPostfix()))
             {
                 if (this.Locations.All(l => l.X >= 0 && l.Y >= 0))
                 {
