@@ -194,7 +194,7 @@ namespace AutomationModel.Entries
                         if (activeSensor.SerialNumber == serialnr)
                             return;
                     }
-                    else if (ForceRange == activeAssembly.GetForceRange()) // Just checking for force range.
+                    else if (ForceRange == activeAssembly.GetForceRange() && activeAssembly.GetSensorType() == SensorType) // Checking for force range and type.
                     {
                         runsettings.RunAutomationMessage = $"Sensor change to {sensorTypeReadable} with force range {ForceRange} [N] is not needed. Sensor already active.";
                         return;
