@@ -879,6 +879,11 @@ namespace AutomationModel.Entries
 				{
 					entry.Name = newName;
 				}
+
+				foreach (var entry in testAtPositionEntries)
+				{
+					entry.EndPointParentName = newName;
+				}
 			}
 		}
 
@@ -1350,10 +1355,9 @@ namespace AutomationModel.Entries
 			Dictionary<string, FiducialPosition> dict = Parent?.FiducialPositions;
 			if (dict != null && dict.Count > 0)
 			{
-				// Stored fiducial positions whose key contains this name are removed, including
-				// cell and matrix variants, so they are computed again. Keys of other fiducials
-				// whose names contain this one are removed as well.
-				var list = dict.Where(f => f.Key.Contains(this.Name));
+				// Stored fiducial positions of this name are removed, including cell and matrix
+				// variants (the name plus a postfix starting with "o:"), so they are computed again.
+				var list = dict.Where(f => f.Key == this.Name || f.Key.StartsWith(this.Name + "o:", StringComparison.Ordinal));
 				if (list != null)
 				{
 					var found = new List<string>();
