@@ -189,8 +189,8 @@ namespace AutomationModel.Entries
 						{
 							Trace.WriteLine($"Nothing to be tested for leadframe in slot {_slotNr} (stripId = '{currentstripid}')");
 							// A null stripmap means the host wants nothing tested on this strip;
-							// returning leaves the container processing on without setting a
-							// stripmap.
+							// the children are skipped and no stripmap is set.
+							_processContainer = false;
 							return;
 						}
 
@@ -514,14 +514,14 @@ namespace AutomationModel.Entries
 					ViewModelMatrixSelector dialog = new ViewModelMatrixSelector();
 					dialog.SetupLeadframeEntry(this, useLeadframeEntry, nrLeadframesInMagazine, _selectedSlots);
 					UtilsParentWindowTracking.WrapAroundShowDialogWindow(new ViewWindowMatrixSelection { DataContext = dialog });
-					// Cancelling the dialog raises an operator cancel, which is passed to the
-					// exception handler inside the UI call.
+					// Cancelling the dialog raises an operator cancel, which is passed on to the
+					// caller to stop the run.
 					if (!dialog.Confirmed)
 					{
 						throw new RunAutomationException("Leadframe selection was canceled.", AutomationApplicationErrors.OperatorCancelRequested);
 					}
 				}
-				catch (Exception ex)
+				catch (Exception ex) when (!(ex is RunAutomationException))
 				{
 					Utils.HandleException(ex);
 				}
