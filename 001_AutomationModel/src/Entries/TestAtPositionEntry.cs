@@ -449,11 +449,11 @@ namespace AutomationModel.Entries
         /// <returns>True if the selection was confirmed, false otherwise</returns>
         public bool SelectSecondBondFiducial(IndexedAutomationEntry indexedentry)
         {
-            // Assumes the indexed entry sits under a fiducial; a null result here throws on the
-            // next line.
+            // When the indexed entry sits under no fiducial, the dialog is opened without a start
+            // fiducial.
             IndexedAutomationEntry fiducial = FindFiducialHelpers.FindIndexedEntryWithFiducialFromIndexedEntry(indexedentry);
             List<SetFiducialEntry> fiduciallist = FindFiducialHelpers.FindFiducialEntriesForBranche(this, new List<SetFiducialEntry>());
-            SetFiducialEntry startfiducial = fiducial.Item as SetFiducialEntry;
+            SetFiducialEntry startfiducial = fiducial != null ? fiducial.Item as SetFiducialEntry : null;
             // With no fiducial in this branch the dialog is not shown and the method reports not
             // confirmed.
             if(fiduciallist != null && fiduciallist.Count > 0)
