@@ -222,8 +222,8 @@ namespace AutomationModel.Entries
                         (this.PictureMode == ENPictureModes.BeforeTest || this.PictureMode == ENPictureModes.BeforeAndAfter))
                     {
                         // The before-test picture is taken once, ahead of the loop, under a temp
-                        // name and renamed after the first saved measurement; later passes find it
-                        // already moved.
+                        // name and renamed after the first saved measurement; later passes have no
+                        // before-test picture to rename.
                         pictureName = Path.Combine(runSettings.PicturePath, "temp" + runSettings.MeasurementPictureExtension);
                         runSettings.LogAutomationMessage = string.Format("Make picture before measurement. Picture saved as: {0}", Path.GetFileName(pictureName));
                         TakePictureDuringAutomationService.TakePicture(tester, pictureName, runSettings, position);
@@ -384,8 +384,8 @@ namespace AutomationModel.Entries
                                                 // is not kept in measurementFailed, so WhenFailed
                                                 // pictures depend only on the single-measurement
                                                 // branch.
-                                                spcWarnings.CheckIfValuesAreFail(nextMeasurement.TestResults, this.CorrelationFactor);
-                                                runStorage.TotalNrFailedMeasLastRun++;
+                                                if (spcWarnings.CheckIfValuesAreFail(nextMeasurement.TestResults, this.CorrelationFactor))
+                                                    runStorage.TotalNrFailedMeasLastRun++;
                                             }
                                         }
                                     }
@@ -406,9 +406,9 @@ namespace AutomationModel.Entries
                                     measurement.Remark = runSettings.Remark;
                                     measurement.AutomationDesignation = this.Designation;
 
-                                    // multiMeasurementMethod is null in this branch, so this
-                                    // pattern never matches.
-                                    if (multiMeasurementMethod is IMethodAOI singleMethodAOI)
+                                    // Single-object AOI methods copy their result image for this
+                                    // measurement.
+                                    if (method is IMethodAOI singleMethodAOI)
                                     {
                                         singleMethodAOI.CopyResultImage(runSettings.PicturePath, measurement.SampleNr, measurement.SequenceNr);
                                     }
@@ -416,7 +416,8 @@ namespace AutomationModel.Entries
                                     if (spcWarnings != null)
                                     {
                                         measurementFailed = spcWarnings.CheckIfValuesAreFail(measurement.TestResults, this.CorrelationFactor);
-                                        runStorage.TotalNrFailedMeasLastRun++;
+                                        if (measurementFailed)
+                                            runStorage.TotalNrFailedMeasLastRun++;
                                     }
 
                                     //Assign resultcode when available
@@ -466,6 +467,7 @@ namespace AutomationModel.Entries
                                                         // target already exists.
                                                         File.Copy(pictureName, measurementPictureName);
                                                         File.Delete(pictureName);
+                                                        pictureName = null;
                                                         this.SetLogAutomationMessage(string.Format("Rename picture before measurement. Picture name:{0}.", Path.GetFileName(measurementPictureName)));
                                                     }
                                                 }
@@ -474,11 +476,11 @@ namespace AutomationModel.Entries
                                             if (this.PictureMode == ENPictureModes.AfterTest || this.PictureMode == ENPictureModes.BeforeAndAfter
                                                 || this.PictureMode == ENPictureModes.WhenFailed && measurementFailed)
                                             {
-                                                pictureName = runSettings.BaseControl.GetMeasurementFileNameWithAdditionalInfo(
+                                                string afterPictureName = runSettings.BaseControl.GetMeasurementFileNameWithAdditionalInfo(
                                                     currentSampleDefinition.GetCurrentSampleNr(), currentSampleDefinition.CurrentSequenceNrForSampleNr(currentSampleDefinition.GetCurrentSampleNr()));
-                                                if (!string.IsNullOrEmpty(pictureName))
+                                                if (!string.IsNullOrEmpty(afterPictureName))
                                                 {
-                                                    runSettings.LogAutomationMessage = string.Format("Make picture after measurement. Measurement failed: {1}, Picture name:{0}.", Path.GetFileName(pictureName), measurementFailed);
+                                                    runSettings.LogAutomationMessage = string.Format("Make picture after measurement. Measurement failed: {1}, Picture name:{0}.", Path.GetFileName(afterPictureName), measurementFailed);
 
                                                     // When the touchdown provider does not measure the
                                                     // clamp distance, the picture is taken at the
@@ -487,7 +489,7 @@ namespace AutomationModel.Entries
                                                     if (!tester.MeasurementUnit.TouchdownProviderMeasuresClampDistance)
                                                         position = method.GetPositionForMakingPicture(measurement, tester.HeadMovesWithXAxis);
 
-                                                    TakePictureDuringAutomationService.TakePicture(tester, pictureName, runSettings, position);
+                                                    TakePictureDuringAutomationService.TakePicture(tester, afterPictureName, runSettings, position);
                                                     this.PauseIfRequested();
                                                 }
                                             }
