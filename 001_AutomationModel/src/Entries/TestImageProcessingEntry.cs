@@ -641,6 +641,8 @@ namespace AutomationModel.Entries
             OffsetX = original.OffsetX;
             OffsetY = original.OffsetY;
             OffsetAngle = original.OffsetAngle;
+            FocusArea = original.FocusArea;
+            PixelSize = original.PixelSize;
             ToolColor = original.ToolColor;
             ToolThickness = original.ToolThickness;
             TeachImage = original.TeachImage;
@@ -796,11 +798,10 @@ namespace AutomationModel.Entries
 
                         //one fail result test entries
                         SPCWarnings spcWarnings = method.SPCWarnings;
-                        // The failed-measurement counter goes up whenever SPC warnings exist,
-                        // whatever CheckIfValuesAreFail decides.
-                        if (spcWarnings != null)
+                        // The failed-measurement counter goes up only when the values fail the SPC
+                        // limits.
+                        if (spcWarnings != null && spcWarnings.CheckIfValuesAreFail(pullmeasurement.TestResults, CorrelationFactor))
                         {
-                            spcWarnings.CheckIfValuesAreFail(pullmeasurement.TestResults, CorrelationFactor);
                             runstorage.TotalNrFailedMeasLastRun++;
                         }
 
@@ -1024,14 +1025,18 @@ namespace AutomationModel.Entries
             {
                 var startcoord = CalculateStartPosition(indexedentry, false);
                 var endcoord = CalculateEndPosition(indexedentry, false);
-                // Only the end position is null-checked here. A null start with a non-null end
-                // still reaches the subtraction below.
+                // A null start or end position gives a null result, here or in the check below.
                 if (endcoord == null)
                 {
                     return null;
                 }
                 startpos = startcoord;
                 endpos = endcoord;
+            }
+
+            if (startpos == null || endpos == null)
+            {
+                return null;
             }
 
             BaseXYZVector difference = new BaseXYZVector()
