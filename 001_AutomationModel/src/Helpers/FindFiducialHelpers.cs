@@ -230,7 +230,8 @@ namespace AutomationModel.Helpers
                     // find key for fiducialname
                     foreach (var item in fiducialpositions)
                     {
-                        if (item.Key.Contains(fiducialname))
+                        // Keys are the name plus the cell postfix, which is empty or starts with "o:".
+                        if (item.Key == fiducialname || item.Key.StartsWith(fiducialname + "o:", StringComparison.Ordinal))
                         {
                             keystoremove.Add(item.Key);
                         }
