@@ -171,7 +171,7 @@ namespace AutomationModel.Helpers
                     if (matrixelementlevel != null && matrixelementlevel is IndexedAutomationEntryContainer indexedcontainermatrix)
                     {
                         var me = indexedmatrixelemententry.Item as MatrixElementEntry;
-                        if (me.Row == selectionMode || me.Column == selectionMode)
+                        if ((me.Row == selectionMode || me.Column == selectionMode) && !indexedmatrixdictionary.ContainsKey(level + 1))
                         {
                             indexedmatrixdictionary.Add(level + 1, indexedmatrixelemententry);
                         }
