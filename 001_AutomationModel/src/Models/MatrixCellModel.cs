@@ -199,7 +199,7 @@ namespace AutomationModel.Models
         /// <returns></returns>
         public override SlotModel Clone()
         {
-            MatrixCellModel clone = new MatrixCellModel { MatrixName = MatrixName, Rows = Rows, Cols = Cols, IsEnabled = IsEnabled, IsTested = IsTested};
+            MatrixCellModel clone = new MatrixCellModel { MatrixName = MatrixName, Rows = Rows, Cols = Cols, IsEnabled = IsEnabled, IsTested = IsTested, IsSlotSelector = IsSlotSelector};
             clone.Set(Row, Col, Parent);
             
             // Child cells are cloned deep and given the new clone as their parent.
