@@ -40,6 +40,7 @@ namespace AutomationModel
         bool doNotShowImageProcessingMonitor;
 
         private System.Windows.Window fiducialMonitorWindow;
+        private int fiducialMonitorShowCount;
         private IFiducialRecognitionApi currentFiducialAPI;
         private Fiducial currentFiducial;
 
@@ -78,7 +79,8 @@ namespace AutomationModel
                 {
                     // The close happens in the background after a further 2 s, so this method
                     // returns while the window is still open. A show call in that interval reuses
-                    // the same window, and the delayed close then still closes it.
+                    // the same window, and the delayed close is then skipped.
+                    int showCountAtCleanup = fiducialMonitorShowCount;
                     TaskServices.RunTask(callerName, async () =>
                     {
                         await Task.Delay(2000);
@@ -88,7 +90,7 @@ namespace AutomationModel
                         {
                             // Checked once more on the UI thread because several delayed closes
                             // may be queued; only the first one acts.
-                            if (fiducialMonitorWindow != null)
+                            if (fiducialMonitorWindow != null && showCountAtCleanup == fiducialMonitorShowCount)
                             {
                                 // Content is detached before closing so the recognition control
                                 // can be placed in a new window later.
@@ -151,6 +153,7 @@ namespace AutomationModel
 
             TaskServices.PerformInvokeDispatcherAction(() =>
             {
+                fiducialMonitorShowCount++;
                 if (fiducialMonitorWindow == null)
                 {
                     fiducialMonitorWindow = new System.Windows.Window();
