@@ -167,9 +167,10 @@ namespace AutomationModel
 		}
 
 		/// <summary>
-		/// Unlike the other WPF-typed properties, this one has no XmlIgnore, so XmlSerializer also
-		/// sees it in addition to Bold.
+		/// Like the other WPF-typed properties, this one is marked XmlIgnore and is carried by Bold
+		/// for XmlSerializer.
 		/// </summary>
+		[XmlIgnore]
 		public FontWeight FontWeight
 		{
 			get
