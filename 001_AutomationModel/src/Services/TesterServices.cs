@@ -75,9 +75,8 @@ namespace AutomationModel.Services
                     }
                 }
                 // The selection query runs on the UI dispatcher because it can open a selection
-                // dialog. If it throws, pos keeps the active sensor position and is returned as
-                // is.
-                int pos = mu.PositionIndexActiveSensor;
+                // dialog. If it throws, pos stays -1 and no sensor counts as chosen.
+                int pos = -1;
                 ((DispatcherObject)runSettings.BaseControl.GetBaseControl()).Invoke(() =>
                 {
                     try { pos = tester.GetSensorPositionFromMethod(null, methodSetting, forceRange, false, showselection); }
@@ -328,7 +327,8 @@ namespace AutomationModel.Services
                 return;
             }
             var sensors = mu.SensorAssemblies;
-            // sensors is not checked for null here, unlike in SetTesterSpecificAutomationSettings.
+            // Without a sensor list no sensor can have a correction.
+            if (sensors != null)
             foreach (var s in sensors)
             {
                 if (s != null && s.IsValid())
