@@ -379,7 +379,7 @@ public class StripmapToAutomationMapping
 	{
 		if (_matrixSelectionMode == (int)CommandSelectMatrix.MatricesInStripmap
 			&& _maxNrOfUnitsToTest != int.MaxValue
-			&& !this.CheckCount()
+			&& !this.CheckTotalTestCount()
 			&& remoteHost != null)
 		{
 			// something went wrong, we could not reach the target, so raise an exception
