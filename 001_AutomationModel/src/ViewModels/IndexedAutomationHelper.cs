@@ -10,8 +10,7 @@ using IndexedAutomationEntry = AutomationModel.Entries.IndexedAutomationEntry;
 namespace AutomationModel.ViewModels
 {
   /// <summary>
-  /// Enumerates from the first item of the automation's ContainerItems; MoveNext never advances, so
-  /// it only reports whether Current is set.
+  /// Enumerates the items of the automation's ContainerItems in order, starting from the first one.
   /// </summary>
   public class IndexedAutomationEnumerator : IEnumerator<IndexedAutomationEntry>
   {
@@ -23,6 +22,7 @@ namespace AutomationModel.ViewModels
 
     private AutomationModel.Entries.IndexedAutomation _indexedautomation;
     private IndexedAutomationEntryContainer _currentindexedcontainer;
+    private int _position = -1;
 
     public IndexedAutomationEntry Current 
     {
@@ -37,30 +37,30 @@ namespace AutomationModel.ViewModels
 
     public void Dispose()
     {
-      // Disposing the enumerator also disposes the automation it walks, so the automation must not
-      // be used after a foreach over it ends.
-      this._indexedautomation?.Dispose();
+      // The automation belongs to the caller and stays usable after a foreach over it ends.
+      this.Current = null;
     }
 
     /// <summary>
-    /// Returns true while Current is non-null without moving it; a null Current resets to the first
-    /// container item and returns false, so a loop over this enumerator stops only when that first
-    /// item is null.
+    /// Moves Current to the next container item; returns false once all items have been visited.
     /// </summary>
     public bool MoveNext()
     {
-      if (this.Current == null)
+      var items = this._currentindexedcontainer?.ContainerItems;
+      if (items == null || ++this._position >= items.Count())
       {
-        Reset();
+        this.Current = null;
         return false;
       }
 
+      this.Current = items.ElementAt(this._position);
       return true;
     }
 
     public void Reset()
     {
       this._currentindexedcontainer = this._indexedautomation;
+      this._position = -1;
       this.Current = this._currentindexedcontainer?.ContainerItems?.FirstOrDefault();
     }
   }
