@@ -105,6 +105,7 @@ namespace AutomationModel.ViewModels
         {
           _numberOfSelectableCells = value;
           OnPropertyChanged(nameof(NumberOfSelectableCells));
+          OnPropertyChanged(nameof(CellSelectionComplete));
         }
       }
     }
