@@ -436,9 +436,9 @@ namespace AutomationModel.ViewModels
                         }
                         item.GetPosition(out Position position, out bool useAbsolute);
 
-                        // Absolute positions are shifted only when the dialog asks to include
-                        // them; entries that do not use absolute positions are always shifted.
-                        if (useAbsolute)
+                        // Relative positions are shifted only when the dialog asks to include
+                        // them; entries that use absolute positions are always shifted.
+                        if (!useAbsolute)
                         {
                             if (viewModel.IncludeRelativePositions)
                             {
@@ -456,7 +456,7 @@ namespace AutomationModel.ViewModels
                             item.SetPosition(newPosition, useAbsolute);
                         }
                     }
-                    // nitems counts every entry handed to the dialog, including absolute ones left
+                    // nitems counts every entry handed to the dialog, including relative ones left
                     // unchanged when relative positions are excluded.
                     Utils.ReportProgress($"{nitems} selected items have been transfered with relative position [{transfer}], {(viewModel.IncludeRelativePositions ? "relative positions are included" : "relative positions are excluded")}");
                 }

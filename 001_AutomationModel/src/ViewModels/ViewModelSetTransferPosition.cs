@@ -37,7 +37,7 @@ namespace AutomationModel.ViewModels
         public Position TransferPosition { get; }
 
         /// <summary>
-        /// Whether entries with absolute positions are shifted as well.
+        /// Whether entries with relative positions are shifted as well; absolute ones always are.
         /// </summary>
         public bool IncludeRelativePositions
         {
