@@ -2095,9 +2095,10 @@ namespace AutomationModel.ViewModels
                                                         true, 
                                                         vmtokensource.Token).ContinueWith((x) => SetLiveImageIfCameraAtCurrentStagePosition(origLiveImage));
             }
-            finally
+            catch
             {
                 SetLiveImageIfCameraAtCurrentStagePosition(origLiveImage);
+                throw;
             }
         }
 
