@@ -1273,7 +1273,7 @@ namespace AutomationModel.ViewModels
           {
             var oldcamerasame = _tester.CurrentStagePosition == stagePosition;
             FiducialEntry.MoveToStagePosition(stagePosition, _indexedentry);
-            FiducialEntry.MovetoFiducial(_indexedentry, fiducial, !oldcamerasame, true);
+            FiducialEntry.MovetoFiducial(_indexedentry, fiducial, oldcamerasame, true);
           }
           else if (_tester.CurrentStagePosition != stagePosition)
           {
