@@ -204,7 +204,8 @@ namespace AutomationModel.Views
                 // Every other selectable element gets an empty list, so the choice is not counted
                 // twice.
                 var containingMatrices = matrixEntry.GetMatrixElements().Where(e => e.SelectDuringRun || e.GetMatrix(e.Name).GetSubmatrixElements().Exists(f => f.SelectDuringRun)).ToList();
-                containingMatrices.First().Locations = _selectedLocations;
+                if (containingMatrices.Count > 0)
+                    containingMatrices.First().Locations = _selectedLocations;
                 for (var i = 1; i < containingMatrices.Count; i++)
                 {
                     containingMatrices[i].Locations = new List<MatrixLocation>();
