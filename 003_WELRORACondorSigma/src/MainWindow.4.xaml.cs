@@ -48,6 +48,9 @@ namespace WELRORA.CondorSigma
 	/// </summary>
 	public sealed partial class MainWindow : Window
 	{
+		private bool closingAfterParkOrUnspread;
+		private bool parkOrUnspreadRunning;
+
 		private async void MachineParameters_UserChanged(object sender, UserChangedEventArgs e)
 		{
 			Utils45.LogFunctionCall(this, "MachineParameters_UserChanged");
@@ -306,8 +309,15 @@ namespace WELRORA.CondorSigma
 			Utils45.OperatorLogSend(this, nameof(MainWindow_Closing));
 			try
 			{
-				var muIsInSpreadPosition = MuIsInSpreadPosition();
-				var makesSenseToAskForParking = MakesSenseToAskForParking();
+				// A close asked for while the park or unspread still runs is refused; the close
+				// that follows that step ends the window.
+				if (parkOrUnspreadRunning)
+				{
+					e.Cancel = true;
+					return;
+				}
+				var muIsInSpreadPosition = !closingAfterParkOrUnspread && MuIsInSpreadPosition();
+				var makesSenseToAskForParking = !closingAfterParkOrUnspread && MakesSenseToAskForParking();
 				// The dialog only appears when there is something to undo; otherwise closing goes
 				// straight to teardown.
 				if (muIsInSpreadPosition || makesSenseToAskForParking)
@@ -327,15 +337,30 @@ namespace WELRORA.CondorSigma
 						// Unspread runs before park inside one joystick wrap, so the sensor is
 						// rotated back while the axis is still free to move; reversing the order
 						// would park with the unit still spread.
-						await TaskServices.RunTask(functionName, () =>
-							Tester.WrapAroundJoyStick(() =>
-							{
-								if (haveToUnspread)
-									PerformUnspread(haveToPark);
-								if (haveToPark)
-									Tester.PerformPark();
-							},
-							true, true));
+						// The close is cancelled while the step runs and asked for again afterwards;
+						// that second pass skips the dialog and runs the teardown below.
+						e.Cancel = true;
+						parkOrUnspreadRunning = true;
+						try
+						{
+							await TaskServices.RunTask(functionName, () =>
+								Tester.WrapAroundJoyStick(() =>
+								{
+									if (haveToUnspread)
+										PerformUnspread(haveToPark);
+									if (haveToPark)
+										Tester.PerformPark();
+								},
+								true, true));
+						}
+						catch (Exception ex)
+						{
+							Utils.HandleException(ex);
+						}
+						parkOrUnspreadRunning = false;
+						closingAfterParkOrUnspread = true;
+						Dispatcher.BeginInvoke(new Action(Close));
+						return;
 					}
 					else
 					{
