@@ -406,6 +406,7 @@ namespace WELRORA.CondorSigma
                 SaveRemotelySelectedAutomation();
                 WpfControlExtensions.Invoke(new Action(() =>
                 {
+                    bool prepared = false;
                     Mouse.OverrideCursor = Cursors.Wait;
                     try
                     {
@@ -437,6 +438,7 @@ namespace WELRORA.CondorSigma
                         {
                             ServicesToRunAutomation.PrepareCurrentAutomation(automationRecipeToBeStartedByRemoteHost, optionalStartParameters, _tester, MachineParameters, this, true);
                         }
+                        prepared = true;
                     }
                     catch (Exception ex)
                     {
@@ -447,30 +449,33 @@ namespace WELRORA.CondorSigma
                         Mouse.OverrideCursor = null;
 
 
-                        // The run is started on a background task from the finally block, so it is
-                        // attempted even when closing the previous run window or preparing the
-                        // automation failed.
-                        TaskServices.RunTask("RunCurrentAutomation", () =>
+                        // The run is started on a background task from the finally block, only
+                        // when closing the previous run window and preparing the automation
+                        // succeeded.
+                        if (prepared)
                         {
-                            // The same reset runs on the task, because the remote close above may
-                            // have set the flag after the check on the UI thread.
-                            if (runwindowclosed)
+                            TaskServices.RunTask("RunCurrentAutomation", () =>
                             {
-                                runautomationwindow = null;
-                                runwindowclosed = false;
-                            }
+                                // The same reset runs on the task, because the remote close above may
+                                // have set the flag after the check on the UI thread.
+                                if (runwindowclosed)
+                                {
+                                    runautomationwindow = null;
+                                    runwindowclosed = false;
+                                }
 
-                            runautomationwindow = ServicesToRunAutomation.RunCurrentAutomation(this);
+                                runautomationwindow = ServicesToRunAutomation.RunCurrentAutomation(this);
 
-                            // The handler only raises the flag; the reference is cleared lazily by
-                            // the next start.
-                            runautomationwindow.Closed += (object s, EventArgs e) =>
-                            {
-                                runwindowclosed = true;
-                            };
+                                // The handler only raises the flag; the reference is cleared lazily by
+                                // the next start.
+                                runautomationwindow.Closed += (object s, EventArgs e) =>
+                                {
+                                    runwindowclosed = true;
+                                };
 
 
-                        });
+                            });
+                        }
                     }
                 }));
 
