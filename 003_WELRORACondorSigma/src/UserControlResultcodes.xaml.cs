@@ -134,6 +134,7 @@ namespace WELRORA.CondorSigma
 			// must be cleared and rebuilt whenever the order or content changes.
 			listResultCodes.Items.Clear();
 
+			selection = -1;
 			var i = 0;
 			if (_dvs_resultcodes.View != null)
 				foreach (var resultcode in _dvs_resultcodes.View)
