@@ -189,10 +189,17 @@ namespace WELRORA.CondorSigma
                         if (copy != null)
                         {
                             // If the settings are confirmed, LoadMethodSettings sets the
-                            // description again from MethodName.
+                            // description again from MethodName; otherwise the copy is deleted
+                            // and the old description is put back.
+                            var oldDescription = sampleDefinition.MACR_DefinitionDescription;
                             sampleDefinition.MACR_DefinitionDescription = MethodNameToSampleDefinitionDescription(copy.MethodName);
                             repository.SavePendingChanges();
                             LoadMethodSettings(sampleDefinition, copy, true);
+                            if (sampleDefinition.MACR_MethodNr != copy.MethodNr)
+                            {
+                                sampleDefinition.MACR_DefinitionDescription = oldDescription;
+                                repository.SavePendingChanges();
+                            }
                             LoadMethod(sampleDefinition);
                         }
                     }
@@ -297,7 +304,7 @@ namespace WELRORA.CondorSigma
             if (ret == true)
             {
                 sampleDefinition.MACR_MethodNr = spcmethod.MethodNr;
-                sampleDefinition.MACR_DefinitionDescription = spcmethod.MethodName;
+                sampleDefinition.MACR_DefinitionDescription = MethodNameToSampleDefinitionDescription(spcmethod.MethodName);
 
                 repository.SavePendingChanges();
             }
