@@ -106,7 +106,8 @@ namespace WELRORA.CondorSigma
             {
                 // Built on Loaded rather than in the constructor. Any error goes to
                 // HandleException instead of escaping the event handler.
-                this.placeHolderSensorSpecificPositions.Content = GetUIElementSensorSpecificStorages(this.sensorAssembly, tester, SensorSpecificStorage);
+                if (SensorSpecificStorage != null)
+                    this.placeHolderSensorSpecificPositions.Content = GetUIElementSensorSpecificStorages(this.sensorAssembly, tester, SensorSpecificStorage);
 
                 UIElement ele = GetUIElement(this.sensorAssembly, UserRightsEvaluator, 2);
                 if (ele != null)
