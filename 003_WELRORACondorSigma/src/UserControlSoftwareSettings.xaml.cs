@@ -144,10 +144,12 @@ namespace WELRORA.CondorSigma
                 {
                     var view = (CollectionView)CollectionViewSource.GetDefaultView(lv.ItemsSource);
                     var groupDescription = new PropertyGroupDescription("GroupName");
-                    // Each call adds another group description without clearing old ones, so
-                    // repeated calls, as after locating modules, stack grouping on the same
-                    // property.
-                    view.GroupDescriptions.Add(groupDescription);
+                    // A group description is added only once per view, so repeated calls, as
+                    // after locating modules, do not stack grouping on the same property.
+                    if (!view.GroupDescriptions.OfType<PropertyGroupDescription>().Any(g => g.PropertyName == "GroupName"))
+                    {
+                        view.GroupDescriptions.Add(groupDescription);
+                    }
                 }
             }
         }
