@@ -184,7 +184,8 @@ namespace WELRORA.CondorSigma.ViewModels
         public async Task RefreshSafeHeight()
         {
             Utils45.LogFunctionCall(this, "RefreshSafeHeight");
-            SafeHeight = await GetHeight();
+            var height = await GetHeight();
+            if (!double.IsNaN(height)) SafeHeight = height;
         }
         public async Task GoToSafeHeight()
         {
@@ -195,7 +196,8 @@ namespace WELRORA.CondorSigma.ViewModels
         public async Task RefreshAlignmentHeight()
         {
             Utils45.LogFunctionCall(this, "RefreshAlignmentHeight");
-            AlignmentHeight = await GetHeight();
+            var height = await GetHeight();
+            if (!double.IsNaN(height)) AlignmentHeight = height;
         }
         public async Task GoToAlignmentHeight()
         {
@@ -207,7 +209,8 @@ namespace WELRORA.CondorSigma.ViewModels
         public async Task RefreshLowerLimit()
         {
             Utils45.LogFunctionCall(this, "RefreshLowerLimit");
-            LowerLimit = await GetHeight();
+            var height = await GetHeight();
+            if (!double.IsNaN(height)) LowerLimit = height;
         }
         public async Task GoToLowerLimit()
         {
@@ -219,7 +222,8 @@ namespace WELRORA.CondorSigma.ViewModels
         public async Task RefreshSampleHeight()
         {
             Utils45.LogFunctionCall(this, "RefreshSampleHeight");
-            SampleHeight = await GetHeight();
+            var height = await GetHeight();
+            if (!double.IsNaN(height)) SampleHeight = height;
         }
         public async Task GoToSampleHeight()
         {
@@ -270,9 +274,9 @@ namespace WELRORA.CondorSigma.ViewModels
         /// </summary>
         private async Task<double> GetHeight()
         {
-            // Stays 0 if reading the position or the offset throws, so a failed refresh overwrites
-            // the recorded height with 0.
-            double height = 0;
+            // Stays NaN if reading the position or the offset throws, so a failed refresh keeps
+            // the recorded height.
+            double height = double.NaN;
             await Task.Run(() =>
             {
                 try
