@@ -68,6 +68,7 @@ namespace WELRORA.CondorSigma
         private Velocity maxSpeed;
         private Position curPosition;
         private bool joysticksEnabledBeforeDisplayingWindow;
+        private bool joysticksRecordedOnLoad;
         private IList<double> previousJoystickSpeeds;
         private Position lastToolPosition;
         /// <summary>
@@ -244,6 +245,7 @@ namespace WELRORA.CondorSigma
 
                     if (!tester.RunningAutomation)
                     {
+                        joysticksRecordedOnLoad = true;
                         await TaskServices.RunTask("WindowGrading.Loaded", () => SetJoysticksDuringLoad());
                     }
                     // KeyUp is removed before it is added because both this Loaded handler and the
@@ -673,6 +675,11 @@ namespace WELRORA.CondorSigma
                 }
                 catch (System.IO.FileNotFoundException fnfex)
                 {
+                    // The previous measurement's details and results are not shown for this one.
+                    _measresult = null;
+                    groupMeasGraph.Content = null;
+                    placeHolderResult.Content = null;
+                    scrollResults.Visibility = Visibility.Collapsed;
                     Utils.HandleException(fnfex);
                     Utils.ReportProgress(string.Format(WELRORA.CondorSigma.Resources.Measurement_File_Not_Found_Error, _measurement.MEAS_SampleNr, _measurement.MEAS_MeasurementNr));
                 }
@@ -1008,11 +1015,16 @@ namespace WELRORA.CondorSigma
                                             }
                                         }, cts.Token);
                                         // Only the first load records the joystick state, after
-                                        // the move. Later measurements keep what was recorded
-                                        // then.
-                                        if (moveduringload)
+                                        // the move, unless Loaded has already recorded it. Later
+                                        // measurements keep what was recorded then.
+                                        if (moveduringload && !joysticksRecordedOnLoad)
                                         {
                                             SetJoysticksDuringLoad();
+                                        }
+                                        if (stagePosHasChanged)
+                                        {
+                                            TaskServices.PerformInvokeDispatcherAction(
+                                                () => LoadCameraControl(), "MoveToMeasurementPositionAsync");
                                         }
                                     }
                                     finally {
@@ -1045,9 +1057,9 @@ namespace WELRORA.CondorSigma
                 try
                 {
                     // This finally block is reached as soon as the move task has been started, not
-                    // when the move ends. The screen update, camera control reload and unfreeze
-                    // therefore run alongside the move. They must not depend on the stage having
-                    // arrived.
+                    // when the move ends, so stagePosHasChanged is still false here. The screen
+                    // update, camera control reload and unfreeze run alongside the move; a stage
+                    // position change made by the move reloads the camera control from the task.
                     TaskServices.PerformInvokeDispatcherAction(
                         () => UpdateScreenAfterLoadingNextMeasurement(pos, resulttype), "MoveToMeasurementPositionAsync");
                     
@@ -1233,7 +1245,7 @@ namespace WELRORA.CondorSigma
                 if (rcod.UseAutoGrade && rcod.AutoGradeScript != null)
                 {
                     machineParameters.ResultcodePercentage = null;
-                    var sp = (StagePosition)rcod.StagePosition;
+                    var sp = (StagePosition?)rcod.StagePosition;
                     GetAutoGradingPercentage(rcod.AutoGradeScript, sp, rcod.ExposureParameters);
                     if (Percentage != null) // Auto grading percentage 
                     {
@@ -1346,7 +1358,8 @@ namespace WELRORA.CondorSigma
                 groupResultcodes.Content = null;
                 // The result code control is rebuilt to switch editing on or off. Before the
                 // window is loaded, the Loaded handlers build it from checkEdit instead.
-                groupResultcodes.Content = new UserControlResultcodes(_rcgr, _resultcodes, this, true, true, _newmeas);
+                _resultcodescontrol = new UserControlResultcodes(_rcgr, _resultcodes, this, true, true, _newmeas);
+                groupResultcodes.Content = _resultcodescontrol;
             }
         }
 
@@ -1356,7 +1369,8 @@ namespace WELRORA.CondorSigma
             {
                 Edited = false;
                 groupResultcodes.Content = null;
-                groupResultcodes.Content = new UserControlResultcodes(_rcgr, _resultcodes, this, false, true, _newmeas);
+                _resultcodescontrol = new UserControlResultcodes(_rcgr, _resultcodes, this, false, true, _newmeas);
+                groupResultcodes.Content = _resultcodescontrol;
             }
         }
 
@@ -1535,6 +1549,7 @@ namespace WELRORA.CondorSigma
             }
             catch (Exception ex)
             {
+                gridGrading.IsEnabled = true;
                 Utils.HandleException(ex);
             }
         }
