@@ -50,10 +50,14 @@ namespace WELRORA.CondorSigma
 			Loaded += (s, e) =>
 			{
 				KeyUp += new KeyEventHandler(WindowGradingPercentage_KeyUp);
+				if (tester != null)
+					tester.BtnPressed += tester_BtnPressed;
 			};
 			Unloaded += (s, e) =>
 			{
 				KeyUp -= new KeyEventHandler(WindowGradingPercentage_KeyUp);
+				if (tester != null)
+					tester.BtnPressed -= tester_BtnPressed;
 			};
         }
 

@@ -74,6 +74,8 @@ namespace WELRORA.CoreCondorSigma
 
         public event EventHandler ResumeRequested;
 
+        public event EventHandler<BtnPressedEventArgs> BtnPressed;
+
         public event EventHandler<StagePositionChangedEventArgs> StagePositionChanged;
 
         public event EventHandler MeasurementFinished;
@@ -977,7 +979,8 @@ namespace WELRORA.CoreCondorSigma
         }
 
         /// <summary>
-        /// A press of a joystick button: ends the waits for it and runs its programmed command.
+        /// A press of a joystick button: ends the waits for it, runs its programmed command and raises
+        /// BtnPressed, also while the programmable buttons are disabled.
         /// </summary>
         public void PressJoystickButton(JoystickButtons button)
         {
@@ -989,6 +992,7 @@ namespace WELRORA.CoreCondorSigma
                 }
             }
             _joystickButtons.Press(button);
+            BtnPressed?.Invoke(this, new BtnPressedEventArgs(button));
         }
 
         public IJoystickButtonFunctionalityHandler GetJoystickButtonFuctionalityHandler()

@@ -47,6 +47,11 @@ namespace WELRORA.CondorSigma
 
         event EventHandler ResumeRequested;
 
+        /// <summary>
+        /// Raised when a joystick or tester button is pressed.
+        /// </summary>
+        event EventHandler<BtnPressedEventArgs> BtnPressed;
+
         void Abort(bool waitForIdle);
 
         /// <summary>
