@@ -989,7 +989,7 @@ namespace WELRORA.CondorSigma
                 CalculatedScalingFactorX = Math.Abs(overall_theoretical_difference / actualRefPointDistance);
                 // Relates the measured factor to the scaling factor currently set on the axis.
                 // Only the displayed value changes here; the Set button writes it to the tester.
-                NewAxisScalingFactorX = CalculatedScalingFactorX / AxisX.ScalingFactor;
+                NewAxisScalingFactorX = CalculatedScalingFactorX * AxisX.ScalingFactor;
             }
             catch (Exception ex)
             {
@@ -1048,7 +1048,7 @@ namespace WELRORA.CondorSigma
                 CalculatedScalingFactorY = Math.Abs(overall_theoretical_difference / actualRefPointDistance);
                 // Relates the measured Y factor to the axis's current factor. It is not applied
                 // until Set is pressed.
-                NewAxisScalingFactorY = CalculatedScalingFactorY / AxisY.ScalingFactor;
+                NewAxisScalingFactorY = CalculatedScalingFactorY * AxisY.ScalingFactor;
             }
             catch (Exception ex)
             {
@@ -1232,7 +1232,8 @@ namespace WELRORA.CondorSigma
 
 
                                                                                 //mark up
-                                                                                var image = System.Drawing.Image.FromFile(pictureFilename);
+                                                                                using (var image = System.Drawing.Image.FromFile(pictureFilename))
+                                                                                {
                                                                                 var bitmapManipulation = new WaferMapBitmapManipulation(waferMap, rotationMatrix, IndexReferencePoint1,
                                                                                                                                         ReferencePoint1, ReverseX, ReverseY);
 
@@ -1251,6 +1252,7 @@ namespace WELRORA.CondorSigma
                                                                                                                String.Format("{0}_die_{1:D2}_{2:D2}_marked.png", wafermapNameWithoutExt, selectedDie.Index.X, selectedDie.Index.Y));
 
                                                                                 image.Save(pictureFilenameWithMarking);
+                                                                                }
                                                                             },
                                                                             warning:true,
                                                                             abort: true,
