@@ -65,7 +65,8 @@ namespace AutomationModel.ViewModels
         public async Task RefreshAlignmentHeight()
         {
             Utils45.LogFunctionCall(this, nameof(RefreshAlignmentHeight));
-            EasyAutomation.AlignmentHeight = await GetHeight();
+            var height = await GetHeight();
+            if (!double.IsNaN(height)) EasyAutomation.AlignmentHeight = height;
         }
 
         public async Task GoToAlignmentHeight()
@@ -79,7 +80,8 @@ namespace AutomationModel.ViewModels
         public async Task RefreshSafeHeight()
         {
             Utils45.LogFunctionCall(this, nameof(RefreshSafeHeight));
-            EasyAutomation.SafeHeight = await GetHeight();
+            var height = await GetHeight();
+            if (!double.IsNaN(height)) EasyAutomation.SafeHeight = height;
         }
 
         public async Task GoToSafeHeight()
@@ -93,7 +95,8 @@ namespace AutomationModel.ViewModels
         public async Task RefreshSampleHeight()
         {
             Utils45.LogFunctionCall(this, nameof(RefreshSampleHeight));
-            EasyAutomation.SampleHeight = await GetHeight();
+            var height = await GetHeight();
+            if (!double.IsNaN(height)) EasyAutomation.SampleHeight = height;
         }
 
         public async Task GoToSampleHeight()
@@ -124,11 +127,12 @@ namespace AutomationModel.ViewModels
 
         /// <summary>
         /// Returns current z minus the offset z, so with z 12 and offset 2 it gives 10. If reading
-        /// the position fails, the exception is handled and 0.0 is returned.
+        /// the position fails, the exception is handled and NaN is returned, so callers keep the
+        /// recorded height.
         /// </summary>
         private async Task<double> GetHeight()
         {
-            double height = 0.0;
+            double height = double.NaN;
             await Task.Run(() =>
             {
                 try
