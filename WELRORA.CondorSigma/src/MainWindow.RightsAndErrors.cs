@@ -170,85 +170,86 @@ namespace WELRORA.CondorSigma
                     }));
             }
 
-            // Names are left-aligned to 51 characters so the values line up in a column; apply3
-            // indents sub-options by two spaces and keeps the same column, because 2 + 49 = 51.
-            string apply1 = "{0,-51}: {1}";
+            // Names are left-aligned to 51 characters so the values line up in a column;
+            // subOptionFormat indents sub-options by two spaces and keeps the same column, because
+            // 2 + 49 = 51.
+            string nameValueFormat = "{0,-51}: {1}";
             // Quotes around string values make empty strings and surrounding whitespace visible in
             // the summary.
-            string apply2 = "{0,-51}: '{1}'";
-            string apply3 = "  {0,-49}: {1}";
-            StringBuilder beobachtung = new StringBuilder();
-            beobachtung.AppendLine(string.Format(apply1, "ExportSPC", settings.ExportSPC));
-            beobachtung.AppendLine(string.Format(apply1, "AutomationTestTimeout", settings.AutomationTestTimeout));
-            beobachtung.AppendLine(string.Format(apply1, "ForceLogin", settings.ForceLogin));
-            beobachtung.AppendLine(string.Format(apply1, "showRealTimeForceGraph", settings.showRealTimeForceGraph));
-            beobachtung.AppendLine("");
-            beobachtung.AppendLine(string.Format(apply2, "LastBackupDirectory", settings.LastBackupDirectory));
-            beobachtung.AppendLine(string.Format(apply1, "LogThreadStates", settings.LogThreadStates));
-            beobachtung.AppendLine(string.Format(apply1, "StartupAsWelroraUser", settings.StartupAsWelroraUser));
-            beobachtung.AppendLine(string.Format(apply1, "EnableMethodGroups", settings.EnableMethodGroups));
-            beobachtung.AppendLine(string.Format(apply1, "Nrofrecords", settings.Nrofrecords));
-            beobachtung.AppendLine(string.Format(apply1, "LimitNrofrecords", settings.LimitNrofrecords));
-            beobachtung.AppendLine(string.Format(apply1, "TakePictureOfAllMeasurements", settings.TakePictureOfAllMeasurements));
-            beobachtung.AppendLine(string.Format(apply1, "TakePictureOfFailedMeasurements", settings.TakePictureOfFailedMeasurements));
-            beobachtung.AppendLine(string.Format(apply1, "RecordVideoOfEachTest", settings.RecordVideoOfEachTest));
-            beobachtung.AppendLine(string.Format(apply1, "CompressMeasurementFiles", settings.CompressMeasurementFiles));
-            beobachtung.AppendLine(string.Format(apply2, "LastAutomationSelected", settings.LastAutomationSelected));
-            beobachtung.AppendLine(string.Format(apply1, "DisableFilterMethodsOnSensor", settings.DisableFilterMethodsOnSensor));
-            beobachtung.AppendLine(string.Format(apply1, "FormSelectsMethod", settings.FormSelectsMethod));
-            beobachtung.AppendLine(string.Format(apply1, "ActivateUnitTest", settings.ActivateUnitTest));
-            beobachtung.AppendLine(string.Format(apply2, "MeasurementsReportName", settings.MeasurementsReportName));
-            beobachtung.AppendLine(string.Format(apply2, "CalibrationReportName", settings.CalibrationReportName));
-            beobachtung.AppendLine(string.Format(apply2, "GRRReportName", settings.GRRReportName));
-            beobachtung.AppendLine(string.Format(apply1, "BreakValueExternalTrigger", settings.BreakValueExternalTrigger));
-            beobachtung.AppendLine(string.Format(apply1, "EnableExternalTrigger", settings.EnableExternalTrigger));
-            beobachtung.AppendLine(string.Format(apply1, "ResetErrorMessagesOnStatusBar", settings.ResetErrorMessagesOnStatusBar));
-            beobachtung.AppendLine(string.Format(apply1, "KillOtherInstances", settings.KillOtherInstances));
-            beobachtung.AppendLine(string.Format(apply1, "ShowAxisChoiceForHysteresisGraph", settings.ShowAxisChoiceForHysteresisGraph));
-            beobachtung.AppendLine(string.Format(apply1, "LookForExtensionsInBarcodeScanners", settings.LookForExtensionsInBarcodeScanners));
-            beobachtung.AppendLine(string.Format(apply1, "LookForExtensionsInWaferLoaders", settings.LookForExtensionsInWaferLoaders));
+            string nameQuotedValueFormat = "{0,-51}: '{1}'";
+            string subOptionFormat = "  {0,-49}: {1}";
+            StringBuilder settingsSummary = new StringBuilder();
+            settingsSummary.AppendLine(string.Format(nameValueFormat, "ExportSPC", settings.ExportSPC));
+            settingsSummary.AppendLine(string.Format(nameValueFormat, "AutomationTestTimeout", settings.AutomationTestTimeout));
+            settingsSummary.AppendLine(string.Format(nameValueFormat, "ForceLogin", settings.ForceLogin));
+            settingsSummary.AppendLine(string.Format(nameValueFormat, "showRealTimeForceGraph", settings.showRealTimeForceGraph));
+            settingsSummary.AppendLine("");
+            settingsSummary.AppendLine(string.Format(nameQuotedValueFormat, "LastBackupDirectory", settings.LastBackupDirectory));
+            settingsSummary.AppendLine(string.Format(nameValueFormat, "LogThreadStates", settings.LogThreadStates));
+            settingsSummary.AppendLine(string.Format(nameValueFormat, "StartupAsWelroraUser", settings.StartupAsWelroraUser));
+            settingsSummary.AppendLine(string.Format(nameValueFormat, "EnableMethodGroups", settings.EnableMethodGroups));
+            settingsSummary.AppendLine(string.Format(nameValueFormat, "Nrofrecords", settings.Nrofrecords));
+            settingsSummary.AppendLine(string.Format(nameValueFormat, "LimitNrofrecords", settings.LimitNrofrecords));
+            settingsSummary.AppendLine(string.Format(nameValueFormat, "TakePictureOfAllMeasurements", settings.TakePictureOfAllMeasurements));
+            settingsSummary.AppendLine(string.Format(nameValueFormat, "TakePictureOfFailedMeasurements", settings.TakePictureOfFailedMeasurements));
+            settingsSummary.AppendLine(string.Format(nameValueFormat, "RecordVideoOfEachTest", settings.RecordVideoOfEachTest));
+            settingsSummary.AppendLine(string.Format(nameValueFormat, "CompressMeasurementFiles", settings.CompressMeasurementFiles));
+            settingsSummary.AppendLine(string.Format(nameQuotedValueFormat, "LastAutomationSelected", settings.LastAutomationSelected));
+            settingsSummary.AppendLine(string.Format(nameValueFormat, "DisableFilterMethodsOnSensor", settings.DisableFilterMethodsOnSensor));
+            settingsSummary.AppendLine(string.Format(nameValueFormat, "FormSelectsMethod", settings.FormSelectsMethod));
+            settingsSummary.AppendLine(string.Format(nameValueFormat, "ActivateUnitTest", settings.ActivateUnitTest));
+            settingsSummary.AppendLine(string.Format(nameQuotedValueFormat, "MeasurementsReportName", settings.MeasurementsReportName));
+            settingsSummary.AppendLine(string.Format(nameQuotedValueFormat, "CalibrationReportName", settings.CalibrationReportName));
+            settingsSummary.AppendLine(string.Format(nameQuotedValueFormat, "GRRReportName", settings.GRRReportName));
+            settingsSummary.AppendLine(string.Format(nameValueFormat, "BreakValueExternalTrigger", settings.BreakValueExternalTrigger));
+            settingsSummary.AppendLine(string.Format(nameValueFormat, "EnableExternalTrigger", settings.EnableExternalTrigger));
+            settingsSummary.AppendLine(string.Format(nameValueFormat, "ResetErrorMessagesOnStatusBar", settings.ResetErrorMessagesOnStatusBar));
+            settingsSummary.AppendLine(string.Format(nameValueFormat, "KillOtherInstances", settings.KillOtherInstances));
+            settingsSummary.AppendLine(string.Format(nameValueFormat, "ShowAxisChoiceForHysteresisGraph", settings.ShowAxisChoiceForHysteresisGraph));
+            settingsSummary.AppendLine(string.Format(nameValueFormat, "LookForExtensionsInBarcodeScanners", settings.LookForExtensionsInBarcodeScanners));
+            settingsSummary.AppendLine(string.Format(nameValueFormat, "LookForExtensionsInWaferLoaders", settings.LookForExtensionsInWaferLoaders));
             // Sub-options are only listed when their parent option is enabled.
             if(settings.LookForExtensionsInWaferLoaders)
             {
-                beobachtung.AppendLine(string.Format(apply3, "WaferLoaderRorze", settings.WaferLoaderRorze));
-                beobachtung.AppendLine(string.Format(apply3, "WaferLoaderWafTech", settings.WaferLoaderWafTech));
-                beobachtung.AppendLine(string.Format(apply3, "ExtensionSecsGemHost", settings.ExtensionSecsGemHost));
+                settingsSummary.AppendLine(string.Format(subOptionFormat, "WaferLoaderRorze", settings.WaferLoaderRorze));
+                settingsSummary.AppendLine(string.Format(subOptionFormat, "WaferLoaderWafTech", settings.WaferLoaderWafTech));
+                settingsSummary.AppendLine(string.Format(subOptionFormat, "ExtensionSecsGemHost", settings.ExtensionSecsGemHost));
             }
-            beobachtung.AppendLine(string.Format(apply1, "LookForExtensionsInLeadframeLoaders", settings.LookForExtensionsInLeadframeLoaders));
-            beobachtung.AppendLine(string.Format(apply1, "LookForExtensionsInLeadframeIndexerWithEvnofen", settings.LookForExtensionsInLeadframeIndexerWithEvnofen));
-            beobachtung.AppendLine(string.Format(apply1, "LookForExtensionsLookupRecipeName", settings.LookForExtensionsLookupRecipeName));
+            settingsSummary.AppendLine(string.Format(nameValueFormat, "LookForExtensionsInLeadframeLoaders", settings.LookForExtensionsInLeadframeLoaders));
+            settingsSummary.AppendLine(string.Format(nameValueFormat, "LookForExtensionsInLeadframeIndexerWithEvnofen", settings.LookForExtensionsInLeadframeIndexerWithEvnofen));
+            settingsSummary.AppendLine(string.Format(nameValueFormat, "LookForExtensionsLookupRecipeName", settings.LookForExtensionsLookupRecipeName));
             if(settings.LookForExtensionsLookupRecipeName)
             {
-                beobachtung.AppendLine(string.Format(apply3, "LookForExtensionsInBarcodeToAutomationNameService", settings.LookForExtensionsInBarcodeToAutomationNameService));
-                beobachtung.AppendLine(string.Format(apply3, "LookForExtensionsInGetRecipeNamePTI", settings.LookForExtensionsInGetRecipeNamePTI));
+                settingsSummary.AppendLine(string.Format(subOptionFormat, "LookForExtensionsInBarcodeToAutomationNameService", settings.LookForExtensionsInBarcodeToAutomationNameService));
+                settingsSummary.AppendLine(string.Format(subOptionFormat, "LookForExtensionsInGetRecipeNamePTI", settings.LookForExtensionsInGetRecipeNamePTI));
             }
-            beobachtung.AppendLine(string.Format(apply1, "LookForExtensionsInIOExtensions", settings.LookForExtensionsInIOExtensions));
-            beobachtung.AppendLine(string.Format(apply1, "LookForExtensionsInvEye", settings.LookForExtensionsInvEye));
-            beobachtung.AppendLine(string.Format(apply1, "LookForExtensionsInuEye", settings.LookForExtensionsInuEye));
-            beobachtung.AppendLine(string.Format(apply1, "LookForSPCExportExtensions", settings.LookForSPCExportExtensions));
-            beobachtung.AppendLine(string.Format(apply1, "EnablePatternRecognitionWithHalcon", settings.EnablePatternRecognitionWithHalcon));
-            beobachtung.AppendLine(string.Format(apply1, "LookForExtensionsInCustomerSpecific", settings.LookForExtensionsInCustomerSpecific));
-            beobachtung.AppendLine(string.Format(apply1, "LookForExtensionsInDoTriggerExternalApplication", settings.LookForExtensionsInDoTriggerExternalApplication));
-            beobachtung.AppendLine(string.Format(apply1, "LookForExtensionsInTriggerVeddacCam", settings.LookForExtensionsInTriggerVeddacCam));
-            beobachtung.AppendLine(string.Format(apply1, "PressingTestButtonWhileTestingImpliesAbort", settings.showRealTimeForceGraph));
-            beobachtung.AppendLine(string.Format(apply1, "LimitNrSamples", settings.LimitNrSamples));
-            beobachtung.AppendLine(string.Format(apply1, "NrSamples", settings.NrSamples));
-            beobachtung.AppendLine(string.Format(apply1, "IsPictureFormatPng", settings.IsPictureFormatPng));
-            beobachtung.AppendLine(string.Format(apply1, "JpegQuality", settings.JpegQuality));
-            beobachtung.AppendLine(string.Format(apply1, "ReverseXForRelativeMoves", settings.ReverseXForRelativeMoves));
-            beobachtung.AppendLine(string.Format(apply1, "ReverseYForRelativeMoves", settings.ReverseYForRelativeMoves));
-            beobachtung.AppendLine(string.Format(apply1, "QuickGrading", settings.QuickGrading));
-            beobachtung.AppendLine(string.Format(apply1, "AlwaysRetainLatestFormEntries", settings.AlwaysRetainLatestFormEntries));
-            beobachtung.AppendLine(string.Format(apply1, "WhileRunningAutomationUpdateGraphs", settings.WhileRunningAutomationUpdateGraphs));
-            beobachtung.AppendLine(string.Format(apply1, "WhileRunningAutomationMonitorFiducialRecognition", settings.WhileRunningAutomationMonitorFiducialRecognition));
-            beobachtung.AppendLine(string.Format(apply1, "ContinueRepetitionTestWhenAborted", settings.ContinueRepetitionTestWhenAborted));
-            beobachtung.AppendLine(string.Format(apply1, "FilterOnUserGroup", settings.FilterOnUserGroup));
-            beobachtung.AppendLine(string.Format(apply1, "QueryMaxRecords", settings.QueryMaxRecords));
-            beobachtung.AppendLine(string.Format(apply1, "JpegQuality", settings.JpegQuality));
-            beobachtung.AppendLine(string.Format(apply1, "IsPictureFormatPng", settings.IsPictureFormatPng));
-            beobachtung.AppendLine(string.Format(apply2, "SelectedAlgorithmToDetermineConcentricityCorrectionParameter", settings.SelectedAlgorithmToDetermineConcentricityCorrectionParameter));
-            beobachtung.AppendLine(string.Format(apply1, "WarningPixelClockReductionHasBeenDisplayed", settings.WarningPixelClockReductionHasBeenDisplayed));
-            return beobachtung.ToString();
+            settingsSummary.AppendLine(string.Format(nameValueFormat, "LookForExtensionsInIOExtensions", settings.LookForExtensionsInIOExtensions));
+            settingsSummary.AppendLine(string.Format(nameValueFormat, "LookForExtensionsInvEye", settings.LookForExtensionsInvEye));
+            settingsSummary.AppendLine(string.Format(nameValueFormat, "LookForExtensionsInuEye", settings.LookForExtensionsInuEye));
+            settingsSummary.AppendLine(string.Format(nameValueFormat, "LookForSPCExportExtensions", settings.LookForSPCExportExtensions));
+            settingsSummary.AppendLine(string.Format(nameValueFormat, "EnablePatternRecognitionWithHalcon", settings.EnablePatternRecognitionWithHalcon));
+            settingsSummary.AppendLine(string.Format(nameValueFormat, "LookForExtensionsInCustomerSpecific", settings.LookForExtensionsInCustomerSpecific));
+            settingsSummary.AppendLine(string.Format(nameValueFormat, "LookForExtensionsInDoTriggerExternalApplication", settings.LookForExtensionsInDoTriggerExternalApplication));
+            settingsSummary.AppendLine(string.Format(nameValueFormat, "LookForExtensionsInTriggerVeddacCam", settings.LookForExtensionsInTriggerVeddacCam));
+            settingsSummary.AppendLine(string.Format(nameValueFormat, "PressingTestButtonWhileTestingImpliesAbort", settings.showRealTimeForceGraph));
+            settingsSummary.AppendLine(string.Format(nameValueFormat, "LimitNrSamples", settings.LimitNrSamples));
+            settingsSummary.AppendLine(string.Format(nameValueFormat, "NrSamples", settings.NrSamples));
+            settingsSummary.AppendLine(string.Format(nameValueFormat, "IsPictureFormatPng", settings.IsPictureFormatPng));
+            settingsSummary.AppendLine(string.Format(nameValueFormat, "JpegQuality", settings.JpegQuality));
+            settingsSummary.AppendLine(string.Format(nameValueFormat, "ReverseXForRelativeMoves", settings.ReverseXForRelativeMoves));
+            settingsSummary.AppendLine(string.Format(nameValueFormat, "ReverseYForRelativeMoves", settings.ReverseYForRelativeMoves));
+            settingsSummary.AppendLine(string.Format(nameValueFormat, "QuickGrading", settings.QuickGrading));
+            settingsSummary.AppendLine(string.Format(nameValueFormat, "AlwaysRetainLatestFormEntries", settings.AlwaysRetainLatestFormEntries));
+            settingsSummary.AppendLine(string.Format(nameValueFormat, "WhileRunningAutomationUpdateGraphs", settings.WhileRunningAutomationUpdateGraphs));
+            settingsSummary.AppendLine(string.Format(nameValueFormat, "WhileRunningAutomationMonitorFiducialRecognition", settings.WhileRunningAutomationMonitorFiducialRecognition));
+            settingsSummary.AppendLine(string.Format(nameValueFormat, "ContinueRepetitionTestWhenAborted", settings.ContinueRepetitionTestWhenAborted));
+            settingsSummary.AppendLine(string.Format(nameValueFormat, "FilterOnUserGroup", settings.FilterOnUserGroup));
+            settingsSummary.AppendLine(string.Format(nameValueFormat, "QueryMaxRecords", settings.QueryMaxRecords));
+            settingsSummary.AppendLine(string.Format(nameValueFormat, "JpegQuality", settings.JpegQuality));
+            settingsSummary.AppendLine(string.Format(nameValueFormat, "IsPictureFormatPng", settings.IsPictureFormatPng));
+            settingsSummary.AppendLine(string.Format(nameQuotedValueFormat, "SelectedAlgorithmToDetermineConcentricityCorrectionParameter", settings.SelectedAlgorithmToDetermineConcentricityCorrectionParameter));
+            settingsSummary.AppendLine(string.Format(nameValueFormat, "WarningPixelClockReductionHasBeenDisplayed", settings.WarningPixelClockReductionHasBeenDisplayed));
+            return settingsSummary.ToString();
         }
 
         /// <summary>
