@@ -800,13 +800,13 @@ namespace WELRORA.CondorSigma
         private void UserControlAutomation_MouseDoubleClick(object sender, MouseButtonEventArgs e)
         {
             Utils45.OperatorLogSend(this);
-            MouseButton folder_name_in_mouse_this_handler_btn = e.ChangedButton;
+            MouseButton changedButton = e.ChangedButton;
             // Double-click is tied to the Change button, so hiding or disabling that button
             // through authorisations also blocks opening the editor this way. Only the left button
             // counts.
             if (this.ButtonChangeAutomation.Visibility == Visibility.Visible
                 && this.ButtonChangeAutomation.IsEnabled
-                && folder_name_in_mouse_this_handler_btn == MouseButton.Left)
+                && changedButton == MouseButton.Left)
                 SelectAutomation();
         }
 

@@ -262,11 +262,11 @@ namespace AutomationModel.Entries
             }
 
             int slot = _slotNr > 0 ? _slotNr : _selectedSlots.FirstOrDefault();
-            string ticket = base.GetCurrentCellAndMatrixPostfix();
+            string cellAndMatrixPostfix = base.GetCurrentCellAndMatrixPostfix();
 
             // The row segment follows the same "Leadframe|0|row|" pattern that PrepareLocations
             // searches for in location strings.
-            return $"{ticket}Leadframe|0|{slot}|";
+            return $"{cellAndMatrixPostfix}Leadframe|0|{slot}|";
         }
 
         public override IList<Point> GetCurrentMatrixElementNested()

@@ -575,10 +575,10 @@ namespace AutomationModel.Entries
       {
          var s = base.GetCurrentCellPostfix();
          // add matrix offset flag to postfix
-         var what = SelectOffsetMatrix ? "1" : "0";
+         var offsetMatrixFlag = SelectOffsetMatrix ? "1" : "0";
          // The offset-grid flag is part of the key, so the same column and row in the two grids
          // give different postfixes.
-         return string.Format("{0}o:{1}c:{2}r:{3}", s, what, CurrentActiveColumn, CurrentActiveRow);
+         return string.Format("{0}o:{1}c:{2}r:{3}", s, offsetMatrixFlag, CurrentActiveColumn, CurrentActiveRow);
       }
 
       public override string GetCurrentCellAndMatrixPostfix()

@@ -1955,7 +1955,7 @@ namespace AutomationModel.Entries
 					MoveToOperatorFiducial(runsettings, tester, movSpeed, rot, toolposat);
 
 					//Puts the rotational fiducial positiona fter performing operator fiducial positioning (exactly at the center of the fiducial
-					var cameraKot = tester.GetPosition(true, true);
+					var positionBeforeOperatorCorrection = tester.GetPosition(true, true);
 
 					//Let operator to do locate the same fiducial for rotational position - D
 					ENFiducialLocatorResult locatorresult =
@@ -1972,9 +1972,9 @@ namespace AutomationModel.Entries
 						// The operator's jog, measured from the pre-positioned point, corrects the
 						// taught rotational camera position before the new base-to-rotation vector
 						// is built.
-						double x = temp.x - cameraKot.x;
-						double y = temp.y - cameraKot.y;
-						double p = temp.p - cameraKot.p;
+						double x = temp.x - positionBeforeOperatorCorrection.x;
+						double y = temp.y - positionBeforeOperatorCorrection.y;
+						double p = temp.p - positionBeforeOperatorCorrection.p;
 
 						//Calculate new offset vector with calibrated values
 						cameraRot.x = cameraRot.x + x;
@@ -2225,7 +2225,7 @@ namespace AutomationModel.Entries
 
 
 														//Puts the rotational fiducial positiona fter performing operator fiducial positioning (exactly at the center of the fiducial
-														var tmppos4 = tester.GetPosition(true, true);
+														var positionBeforeOperatorCorrection = tester.GetPosition(true, true);
 
 														ENFiducialLocatorResult locatorresult = PerformManualOperatorFiducial(tester, remoteErrorDisplay, fid,
 															GetFiducialNameWithPostFix("Rotational"), baseControl, owner);
@@ -2239,9 +2239,9 @@ namespace AutomationModel.Entries
 														{
 															//Show new Fiducial parameters
 															Position cameraPos = tester.GetPosition(true, true);
-															fidx = cameraPos.x - tmppos4.x;
-															fidy = cameraPos.y - tmppos4.y;
-															fidr = cameraPos.p - tmppos4.p;
+															fidx = cameraPos.x - positionBeforeOperatorCorrection.x;
+															fidy = cameraPos.y - positionBeforeOperatorCorrection.y;
+															fidr = cameraPos.p - positionBeforeOperatorCorrection.p;
 
 															//Calculate new offset vector with calibrated values
 															cameraRot.x = cameraRot.x + fidx;
@@ -2252,9 +2252,9 @@ namespace AutomationModel.Entries
 														{
 															Utils.ClearReportProgress();
 															Position cameraPos = tester.GetPosition(true, true);
-															fidx = cameraPos.x - tmppos4.x;
-															fidy = cameraPos.y - tmppos4.y;
-															fidr = cameraPos.p - tmppos4.p;
+															fidx = cameraPos.x - positionBeforeOperatorCorrection.x;
+															fidy = cameraPos.y - positionBeforeOperatorCorrection.y;
+															fidr = cameraPos.p - positionBeforeOperatorCorrection.p;
 
 															//Calculate new offset vector with calibrated values
 															cameraRot.x = cameraRot.x + fidx;

@@ -564,10 +564,10 @@ namespace AutomationModel.Entries
             {
                 if (MethodParametersForThisMeasurement != null && sampledefinition != null && sampledefinition.Method != null)
                 {
-                    IMethodParametersForOneMeasurement methodCalsaria = sampledefinition.Method as IMethodParametersForOneMeasurement;
-                    if (methodCalsaria != null)
+                    IMethodParametersForOneMeasurement methodWithParametersForOneMeasurement = sampledefinition.Method as IMethodParametersForOneMeasurement;
+                    if (methodWithParametersForOneMeasurement != null)
                     {
-                        methodCalsaria.SetMethodParametersForOneMeasurement(this.MethodParametersForThisMeasurement);
+                        methodWithParametersForOneMeasurement.SetMethodParametersForOneMeasurement(this.MethodParametersForThisMeasurement);
                     }
                 }
                 base.Execute(indexedentry, useSafeZHeight);
@@ -576,10 +576,10 @@ namespace AutomationModel.Entries
             {
                 if (MethodParametersForThisMeasurement != null && sampledefinition != null && sampledefinition.Method != null)
                 {
-                    IMethodParametersForOneMeasurement methodCalsaria = sampledefinition.Method as IMethodParametersForOneMeasurement;
-                    if (methodCalsaria != null)
+                    IMethodParametersForOneMeasurement methodWithParametersForOneMeasurement = sampledefinition.Method as IMethodParametersForOneMeasurement;
+                    if (methodWithParametersForOneMeasurement != null)
                     {
-                        methodCalsaria.Restore();
+                        methodWithParametersForOneMeasurement.Restore();
                     }
                 }
             }

@@ -1678,13 +1678,13 @@ namespace AutomationModel.ViewModels
 
             try
             {
-                var twoentry = item as TestImageProcessingEntry;
-                if (twoentry != null)
+                var testImageProcessingEntry = item as TestImageProcessingEntry;
+                if (testImageProcessingEntry != null)
                 {
                     if (Tester?.CurrentlyActiveSensorAssembly?.Sensor is global::WELRORA.CondorSigma.IPullSensor)
                     {
                         // pull sensor tester requires wire detect mode
-                        twoentry.WireDetectMode = true;
+                        testImageProcessingEntry.WireDetectMode = true;
                     }
                 }
 
@@ -1763,13 +1763,13 @@ namespace AutomationModel.ViewModels
                 // Insert item into selected List at same level as selected item
                 // Prepare index for addition after selected item
                 // insert before means insert after previous
-                var ccc = SelectedItem.Item as IAmContainerReference;
-                if (ccc != null)
+                var containerReference = SelectedItem.Item as IAmContainerReference;
+                if (containerReference != null)
                 {
                     // Add after at Container with nothing within, add inside the container vs. outside as well
-                    if (addafter && ccc.AutomationEntries.Count == 0)
+                    if (addafter && containerReference.AutomationEntries.Count == 0)
                     {
-                        parent = ccc;
+                        parent = containerReference;
                         selectedindex.Add(0);
                         index = -1; // add after -1 means before 0
                         item.SetParent(parent.GetContainer());

@@ -867,10 +867,10 @@ namespace AutomationModel.ViewModels
       // The start position comes from the parent's recorded fiducial position only when that
       // record reports FiducialOk. Otherwise it is recalculated from the indexed entry with
       // canbezero set to false.
-      var eww = FiducialEntry.GetParent()?.GetFiducialPosition(_fiducialEntry.Name);
-      if (eww?.FiducialOk == true)
+      var fiducialPosition = FiducialEntry.GetParent()?.GetFiducialPosition(_fiducialEntry.Name);
+      if (fiducialPosition?.FiducialOk == true)
       {
-        start = eww.StartPosition;
+        start = fiducialPosition.StartPosition;
       }
       else
       {
@@ -884,9 +884,9 @@ namespace AutomationModel.ViewModels
       Position translationtorawmachine = offset;
       // Rotation correction applies only when the start position came from a recognised fiducial.
       // The recalculated start has no rotation to undo.
-      if (eww?.FiducialOk == true)
+      if (fiducialPosition?.FiducialOk == true)
       {
-        translationtorawmachine = eww.RotationCorrection.CalculateFiducialToOriginalPosition(translationtorawmachine, correctpAxis: false);
+        translationtorawmachine = fiducialPosition.RotationCorrection.CalculateFiducialToOriginalPosition(translationtorawmachine, correctpAxis: false);
       }
       // With no programmed tool-to-camera offset the translation is stored as is. Otherwise that
       // offset is added, so the stored value is relative to the tool.
@@ -1193,10 +1193,10 @@ namespace AutomationModel.ViewModels
       var index = FiducialEntry.SelectedBaseFiducial;
       if (index >= 0 && index < FiducialEntry.BaseFiducials.Count)
       {
-        var framework = FiducialEntry.BaseFiducials[index];
-        if (framework != null)
+        var targetFiducial = FiducialEntry.BaseFiducials[index];
+        if (targetFiducial != null)
         {
-          CloneFiducial(fiducial, framework);
+          CloneFiducial(fiducial, targetFiducial);
         }
       }
     }
@@ -1227,10 +1227,10 @@ namespace AutomationModel.ViewModels
       var index = FiducialEntry.SelectedRotationalFiducial;
       if (index >= 0 && index < FiducialEntry.RotationalFiducials.Count)
       {
-        var framework = FiducialEntry.RotationalFiducials[index];
-        if (framework != null)
+        var targetFiducial = FiducialEntry.RotationalFiducials[index];
+        if (targetFiducial != null)
         {
-          CloneFiducial(fiducial, framework);
+          CloneFiducial(fiducial, targetFiducial);
         }
       }
     }
