@@ -795,10 +795,10 @@ namespace WELRORA.CondorSigma
                     Tester.TestAlreadyRunning();
                     IObjectFactory objectFactory = objFac;
                     Tester.Inject(ref objectFactory);   // In Heavy testing there were multiple instances of objectFactory, because of this timeout error after 2 weeks heavy testing (uutp always worked)
-                    IMachineParameters tmp = MachineParameters;
+                    IMachineParameters machineParameters = MachineParameters;
                     // The parameters are passed through a local because ref arguments need a
                     // variable, not a property.
-                    Tester.Inject(ref tmp);
+                    Tester.Inject(ref machineParameters);
                     Tester.SetAutomationExecutionEngine(this);
                     // The tester is registered for USB plug events only after all its dependencies
                     // are injected.
@@ -896,8 +896,8 @@ namespace WELRORA.CondorSigma
             {
                 IObjectFactory objectFactory = objFac;
                 Tester.Inject(ref objectFactory);   // In Heavy testing there were multiple instances of objectFactory, because of this timeout error after 2 weeks heavy testing (uutp always worked)
-                IMachineParameters tmp = MachineParameters;
-                Tester.Inject(ref tmp);
+                IMachineParameters machineParameters = MachineParameters;
+                Tester.Inject(ref machineParameters);
             }
 
             // The repository is fetched again before the SPC model is updated, so the model

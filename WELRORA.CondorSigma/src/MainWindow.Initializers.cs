@@ -500,12 +500,12 @@ namespace WELRORA.CondorSigma
             var mainTreeView = new TreeView();
 
             {
-                var notebook = new TreeViewItem { Header = "PC" };
-                mainTreeView.Items.Add(notebook);
+                var pcTreeItem = new TreeViewItem { Header = "PC" };
+                mainTreeView.Items.Add(pcTreeItem);
 
                 if (Tester != null && Tester.IsConnected)
                 {
-                    notebook.Items.Add(Tester.GetOverView(this));
+                    pcTreeItem.Items.Add(Tester.GetOverView(this));
                 }
 
                 {
@@ -538,11 +538,11 @@ namespace WELRORA.CondorSigma
                         customExportTreeItem.Items.Add(advancedExports);
                     }
 
-                    notebook.Items.Add(customExportTreeItem);
+                    pcTreeItem.Items.Add(customExportTreeItem);
                 }
 
-                var camerasNotebook = new TreeViewItem { Header = "Cameras" };
-                var tweezersNotebook = new TreeViewItem { Header = "Tweezers" };
+                var camerasTreeItem = new TreeViewItem { Header = "Cameras" };
+                var tweezersTreeItem = new TreeViewItem { Header = "Tweezers" };
 
                 List<IPeripheral> peripheralList = Peripherals;
                 if (peripheralList != null)
@@ -558,17 +558,17 @@ namespace WELRORA.CondorSigma
 
                             if (peripheral is ICameraApi)
                             {
-                                camerasNotebook.Items.Add(uiElement);
+                                camerasTreeItem.Items.Add(uiElement);
                                 // continue prevents a camera or tweezer from also being added
                                 // directly under "PC".
                                 continue;
                             }
                             if (peripheral is ITweezer)
                             {
-                                tweezersNotebook.Items.Add(uiElement);
+                                tweezersTreeItem.Items.Add(uiElement);
                                 continue;
                             }
-                            notebook.Items.Add(uiElement);
+                            pcTreeItem.Items.Add(uiElement);
                         }
                         catch (Exception ex)
                         {
@@ -577,17 +577,17 @@ namespace WELRORA.CondorSigma
                     }
                 }
 
-                if (camerasNotebook.Items.Count > 0)
-                    notebook.Items.Add(camerasNotebook);
+                if (camerasTreeItem.Items.Count > 0)
+                    pcTreeItem.Items.Add(camerasTreeItem);
 
-                if (tweezersNotebook.Items.Count > 0)
-                    notebook.Items.Add(tweezersNotebook);
+                if (tweezersTreeItem.Items.Count > 0)
+                    pcTreeItem.Items.Add(tweezersTreeItem);
 
                 if (_repository != null)
                 {
                     try
                     {
-                        notebook.Items.Add(_repository.GetOverView(this));
+                        pcTreeItem.Items.Add(_repository.GetOverView(this));
                     }
                     catch (System.Data.EntityException ex)
                     {
@@ -603,14 +603,14 @@ namespace WELRORA.CondorSigma
                 {
                     try
                     {
-                        notebook.Items.Add(WireDetect.GetOverView(MachineParameters.HalconDir, this));
+                        pcTreeItem.Items.Add(WireDetect.GetOverView(MachineParameters.HalconDir, this));
                     }
                     catch (Exception ex)
                     {
                         Utils.HandleException(ex, false);
                     }
                 }
-                notebook.IsExpanded = true;
+                pcTreeItem.IsExpanded = true;
             }
             return mainTreeView;
         }

@@ -659,11 +659,11 @@ namespace WELRORA.CondorSigma
 		{
 			try
 			{
-				var machine = Tester.MeasurementUnit;
-				if (machine == null)
+				var measurementUnit = Tester.MeasurementUnit;
+				if (measurementUnit == null)
 					throw new CondorSigmaException("No measurement unit", ApplicationErrors.NoMeasurementUnit);
 
-				var sensors = machine.SensorAssemblies;
+				var sensors = measurementUnit.SensorAssemblies;
 				if (sensors == null)
 					throw new CondorSigmaException("No sensors", ApplicationErrors.NoSensors);
 
@@ -673,10 +673,10 @@ namespace WELRORA.CondorSigma
 					// existing calibrations are never overwritten.
 					if (_repository.GetSensorSetting(sensor) == null)
 					{
-						CalibrationMeasurements init = new CalibrationMeasurements(MachineParameters.CurrentUser, _repository);
-						init.InitCalibrationMeasurements(sensor, CalibrationTypes.Initial, MachineParameters.AvailableMethodTypes);
-						init.SetCalibrationTarget(_tester.AccuracyInBits);
-						_repository.AddSensorSetting(sensor, init);
+						CalibrationMeasurements calibrationMeasurements = new CalibrationMeasurements(MachineParameters.CurrentUser, _repository);
+						calibrationMeasurements.InitCalibrationMeasurements(sensor, CalibrationTypes.Initial, MachineParameters.AvailableMethodTypes);
+						calibrationMeasurements.SetCalibrationTarget(_tester.AccuracyInBits);
+						_repository.AddSensorSetting(sensor, calibrationMeasurements);
 					}
 				}
 			}

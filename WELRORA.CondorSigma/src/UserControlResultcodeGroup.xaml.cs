@@ -67,10 +67,10 @@ namespace WELRORA.CondorSigma
             Utils45.LogFunctionCall(this);
             try
             {
-                var thd = new WindowResultcodeGroup(Window.GetWindow(this), rcgr);
-                thd.ShowInTaskbar = false;
+                var windowResultcodeGroup = new WindowResultcodeGroup(Window.GetWindow(this), rcgr);
+                windowResultcodeGroup.ShowInTaskbar = false;
 
-                thd.ShowDialog();
+                windowResultcodeGroup.ShowDialog();
             }
             catch (Exception ex)
             {

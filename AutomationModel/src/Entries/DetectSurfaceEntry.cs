@@ -119,10 +119,10 @@ namespace AutomationModel.Entries
             // the camera.
             AutomationModel.Services.TesterServices.UnSpread(t, runSettings);
             Parent.ToolPosition(true);
-            ISensorAssembly sig = t.CurrentlyActiveSensorAssembly;
+            ISensorAssembly sensorAssembly = t.CurrentlyActiveSensorAssembly;
             // Without an active sensor assembly or sensor the step does nothing and the height
             // stays null.
-            if (sig != null && sig.Sensor != null)
+            if (sensorAssembly != null && sensorAssembly.Sensor != null)
             {
                 var touchdownParameters = new TouchdownParameters { LandingForce = LandingForce, LandingSpeed = LandingVelocity, MaxDistanceFindSurface = MaxMoveDistance };
 

@@ -803,8 +803,8 @@ namespace AutomationModel.Entries
 
                                             if (sampledef != null && sampledef.PerformPictureRunWhenClosed && sampledef.PictureRunSettings != null && sampledef.PictureRunSettings.PictureBeforeTest)
                                             {
-                                                var attest = test as TestAtPositionEntry;
-                                                if (attest != null)
+                                                var testAtPositionEntry = test as TestAtPositionEntry;
+                                                if (testAtPositionEntry != null)
                                                 {
                                                     // Find position to perform Picture Run Before Test
                                                     var methodparams = sampledef.Method as IMethodParametersForOneMeasurement;
@@ -812,7 +812,7 @@ namespace AutomationModel.Entries
                                                     {
 
                                                         // Check if the Method Parameters for this measurement are set to test (measurementactive)
-                                                        if (!methodparams.ShouldTestBePerformedFromMethodParametersForOneMeasurement(attest.MethodParametersForThisMeasurement))
+                                                        if (!methodparams.ShouldTestBePerformedFromMethodParametersForOneMeasurement(testAtPositionEntry.MethodParametersForThisMeasurement))
                                                         {
                                                             continue;
                                                         }

@@ -1938,9 +1938,9 @@ namespace AutomationModel.Entries
 					Position toolposat = new Position(foundToolPos);
 					toolposat.z = foundToolPos.z - toolToCameraDifferenceZ;
 
-					var baser = GetCurrentBaseOperatorFiducial();
+					var baseOperatorFiducial = GetCurrentBaseOperatorFiducial();
 					//Original base fiducial position
-					var cameraBase = CalculateCameraPositionWithOffset(baser.RelativePositionOffset);
+					var cameraBase = CalculateCameraPositionWithOffset(baseOperatorFiducial.RelativePositionOffset);
 					//Original rotational fiducial position
 					var cameraRot = CalculateCameraPositionWithOffset(rot.RelativePositionOffset);
 
