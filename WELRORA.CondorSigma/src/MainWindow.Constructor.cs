@@ -853,7 +853,7 @@ namespace WELRORA.CondorSigma
         }
 
         /// <summary>
-        /// Edit xyzconnect setting to new location of database
+        /// Edit the SPCDatabaseEntities connection string to the new location of the database
         /// </summary>
         /// <param name="errorMessage"></param>
         private void EditConnectionString(string errorMessage = null)

@@ -32,7 +32,6 @@ using SaveFileDialog = Microsoft.Win32.SaveFileDialog;
 using Directory = System.IO.Directory;
 using File = System.IO.File;
 using Path = System.IO.Path;
-using WpfTask = System.Threading.Tasks.Task;
 
 namespace WELRORA.CondorSigma
 {

@@ -35,7 +35,6 @@ using WELRORA.SPCDatabase.ViewModels;
 using System.Windows.Media.Animation;
 using Microsoft.Win32;
 using WELRORA.WafermapBitmapManipulation;
-using WPFBinding = System.Windows.Data.Binding;
 using WELRORA.SemiE10SystemStateManager;
 using System.Configuration;
 using WELRORA.CondorSigma.Converters;
@@ -334,7 +333,7 @@ namespace WELRORA.CondorSigma
                 if (Tester != null)
                 {
                     // A running recipe is aborted.
-                    Tester.Abort (false); // No critical parameters are changed. The system can continue see #94.
+                    Tester.Abort (false); // No critical parameters are changed. The system can continue.
                 }
             }
             catch (Exception ex)
