@@ -16,7 +16,7 @@ namespace AutomationModel.Entries
     {
         public CameraSettingsEntry()
         {
-            CommandType = 20;
+            CommandType = (byte)ENAutomationCommandTypes.CameraSettings;
         }
 
         /// <summary>

@@ -10,7 +10,7 @@ namespace AutomationModel.Entries
     {
         public ClearLowerLimitEntry()
         {
-            CommandType = 5;
+            CommandType = (byte)ENAutomationCommandTypes.ClearLowerLimit;
         }
 
         [System.Xml.Serialization.XmlIgnore]

@@ -33,7 +33,7 @@ namespace AutomationModel.Entries
             : base()
         {
             // Command type identifier for this entry; the value is read outside this class.
-            CommandType = 31;
+            CommandType = (byte)ENAutomationCommandTypes.LoadLeadframe;
         }
 
         /// <inheritdoc />

@@ -15,7 +15,7 @@ namespace AutomationModel.Entries
     {
         public LeadframeUnloadEntry()
         {
-            CommandType = 34;
+            CommandType = (byte)ENAutomationCommandTypes.UnloadLeadframe;
         }
 
         /// <inheritdoc />

@@ -21,7 +21,7 @@ namespace AutomationModel.Entries
             : base()
         {
             // Command type identifier for this entry; the value is read outside this class.
-            CommandType = 4;
+            CommandType = (byte)ENAutomationCommandTypes.LowerLimit;
         }
 
         /// <inheritdoc />

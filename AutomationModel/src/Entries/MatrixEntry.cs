@@ -29,7 +29,7 @@ namespace AutomationModel.Entries
 	{
 		public MatrixEntry()
 		{
-			CommandType = 28;
+			CommandType = (byte)ENAutomationCommandTypes.DefineMatrix;
 		}      
 
 		[XmlIgnore]

@@ -13,7 +13,7 @@ namespace AutomationModel.Entries
 	{
 		public PatternEntry()
 		{
-			CommandType = 9;
+			CommandType = (byte)ENAutomationCommandTypes.Pattern;
 		}
 
 		/// <summary>

@@ -13,7 +13,7 @@ namespace AutomationModel.Entries
 	{
 		public RepeatPatternEntry()
 		{
-			CommandType = 27;
+			CommandType = (byte)ENAutomationCommandTypes.RepeatPattern;
 		}
 		private int _NrRepeats;
 		private bool _RepeatDuringVerify;

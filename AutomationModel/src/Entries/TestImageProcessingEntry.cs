@@ -593,7 +593,7 @@ namespace AutomationModel.Entries
 
         public TestImageProcessingEntry()
         {
-            CommandType = 24;
+            CommandType = (byte)ENAutomationCommandTypes.TestImageProcessing;
         }
 
         public TestImageProcessingEntry(bool uselatestsettings) : this()
@@ -608,7 +608,7 @@ namespace AutomationModel.Entries
         {
             // The copy sets MovePosition from the original's StartPoint and never sets StartPoint
             // directly.
-            CommandType = 24; // fixed to this value
+            CommandType = (byte)ENAutomationCommandTypes.TestImageProcessing; // fixed to this value
             IsRelativeMove = original.IsRelativeMove;
             MovePosition = original.StartPoint; // currently types the same
             EndPoint = original.EndPoint;
