@@ -18,11 +18,11 @@ namespace AutomationModel
             }
             switch (nr)
             {
-                case 0: return Resources.All;
-                case -1: return Resources.Random;
-                case -2: return Resources.Select_during_run;
-                case -3: return Resources.Random_in_parent;
-                case -4: return Resources.SetRemotely;
+                case Entries.MatrixSelectionMode.ExecuteAll: return Resources.All;
+                case Entries.MatrixSelectionMode.Random: return Resources.Random;
+                case Entries.MatrixSelectionMode.SelectDuringRun: return Resources.Select_during_run;
+                case Entries.MatrixSelectionMode.RandomInParent: return Resources.Random_in_parent;
+                case Entries.MatrixSelectionMode.SetRemotely: return Resources.SetRemotely;
                 default: return nr.ToString(culture ?? CultureInfo.InvariantCulture);
             }
         }

@@ -164,7 +164,7 @@ namespace AutomationModel.Entries
         {
             get
             {
-                return this.Row == 0 && this.Column == 0;
+                return this.Row == MatrixSelectionMode.ExecuteAll && this.Column == MatrixSelectionMode.ExecuteAll;
             }
         }
 
@@ -173,7 +173,7 @@ namespace AutomationModel.Entries
         {
             get
             {
-                return this.Row == -1 || this.Column == -1;
+                return this.Row == MatrixSelectionMode.Random || this.Column == MatrixSelectionMode.Random;
             }
         }
 
@@ -182,7 +182,7 @@ namespace AutomationModel.Entries
         {
             get
             {
-                return this.Row == -2 || this.Column == -2;
+                return this.Row == MatrixSelectionMode.SelectDuringRun || this.Column == MatrixSelectionMode.SelectDuringRun;
             }
         }
 
@@ -191,7 +191,7 @@ namespace AutomationModel.Entries
         {
             get
             {
-                return this.Row == -3 || this.Column == -3;
+                return this.Row == MatrixSelectionMode.RandomInParent || this.Column == MatrixSelectionMode.RandomInParent;
             }
         }
 
@@ -200,7 +200,7 @@ namespace AutomationModel.Entries
         {
             get
             {
-                return this.Row == -4 || this.Column == -4;
+                return this.Row == MatrixSelectionMode.SetRemotely || this.Column == MatrixSelectionMode.SetRemotely;
             }
         }
 
@@ -538,27 +538,27 @@ namespace AutomationModel.Entries
         /// <param name="setValue"></param>
         private void SyncRowColumnsPropertiesWhenRemoteIsSelected(int setValue)
         {
-            if (setValue == -4)
+            if (setValue == MatrixSelectionMode.SetRemotely)
             {
-                if (this._row != -4)
+                if (this._row != MatrixSelectionMode.SetRemotely)
                 {
-                    this._row = -4;
+                    this._row = MatrixSelectionMode.SetRemotely;
                     OnPropertyChanged("Row");
                 }
-                if (this._column != -4)
+                if (this._column != MatrixSelectionMode.SetRemotely)
                 {
-                    this._column = -4;
+                    this._column = MatrixSelectionMode.SetRemotely;
                     OnPropertyChanged("Column");
                 }
             }
             else
             {
-                if (this._row == -4)
+                if (this._row == MatrixSelectionMode.SetRemotely)
                 {
                     this._row = setValue;
                     OnPropertyChanged("Row");
                 }
-                if (this._column == -4)
+                if (this._column == MatrixSelectionMode.SetRemotely)
                 {
                     this._column = setValue;
                     OnPropertyChanged("Column");
@@ -674,17 +674,17 @@ namespace AutomationModel.Entries
                 // Their locations come from the randomisation above.
                 if (!this.RandomInParent || this.SelectDuringRun)
                 {
-                    if (this.Row == -1 && this.Column == -1)
+                    if (this.Row == MatrixSelectionMode.Random && this.Column == MatrixSelectionMode.Random)
                     {
                         cells.Add(new MatrixLocation(storage.ShuffleColStorage(), storage.ShuffleRowStorage()));
                     }
                     else 
                     {
-                        if (this.Row == -1)
+                        if (this.Row == MatrixSelectionMode.Random)
                         {
                             row = storage.ShuffleRowStorage() + 1;
                         }
-                        else if (this.Column == -1)
+                        else if (this.Column == MatrixSelectionMode.Random)
                         {
                             col = storage.ShuffleColStorage() + 1;
                         }
@@ -769,7 +769,7 @@ namespace AutomationModel.Entries
             }
 
             // The top of the chain must itself be Random on row or column.
-            if (result[0].Row != -1 && result[0].Column != -1)
+            if (result[0].Row != MatrixSelectionMode.Random && result[0].Column != MatrixSelectionMode.Random)
             {
                 throw new RunAutomationException("Use Matrix entries with 'Random in parent' should have a parent with 'Random' or 'Random in parent'.", AutomationApplicationErrors.NoValidMatrixRowOrColumn);
             }

@@ -427,16 +427,16 @@ namespace AutomationModel.Views
                 var newCol = directSelectableSubMatrix.Column;
                 // A row or column of -1 is drawn at random from the 1-based range of this grid. An
                 // empty range falls back to 1.
-                if (newRow == -1)
+                if (newRow == MatrixSelectionMode.Random)
                     newRow = matrixStorage.RandomizedRows.Count == 0 ? 1 : matrixStorage.ShuffleRowStorage();
-                if (newCol == -1)
+                if (newCol == MatrixSelectionMode.Random)
                     newCol = matrixStorage.RandomizedCols.Count == 0 ? 1: matrixStorage.ShuffleColStorage();
                 // Sets the active cell up the tree before the element's Locations are read, so
                 // they belong to this canvas's cell.
                 SetMatrixPosition();
                 // -3, or an explicit Locations list, means the cells come from that list instead
                 // of from the row and column numbers.
-                if (newRow == -3 || newCol == -3 || directSelectableSubMatrix.Locations != null)
+                if (newRow == MatrixSelectionMode.RandomInParent || newCol == MatrixSelectionMode.RandomInParent || directSelectableSubMatrix.Locations != null)
                 {
                     if (directSelectableSubMatrix.Locations != null)
                     {
