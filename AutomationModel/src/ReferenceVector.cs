@@ -123,7 +123,7 @@ namespace AutomationModel
             {
                 // Converts the correction angle to degrees before subtracting it from the p axis.
                 // For example, π/2 becomes 90.
-                double dAngle = (double)(CalculateCorrectionAngle(ProgrammedVector, ReferencedVector) / (Math.PI / 180));
+                double dAngle = CalculateCorrectionAngle(ProgrammedVector, ReferencedVector) / (Math.PI / 180);
                 double calcAngle = pos.p - dAngle;
 
                 // Only values of 360 or more are wrapped, so negative angles are left as they are.
@@ -159,7 +159,7 @@ namespace AutomationModel
             if (correctpAxis == true)
             {
                 // The vectors are swapped, so the reverse angle is used to undo the p correction.
-                double dAngle = (double)(CalculateCorrectionAngle(ReferencedVector, ProgrammedVector) / (Math.PI / 180));
+                double dAngle = CalculateCorrectionAngle(ReferencedVector, ProgrammedVector) / (Math.PI / 180);
                 double calcAngle = pos.p - dAngle;
 
                 newpos.p = calcAngle < 360 ? calcAngle : calcAngle % 360;

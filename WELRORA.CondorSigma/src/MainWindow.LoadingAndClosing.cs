@@ -75,8 +75,8 @@ namespace WELRORA.CondorSigma
 							{
 								// Joysticks are enabled only when the user's speed level is Slow
 								// or above; lower levels leave them disabled.
-								Tester.EnableJoysticks((int)e.User.JoystickSpeedLevel >=
-									(int)OperatorJoystickSpeedRequestLevel.Slow, false);
+								Tester.EnableJoysticks(e.User.JoystickSpeedLevel >=
+									OperatorJoystickSpeedRequestLevel.Slow, false);
 							}
 							catch (JoystickCannotBeEnabledWhenOnlineRemoteException joyStickEx)
 							{

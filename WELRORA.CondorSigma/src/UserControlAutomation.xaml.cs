@@ -204,7 +204,7 @@ namespace WELRORA.CondorSigma
                     // still applies to it.
                     List<WELRORA.SPCDatabase.MACR_Automations> automations = null;
                     // IF ADMIN THEN SHOW ALL AUTOMATIONS
-                    if (user == null || (int)user.OperatorLevel < 3)
+                    if (user == null || user.OperatorLevel < User.OperatorLevels.Engineer)
                     {
                         if (machineParameters.FilterOnTester)
                         {

@@ -83,7 +83,7 @@ namespace WELRORA.CondorSigma
 				{
 					if (n0_9_keys[i] == e.Key || d0_9_keys[i] == e.Key)
 					{
-						sliderPercentage.Value = (double)(i * 10);
+						sliderPercentage.Value = i * 10;
 						// The byte cast truncates; slider values stay within 0..100, so the byte
 						// never overflows.
 						machineParameters.ResultcodePercentage = (byte)sliderPercentage.Value;
