@@ -38,8 +38,7 @@ namespace WELRORA.CondorSigma
             CultureInfo uiCulture = e.NewUICulture;
             if (uiCulture != null)
             {
-                var ti = uiCulture.TextInfo; //for debugging
-                FlowDirection = ti.IsRightToLeft
+                FlowDirection = uiCulture.TextInfo.IsRightToLeft
                                     ? FlowDirection.RightToLeft
                                     : FlowDirection.LeftToRight;
                 IsTopToBottomLanguage = CultureInfoHelper.IsTopToBottomLanguage(uiCulture);

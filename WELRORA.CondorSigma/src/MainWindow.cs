@@ -55,8 +55,7 @@ namespace WELRORA.CondorSigma
             Utils45.LogFunctionCall(this, "InitializeMEF");
 
             var stopWatch = new Stopwatch();
-            var xtMachineParameters = this.MachineParameters;
-            var config = xtMachineParameters.Config;
+            var config = this.MachineParameters.Config;
 
             Trace.WriteLine($"{nameof(RunningFromDevelopmentEnvironment)} = {RunningFromDevelopmentEnvironment}");
             List<MEFAssemblyNameAndPath> assembliesFixed;

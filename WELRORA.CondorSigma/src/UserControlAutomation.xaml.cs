@@ -692,7 +692,6 @@ namespace WELRORA.CondorSigma
 
             try
             {
-                Window winParent = Window.GetWindow(this);
                 WindowAutomationEditor wnd = new WindowAutomationEditor(Tester, selectedAutomation, remoteHost, mainWindowInstance, this.UserRightsEvaluator);
                 wnd.Owner = Window.GetWindow(this);
 

@@ -489,7 +489,7 @@ namespace WELRORA.CondorSigma
                             this.CreateSensorSetting(curassm);
                         }
 
-                        var curassmfromsetting = repository.GetSensorAssemblyFromSensorSetting(sensor_setting);
+                        repository.GetSensorAssemblyFromSensorSetting(sensor_setting);
                         calibration_measurements = repository.GetCalibrationMeasurementsFromSensorSetting(sensor_setting) as CalibrationMeasurements;
                         calibration_measurements.VerifyTarget(this.Tester.AccuracyInBits);
                         if(curSensor != null)

@@ -331,7 +331,6 @@ namespace AutomationModel.Entries
                 // The deserialized RunStorage replaces the one the constructor wired in, so run
                 // settings and the automation share one storage object again.
                 returnAutomation.ActiveRunSettings.RunAutomationStorage = returnAutomation.RunAutomationStorage;
-                string? dummy = returnAutomation.AutomationName;
                 return returnAutomation;
             }
         }

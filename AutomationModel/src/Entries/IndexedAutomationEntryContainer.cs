@@ -401,7 +401,6 @@ namespace AutomationModel.Entries
                                    {
                                        while (i < ContainerItems.Count)
                                        {                                    
-                                           var dispose = ContainerItems[i];
                                            ContainerItems[i].Dispose();
                                            ContainerItems.RemoveAt(i);
                                        }

@@ -353,8 +353,7 @@ namespace AutomationModel.Entries
 
         public override string ToString()
         {
-            string result = $"Move entry, {Parameters()}";
-            return result;
+            return $"Move entry, {Parameters()}";
         }
     }
 }

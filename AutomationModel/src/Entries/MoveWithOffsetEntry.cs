@@ -68,8 +68,7 @@ namespace AutomationModel.Entries
 
         public override string ToString()
         {
-            string result = $"Move with offset entry, {Parameters()}";
-            return result;
+            return $"Move with offset entry, {Parameters()}";
         }
     }
 }

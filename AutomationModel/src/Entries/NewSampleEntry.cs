@@ -55,8 +55,7 @@ namespace AutomationModel.Entries
         {
             // When no definition is chosen, the name is shown empty; otherwise DefinitionNr
             // indexes into GetChoices().
-            string result = $"{"New sample entry"}, {"Definition name"}: {(DefinitionNr == null ? null : GetChoices()[DefinitionNr.Value])}";
-            return result;
+            return $"{"New sample entry"}, {"Definition name"}: {(DefinitionNr == null ? null : GetChoices()[DefinitionNr.Value])}";
         }
     }
 }

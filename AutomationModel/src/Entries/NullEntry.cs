@@ -56,8 +56,7 @@ namespace AutomationModel.Entries
 
         public override string ToString()
         {
-            string result = "Null sensor entry";
-            return result;
+            return "Null sensor entry";
         }
     }
 }

@@ -107,8 +107,7 @@ namespace AutomationModel.Entries
 
         public override string ToString()
         {
-            string result = string.Format("Set offset entry, {0}", Offset);
-            return result;
+            return string.Format("Set offset entry, {0}", Offset);
         }
     }
 }

@@ -67,8 +67,7 @@ namespace AutomationModel.Entries
 
         public override string ToString()
         {
-            string result = "Open tweezer entry";
-            return result;
+            return "Open tweezer entry";
         }
     }
 }

@@ -109,8 +109,7 @@ namespace AutomationModel.Entries
 
         public override string ToString()
         {
-            string result = $"Output entry, channel {OutputChannel}, value {OutputValue}";
-            return result;
+            return $"Output entry, channel {OutputChannel}, value {OutputValue}";
         }
     }
 }

@@ -55,8 +55,7 @@ namespace AutomationModel.Entries
         
         public override string ToString()
         {
-            string result = "Reset method entry";
-            return result;
+            return "Reset method entry";
         }
     }
 

@@ -90,8 +90,7 @@ namespace AutomationModel.Entries
             // The angle is formatted in the user's preferred angle unit and culture only for
             // display; the stored value stays in degrees.
             var degrees = formatter.Convert(PositionInDegrees, typeof(string), null, UnitAnglePreset.Culture);
-            string result = $"Rotation table entry, {degrees} {UnitAnglePreset.UnitInBrackets}";
-            return result;
+            return $"Rotation table entry, {degrees} {UnitAnglePreset.UnitInBrackets}";
         }
     }
 }

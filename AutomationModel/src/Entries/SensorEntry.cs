@@ -285,8 +285,7 @@ namespace AutomationModel.Entries
         public override string ToString()
         {
             FormatterForceToUserPreference formatter = new FormatterForceToUserPreference();
-            string result = $"Sensor entry, Type: {SensorTypeToHumanReadableString(SensorType)}, Force range: {formatter.Convert(ForceRange, typeof(string), null, UnitForcePreset.Culture)} [{UnitForcePreset.Unit}], {"PreferredSensorSerialNumber"}: '{PreferredSensorSerialNumber}'";
-            return result;
+            return $"Sensor entry, Type: {SensorTypeToHumanReadableString(SensorType)}, Force range: {formatter.Convert(ForceRange, typeof(string), null, UnitForcePreset.Culture)} [{UnitForcePreset.Unit}], {"PreferredSensorSerialNumber"}: '{PreferredSensorSerialNumber}'";
         }
 
         public static string SensorTypeToHumanReadableString(Type sensorType)

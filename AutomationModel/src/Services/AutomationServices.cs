@@ -138,7 +138,7 @@ namespace AutomationModel.Services
 
             // The list is fetched but not used yet; the method only needs a tester that has
             // maintenance tasks.
-            var maintenanceList = maintainableTester.GetMaintenanceTasks();
+            maintainableTester.GetMaintenanceTasks();
         }
 
         private static void ExecuteAutomation(IndexedAutomationEntryContainer automation, ITester tester, RunSettings runsettings)

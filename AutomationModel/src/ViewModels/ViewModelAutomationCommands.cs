@@ -163,7 +163,7 @@ namespace AutomationModel.ViewModels
 
         public void SetEditorSelection(AutomationEntry automationentry)
         {
-            var dummy = SetAndGetEditorSelection(automationentry);
+            SetAndGetEditorSelection(automationentry);
         }
 
         public void UpdateIndexedAutomation(AutomationEntry entry)
@@ -332,7 +332,6 @@ namespace AutomationModel.ViewModels
             int oldindex = selectedindexedentry.GetIndex().Last();
             int newindex = oldindex + (direction == IndexedAutomationEntryMoveDirection.Up ? -1 : 1);
             var otherindexentry = _editor.SelectedItem.Parent.ContainerItems[newindex];
-            var otheritem = otherindexentry.Item;
 
             AutomationEntryContainer parent = selectedindexedentry.Item.GetParent();
             AutomationEntry selecteditem = selectedindexedentry.Item;
