@@ -122,8 +122,8 @@ public class StripmapToAutomationMapping
 				// 5%3=2, so the second slot. A remainder of 0 maps to the last slot.
 				var adjustedRepeatNr = (int)Math.Ceiling((decimal)repeatNr / nrSlotNrRepeats);
 				var repeatNrRemainder = repeatNr % nrSlotNrRepeats;
-				var postfixTrue = (repeatNrRemainder == 0) ? nrSlotNrRepeats : repeatNrRemainder;
-				var arraySlotNr = postfixTrue - 1;
+				var oneBasedSlotIndex = (repeatNrRemainder == 0) ? nrSlotNrRepeats : repeatNrRemainder;
+				var arraySlotNr = oneBasedSlotIndex - 1;
 				var slotNumberNr = _slotNumbers[arraySlotNr];
 				var bincode = _bincodePriorities[adjustedRepeatNr - 1];
 
@@ -138,8 +138,8 @@ public class StripmapToAutomationMapping
 				// bin code.
 				var adjustedRepeatNr = (int)Math.Ceiling((decimal)repeatNr / nrPriorityRepeats);
 				var repeatNrRemainder = repeatNr % nrPriorityRepeats;
-				var postfixTrue = (repeatNrRemainder == 0) ? nrPriorityRepeats : repeatNrRemainder;
-				var arrayBincode = postfixTrue - 1;
+				var oneBasedBincodeIndex = (repeatNrRemainder == 0) ? nrPriorityRepeats : repeatNrRemainder;
+				var arrayBincode = oneBasedBincodeIndex - 1;
 				var slotNumberNr = _slotNumbers[adjustedRepeatNr - 1];
 				var bincode = _bincodePriorities[arrayBincode];
 
@@ -311,13 +311,13 @@ public class StripmapToAutomationMapping
 	/// </summary>
 	public void CountBins(string location)
 	{
-		IStripmapData tmpXYZMap;
-		if (_slotNumbersWithStripmapData.TryGetValue(_currentSlotnr, out tmpXYZMap))
+		IStripmapData currentStripmapData;
+		if (_slotNumbersWithStripmapData.TryGetValue(_currentSlotnr, out currentStripmapData))
 		{
-			var stripmapLocation = MatrixLocationToStripmapXY(location, tmpXYZMap.StripmapSizeX, tmpXYZMap.StripmapSizeY);
+			var stripmapLocation = MatrixLocationToStripmapXY(location, currentStripmapData.StripmapSizeX, currentStripmapData.StripmapSizeY);
 			if (stripmapLocation != null)
 			{
-				var bincodeData = tmpXYZMap.BincodeMatrix[stripmapLocation.Item1, stripmapLocation.Item2];
+				var bincodeData = currentStripmapData.BincodeMatrix[stripmapLocation.Item1, stripmapLocation.Item2];
 				if (bincodeData.IsTested == false)
 				{
 					bincodeData.IsTested = true;

@@ -164,7 +164,7 @@ namespace WELRORA.CondorSigma
             try
             {
                 Trace.WriteLine($"MEF results ({GetType().Name})");
-                Trace.WriteLine(MEFREsults2String());
+                Trace.WriteLine(MEFResults2String());
             }
             catch (Exception e)
             {
@@ -179,7 +179,7 @@ namespace WELRORA.CondorSigma
         /// Builds the text block traced after composition: one line per import, showing its name,
         /// its count and the types that were found.
         /// </summary>
-        private string MEFREsults2String()
+        private string MEFResults2String()
         {
             var sb = new StringBuilder();
             // Name left-aligned in 33 characters, count right-aligned in 2. With 3 peripherals the
@@ -232,18 +232,18 @@ namespace WELRORA.CondorSigma
 
             try
             {
-                var sb2 = new StringBuilder();
+                var wireDetectLine = new StringBuilder();
 
-                sb2.AppendFormat(templateString, "WireDetect", WireDetect == null ? 0 : 1, WireDetect == null ? "null" : WireDetect.GetType().Name);
+                wireDetectLine.AppendFormat(templateString, "WireDetect", WireDetect == null ? 0 : 1, WireDetect == null ? "null" : WireDetect.GetType().Name);
                 // This report step also clears WireDetect when it is not usable, so from here on
                 // the rest of the window treats it as absent.
                 if (WireDetect != null && !WireDetect.CheckIfAvailable())
                 {
                     WireDetect = null;
-                    sb2.Append(" (but no valid license available, or versioning error)");
+                    wireDetectLine.Append(" (but no valid license available, or versioning error)");
                 }
 
-                sb.AppendLine(sb2.ToString());
+                sb.AppendLine(wireDetectLine.ToString());
             }
             catch (Exception e)
             {

@@ -43,7 +43,7 @@ namespace WELRORA.CondorSigma
 
 		internal UIElement GetRealTimeGraph(int height, bool big)
 		{
-			UIElement result = GetRealTimeGraph1(height, big);
+			UIElement result = GetRealTimeGraphWithFrame(height, big);
 
 			graphtimer.Interval = TimeSpan.FromMilliseconds(250);
 			graphtimer.Tick += graphtimer_Tick;
@@ -52,7 +52,7 @@ namespace WELRORA.CondorSigma
 			return result;
 		}
 
-		private UIElement GetRealTimeGraph1(int height, bool big)
+		private UIElement GetRealTimeGraphWithFrame(int height, bool big)
 		{
 			// The grey bar covers the left end of the graph where the two reserved min/max points
 			// are drawn: with 500 px over 240 samples it is 1 + 2 * 3 = 7 px wide.
@@ -66,7 +66,7 @@ namespace WELRORA.CondorSigma
 			};
 
 			Grid result = new Grid() { Width = graphWidth, Height = height, Background = Brushes.White };
-			result.Children.Add(GetRealTimeGraph2(height));
+			result.Children.Add(GetSparkLine(height));
 
 			if (useTrickToPreventAutoScalingByPresettingMinMax)
 			{
@@ -76,7 +76,7 @@ namespace WELRORA.CondorSigma
 			return result;
 		}
 
-		private UIElement GetRealTimeGraph2(int height)
+		private UIElement GetSparkLine(int height)
 		{
 			realtimeGraph = new SparkLine()
 			{
