@@ -53,11 +53,11 @@ namespace AutomationModel.Services
                 {
                     return;
                 }
+                // Exposure is applied before the stage moves, so the preview opens with the
+                // entry's stored settings and not whatever the camera last used.
+                TesterServices.AppliedCameraExposure(cam, entry.CameraExposure, "Applying current exposure settings from camera setting to camera with serial number: " + cam?.SerialNumber);
                 if (tester.CurrentStagePosition != entry.CameraPosition)
                 {
-                    // Exposure is applied before the stage moves, so the preview opens with the
-                    // entry's stored settings and not whatever the camera last used.
-                    TesterServices.AppliedCameraExposure(cam, entry.CameraExposure, "Applying current exposure settings from camera setting to camera with serial number: " + cam?.SerialNumber);
                     tester.ToStagePosition(entry.CameraPosition);
                 }
                     // The dialog is built and shown on the UI thread. This action itself runs on a
