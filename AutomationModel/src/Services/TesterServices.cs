@@ -590,7 +590,7 @@ namespace AutomationModel.Services
         internal static void GotoPositionWithoutPAxisMovement(ITester tester, RunSettings runsettings, EasyAutomation easyAutomation, IToolToCameraProvider tooltocameraprovider, Position position, Velocity velocity, bool useSafeHeight, bool spread = false, bool home = false)
         {
             // GotoPosition is called with moveP false, so the p axis keeps its value while moving.
-            GotoPosition(tester, runsettings,easyAutomation,tooltocameraprovider, position, velocity, useSafeHeight, spread = false, home = false,false);
+            GotoPosition(tester, runsettings,easyAutomation,tooltocameraprovider, position, velocity, useSafeHeight, spread, home, false);
         }
         
         internal static void SafeGotoPosition(ITester tester, RunSettings runSettings, Position position, Velocity movespeed)
