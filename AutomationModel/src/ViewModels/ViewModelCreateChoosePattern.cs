@@ -127,7 +127,7 @@ namespace AutomationModel.ViewModels
                 }
 
                 // ask for validation
-                var vme = new ViewModelEditElement(SelectedPattern.Name, patternOrRepeatPattern, null);
+                var vme = new ViewModelEditElement(SelectedPattern.Name, patternOrRepeatPattern, _parent.GetUnavailableNames());
                 var v = new Views.ViewWindowEditElement(vme);
                 v.ShowDialog();
                 if (v.DialogResult == true)
