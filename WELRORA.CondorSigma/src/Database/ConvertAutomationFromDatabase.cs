@@ -103,16 +103,15 @@ namespace WELRORA.CondorSigma.Database
             }
             catch (Exception ex)
             {
-                // Exceptions during the entry walk are reported and swallowed, so the finally
-                // block still stores whatever was converted.
+                // An exception during the entry walk is reported and counted as a conversion
+                // error, so the finally block throws instead of storing a partial automation.
                 Utils.HandleException(ex, false);
+                converter.FinishedAutomationConversion().Add(ex.Message);
             }
             finally
             {
-                // Even a partial conversion is assigned to the row; if conversion errors exist the
-                // exception below leaves it unsaved, while an unrelated later save would persist
-                // it.
-                automation.MACR_Automation = converter.GetAutomation();
+                // Only a conversion without errors is assigned to the row and saved; otherwise the
+                // row keeps no program and can be converted again.
                 List<string> errors = converter.FinishedAutomationConversion();
                 if (errors != null && errors.Count > 0)
                 {
@@ -121,6 +120,7 @@ namespace WELRORA.CondorSigma.Database
                     // Thrown from finally, this replaces any exception still propagating.
                     throw new AutomationConversionException(intent, errors);
                 }
+                automation.MACR_Automation = converter.GetAutomation();
                 repository.SavePendingChanges();
             }
         }
