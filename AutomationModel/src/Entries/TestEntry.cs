@@ -176,13 +176,13 @@ namespace AutomationModel.Entries
                     }
 
                     bool performedCopyResultImage = false;
-                    // sensorByVolume is never given a value here, so the sensor switch below is
-                    // not reached.
+                    // An AOI method that needs another sensor than the active one switches to it
+                    // below and returns to the start position.
                     int? sensorByVolume = null;
                     if (method is IMethodAOI methodAOI)
                     {
                         methodAOI.SetCancelationTokenAndEvaluator(runSettings.CancellationToken, runSettings.Evaluator);
-                        TesterServices.GetSensorPosition(tester, method, runSettings, currentSampleDefinition.ForceRange, true);
+                        sensorByVolume = TesterServices.GetSensorPosition(tester, method, runSettings, currentSampleDefinition.ForceRange, true);
                         if (sensorByVolume != null && sensorByVolume != measurementUnit.PositionIndexActiveSensor)
                         {
                             var startPosition = tester.GetPosition();
