@@ -185,7 +185,6 @@ namespace AutomationModel
 		public virtual void WriteXml(XmlWriter writer)
 		{
 			// Writes the runtime type name as the root, but ReadXml stops only on BaseFiducial.
-			// RelativePositionOffset is never written, so it is not restored on import.
 			writer.WriteStartElement(GetType().Name);
 			writer.WriteElementString(nameof(FiducialName), FiducialName);
 			if (ExposureParameters != null)
@@ -196,6 +195,17 @@ namespace AutomationModel
 			if (FiducialImage != null)
 			{
 				writer.WriteElementString(nameof(FiducialImage), Convert.ToBase64String(FiducialImage));
+			}
+
+			if (RelativePositionOffset != null)
+			{
+				// Child elements x, y, z and p, as Position.FromXml reads them on import.
+				writer.WriteStartElement(nameof(RelativePositionOffset));
+				writer.WriteElementString("x", XmlConvert.ToString(RelativePositionOffset.x));
+				writer.WriteElementString("y", XmlConvert.ToString(RelativePositionOffset.y));
+				writer.WriteElementString("z", XmlConvert.ToString(RelativePositionOffset.z));
+				writer.WriteElementString("p", XmlConvert.ToString(RelativePositionOffset.p));
+				writer.WriteEndElement();
 			}
 
 			writer.WriteElementString(nameof(Order), Order.ToString());
