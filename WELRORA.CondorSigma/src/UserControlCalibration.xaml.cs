@@ -491,8 +491,8 @@ namespace WELRORA.CondorSigma
 
                         repository.GetSensorAssemblyFromSensorSetting(sensor_setting);
                         calibration_measurements = repository.GetCalibrationMeasurementsFromSensorSetting(sensor_setting) as CalibrationMeasurements;
-                        calibration_measurements.VerifyTarget(this.Tester.AccuracyInBits);
-                        if(curSensor != null)
+                        calibration_measurements?.VerifyTarget(this.Tester.AccuracyInBits);
+                        if(curSensor != null && calibration_measurements != null)
                         {
                             var curdata = curSensor.CalibrationData;
 
@@ -504,7 +504,7 @@ namespace WELRORA.CondorSigma
                             {
                                 calibration_measurements.multisegment = false;
                             }
-                            else if(curdata.GetType() == typeof(SensorCalibrationDataWithMultipleSegments))
+                            else if(curdata?.GetType() == typeof(SensorCalibrationDataWithMultipleSegments))
                             {
                                 calibration_measurements.multisegment = true;
                             }
@@ -1648,7 +1648,7 @@ namespace WELRORA.CondorSigma
                 // The temperature correction is applied to the raw count first, then the force
                 // calibration to the corrected count, matching the "Temp. corrected ADC" and
                 // "Calculated" columns. Without calibration data the cell stays empty.
-                if(this.curtemdata != null)
+                if(this.curtemdata != null && this.curcaldata != null)
                 {
                     e.Value = this.curcaldata.ApplyCalibration(this.curtemdata.ApplyCalibration(record.ADC, record.temperatureADC));
                 }
